@@ -1,0 +1,406 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using LibVLCSharp.Shared;
+
+namespace SolriRen
+{
+    public partial class Form1
+    {
+        private void InstallMinimalPlayerOverlay()
+        {
+            if (playerPanel == null) return;
+            if (_playerOverlayHost == null || _playerOverlayHost.IsDisposed)
+                BuildPlayerUi();
+            if (_playerOverlayHost == null || _playerOverlayHost.IsDisposed) return;
+            EnsureMiniPlayerPlaybackOverlay();
+            // The general control bar is collapsed to zero height so it takes no layout space,
+            // because the controls live inside the overlay host.
+            if (panelControls != null)
+            {
+                // Ocultamos la barra general; los controles viven dentro del host.
+                panelControls.Visible = false;
+                panelControls.Enabled = false;
+                panelControls.Height = 0;
+            }
+
+            // Removing each handler before adding it keeps handlers from stacking when this method
+            // runs more than once.
+            _playerOverlayHost.PlayStopClicked -= TogglePlayStopFromOverlay;
+            _playerOverlayHost.PlayStopClicked += TogglePlayStopFromOverlay;
+
+            _playerOverlayHost.FullscreenClicked -= ToggleFullscreenFromOverlay;
+            _playerOverlayHost.FullscreenClicked += ToggleFullscreenFromOverlay;
+
+            _playerOverlayHost.SeekRequested -= SeekEmbeddedPlayer;
+            _playerOverlayHost.SeekRequested += SeekEmbeddedPlayer;
+
+            HookMediaPlayerStateEventsOnce();
+            SyncOverlayPlayingState();
+            ApplyPlayerSurfaceState();
+            try { _playerOverlayHost.Invalidate(); } catch { }
+        }
+
+        // ==================================================================
+        //  NUEVO FULLSCREEN (NO LOS TOCAMOS)
+        // ==================================================================
+
+        private void ToggleFullscreenFromOverlay()
+        {
+            try
+            {
+                if (_mediaPlayer == null || _playerSurfaceMode != PlayerSurfaceMode.Playing) return;
+                ToggleFullScreenNew();
+            }
+            catch
+            {
+                // No entra en fullscreen.
+            }
+        }
+
+        private void TogglePlayStopFromOverlay()
+        {
+            if (_mediaPlayer == null) return;
+
+            try
+            {
+                if (_mediaPlayer.IsPlaying)
+                {
+                    _mediaPlayer.Pause();
+                }
+                else
+                {
+                    // ==================================================
+                    // ✅ PLAY INTELIGENTE EN PREVIEW
+                    // Si el preview estaba vacío (o se detuvo al finalizar)
+                    // y existe un siguiente capítulo en memoria, lo tomamos
+                    // y lo reproducimos en el recuadro azul.
+                    // ==================================================
+                    PlayPendingPreviewOrResume();
+                    // After resuming, audio is unmuted and a zero volume is raised to 100 after a
+                    // short delay.
+                    ScheduleAudioRestoreAfterPlay();
+                }
+            }
+            catch
+            {
+                // UI no debe romper este flujo.
+            }
+
+            // ==================================================
+            // ✅ ESTADO REAL DEL BOTÓN (FUENTE ÚNICA)
+            // ==================================================
+            SyncOverlayPlayingState();
+        
+            // Asegura estado embebido
+            try
+            {
+                ApplyPlayerSurfaceState();
+            }
+            catch
+            {
+                // UI no debe romper este flujo.
+            }
+        
+            try { _playerOverlayHost?.Invalidate(); } catch { }
+        }
+
+        private void SeekEmbeddedPlayer(float position)
+        {
+            // Seeking is only done in the embedded playing state, never in fullscreen. The
+            // position is clamped to the 0–1 fraction that LibVLC expects.
+            if (_isFullscreen || _mediaPlayer == null || _playerSurfaceMode != PlayerSurfaceMode.Playing) return;
+
+            try
+            {
+                _mediaPlayer.Position = Math.Clamp(position, 0f, 1f);
+                PlaybackDiagnostics.Write($"Embedded seek requested. position={position:0.000}");
+            }
+            catch (Exception ex)
+            {
+                PlaybackDiagnostics.Write("Embedded seek failed.", ex);
+            }
+        }
+
+        private void ScheduleAudioRestoreAfterPlay()
+        {
+            if (_mediaPlayer == null) return;
+
+            if (_audioRestoreTimer == null)
+            {
+                _audioRestoreTimer = new System.Windows.Forms.Timer();
+                // A 120 ms one-shot timer; stopping and restarting it on every play call means
+                // rapid clicks collapse into a single restore.
+                _audioRestoreTimer.Interval = 120;
+                _audioRestoreTimer.Tick += (_, __) =>
+                {
+                    _audioRestoreTimer.Stop();
+
+                    try
+                    {
+                        _mediaPlayer.Mute = false;
+                        if (_mediaPlayer.Volume <= 0)
+                            _mediaPlayer.Volume = 100;
+                    }
+                    catch
+                    {
+                        // UI audio must never break the playback flow.
+                    }
+                };
+            }
+
+            _audioRestoreTimer.Stop();
+            _audioRestoreTimer.Start();
+        }
+
+        private void EnsureMiniPlayerPlaybackOverlay()
+        {
+            // Only one overlay form is created. Its handlers are attached once, at creation.
+            if (_miniPlaybackOverlay != null && !_miniPlaybackOverlay.IsDisposed)
+                return;
+
+            _miniPlaybackOverlay = new MiniPlayerPlaybackOverlayForm();
+            _miniPlaybackOverlay.PlayStopClicked += TogglePlayStopFromOverlay;
+            _miniPlaybackOverlay.FullscreenClicked += ToggleFullscreenFromOverlay;
+            _miniPlaybackOverlay.SeekRequested += SeekEmbeddedPlayer;
+        }
+
+        private void SyncMiniPlayerPlaybackOverlay(bool? knownPlaying = null)
+        {
+            EnsureMiniPlayerPlaybackOverlay();
+            if (_miniPlaybackOverlay == null || _miniPlaybackOverlay.IsDisposed)
+                return;
+
+            bool shouldShow = MiniPlayerOverlayPolicy.ShowLayeredPlaybackOverlay(
+                _playerSurfaceMode == PlayerSurfaceMode.Playing,
+                _isFullscreen);
+
+            if (!shouldShow || playerPanel == null || playerPanel.IsDisposed || !Visible)
+            {
+                _miniPlaybackOverlay.HideOverlay();
+                return;
+            }
+
+            // Callers that already know the playing state pass it in, which avoids querying the
+            // player again.
+            bool playing = knownPlaying.GetValueOrDefault();
+            if (!knownPlaying.HasValue)
+            {
+                try { playing = _mediaPlayer != null && _mediaPlayer.IsPlaying; } catch { }
+            }
+
+            float position = 0f;
+            try { if (_mediaPlayer != null) position = Math.Clamp(_mediaPlayer.Position, 0f, 1f); } catch { }
+
+            var targetScreenBounds = playerPanel.RectangleToScreen(playerPanel.ClientRectangle);
+            _miniPlaybackOverlay.SetTargetBounds(targetScreenBounds);
+            _miniPlaybackOverlay.SetState(playing, true, position);
+            _miniPlaybackOverlay.ShowOverlay(this);
+        }
+
+        private void SyncOverlayPlayingState()
+        {
+            if (_playerOverlayHost == null || _playerOverlayHost.IsDisposed)
+            {
+                return;
+            }
+
+            bool isPlaying = false;
+
+            try
+            {
+                isPlaying = _mediaPlayer != null && _mediaPlayer.IsPlaying;
+            }
+            catch
+            {
+            }
+
+            bool hasPending = false;
+            try
+            {
+                // Play stays enabled only while a pending episode exists on disk or something is
+                // already playing.
+                hasPending = _pendingEpisodePreviewContext != null &&
+                             !string.IsNullOrWhiteSpace(_pendingEpisodePreviewPath) &&
+                             File.Exists(_pendingEpisodePreviewPath);
+            }
+            catch
+            {
+                hasPending = false;
+            }
+
+            _playerOverlayHost.IsPlaying = isPlaying;
+            // The host's own playback and fullscreen controls are kept off; the layered mini
+            // overlay provides them instead.
+            _playerOverlayHost.PlaybackActive = false;
+            _playerOverlayHost.FullscreenEnabled = false;
+
+            // ✅ PLAY DISPONIBLE SI HAY CAPÍTULO PENDIENTE O SI YA SE ESTÁ REPRODUCIENDO.
+            // Si no hay nada que reanudar, el click final intentará cargar el capítulo pendiente.
+            // Si no existe capítulo pendiente, el evento solo hará pausa/resume.
+            _playerOverlayHost.PlayEnabled = hasPending || isPlaying;
+            SyncMiniPlayerPlaybackOverlay(isPlaying);
+            LogEmbeddedSurface("controls synchronized");
+        }
+
+        private void HookMediaPlayerStateEventsOnce()
+        {
+            // The guard flag is set only once a player exists, so a call made before the player
+            // exists can still hook it later.
+            if (_mpStateEventsHooked) return;
+            if (_mediaPlayer == null) return;
+            _mpStateEventsHooked = true;
+
+            _mediaPlayer.TimeChanged += (_, e) =>
+            {
+                try
+                {
+                    // Time and length events are ignored while switching media, so that values
+                    // from the outgoing file are not stored.
+                    if (_isSwitchingMedia) return;
+                    long time = e.Time;
+                    if (time < 0) time = 0;
+                    _lastKnownTimeMs = time;
+                    // Do not refresh the overlay here.
+                }
+                catch { }
+            };
+
+            _mediaPlayer.LengthChanged += (_, e) =>
+            {
+                try
+                {
+                    if (_isSwitchingMedia) return;
+                    long len = e.Length;
+                    if (len < 0) len = 0;
+                    _lastKnownLengthMs = len;
+
+                    // The reported length is recorded against the current path, so the duration is
+                    // remembered for later.
+                    if (!string.IsNullOrWhiteSpace(_currentVideoPath))
+                        _durationProbe.RememberDuration(_currentVideoPath, len, "player");
+
+                    // Do not refresh the overlay here.
+                }
+                catch { }
+            };
+
+            _mediaPlayer.Playing += (_, __) =>
+            {
+                // ✅ Si por VLC entró "Playing", despierta la superficie embebida y actualiza botón.
+                SafeUi(() =>
+                {
+                    EnterPlayingState();
+                    SyncOverlayPlayingState();
+                    SchedulePendingResumeSeek();
+                    LogPlaybackEvent("PLAY", false);
+                });
+            };
+            _mediaPlayer.Paused += (_, __) =>
+            {
+                SafeUi(() =>
+                {
+                    SyncOverlayPlayingState();
+                    LogPlaybackEvent("PAUSE", true);
+                });
+            };
+            _mediaPlayer.Stopped += (_, __) =>
+            {
+                // A Stop caused by a media switch must not reset the preview, or the incoming file
+                // would be torn down.
+                if (_isSwitchingMedia) return;
+
+                SafeUi(() =>
+                {
+                    SyncOverlayPlayingState();
+                    LogPlaybackEvent("STOP", true);
+
+                    _lastKnownTimeMs = 0;
+                    _lastKnownLengthMs = 0;
+                    ClearPendingResumeSeek();
+
+                    ReturnToCurrentPreviewState();
+                    SyncOverlayPlayingState();
+                });
+            };
+
+            _mediaPlayer.EndReached += (_, __) =>
+            {
+                SafeUi(() =>
+                {
+                    SyncOverlayPlayingState();
+                    LogPlaybackEvent("END", true);
+
+                    _lastKnownTimeMs = 0;
+                    _lastKnownLengthMs = 0;
+                    ClearPendingResumeSeek();
+
+                    ReturnToCurrentPreviewState();
+                    SyncOverlayPlayingState();
+
+                    // The next episode is chosen only after the preview state has been reset, and
+                    // only when auto-play is enabled.
+                    if (AppSettingsStore.Current.AutoPlayNextEpisode)
+                        PlayNextEpisodeIfAvailable();
+                });
+            };
+        }
+
+        private void PlayNextEpisodeIfAvailable()
+        {
+            var ctx = _currentEpisodeContext;
+            // Films have no next episode.
+            if (ctx == null || string.Equals(ctx.MediaType, "movie", StringComparison.OrdinalIgnoreCase)) return;
+
+            // The next episode is the lowest season and episode strictly after the current one,
+            // within the same series among the known contexts.
+            var next = _contextByPath.Values
+                .Where(x => string.Equals(x.SeriesId, ctx.SeriesId, StringComparison.OrdinalIgnoreCase))
+                .Where(x => x.SeasonNumber > ctx.SeasonNumber || (x.SeasonNumber == ctx.SeasonNumber && x.EpisodeNumber > ctx.EpisodeNumber))
+                .OrderBy(x => x.SeasonNumber)
+                .ThenBy(x => x.EpisodeNumber)
+                .FirstOrDefault();
+
+            // If no known context follows, the file names in the same folder are parsed as a
+            // fallback. Files that fail to parse are skipped.
+            if (next == null && !string.IsNullOrWhiteSpace(ctx.FilePath))
+            {
+                string? dir = Path.GetDirectoryName(ctx.FilePath);
+                if (dir != null && Directory.Exists(dir))
+                {
+                    var parsed = Directory.EnumerateFiles(dir)
+                        .Select(path => new { FilePath = path, Ep = EpisodeFilenameParser.TryParse(Path.GetFileNameWithoutExtension(path)) })
+                        .Where(x => x.Ep.Ok && (x.Ep.Season > ctx.SeasonNumber || (x.Ep.Season == ctx.SeasonNumber && x.Ep.Episode > ctx.EpisodeNumber)))
+                        .OrderBy(x => x.Ep.Season)
+                        .ThenBy(x => x.Ep.Episode)
+                        .FirstOrDefault();
+
+                    if (!string.IsNullOrWhiteSpace(parsed?.FilePath))
+                    {
+                        next = new Models.EpisodeContext
+                        {
+                            FilePath = parsed!.FilePath,
+                            SeriesId = ctx.SeriesId,
+                            SeasonNumber = parsed.Ep.Season,
+                            EpisodeNumber = parsed.Ep.Episode
+                        };
+                    }
+                }
+            }
+
+            // Nothing plays unless the chosen file actually exists.
+            if (next == null || string.IsNullOrWhiteSpace(next.FilePath) || !File.Exists(next.FilePath)) return;
+
+            _currentEpisodeContext = next;
+            // The next episode also becomes the pending preview, so Play can restart it after a
+            // stop.
+            _pendingEpisodePreviewContext = next;
+            _pendingEpisodePreviewPath = next.FilePath;
+            SwitchMediaSafely(next.FilePath);
+            if (_mediaPlayer?.Play() == true)
+                EnterPlayingState();
+        }
+
+    }
+}
