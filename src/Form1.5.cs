@@ -168,7 +168,7 @@ namespace SolriRen
             // movie-only folder opens on Movies.
             if (_publishedTitleKeys.Count == 1 && !_libraryCategoryChosenByUser)
             {
-                _libraryCategory = structure.IsMovie ? LibraryCategory.Movies : LibraryCategory.Series;
+                _libraryCategory = structure.IsMovie ? LibraryCategory.Movies : LibraryCategory.TvShows;
             }
 
             UpdateLibraryCategoryButtons();

@@ -1,0 +1,9 @@
+namespace SolriRen;
+
+/// <summary>The library's category buttons, in their order.</summary>
+public enum LibraryCategory
+{
+    TvShows,
+    Movies,
+    Unidentified
+}

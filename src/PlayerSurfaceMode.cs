@@ -1,0 +1,9 @@
+namespace SolriRen;
+
+public enum PlayerSurfaceMode
+{
+    Empty,
+    SeriesPreview,
+    EpisodePreview,
+    Playing
+}
