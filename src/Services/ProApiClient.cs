@@ -141,7 +141,7 @@ internal sealed class ProApiClient : IDisposable
         // below is still thrown.
         try { body = await response.Content.ReadAsStringAsync(cancellationToken); } catch { }
         // The service's own response body becomes the exception message whenever one is present.
-        throw new HttpRequestException(
+        throw HttpRequestException.Create(
             string.IsNullOrWhiteSpace(body) ? $"Talvelio Pro service returned {(int)response.StatusCode}." : body,
             null,
             response.StatusCode);

@@ -16,7 +16,7 @@ internal static class ProPurchaseCoordinator
         // Purchasing must be explicitly enabled and configured by the server.
         if (!config.Enabled || !config.PurchaseConfigured)
         {
-            throw new HttpRequestException(
+            throw HttpRequestException.Create(
                 "Talvelio Pro purchasing is not configured.",
                 null,
                 HttpStatusCode.ServiceUnavailable);
