@@ -4,7 +4,7 @@ namespace SolriRen;
 
 public static class EpisodeFilenameParser
 {
-    public static (bool ok, string title, int season, int episode) TryParse(string fileName)
+    public static (bool Ok, string Title, int Season, int Episode) TryParse(string fileName)
     {
         // Order matters, because the first pattern whose episode parses above zero wins. The last
         // pattern has no season group and yields season 0.
@@ -51,7 +51,7 @@ public static class EpisodeFilenameParser
         string? grandParentFolderName)
     {
         var fromFile = TryParse(fileName);
-        if (fromFile.ok)
+        if (fromFile.Ok)
         {
             // Keep file title, but optionally preserve season if file has none and folder provides one.
             if (!string.IsNullOrWhiteSpace(parentFolderName) &&
@@ -60,9 +60,9 @@ public static class EpisodeFilenameParser
                 // The folder title replaces the file title only when the seasons agree or the file
                 // has none; a conflicting folder season is ignored, and the file result is kept
                 // unchanged.
-                if (fromFile.season <= 0 || fromFile.season == folderSeason)
+                if (fromFile.Season <= 0 || fromFile.Season == folderSeason)
                 {
-                    return (true, folderTitle, fromFile.season > 0 ? fromFile.season : folderSeason, fromFile.episode);
+                    return (true, folderTitle, fromFile.Season > 0 ? fromFile.Season : folderSeason, fromFile.Episode);
                 }
             }
 
@@ -94,7 +94,7 @@ public static class EpisodeFilenameParser
             return (false, string.Empty, 0, 0);
 
         var fromFolder = TryParse(folderName);
-        if (fromFolder.ok)
+        if (fromFolder.Ok)
             return fromFolder;
 
         // Folder season patterns need an episode from the file name itself; without one, only a

@@ -110,7 +110,7 @@ public partial class Form1 : Form
                 try
                 {
                     var still = await _metadataService
-                        .LoadEpisodeStillAsync(tmdbId, ctx.SeasonNumber, ctx.EpisodeNumber, ct);
+                        .LoadEpisodeStillAsync(tmdbId, ctx.SeasonNumber ?? 0, ctx.EpisodeNumber ?? 0, ct);
 
                     stillPath = still?.StillPath;
                     ctx.StillPath = stillPath;

@@ -16,6 +16,24 @@ namespace SolriRen
         
         public Dictionary<int, List<EpisodeInfo>> EpisodesBySeason { get; set; } = new Dictionary<int, List<EpisodeInfo>>();
 
+        public List<LibraryMovie> Movies { get; set; } = new List<LibraryMovie>();
+        public string GroupKey { get; set; } = "";
+        public string? Plot { get; set; }
+        public string ArtworkPath { get; set; } = "";
+        public string? NextEpisodeRelativePath { get; set; }
+
+        // The backend match this title was stored with.
+        public bool Matched { get; set; }
+        public int? TmdbId { get; set; }
+        public string MatchSource { get; set; } = "";
+        public string ProviderDisplayTitle { get; set; } = "";
+        public string Reason { get; set; } = "";
+        public string StorageKind { get; set; } = "";
+        public string EffectiveMediaType { get; set; } = "";
+        public string RequestedSeriesTitle { get; set; } = "";
+        public string RequestedMediaType { get; set; } = "";
+        public int? RequestedYear { get; set; }
+
         public bool IsMovie => string.Equals(MediaType, "movie", StringComparison.OrdinalIgnoreCase);
 
         internal bool ManualMatchSelected { get; set; }
@@ -53,6 +71,13 @@ namespace SolriRen
         public int EpisodeId { get; set; }
         public int Status { get; set; }
         public string StillPath { get; set; }
+
+        public string? FilePath { get => Path; set => Path = value ?? ""; }
+        public string? SeriesTitle { get; set; }
+        public bool IsMovieEpisode { get; set; }
+        public Image? SeriesPoster { get; set; }
+        public Image? SeriesPoster1 { get; set; }
+        public Image? ThumbnailImage { get; set; }
     }
 
     public static class MovieFilenameParser
@@ -75,7 +100,7 @@ namespace SolriRen
         (?:[\s._-].*)?$",
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-        public static (string title, int? releaseYear) Parse(string? fileNameWithoutExtension)
+        public static (string Title, int? Year) Parse(string? fileNameWithoutExtension)
         {
             string source = (fileNameWithoutExtension ?? string.Empty).Trim();
             if (source.Length == 0)

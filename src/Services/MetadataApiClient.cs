@@ -13,7 +13,7 @@ namespace SolriRen.Services;
 /// Talks to the metadata backend; every request passes through one retry loop that sets its own
 /// timeout for each attempt.
 /// </summary>
-public sealed class MetadataApiClient : IMetadataApiClient
+public sealed class MetadataApiClient : IMetadataApiClient, IDisposable
 {
     private readonly HttpClient _httpClient;
     private readonly BackendOptions _options;
@@ -22,7 +22,12 @@ public sealed class MetadataApiClient : IMetadataApiClient
     public string BaseImageUrl => _options.BaseImageUrl;
     public string BaseUrl => _options.BaseUrl;
 
-    public MetadataApiClient(BackendOptions options)
+    public MetadataApiClient()
+        : this(new BackendOptions())
+    {
+    }
+
+    internal MetadataApiClient(BackendOptions options)
         : this(options, new HttpClient())
     {
     }
@@ -258,11 +263,13 @@ public sealed class MetadataApiClient : IMetadataApiClient
         throw new HttpRequestException("Backend request failed after retries.");
     }
 
+    public void Dispose() => _httpClient.Dispose();
+
     /// <summary>
     /// Retries cover 408, 429 and all 5xx; other statuses go back to the caller at once.
     /// </summary>
     private static bool ShouldRetry(HttpStatusCode statusCode) =>
         statusCode == HttpStatusCode.RequestTimeout ||
-        statusCode == HttpStatusCode.TooManyRequests ||
+        statusCode == (HttpStatusCode)429 ||
         (int)statusCode >= 500;
 }

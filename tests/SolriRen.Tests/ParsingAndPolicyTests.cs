@@ -11,16 +11,16 @@ public class ParsingAndPolicyTests
     {
         var parsed = EpisodeFilenameParser.TryParse(Path.GetFileNameWithoutExtension(file));
 
-        Assert.True(parsed.ok);
-        Assert.Equal(title, parsed.title, ignoreCase: true);
-        Assert.Equal(season, parsed.season);
-        Assert.Equal(episode, parsed.episode);
+        Assert.True(parsed.Ok);
+        Assert.Equal(title, parsed.Title, ignoreCase: true);
+        Assert.Equal(season, parsed.Season);
+        Assert.Equal(episode, parsed.Episode);
     }
 
     [Fact]
     public void FileWithoutEpisodeMarkerIsNotAnEpisode()
     {
-        Assert.False(EpisodeFilenameParser.TryParse("Some Movie 2010").ok);
+        Assert.False(EpisodeFilenameParser.TryParse("Some Movie 2010").Ok);
     }
 
     [Fact]
