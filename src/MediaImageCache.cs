@@ -280,8 +280,8 @@ internal static class MediaImageCache
 
             try
             {
-                await using (var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-                await using (var output = new FileStream(
+                using (var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+                using (var output = new FileStream(
                                  temp,
                                  FileMode.CreateNew,
                                  FileAccess.Write,

@@ -78,7 +78,7 @@ internal static class WatchHistoryViewBuilder
         // A null separator array splits on any whitespace; "dark  knight " becomes ["dark",
         // "knight"].
         return (query ?? string.Empty)
-            .Split(default(char[]), StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split(default(char[]), StringSplitOptions.RemoveEmptyEntries);
     }
 
     /// <summary>

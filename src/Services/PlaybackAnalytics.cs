@@ -221,7 +221,7 @@ internal static class PlaybackAnalytics
             // sent.
             if (lines.Length > MaxOutboxEvents)
             {
-                lines = lines[^MaxOutboxEvents..];
+                lines = lines.Skip(lines.Length - MaxOutboxEvents).ToArray();
                 await File.WriteAllLinesAsync(OutboxPath, lines).ConfigureAwait(false);
                 StartupDiagnostics.Write(
                     $"Analytics outbox capped at {MaxOutboxEvents} events; oldest queued rows were discarded.");
@@ -271,7 +271,7 @@ internal static class PlaybackAnalytics
             // 503, 429 and any 5xx leave the file untouched so the same batch is retried on a
             // later flush.
             if (response.StatusCode is HttpStatusCode.ServiceUnavailable or
-                HttpStatusCode.TooManyRequests or
+                (HttpStatusCode)429 or
                 >= HttpStatusCode.InternalServerError)
             {
                 // Offline, backup window, or temporary backend error. Events
