@@ -58,7 +58,9 @@ internal static class MediaImageCache
         }
 
         var reference = mediaReference.Trim();
-        if (Uri.TryCreate(reference, UriKind.Absolute, out var absolute))
+        // Mono reads a rooted path such as "/t/p/a.jpg" as an absolute file URI; like on .NET it
+        // is a reference relative to the backend.
+        if (Uri.TryCreate(reference, UriKind.Absolute, out var absolute) && !absolute.IsFile)
         {
             if (!IsAllowedMediaEndpoint(absolute, backendUri))
                 return null;

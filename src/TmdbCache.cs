@@ -11,6 +11,9 @@ namespace SolriRen
     /// </summary>
     internal static class TmdbCache
     {
+        /// <summary>The SQLite file every method here opens.</summary>
+        public static string DbPath => TalvelioPaths.TmdbDbPath;
+
         /// <summary>
         /// Safe to run on every start: tables and indexes use IF NOT EXISTS, and each later step
         /// checks or tolerates an existing schema.
