@@ -4,6 +4,8 @@ using System.Net.Sockets;
 
 namespace SolriRen.Tests;
 
+// Shares AppSettingsStore.Current with every test that changes it.
+[Collection("AppSettings")]
 public class ImageCacheTests
 {
     public ImageCacheTests() => SettingsAndHistoryTests.UseTestDataRoot();

@@ -8,6 +8,8 @@ namespace SolriRen.Tests;
 /// Settings and watch history under a data folder of this test run: Mono reads the local
 /// application data folder from XDG_DATA_HOME.
 /// </summary>
+// Shares AppSettingsStore.Current with every test that changes it.
+[Collection("AppSettings")]
 public class SettingsAndHistoryTests
 {
     internal static void UseTestDataRoot() => Environment.SetEnvironmentVariable(
