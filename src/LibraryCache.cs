@@ -6,7 +6,7 @@ namespace SolriRen;
 /// Local SQLite cache of scanned video files, keyed by full path, recording each file's media type,
 /// titles, season, episode, year and catalogue id.
 /// </summary>
-public static class LibraryCache
+public static partial class LibraryCache
 {
     public static string GetCachePath()
     {

@@ -60,6 +60,12 @@ CREATE TABLE IF NOT EXISTS library_title_files (
  /// States with no rows are absent from the dictionary rather than present with zero.
  /// </summary>
  public Dictionary<LibraryProcessingState,int> Counts(string root){using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT processing_state,COUNT(*) FROM library_title_state WHERE root=@root GROUP BY processing_state";c.Parameters.AddWithValue("@root",root);using var r=c.ExecuteReader();var d=new Dictionary<LibraryProcessingState,int>();while(r.Read())d[(LibraryProcessingState)r.GetInt32(0)]=r.GetInt32(1);return d;}
+ /// <summary>
+ /// Ends a finished sync for the root: a title still on its way (New, Identifying, Processing,
+ /// Enriching) becomes Ready when its metadata and poster pass IsReady, otherwise RetryPending.
+ /// Ready, unidentified and retry states are left as they are.
+ /// </summary>
+ public void MarkCompletedAll(string root){var open=Read(root).Where(x=>x.State is LibraryProcessingState.New or LibraryProcessingState.Identifying or LibraryProcessingState.Processing or LibraryProcessingState.Enriching).ToList();if(open.Count==0)return;using var db=Open();using var tx=db.BeginTransaction();foreach(var item in open){var ready=IsReady(item.Metadata,item.Poster);item.State=ready?LibraryProcessingState.Ready:LibraryProcessingState.RetryPending;item.Reason=ready?"":"Identification or metadata could not finish; retry with Sync.";Write(db,tx,root,item);}tx.Commit();}
  public void Save(string root,LibraryTitleState item){using var db=Open();using var tx=db.BeginTransaction();Write(db,tx,root,item);tx.Commit();}
  static void Write(SqliteConnection db,SqliteTransaction tx,string root,LibraryTitleState item){using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="INSERT OR REPLACE INTO library_title_state(title_key,root,processing_state,snapshot) VALUES(@key,@root,@state,@snapshot)";c.Parameters.AddWithValue("@key",item.Key);c.Parameters.AddWithValue("@root",root);c.Parameters.AddWithValue("@snapshot",JsonSerializer.Serialize(item));c.Parameters.AddWithValue("@state",(int)item.State);c.ExecuteNonQuery();}
  /// <summary>

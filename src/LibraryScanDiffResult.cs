@@ -16,6 +16,13 @@ public sealed class LibraryScanDiffResult
     /// </summary>
     public HashSet<string> DeletedSeriesTitles { get; set; } = new(StringComparer.InvariantCultureIgnoreCase);
     public HashSet<string> DeletedMovieTitles { get; set; } = new(StringComparer.InvariantCultureIgnoreCase);
+    /// <summary>Files not in the cache before this scan, and cached files no longer on disk.</summary>
+    public List<LibraryEpisode> NewSeries { get; set; } = new();
+    public List<LibraryMovie> NewMovies { get; set; } = new();
+    public List<LibraryEpisode> RemovedSeries { get; set; } = new();
+    public List<LibraryMovie> RemovedMovies { get; set; } = new();
+    /// <summary>The structures built from this scan, filled in by the caller.</summary>
+    public List<SeriesStructure> AllSeriesMetadata { get; set; } = new();
     public int NewFilesCount { get; set; }
     public int ModifiedFilesCount { get; set; }
     public int UnchangedFilesCount { get; set; }

@@ -46,6 +46,8 @@ namespace SolriRen
                 .Select(g => new LibraryScanSeries
                 {
                     SeriesTitle = g.Key,
+                    GroupKey = g.Key,
+                    FolderName = g.First().FilePath is { Length: > 0 } firstPath ? Path.GetFileName(Path.GetDirectoryName(firstPath) ?? "") : "",
                     Episodes = g
                         .OrderBy(x => x.SeasonNumber)
                         .ThenBy(x => x.EpisodeNumber)
@@ -69,6 +71,9 @@ namespace SolriRen
     public class LibraryScanSeries
     {
         public string SeriesTitle { get; set; } = "";
+        /// <summary>The key a match response is looked up by (the series title), and the folder of its first episode.</summary>
+        public string GroupKey { get; set; } = "";
+        public string FolderName { get; set; } = "";
         public List<LibraryEpisode> Episodes { get; set; } = new List<LibraryEpisode>();
     }
 }

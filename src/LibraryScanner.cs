@@ -5,7 +5,7 @@ namespace SolriRen
     /// result against the cached entries under that root. Files unchanged since the cache reuse
     /// cached data instead of being re-parsed as movies.
     /// </summary>
-    public static class LibraryScanner
+    public sealed partial class LibraryScanner
     {
         /// <summary>
         /// Compared case-insensitively, so ".MKV" matches as well as ".mkv".
@@ -14,6 +14,8 @@ namespace SolriRen
         {
             ".mp4", ".mkv", ".avi", ".mov", ".wmv", ".m4v"
         };
+
+        internal static bool IsVideoFile(string? path) => _videoExtensions.Contains(Path.GetExtension(path ?? ""));
 
         public static List<LibraryEpisode> ScanFolder(string rootFolder)
         {
@@ -212,7 +214,10 @@ namespace SolriRen
                     if (existed)
                         result.ModifiedFilesCount++;
                     else
+                    {
                         result.NewFilesCount++;
+                        result.NewSeries.Add(changedEpisode);
+                    }
                 }
                 else
                 {
@@ -234,7 +239,10 @@ namespace SolriRen
                         if (existed)
                             result.ModifiedFilesCount++;
                         else
+                        {
                             result.NewFilesCount++;
+                            result.NewMovies.Add(changedMovie);
+                        }
                     }
                 }
             }
@@ -254,10 +262,12 @@ namespace SolriRen
                 {
                     if (!string.IsNullOrWhiteSpace(cached.MediaTitle))
                         result.DeletedMovieTitles.Add(cached.MediaTitle);
+                    result.RemovedMovies.Add(new LibraryMovie { Title = cached.MediaTitle, Year = cached.ReleaseYear, FilePath = cached.Path });
                 }
                 else if (!string.IsNullOrWhiteSpace(cached.SeriesTitle))
                 {
                     result.DeletedSeriesTitles.Add(cached.SeriesTitle);
+                    result.RemovedSeries.Add(new LibraryEpisode { SeriesTitle = cached.SeriesTitle, SeasonNumber = cached.Season, EpisodeNumber = cached.Episode, FilePath = cached.Path });
                 }
             }
 
@@ -307,7 +317,7 @@ namespace SolriRen
             try { name = Path.GetFileNameWithoutExtension(filePath) ?? string.Empty; }
             catch { return false; }
             if (name.Length == 0) return false;
-            var tokens = name.Split(new[] { '.', '-', '_', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var tokens = name.Split(new[] { '.', '-', '_', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             return tokens.Any(token => token.Equals("sample", StringComparison.OrdinalIgnoreCase));
         }
         /// <summary>

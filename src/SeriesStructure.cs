@@ -75,9 +75,9 @@ namespace SolriRen
         public string? FilePath { get => Path; set => Path = value ?? ""; }
         public string? SeriesTitle { get; set; }
         public bool IsMovieEpisode { get; set; }
-        public Image? SeriesPoster { get; set; }
-        public Image? SeriesPoster1 { get; set; }
-        public Image? ThumbnailImage { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] public Image? SeriesPoster { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] public Image? SeriesPoster1 { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] public Image? ThumbnailImage { get; set; }
     }
 
     public static class MovieFilenameParser
