@@ -10,9 +10,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Windows.Forms;
 using SolriRen.Configuration;
-using SolriRen.Constants;
 using SolriRen.Dtos;
-using SolriRen.Resources;
 using SolriRen.Services;
 
 namespace SolriRen
