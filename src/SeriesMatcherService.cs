@@ -1,0 +1,54 @@
+namespace SolriRen;
+
+/// <summary>
+/// Builds a structure for every title of a scan and gives it the id known locally: series through
+/// the local metadata database, else (series and movies) the id the library cache recorded for
+/// one of its files. Titles with no known id keep an empty SeriesId.
+/// </summary>
+public sealed class SeriesMatcherService
+{
+    private readonly string _dbPath;
+
+    public SeriesMatcherService() : this(TmdbPaths.GetTmdbDbPath())
+    {
+    }
+
+    internal SeriesMatcherService(string dbPath) => _dbPath = dbPath;
+
+    public List<SeriesStructure> BuildSeriesStructures(LibraryScanResult scan)
+    {
+        var episodes = scan?.AllEpisodes ?? new List<LibraryEpisode>();
+        var result = EpisodeScanner.ScanEpisodes(episodes, _dbPath);
+        var matchedTitles = new HashSet<string>(result.Select(s => s.SeriesTitle), StringComparer.InvariantCultureIgnoreCase);
+        foreach (var group in episodes
+                     .Where(e => e != null && !string.IsNullOrWhiteSpace(e.SeriesTitle) && !matchedTitles.Contains(e.SeriesTitle.Trim()))
+                     .GroupBy(e => e.SeriesTitle.Trim(), StringComparer.InvariantCultureIgnoreCase))
+        {
+            var structure = EpisodeScanner.BuildStructure(group.Key, group);
+            structure.SeriesId = group.Select(e => CachedId(e.FilePath, "tv")).FirstOrDefault(id => id.Length > 0) ?? "";
+            result.Add(structure);
+        }
+
+        foreach (var movie in scan?.AllMovies ?? new List<LibraryMovie>())
+        {
+            if (movie == null || string.IsNullOrWhiteSpace(movie.Title))
+                continue;
+            result.Add(new SeriesStructure
+            {
+                MediaType = "movie",
+                SeriesTitle = movie.Title,
+                GroupKey = movie.Title,
+                MoviePath = movie.FilePath,
+                ReleaseYear = movie.Year,
+                Movies = new List<LibraryMovie> { movie },
+                SeriesId = CachedId(movie.FilePath, "movie")
+            });
+        }
+        return result;
+    }
+
+    private static string CachedId(string path, string mediaType)
+        => LibraryCache.TryGetMediaIdentity(path, out var type, out var id, out _, out _) && type == mediaType && id > 0
+            ? id.Value.ToString()
+            : "";
+}
