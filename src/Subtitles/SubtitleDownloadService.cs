@@ -25,7 +25,7 @@ public sealed partial class SubtitleDownloadService
         if (!_providers.TryGetValue(candidate.Provider, out var provider)) return new(SubtitleOperationStatus.ProviderUnavailable);
         // The download is copied through a size check into memory before anything inspects it, so
         // an oversized response fails with InvalidDataException instead of being buffered whole.
-        try { await using var download = (await provider.DownloadAsync(candidate, cancellationToken).ConfigureAwait(false)).Content; await using var bounded = new MemoryStream(); await CopyBoundedAsync(download, bounded, MaxCompressedBytes, cancellationToken).ConfigureAwait(false); var bytes = bounded.ToArray();
+        try { using var download = (await provider.DownloadAsync(candidate, cancellationToken).ConfigureAwait(false)).Content; using var bounded = new MemoryStream(); await CopyBoundedAsync(download, bounded, MaxCompressedBytes, cancellationToken).ConfigureAwait(false); var bytes = bounded.ToArray();
             // Non-zip content is taken as a single subtitle file; a missing name falls back to
             // subtitle.srt so the extension check below still has something to test.
             var selected = IsZip(bytes, candidate.FileName) ? SelectZip(bytes, request, cancellationToken) : (Sanitize(candidate.FileName ?? "subtitle.srt"), bytes);

@@ -33,7 +33,7 @@ public sealed class VideoFingerprintService
         // The hash starts from the file size, then adds each 8-byte little-endian word of both
         // blocks, wrapping on overflow. A 200000-byte file reads offsets 0 and 134464.
         ulong hash = (ulong)size;
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize,
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize,
             FileOptions.Asynchronous | FileOptions.RandomAccess);
 
         foreach (var offset in new[] { 0L, size - ChunkSize })

@@ -1,0 +1,10 @@
+namespace SolriRen.Subtitles;
+
+public enum SubtitleProviderError
+{
+    None,
+    RateLimited,
+    QuotaExceeded,
+    Unauthorized,
+    TemporaryFailure
+}
