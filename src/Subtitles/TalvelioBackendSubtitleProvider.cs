@@ -28,7 +28,7 @@ public sealed class TalvelioBackendSubtitleProvider : ISubtitleProvider
     public async Task<ProviderSearchResult> SearchAsync(SubtitleSearchRequest request, bool useHash, CancellationToken cancellationToken)
     {
         var query = new List<string> { "language=" + request.Language.Iso6391 };
-        void Add(string name, object? value) { if (value is not null && value.ToString() is { Length: > 0 } text) query.Add(name + "=" + Uri.EscapeDataString(text)); }
+        void Add(string name, string? value) { if (!string.IsNullOrEmpty(value)) query.Add(name + "=" + Uri.EscapeDataString(value)); }
         if (useHash)
         {
             // Without a fingerprint there is nothing to search by hash.
