@@ -37,6 +37,7 @@ namespace SolriRen.Services.AiSubtitles
             // split or merge arguments.
             foreach (var argument in arguments)
                 start.ArgumentList.Add(argument);
+            start.QuoteArgumentListForMono();
 
             using var process = new Process();
             process.StartInfo = start;

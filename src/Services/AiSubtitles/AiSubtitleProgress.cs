@@ -4,7 +4,8 @@ internal enum AiSubtitleChunkPriority
 {
     Background,
     Current,
-    Resume
+    Resume,
+    PlaybackCritical
 }
 
 /// <summary>

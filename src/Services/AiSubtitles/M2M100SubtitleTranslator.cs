@@ -107,7 +107,7 @@ internal sealed class M2M100SubtitleTranslator : IAiSubtitleTranslator
     /// </summary>
     internal static string AddEnglishSourceMarkers(string encodedText)
         => string.Join('\n', encodedText
-            .Replace("\r\n", "\n", StringComparison.Ordinal)
+            .Replace("\r\n", "\n")
             .Replace('\r', '\n')
             .Split('\n')
             .Select(line => line.Trim())

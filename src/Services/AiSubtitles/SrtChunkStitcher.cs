@@ -56,7 +56,7 @@ internal static class SrtChunkStitcher
     private static IReadOnlyList<SrtCue> ReadCues(string path)
     {
         var content = File.ReadAllText(path, Encoding.UTF8)
-            .Replace("\r\n", "\n", StringComparison.Ordinal)
+            .Replace("\r\n", "\n")
             .Replace('\r', '\n')
             .Trim();
         if (content.Length == 0)
@@ -65,14 +65,14 @@ internal static class SrtChunkStitcher
         var cues = new List<SrtCue>();
         // Blocks are separated by blank lines; blocks with no timing line, an unparsable timestamp
         // or no text are skipped.
-        foreach (var block in content.Split("\n\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var block in content.Split("\n\n", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0))
         {
             var lines = block.Split('\n');
             var timingIndex = Array.FindIndex(lines, line => line.Contains(" --> ", StringComparison.Ordinal));
             if (timingIndex < 0)
                 continue;
 
-            var timing = lines[timingIndex].Split(" --> ", StringSplitOptions.TrimEntries);
+            var timing = lines[timingIndex].Split(" --> ", StringSplitOptions.None).Select(part => part.Trim()).ToArray();
             if (timing.Length != 2 || !TryParseTimestamp(timing[0], out var start) || !TryParseTimestamp(timing[1], out var end))
                 continue;
 

@@ -23,13 +23,13 @@ internal sealed class SrtTranslationDocument
             throw new FileNotFoundException("SRT file was not found.", path);
 
         var content = File.ReadAllText(path, Encoding.UTF8)
-            .Replace("\r\n", "\n", StringComparison.Ordinal)
+            .Replace("\r\n", "\n")
             .Replace('\r', '\n')
             .Trim();
         if (content.Length == 0)
             throw new InvalidDataException("SRT file is empty.");
 
-        var blocks = content.Split("\n\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var blocks = content.Split("\n\n", StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         var cues = new List<SrtTranslationCue>(blocks.Length);
         foreach (var block in blocks)
         {
@@ -88,6 +88,6 @@ internal sealed class SrtTranslationDocument
     }
 
     public static IReadOnlyList<string> SplitTranslatedLines(string text)
-        => text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n')
+        => text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
             .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
 }
