@@ -217,8 +217,8 @@ internal static class AiRuntimeProvisioner
             length != package.PackageSizeBytes)
             throw new InvalidDataException("The AI runtime download size does not match the signed manifest.");
 
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-        await using var output = new FileStream(
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        using var output = new FileStream(
             destination,
             FileMode.CreateNew,
             FileAccess.Write,
@@ -309,10 +309,10 @@ internal static class AiRuntimeProvisioner
             var parent = Path.GetDirectoryName(destination);
             if (!string.IsNullOrWhiteSpace(parent))
                 Directory.CreateDirectory(parent);
-            await using var source = entry.Open();
+            using var source = entry.Open();
             // CreateNew makes a duplicate entry name fail instead of silently overwriting an
             // earlier file.
-            await using var target = new FileStream(
+            using var target = new FileStream(
                 destination,
                 FileMode.CreateNew,
                 FileAccess.Write,
