@@ -138,7 +138,7 @@ internal sealed class BottomBarPopupControl : Control
         DrawButton(g, _backgroundToggle, style.BackgroundEnabled ? "BG ON" : "BG OFF", style.BackgroundEnabled);
     }
 
-    private static Color ColorFromHsv(double hue)
+    internal static Color ColorFromHsv(double hue)
     {
         // The hue is split into six 60-degree sections, and f is the position inside a section
         // from 0 to 1.
