@@ -32,9 +32,10 @@ internal sealed class BottomBarPopupControl : Control
     }
 
     /// <summary>
-    /// At 144 DPI the scale is 1.5, so S(10f) gives 15 pixels.
+    /// At 144 DPI the scale is 1.5, so S(10f) gives 15 pixels. The window's DPI is read through
+    /// ScreenCoordinateConverter, since Mono's controls have no DeviceDpi.
     /// </summary>
-    private float DpiScale => DeviceDpi / 96f;
+    private float DpiScale => ScreenCoordinateConverter.GetDpi(IsHandleCreated ? Handle : IntPtr.Zero) / 96f;
     private int S(float value) => (int)Math.Round(value * DpiScale);
     private Size ScaleSize(Size size) => new(S(size.Width), S(size.Height));
     private Rectangle R(int x, int y, int w, int h) => new(S(x), S(y), S(w), S(h));
