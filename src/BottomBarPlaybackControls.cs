@@ -605,7 +605,7 @@ namespace SolriRen
             float cx = _btnPlayRect.Left + _btnPlayRect.Width / 2f;
             float cy = _btnPlayRect.Top + _btnPlayRect.Height / 2f;
             float dx = point.X - cx, dy = point.Y - cy;
-            return MathF.Sqrt(dx * dx + dy * dy);
+            return (float)Math.Sqrt(dx * dx + dy * dy);
         }
 
         private void SeekToPlayRing(Point point)

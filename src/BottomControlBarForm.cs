@@ -412,8 +412,19 @@ public sealed class BottomControlBarForm : Form
 
         // Overall fade applied as a constant alpha on top of the per-pixel alpha, e.g. 0.93 gives
         // 237.
-        ApplyBitmap(bitmap, (byte)Math.Round(255.0 * _alpha));
+        if (!_noLayeredWindows)
+        {
+            try { ApplyBitmap(bitmap, (byte)Math.Round(255.0 * _alpha)); return; }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { _noLayeredWindows = true; }
+        }
+        // Without user32/gdi32 (Mono outside Windows) the frame becomes the form's background and
+        // the fade its opacity.
+        BackgroundImage?.Dispose();
+        BackgroundImage = (Bitmap)bitmap.Clone();
+        Opacity = _alpha;
     }
+
+    private static bool _noLayeredWindows;
 
     private void ApplyBitmap(Bitmap bitmap, byte opacity)
     {
