@@ -2,8 +2,11 @@ using LibVLCSharp.Shared;
 
 namespace SolriRen.Tests;
 
+[Collection("AppSettings")]
 public class FullscreenTests
 {
+    public FullscreenTests() => SettingsAndHistoryTests.UseTestDataRoot();
+
     private static readonly Lazy<LibVLC> Vlc = new(() => { Core.Initialize(); return new LibVLC("--aout=dummy", "--vout=dummy"); });
 
     private static Message Msg(int msg, long wParam) => Message.Create(IntPtr.Zero, msg, new IntPtr(wParam), IntPtr.Zero);
