@@ -1,7 +1,7 @@
 namespace SolriRen;
 
 /// <summary>One row of the files table of library_cache.sqlite: a media file as last parsed.</summary>
-internal sealed class LibraryCacheEntry
+public sealed class LibraryCacheEntry
 {
     public string Path { get; set; } = "";
     public string LastWriteUtc { get; set; } = "";

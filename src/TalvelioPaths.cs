@@ -6,12 +6,11 @@ namespace SolriRen;
 /// </summary>
 internal static class TalvelioPaths
 {
-    public static string AppDataDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolriRen");
+    public static string AppDataDir => TmdbPaths.GetTmdbFolder();
     public static string CacheDir => Path.Combine(AppDataDir, "cache");
     public static string LogsDir => Path.Combine(AppDataDir, "logs");
     public static string StartupLogPath => Path.Combine(LogsDir, "startup.log");
-    public static string TmdbDbPath => Path.Combine(CacheDir, "tmdb_cache.sqlite");
+    public static string TmdbDbPath => TmdbPaths.GetTmdbDbPath();
     public static string WatchHistoryDbPath => Path.Combine(AppDataDir, "watch_history.sqlite");
     public static string ProLicenseStatePath => Path.Combine(AppDataDir, "pro-license.dat");
     public static string ProDeviceSaltPath => Path.Combine(AppDataDir, "device-salt.dat");
