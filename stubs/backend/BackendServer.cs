@@ -1,6 +1,6 @@
 // stubs/backend — stand-in for the program's backend: the HttpListener on 127.0.0.1 and its routes
-// (metadata, library matching, artwork, analytics, client update; Pro in ProStandIn), all answered
-// from the catalogue folder.
+// (metadata, library matching, artwork, analytics, client update; subtitles in SubtitleRoutes, Pro in
+// ProStandIn), all answered from the catalogue folder.
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;
@@ -19,11 +19,13 @@ public sealed class BackendServer : IDisposable
     private readonly HttpListener _listener = new();
     private readonly Catalogue _catalogue;
     private readonly ProStandIn _pro = new();
+    private readonly SubtitleRoutes _subtitles;
     private readonly object _analyticsLock = new();
 
     public BackendServer(string catalogueRoot, int port)
     {
         _catalogue = new Catalogue(catalogueRoot);
+        _subtitles = new SubtitleRoutes(_catalogue);
         Port = port > 0 ? port : FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
     }
@@ -78,6 +80,8 @@ public sealed class BackendServer : IDisposable
         {
             context.Response.StatusCode = reply.Status;
             context.Response.ContentType = reply.ContentType;
+            if (reply.FileName is not null)
+                context.Response.AddHeader("Content-Disposition", $"attachment; filename=\"{reply.FileName}\"");
             context.Response.ContentLength64 = reply.Body.Length;
             context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             context.Response.Close();
@@ -96,6 +100,8 @@ public sealed class BackendServer : IDisposable
         if (method == "POST" && path == "analytics/events/batch") return Analytics(body);
         if (method == "GET" && path == "update/latest") return LatestUpdate() is { } latest ? Reply.Json(latest) : Reply.NotFound("No release.");
         if (method == "GET" && s.Length == 3 && s[0] == "update" && s[1] == "files") return UpdateFile(s[2]);
+        if (method == "GET" && path == "subtitles/search") return _subtitles.Search(query);
+        if (method == "GET" && s.Length == 3 && s[0] == "subtitles" && s[1] == "download") return _subtitles.Download(s[2]);
         return Reply.NotFound();
     }
 
