@@ -1,3 +1,4 @@
+using System.Net.Http;
 using SolriRen.Backend;
 using SolriRen.Configuration;
 using SolriRen.Services;
