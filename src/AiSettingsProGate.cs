@@ -496,7 +496,7 @@ internal static class AiSettingsProGate
         {
             // WM_SHOWWINDOW with a non-zero WParam means the window is being shown; hides are
             // ignored.
-            if (m.Msg != WmShowWindow || m.WParam == nint.Zero)
+            if (m.Msg != WmShowWindow || m.WParam == IntPtr.Zero)
                 return false;
 
             Control? control = Control.FromHandle(m.HWnd);
