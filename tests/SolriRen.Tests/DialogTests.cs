@@ -1,0 +1,111 @@
+using Microsoft.Data.Sqlite;
+using SolriRen.Services;
+
+namespace SolriRen.Tests;
+
+/// <summary>
+/// The settings and history dialogs, driven through their inputs, over the data folder of this
+/// test run.
+/// </summary>
+[Collection("AppSettings")]
+public sealed class DialogTests : IDisposable
+{
+    public DialogTests() => SettingsAndHistoryTests.UseTestDataRoot();
+
+    public void Dispose() => AppSettingsStore.Reset();
+
+    [Fact]
+    public void SettingsChangedInTheFormAndSavedAreReadBackNormalised()
+    {
+        AppSettingsStore.Load();
+        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solriren-library-" + Guid.NewGuid())).FullName;
+        using (var form = new SettingsForm(AppSettingsStore.Current))
+        {
+            Input<TextBox>(form, nameof(AppSettings.LibraryFolder)).Text = "  " + folder + "  ";
+            Input<ComboBox>(form, nameof(AppSettings.SubtitleFontFamily)).Text = "  Arial ";
+            Input<ComboBox>(form, nameof(AppSettings.PrimarySubtitleLanguage)).SelectedItem = "German";
+            Input<ComboBox>(form, nameof(AppSettings.SecondarySubtitleLanguage)).SelectedItem = "German";
+            Input<CheckBox>(form, nameof(AppSettings.SubtitleSecondaryFallback)).Checked = true;
+            Input<ComboBox>(form, nameof(AppSettings.SubtitleDownloadMode)).SelectedItem = "Ask";
+            Input<NumericUpDown>(form, nameof(AppSettings.WatchedThresholdPercent)).Value = 85;
+            Input<TextBox>(form, nameof(AppSettings.BackendUrl)).Text = "http://127.0.0.1:5999/";
+            Assert.True(form.TrySave(out string error), error);
+        }
+
+        AppSettingsStore.Load();
+        AppSettings back = AppSettingsStore.Current;
+        Assert.Equal(folder, back.LibraryFolder);
+        Assert.Equal("Arial", back.SubtitleFontFamily);
+        Assert.Equal(("de", "de", false), (back.PrimarySubtitleLanguage, back.SecondarySubtitleLanguage, back.SubtitleSecondaryFallback));
+        Assert.Equal(("Ask", 85), (back.SubtitleDownloadMode, back.WatchedThresholdPercent));
+        Assert.Equal("http://127.0.0.1:5999", back.BackendUrl);
+    }
+
+    [Theory]
+    [InlineData(nameof(AppSettings.LibraryFolder), "/no/such/library")]
+    [InlineData(nameof(AppSettings.ImageBaseUrl), "ftp://images.example")]
+    public void ARejectedInputSavesNothing(string field, string value)
+    {
+        AppSettingsStore.Load();
+        string before = File.Exists(AppSettingsStore.SettingsPath) ? File.ReadAllText(AppSettingsStore.SettingsPath) : "";
+        using var form = new SettingsForm(AppSettingsStore.Current);
+        Input<CheckBox>(form, nameof(AppSettings.AutoPlayNextEpisode)).Checked = !AppSettingsStore.Current.AutoPlayNextEpisode;
+        Input<TextBox>(form, field).Text = value;
+
+        Assert.False(form.TrySave(out string error));
+        Assert.Contains(value, error);
+        Assert.Equal(before, File.Exists(AppSettingsStore.SettingsPath) ? File.ReadAllText(AppSettingsStore.SettingsPath) : "");
+    }
+
+    [Fact]
+    public void HistoryShowsTheRecentListToEveryEditionAndTheFullViewWithHidingToPro()
+    {
+        MakeHistory("""
+            ('/m/alpha.mkv','PLAY','2024-01-01T10:00:00Z',1000,4000,'movie',1,'Alpha',NULL,NULL),
+            ('/m/beta.mkv','PLAY','2024-01-02T10:00:00Z',1000,4000,'movie',2,'Beta',NULL,NULL),
+            ('/s/e1.mkv','PLAY','2024-01-03T10:00:00Z',500,1000,'tv',7,'Show',1,1),
+            ('/s/e2.mkv','PLAY','2024-01-04T10:00:00Z',500,1000,'tv',7,'Show',1,2)
+            """);
+        EntitlementService.SetFree("test");
+        using var form = new WatchHistoryForm();
+
+        Assert.Equal(new[] { "Show", "Beta", "Alpha" }, form.Rows.Select(r => r.DisplayTitle));
+        form.HideTitle(form.Rows[1]);
+        Assert.Equal(3, form.Rows.Count);
+
+        var pro = new LocalEntitlementProvider();
+        pro.Set(EntitlementSnapshot.Pro());
+        using (EntitlementService.UseProviderForTests(pro))
+        {
+            form.Mode = WatchHistoryViewMode.Movies;
+            form.HideTitle(form.Rows.Single(r => r.DisplayTitle == "Beta"));
+
+            Assert.Equal(new WatchHistoryViewCounts(1, 1, 2), form.Counts);
+            Assert.Equal("Alpha", Assert.Single(form.Rows).DisplayTitle);
+            form.Mode = WatchHistoryViewMode.Series;
+            Assert.Equal("2 episodes · latest S01E02", Assert.Single(form.Rows).Detail);
+        }
+    }
+
+    private static T Input<T>(Form form, string name) where T : Control =>
+        Assert.IsType<T>(Assert.Single(form.Controls.Find(name, true)));
+
+    private static void MakeHistory(string rows)
+    {
+        SqliteConnection.ClearAllPools();
+        TalvelioPaths.EnsureDirs();
+        File.Delete(TalvelioPaths.WatchHistoryDbPath);
+        using var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        // The WatchHistory table as WatchHistoryDb.InitializeDatabase creates it.
+        cmd.CommandText = """
+            CREATE TABLE WatchHistory(Id INTEGER PRIMARY KEY AUTOINCREMENT, FilePath TEXT NOT NULL,
+              EventType TEXT NOT NULL, EventTimeUTC TEXT NOT NULL, PositionMs INTEGER NOT NULL,
+              DurationMs INTEGER, EpisodeId TEXT, SeriesId TEXT, SeasonNumber INTEGER,
+              EpisodeNumber INTEGER, MediaType TEXT NOT NULL DEFAULT 'tv', TmdbId INTEGER, MediaTitle TEXT);
+            INSERT INTO WatchHistory(FilePath,EventType,EventTimeUTC,PositionMs,DurationMs,MediaType,TmdbId,MediaTitle,SeasonNumber,EpisodeNumber) VALUES
+            """ + rows + ";";
+        cmd.ExecuteNonQuery();
+    }
+}
