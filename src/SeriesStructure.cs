@@ -136,7 +136,8 @@ namespace SolriRen
             // and year 1999.
             source = Regex.Replace(source, @"[._]+", " ");
             source = Regex.Replace(source, @"\s*-\s*$", "");
-            source = Regex.Replace(source, @"\s+", " ").Trim(' ', '-', '_', '.');
+            // An opening bracket left before a cut year goes too: "Title (2010)" gives "Title".
+            source = Regex.Replace(source, @"\s+", " ").Trim(' ', '-', '_', '.').TrimEnd('(', '[').TrimEnd(' ', '-', '_', '.');
 
             return (source, releaseYear);
         }
