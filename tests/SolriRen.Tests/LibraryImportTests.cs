@@ -187,6 +187,27 @@ public class LibraryImportTests : IDisposable
     }
 
     [Fact]
+    public void WithTheBackendDownATitleIsMatchedOnlyByTheSizesOfAnIdentifiedOne()
+    {
+        MakeLibrary();
+        var scan = LibraryScanOrganizer.Build(_root);
+        new LibraryLifecycleStore().BeginScan(_root, scan);
+        LibraryFolderService.ApplyMatchResults(_root, new MatchAwareSnapshot
+        {
+            Items = [new() { RequestedSeriesTitle = "Show Name", RequestedMediaType = "tv", Matched = true, TmdbId = 10 }]
+        }, skipMetadataFetch: true);
+        var closed = new SolriRen.Configuration.BackendOptions { BaseUrl = "http://127.0.0.1:1/" };
+
+        var response = new LibraryFolderMatchService(() => new MetadataApiClient(closed)).MatchBySize(_root, _ => { }, default);
+
+        var show = response.Items.Single(x => x.RequestedSeriesTitle == "Show Name");
+        Assert.Equal((true, (int?)10, MatchResponse.SizeOnlyMatchSource), (show.Matched, show.TmdbId, show.MatchSource));
+        Assert.Equal(Path.Combine(_root, "Show Name", "Season 1"), show.FolderPath);
+        Assert.False(response.Items.Single(x => x.RequestedSeriesTitle == "Other").Matched);
+        Assert.DoesNotContain(response.WithoutSizeOnlyMatches().Items, x => x.Matched);
+    }
+
+    [Fact]
     public void RequestGroupsEpisodesByTitleAndSkipsUnusableEntries()
     {
         var request = LibraryRequestBuilder.Build(
