@@ -395,7 +395,7 @@ namespace SolriRen
 
                                     try
                                     {
-                                        var artworkBase = AppPaths.TvPosterCacheDir;
+                                        var artworkBase = TalvelioPaths.TvPosterCacheDir;
                                         // The artwork cache folder is derived from the library
                                         // path, so each library folder has its own cache root.
                                         var artworkCacheRoot = Path.Combine(artworkBase, TmdbImageData.ComputePersistentFolderHexFromPath(folder));

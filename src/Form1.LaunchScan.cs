@@ -41,7 +41,7 @@ namespace SolriRen
 
                 Dtos.LibrarySeriesMatchResponseDto? matchResponse = null;
                 IReadOnlyDictionary<string, Dtos.LibrarySeriesMatchItemDto>? matchItemsByGroup = null;
-                var tmdbDbPath = TmdbPathHelper.GetTmdbDbPath(HelpForms1.OwnDir())?.Trim();
+                var tmdbDbPath = TmdbPaths.GetTmdbDbPath()?.Trim();
 
                 // Every progress call inside the task is wrapped in try/catch, so a closed or
                 // disposed form never ends the scan.

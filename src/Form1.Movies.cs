@@ -336,7 +336,7 @@ namespace SolriRen
                         // The context is created once and reused after the rebuild to decide
                         // whether the dialog stays open.
                         var processingContext = processingContextFactory();
-                        var tmdbDbPath = TmdbPathHelper.GetTmdbDbPath(HelpForms1.OwnDir())?.Trim();
+                        var tmdbDbPath = TmdbPaths.GetTmdbDbPath()?.Trim();
 
                         // The rebuild uses the local database only. No ambiguity prompts and no
                         // network fallback are used.

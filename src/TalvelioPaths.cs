@@ -9,6 +9,8 @@ internal static class TalvelioPaths
     public static string AppDataDir => TmdbPaths.GetTmdbFolder();
     public static string CacheDir => Path.Combine(AppDataDir, "cache");
     public static string LogsDir => Path.Combine(AppDataDir, "logs");
+    /// <summary>Series artwork extracted per library folder (see TmdbImageData).</summary>
+    public static string TvPosterCacheDir => Path.Combine(CacheDir, "tv_posters");
     public static string StartupLogPath => Path.Combine(LogsDir, "startup.log");
     public static string TmdbDbPath => TmdbPaths.GetTmdbDbPath();
     public static string WatchHistoryDbPath => Path.Combine(AppDataDir, "watch_history.sqlite");
