@@ -39,7 +39,7 @@ public class LibrarySyncTests : IDisposable
 
         var result = WaitFor(handedOver);
         foreach (var name in new[] { "Show S01E03.mkv", "Show S01E01.mkv", "Show S01E02.mkv", "Show S01E02 renamed.mkv" })
-            Assert.Contains(File(name), result.AffectedMediaPaths);
+            Assert.Contains(MediaFile(name), result.AffectedMediaPaths);
         Assert.DoesNotContain(Path.Combine(_library, "Show", "Season 1"), result.AffectedMediaPaths);
         Assert.Equal(result.AffectedMediaPaths.Count, result.QueueState!.QueuedPaths.Count);
         Assert.Equal(result.FsEventPaths.Count, result.DebounceState!.Pending.Count);
