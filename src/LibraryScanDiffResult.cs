@@ -21,6 +21,8 @@ public sealed class LibraryScanDiffResult
     public List<LibraryMovie> NewMovies { get; set; } = new();
     public List<LibraryEpisode> RemovedSeries { get; set; } = new();
     public List<LibraryMovie> RemovedMovies { get; set; } = new();
+    /// <summary>The full scan organised from this diff, when the caller built it.</summary>
+    public LibraryScanResult? FullScanResult { get; set; }
     /// <summary>The structures built from this scan, filled in by the caller.</summary>
     public List<SeriesStructure> AllSeriesMetadata { get; set; } = new();
     public int NewFilesCount { get; set; }

@@ -26,6 +26,7 @@ public sealed partial class LibraryScanner
             }
         });
         var full = LibraryScanOrganizer.BuildFromMedia(folder, diff.AllEpisodes, diff.AllMovies);
+        diff.FullScanResult = full;
         new LibraryLifecycleStore().BeginScan(folder, full);
         return (diff, full);
     }
