@@ -268,9 +268,9 @@ namespace SolriRen
                             var resolver = new LibraryResolverService(_metadataService, _movieMetadataService);
                             var resolved = await resolver.ResolveLibraryAsync(
                                 affectedStructures,
-                                ctx: null,
+                                onResolved: null,
                                 rootFolder: folder,
-                                ct: ct);
+                                cancellationToken: ct);
 
 
                             metadataResults = resolved;
@@ -353,7 +353,7 @@ namespace SolriRen
                             // The active search filter is applied again so the new cards follow
                             // the same filter as the ones already shown.
                             if (!string.IsNullOrWhiteSpace(_titleSearchQuery))
-                                ApplyLibrarySearch(_titleSearchQuery, persist: false);
+                                ApplyLibrarySearch(_titleSearchQuery, selectFirst: false);
                             AutoSelectTopTitleCardIfIdle();
                         }
                         finally

@@ -700,6 +700,7 @@ public partial class Form1 : Form
                 {
                     StartupDiagnostics.Write("Library initialization failed.", ex);
                 }
+                StartLibraryServices();
             }));
         };
         FormClosing += (_, _) =>

@@ -302,7 +302,7 @@ namespace SolriRen
         /// Fire-and-forget call. Failures are reported through the message box inside the async
         /// method.
         /// </summary>
-        private void LoadLibraryFromFolder(string folder) => _ = LoadLibraryFromFolderAsync(folder);
+        private void LoadLibraryFromFolderQuick(string folder) => _ = LoadLibraryFromFolderAsync(folder);
 
         private void SyncLibraryFromFolder(string folder)
             => _ = SyncLibraryFromFolderAsync(folder);

@@ -10,7 +10,6 @@ using SolriRen.Dtos;
 using SolriRen.Models;
 using SolriRen.Services;
 using SolriRen.Services.AiSubtitles;
-using SolriRen.Services.VlcResolvers;
 using Timer = System.Windows.Forms.Timer;
 
 namespace SolriRen

@@ -740,7 +740,7 @@ namespace SolriRen
                                             .GroupBy(ep => ep.FilePath ?? "")
                                             .Select(g => g.First())
                                             .ToList()
-                                        ?? new List<LibraryEpisode>();
+                                        ?? new List<EpisodeInfo>();
 
                                     if (movie != null)
                                     {
@@ -786,7 +786,7 @@ namespace SolriRen
                                         matchResponse2.Series.Add(matchedDto.Key, matchedDto.Value);
                                     }
 
-                                    LibraryRequestDebug.ExportMatchedTmdbIds(matchResponse2,out _);
+                                    LibraryRequestDebug.ExportMatchedTmdbIds(matchResponse2);
                                 }
                                 catch { }
 

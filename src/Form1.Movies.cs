@@ -519,7 +519,7 @@ namespace SolriRen
                                     .GroupBy(ep => ep.FilePath ?? "")
                                     .Select(g => g.First())
                                     .ToList()
-                                ?? new List<LibraryEpisode>();
+                                ?? new List<EpisodeInfo>();
 
                             if (movie != null)
                             {
@@ -553,7 +553,7 @@ namespace SolriRen
                             new()
                             {
                                 MatchedCount = matchResponse.Series.Count(x => x.Value.Matched == true),
-                                Series = new(bootstrapItems.Select(i=> matchResponse.Series.FirstOrDefault(x=> x.Value.TmdbId==i.ApiId && i.ApiId!=null))),
+                                Series = new(bootstrapItems.Select(i=> matchResponse.Series.FirstOrDefault(x=> x.Value.TmdbId==i.ApiId && i.ApiId!=null).Value)),
                             });
 
                         // Series that received bootstrap previews have their in-memory images

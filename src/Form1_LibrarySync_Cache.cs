@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SolriRen.Dtos;
-using SolriRen.Helpers;
 using SolriRen.Models;
 
 namespace SolriRen
@@ -146,7 +145,7 @@ namespace SolriRen
                         affectedMovieTitles.Contains(x.Title ?? ""))
                     .ToList();
 
-                LibraryMatchResponse? matchResponse = null;
+                LibrarySeriesMatchResponseDto? matchResponse = null;
                 List<SeriesStructure> affectedStructures = new List<SeriesStructure>();
 
                 // Phase 2 runs on the thread pool. That makes the blocking GetResult call
