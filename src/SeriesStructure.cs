@@ -75,9 +75,9 @@ namespace SolriRen
         public string? FilePath { get => Path; set => Path = value ?? ""; }
         public string? SeriesTitle { get; set; }
         public bool IsMovieEpisode { get; set; }
-        public Image? SeriesPoster { get; set; }
-        public Image? SeriesPoster1 { get; set; }
-        public Image? ThumbnailImage { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] public Image? SeriesPoster { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] public Image? SeriesPoster1 { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] public Image? ThumbnailImage { get; set; }
     }
 
     public static class MovieFilenameParser
@@ -136,7 +136,8 @@ namespace SolriRen
             // and year 1999.
             source = Regex.Replace(source, @"[._]+", " ");
             source = Regex.Replace(source, @"\s*-\s*$", "");
-            source = Regex.Replace(source, @"\s+", " ").Trim(' ', '-', '_', '.');
+            // An opening bracket left before a cut year goes too: "Title (2010)" gives "Title".
+            source = Regex.Replace(source, @"\s+", " ").Trim(' ', '-', '_', '.').TrimEnd('(', '[').TrimEnd(' ', '-', '_', '.');
 
             return (source, releaseYear);
         }
