@@ -222,8 +222,16 @@ namespace SolriRen
                     // during it.
                     if (mySerial != _libraryLoadSerial) return;
 
-                    // matchedSeriesStructures is not filled anywhere in this method, so this phase
-                    // runs only if it has entries when this point is reached.
+                    pf?.SetPhaseTitle("Phase 2/4 Identifying titles");
+                    pf?.SetStatus("Matching titles with the metadata service...");
+                    matchedSeriesStructures.AddRange(await LibraryScanner.ScanLibraryAsync(folder));
+                    seriesFound = matchedSeriesStructures.Count(x => !x.IsMovie);
+                    moviesFound = matchedSeriesStructures.Count(x => x.IsMovie);
+                    episodesFound = matchedSeriesStructures.Where(x => !x.IsMovie).Sum(x => x.Episodes.Count);
+                    filesFound = episodesFound + moviesFound;
+                    if (mySerial != _libraryLoadSerial) return;
+
+                    // Metadata is resolved only for the titles the scan identified.
                     if (_metadataService != null &&
                         _movieMetadataService != null &&
                         matchedSeriesStructures.Count > 0)
