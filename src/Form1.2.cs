@@ -2,8 +2,6 @@ using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using System.Net.Http;
 using System.Text.Json;
-using SolriRen.Helpers;
-using SolriRen.Localization;
 using SolriRen.Models;
 using SolriRen.Services;
 using LibVLCSharp.Shared;
@@ -149,7 +147,7 @@ public partial class Form1 : Form
         try
         {
         PlaybackDiagnostics.Write("Fullscreen enter requested.");
-        CancelPendingSurfaceReveal(finishVisible: true);
+        CancelPendingSurfaceReveal(disposeCover: true);
         // Set early so the layout and hook code below already see fullscreen mode.
         _isFullscreen = true;
 
@@ -292,7 +290,7 @@ public partial class Form1 : Form
 
         _fsForm.LocationChanged += (_, __) => { LayoutBottomBar(); };
 
-        _fsForm.DpiChanged += (_, __) => { LayoutBottomBar(); };
+        SubscribeDpiChanged(_fsForm, LayoutBottomBar);
 
         _fsForm.KeyDown += FsForm_KeyDown;
 
@@ -724,7 +722,7 @@ public partial class Form1 : Form
         try
         {
         PlaybackDiagnostics.Write("Fullscreen exit requested.");
-        CancelPendingSurfaceReveal(finishVisible: false);
+        CancelPendingSurfaceReveal(disposeCover: false);
 
         var returnCurtain = EnsureFullscreenSurfaceCurtain();
         returnCurtain.Visible = true;

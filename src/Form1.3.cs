@@ -201,11 +201,11 @@ public partial class Form1 : Form
             _bottomControlState = BottomControlState.HidePending;
             // The leave tick is set on the first tick outside the zone only, so later ticks
             // measure from that moment rather than restarting the delay.
-            _bottomBarLeaveTick ??= Environment.TickCount64;
+            _bottomBarLeaveTick ??= TickCount64;
             // The bar hides only after the cursor has been outside the reveal zone, the bar and
             // any popup for 3000 ms without a break; a return to any of them clears the leave
             // tick.
-            if (Environment.TickCount64 - _bottomBarLeaveTick.Value >= 3000)
+            if (TickCount64 - _bottomBarLeaveTick.Value >= 3000)
             {
                 _bottomBarForm.HideBar(BottomAnimationMs);
                 _bottomControlState = BottomControlState.Hidden;
@@ -256,7 +256,7 @@ public partial class Form1 : Form
             dpi);
 
         Point managedPoint = mouseClickContext.ManagedScreenPoint.ToPoint();
-        long now = Environment.TickCount64;
+        long now = TickCount64;
         // The click that opened the floating controller can arrive again at the same physical
         // point; one seen within 175 ms of the opening is ignored so the controller is not closed
         // right after it opens.

@@ -1,20 +1,11 @@
 using System.Runtime.InteropServices;
-using SolriRen.Media;
-using SolriRen.OpenSubtitles;
 using LibVLCSharp.Shared;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Text.Json;
 using SolriRen.Subtitles;
-using SolriRen.AudioTranscription;
-using SolriRen.SubtitleTranslation.XtractorTTS;
 
-using SolriRen.Tmdb;
-using SolriRen.Profiles;
-using SolriRen.AudioTrackProfiles;
-using SolriRen.Jellyfin;
 using SolriRen.Dtos;
-using MediaLibraryLifecycle;
 using System.Linq;
 using System.Text.Json.Serialization;
 using System.Net.Http.Json;
@@ -659,7 +650,7 @@ namespace SolriRen
             UpdateLibraryCategoryButtons();
             // Changing the category re-runs the current search without saving it as a transient
             // filter.
-            ApplyLibrarySearch(_titleSearchQuery, saveTransientFilter: false);
+            ApplyLibrarySearch(_titleSearchQuery, selectFirst: false);
             RefreshUnidentifiedLibraryView();
         }
 

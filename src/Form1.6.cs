@@ -6,10 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using LibVLCSharp.Shared;
-using TalvelioDatabase;
 using SkiaSharp;
-using TalvelioContracts;
-using TalvelioWinForms;
 
 namespace SolriRen
 {

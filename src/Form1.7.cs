@@ -1,4 +1,5 @@
 using LibVLCSharp.Shared;
+using LibVLCSharp.WinForms;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,11 +12,9 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SolriRen.Logocs;
 using SolriRen.Models;
 using SolriRen.Services;
 using SolriRen.Services.AiSubtitles;
-using SolriRen.Services.Tmdb;
 
 namespace SolriRen
 {
@@ -284,10 +283,6 @@ namespace SolriRen
 
         // FUNCTIONS FOR RELOCATING THE CARDS
 
-        private readonly Dictionary<string, EpisodeContext> _contextByPath = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, TitleCard> _titleCardByEpisodePath = new(StringComparer.OrdinalIgnoreCase);
-
-        private DateTime _lastLoggedEventTimeUtc;
 
         private void WirePlayerEventsForFullscreen()
         {
@@ -454,8 +449,6 @@ namespace SolriRen
                     _titleCardByEpisodePath.Remove(p);
             }
         }
-
-        private readonly System.Windows.Forms.Timer _subtitleRecreateDebounce;
 
         private void RequestSubtitleStyleChange(SubtitleStyleSettings style)
         {

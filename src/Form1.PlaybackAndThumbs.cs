@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using SolriRen.Configuration;
 using SolriRen.Models;
-using SolriRen.Security;
 using SolriRen.Services;
 
 namespace SolriRen
@@ -785,7 +784,7 @@ namespace SolriRen
                                 : null;
 
                         WatchHistoryDb.InsertEvent(
-                            path: oldPath,
+                            filePath: oldPath,
                             eventType: "STOP",
                             positionMs: oldTime,
                             durationMs: oldLength > 0 ? oldLength : null,
@@ -795,7 +794,7 @@ namespace SolriRen
                             episodeNumber: oldCtx?.EpisodeNumber,
                             mediaType: oldCtx?.MediaType,
                             tmdbId: seriesId,
-                            title: oldCtx?.Title
+                            mediaTitle: oldCtx?.Title
                         );
                     }
                     catch
@@ -922,8 +921,7 @@ namespace SolriRen
             int tmdbSeasonNumber = ctx.SeasonNumber ?? 0;
             int tmdbEpisodeNumber = ctx.EpisodeNumber ?? 0;
 
-            var db = new WatchHistoryDb(TmdbCache.DbPath);
-            var existing = await db.GetEpisodeStillAsync(tmdbSeasonId, tmdbSeasonNumber, tmdbEpisodeNumber);
+            var existing = await ResolveEpisodePreviewImageLocalPathSafe(ctx);
             // A cached still counts only when it is non-empty, not the marker "NONE" in any case,
             // and the file still exists on disk.
             var localValid = !string.IsNullOrWhiteSpace(existing) && existing.Trim().ToUpperInvariant() != "NONE" && System.IO.File.Exists(existing);

@@ -5,8 +5,6 @@ using SolriRen.Configuration;
 using SolriRen.Dtos;
 using SolriRen.Models;
 using SolriRen.Services;
-using static SolriRen.LibraryCardVisualSnapshotFactory;
-using static SolriRen.LibraryCardWithPlaceholderView;
 using Button = System.Windows.Forms.Button;
 using CheckBox = System.Windows.Forms.CheckBox;
 using ComboBox = System.Windows.Forms.ComboBox;
@@ -330,7 +328,7 @@ public partial class Form1 : Form
             _playerOverlayHost.PlaybackActive = false;
             _playerOverlayHost.FullscreenEnabled = false;
             _playerOverlayHost.PlayEnabled = false;
-            _playerOverlayHost.Visible = MiniPlayerOverlayPolicy.ShowEmbeddedPreviewPanel(isPlaying: true);
+            _playerOverlayHost.Visible = MiniPlayerOverlayPolicy.ShowEmbeddedPreviewPanel(playingMode: true);
             videoViewPlayer.Visible = true;
             videoViewPlayer.BringToFront();
             // После VideoView — иначе оверлей остаётся под видео (два поверх одного слота).
@@ -351,7 +349,7 @@ public partial class Form1 : Form
             _playerOverlayHost.PlaybackActive = false;
             _playerOverlayHost.PlayEnabled = canPlay;
             _playerOverlayHost.FullscreenEnabled = false;
-            _playerOverlayHost.Visible = MiniPlayerOverlayPolicy.ShowEmbeddedPreviewPanel(isPlaying: false);
+            _playerOverlayHost.Visible = MiniPlayerOverlayPolicy.ShowEmbeddedPreviewPanel(playingMode: false);
             _playerOverlayHost.BringToFront();
             SetOverlayPreviewImageFromPath(_selectedPreviewImageLocalPath);
         }
@@ -875,13 +873,10 @@ public partial class Form1 : Form
                     .Select(item => item.ParsedTitle)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray();
-                // forceImportedRoots is passed only here, not when imports are restored at
-                // startup.
                 await SyncLibraryFromFolderAsync(
                     root,
-                    visibleSeriesTitles: tvTitles,
-                    visibleMovieTitles: movieTitles,
-                    forceImportedRoots: true);
+                    forcedTvTitles: tvTitles,
+                    forcedMovieTitles: movieTitles);
             }
 
             ActivateFromExternalLaunch();
@@ -923,8 +918,8 @@ public partial class Form1 : Form
                 .ToArray();
             await SyncLibraryFromFolderAsync(
                 root,
-                visibleSeriesTitles: tvTitles,
-                visibleMovieTitles: movieTitles);
+                forcedTvTitles: tvTitles,
+                forcedMovieTitles: movieTitles);
         }
     }
 
