@@ -35,7 +35,6 @@ public partial class Form1
     private Button btnABC;
     private Button btnLatest;
     private FlowLayoutPanel _categoryChoices;
-    private LinkLabel _libraryStatusLink;
     private System.Windows.Forms.Timer _libraryStatusTimer;
 
     // Content: the left column (info above the player) and the card list.

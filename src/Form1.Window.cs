@@ -23,9 +23,6 @@ public partial class Form1
     private const int HtCaption = 2;
 
     private BackendOptions _backendOptions;
-    private MetadataApiClient _metadataApiClient;
-    private SeriesMetadataService _metadataService;
-    private MovieMetadataService _movieMetadataService;
     private bool _tmdbEnsuredOnce;
 
     // Title sort row.
@@ -33,9 +30,6 @@ public partial class Form1
     private bool _abcSorted;
     private bool _latestHover;
     private bool _latestSorted;
-    private LibraryCategory _libraryCategory;
-    private bool _libraryCategoryChosenByUser;
-    private CancellationTokenSource _thumbLoadCts;
 
     // Layout.
     private bool _advertContentAvailable;
