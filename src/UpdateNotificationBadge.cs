@@ -53,7 +53,7 @@ internal sealed class UpdateNotificationBadge : Control
     {
         // Draws only for controls registered with AttachPainted.
         if (AvailableManifest is null || !PaintedTargets.TryGetValue(target, out _)) return;
-        float scale = target.DeviceDpi / 96f;
+        float scale = ScreenCoordinateConverter.GetDpi(target.IsHandleCreated ? target.Handle : IntPtr.Zero) / 96f;
         var state = graphics.Save();
         try
         {
