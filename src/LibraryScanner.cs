@@ -17,6 +17,29 @@ namespace SolriRen
 
         internal static bool IsVideoFile(string? path) => _videoExtensions.Contains(Path.GetExtension(path ?? ""));
 
+        private static readonly HashSet<string> _subtitleExtensions = new(StringComparer.OrdinalIgnoreCase) { ".srt", ".ass", ".ssa", ".vtt", ".sub" };
+        private static readonly HashSet<string> _imageExtensions = new(StringComparer.OrdinalIgnoreCase) { ".jpg", ".jpeg", ".png", ".webp", ".bmp" };
+
+        /// <summary>
+        /// The first subtitle and the first image (by name) beside a video whose name is the
+        /// video's name without extension followed by a dot: "a.srt", "a.hu.srt" and "a.jpg" for
+        /// "a.mkv". Each folder is listed once per scan through <paramref name="folderFiles"/>.
+        /// </summary>
+        internal static (string? Subtitle, string? Thumbnail) FindSidecars(string videoFile, Dictionary<string, string[]> folderFiles)
+        {
+            var folder = Path.GetDirectoryName(videoFile) ?? "";
+            if (!folderFiles.TryGetValue(folder, out var files))
+            {
+                try { files = Directory.GetFiles(folder); } catch { files = Array.Empty<string>(); }
+                Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+                folderFiles[folder] = files;
+            }
+            var prefix = Path.GetFileNameWithoutExtension(videoFile) + ".";
+            var beside = files.Where(f => Path.GetFileName(f).StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
+            return (beside.FirstOrDefault(f => _subtitleExtensions.Contains(Path.GetExtension(f))),
+                    beside.FirstOrDefault(f => _imageExtensions.Contains(Path.GetExtension(f))));
+        }
+
         public static List<LibraryEpisode> ScanFolder(string rootFolder)
         {
             return ScanFolder(rootFolder, null);
@@ -88,6 +111,7 @@ namespace SolriRen
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var folderFiles = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var file in files)
             {
@@ -131,6 +155,7 @@ namespace SolriRen
 
                 var (isEpisode, seriesTitle, season, episode) =
                     EpisodeFilenameParser.TryParseWithContext(file_, parentFolder, grandparentFolder);
+                var (subtitlePath, thumbnailPath) = FindSidecars(file, folderFiles);
                 // The round-trip "o" format gives an exact, culture-independent token to compare
                 // with the cached string.
                 var lastWriteToken = lastWriteUtc.ToString("o");
@@ -148,7 +173,9 @@ namespace SolriRen
                             SeriesTitle = seriesTitle,
                             SeasonNumber = season,
                             EpisodeNumber = episode,
-                            FilePath = file
+                            FilePath = file,
+                            SubtitlePath = subtitlePath, ThumbnailPath = thumbnailPath,
+                            SeasonFolder = parentFolder, SeriesFolder = grandparentFolder
                         };
 
                         result.AllEpisodes.Add(unchangedEpisode);
@@ -176,7 +203,8 @@ namespace SolriRen
                         {
                             Title = cached.MediaTitle,
                             Year = cached.ReleaseYear,
-                            FilePath = file
+                            FilePath = file,
+                            SubtitlePath = subtitlePath, ThumbnailPath = thumbnailPath
                         });
                         result.UnchangedFilesCount++;
                         continue;
@@ -189,7 +217,9 @@ namespace SolriRen
                             SeriesTitle = cached.SeriesTitle,
                             SeasonNumber = cached.Season,
                             EpisodeNumber = cached.Episode,
-                            FilePath = file
+                            FilePath = file,
+                            SubtitlePath = subtitlePath, ThumbnailPath = thumbnailPath,
+                            SeasonFolder = parentFolder, SeriesFolder = grandparentFolder
                         });
                         result.UnchangedFilesCount++;
                         continue;
@@ -205,7 +235,9 @@ namespace SolriRen
                         SeriesTitle = seriesTitle,
                         SeasonNumber = season,
                         EpisodeNumber = episode,
-                        FilePath = file
+                        FilePath = file,
+                        SubtitlePath = subtitlePath, ThumbnailPath = thumbnailPath,
+                        SeasonFolder = parentFolder, SeriesFolder = grandparentFolder
                     };
 
                     result.AllEpisodes.Add(changedEpisode);
@@ -230,7 +262,8 @@ namespace SolriRen
                         {
                             Title = title,
                             Year = year,
-                            FilePath = file
+                            FilePath = file,
+                            SubtitlePath = subtitlePath, ThumbnailPath = thumbnailPath
                         };
 
                         result.AllMovies.Add(changedMovie);
@@ -354,5 +387,35 @@ namespace SolriRen
         public int SeasonNumber { get; set; }
         public int EpisodeNumber { get; set; }
         public string FilePath { get; set; } = "";
+
+        // Other names the sync and the player use for the video file itself.
+        public string SourcePath { get => FilePath; set => FilePath = value; }
+        public string VideoPath { get => FilePath; set => FilePath = value; }
+        public string StreamUrl { get => FilePath; set => FilePath = value; }
+
+        private string? _fileName;
+        /// <summary>The file's name with its extension; unless set, the last part of FilePath.</summary>
+        public string FileName { get => _fileName ?? Path.GetFileName(FilePath); set => _fileName = value; }
+
+        /// <summary>A subtitle or image file beside the video with the same name (see LibraryScanner.FindSidecars).</summary>
+        public string? SubtitlePath { get; set; }
+        public string? ThumbnailPath { get; set; }
+
+        /// <summary>The folder holding the file and the one above it, as the scanner read them.</summary>
+        public string SeasonFolder { get; set; } = "";
+        public string SeriesFolder { get; set; } = "";
+
+        // Set for a movie file taken into a collection as its only episode.
+        public int? Year { get; set; }
+        public bool IsMovieEpisode { get; set; }
+        public bool IsSeriesBased { get; set; }
+        public string EpisodeTitle { get; set; } = "";
+
+        // Artwork attached from the artwork cache: baked pixels were found (the Image stays null),
+        // or the Image itself was loaded.
+        public bool BakedStill { get; set; }
+        public bool BakedSeriesPoster { get; set; }
+        public Image? ThumbnailImage { get; set; }
+        public Image? SeriesPoster1 { get; set; }
     }
 }

@@ -35,7 +35,7 @@ internal static class MediaImageCache
         return client;
     }
 
-    private static string GetImageCacheFolder()
+    internal static string GetImageCacheFolder()
     {
         var folder = Path.Combine(TmdbPaths.GetTmdbFolder(), "images");
         Directory.CreateDirectory(folder);
