@@ -7,7 +7,7 @@ namespace SolriRen;
 /// <see cref="ProFeature.WatchHistory"/> gets the full view: episodes, movies and series modes with
 /// their counts, search, sorting, hiding and unhiding titles and marking items unseen.
 /// </summary>
-internal sealed partial class WatchHistoryForm : Form
+internal sealed class WatchHistoryForm : Form
 {
     /// <summary>Rows the recent list of an edition without full history shows.</summary>
     internal const int RecentLimit = 20;
@@ -166,9 +166,6 @@ internal sealed partial class WatchHistoryForm : Form
             if (SelectedRow() is { } row)
                 HideTitle(row);
         };
-        bool canMarkUnseen = false;
-        SupportsMarkUnseen(ref canMarkUnseen);
-        _markUnseen.Visible = canMarkUnseen;
         menu.Items.Add(_markUnseen);
         menu.Items.Add(_hide);
         // Right-clicking a row selects it first, so the menu acts on the row under the pointer.
@@ -303,21 +300,16 @@ internal sealed partial class WatchHistoryForm : Form
     }
 
     /// <summary>
-    /// Archives the item's playback events so it shows as not watched, then reloads.
+    /// Archives the item's playback events so it shows as not watched, then reloads; the same
+    /// manual-state action the episode buttons use, which leaves one neutral zero-position event.
     /// </summary>
     internal void MarkUnseen(WatchHistoryViewRow row)
     {
         if (!HasFullHistory || row.IsSeriesAggregate)
             return;
-        MarkUnseenCore(row);
+        WatchHistoryManualState.MarkUnseen(row.FilePath, null, row.SeriesId, row.SeasonNumber, row.EpisodeNumber);
         Reload();
     }
-
-    // Both are implemented in WatchHistoryForm.Unseen.cs, which builds once WatchHistoryManualState
-    // does; until then the form does not offer "Set as unseen".
-    partial void SupportsMarkUnseen(ref bool supported);
-
-    partial void MarkUnseenCore(WatchHistoryViewRow row);
 
     internal void HideTitle(WatchHistoryViewRow row)
     {

@@ -87,23 +87,41 @@ public sealed class DialogTests : IDisposable
         }
     }
 
+    [Fact]
+    public void MarkingUnseenArchivesTheRows()
+    {
+        MakeHistory("""
+            ('/s/e1.mkv','PLAY','2024-01-03T10:00:00Z',500,1000,'tv',7,'Show',1,1),
+            ('/s/e1.mkv','STOP','2024-01-03T11:00:00Z',900,1000,'tv',7,'Show',1,1)
+            """);
+        var pro = new LocalEntitlementProvider();
+        pro.Set(EntitlementSnapshot.Pro());
+        using var _ = EntitlementService.UseProviderForTests(pro);
+        using var form = new WatchHistoryForm { Mode = WatchHistoryViewMode.Episodes };
+
+        form.MarkUnseen(Assert.Single(form.Rows));
+
+        using var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT (SELECT COUNT(*) FROM WatchHistoryAudit WHERE ArchiveReason='MANUAL_UNSEEN'), (SELECT GROUP_CONCAT(EventType||':'||PositionMs) FROM WatchHistory)";
+        using var r = cmd.ExecuteReader();
+        r.Read();
+        Assert.Equal((2L, "MANUAL_UNSEEN:0"), (r.GetInt64(0), r.GetString(1)));
+        Assert.Equal(0d, Assert.Single(form.Rows).Progress);
+    }
+
     private static T Input<T>(Form form, string name) where T : Control =>
         Assert.IsType<T>(Assert.Single(form.Controls.Find(name, true)));
 
     private static void MakeHistory(string rows)
     {
-        SqliteConnection.ClearAllPools();
-        TalvelioPaths.EnsureDirs();
-        File.Delete(TalvelioPaths.WatchHistoryDbPath);
+        SettingsAndHistoryTests.NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
         using var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
         conn.Open();
         using var cmd = conn.CreateCommand();
-        // The WatchHistory table as WatchHistoryDb.InitializeDatabase creates it.
         cmd.CommandText = """
-            CREATE TABLE WatchHistory(Id INTEGER PRIMARY KEY AUTOINCREMENT, FilePath TEXT NOT NULL,
-              EventType TEXT NOT NULL, EventTimeUTC TEXT NOT NULL, PositionMs INTEGER NOT NULL,
-              DurationMs INTEGER, EpisodeId TEXT, SeriesId TEXT, SeasonNumber INTEGER,
-              EpisodeNumber INTEGER, MediaType TEXT NOT NULL DEFAULT 'tv', TmdbId INTEGER, MediaTitle TEXT);
             INSERT INTO WatchHistory(FilePath,EventType,EventTimeUTC,PositionMs,DurationMs,MediaType,TmdbId,MediaTitle,SeasonNumber,EpisodeNumber) VALUES
             """ + rows + ";";
         cmd.ExecuteNonQuery();

@@ -73,30 +73,21 @@ public class SettingsAndHistoryTests
     [Fact]
     public void RecentHistoryKeepsNewestEventPerFileWithLargestDurationAndSkipsHiddenTitles()
     {
-        SqliteConnection.ClearAllPools();
-        File.Delete(TalvelioPaths.WatchHistoryDbPath);
+        NewHistoryDatabase();
         Assert.Empty(WatchHistoryRepository.ReadRecent());
-        TalvelioPaths.EnsureDirs();
-        // The WatchHistory table as WatchHistoryDb.InitializeDatabase creates it.
-        Exec("""
-            CREATE TABLE WatchHistory(Id INTEGER PRIMARY KEY AUTOINCREMENT, FilePath TEXT NOT NULL,
-              EventType TEXT NOT NULL, EventTimeUTC TEXT NOT NULL, PositionMs INTEGER NOT NULL,
-              DurationMs INTEGER, EpisodeId TEXT, SeriesId TEXT, SeasonNumber INTEGER,
-              EpisodeNumber INTEGER, MediaType TEXT NOT NULL DEFAULT 'tv', TmdbId INTEGER, MediaTitle TEXT);
-            INSERT INTO WatchHistory(FilePath,EventType,EventTimeUTC,PositionMs,DurationMs,MediaType,TmdbId,MediaTitle,SeasonNumber,EpisodeNumber) VALUES
-              ('/s/e1.mkv','PLAY','2024-01-01T10:00:00Z',1000,NULL,'',7,'Show',1,1),
-              ('/s/e1.mkv','DURATION','2024-01-03T10:00:00Z',0,3000000,'tv',7,'Show',1,1),
-              ('/s/e1.mkv','STOP','2024-01-02T10:00:00Z',2000,NULL,'tv',7,'Show',1,1),
-              ('/s/e2.mkv','PLAY','2024-01-04T10:00:00Z',500,NULL,'tv',7,'Show',1,2),
-              ('/m/film.mkv','PLAY','2024-01-05T10:00:00Z',10,100,'movie',9,'  ',NULL,NULL);
-            """);
+        WatchHistoryDb.InitializeDatabase();
+        WatchHistoryDb.InsertEvent("/s/e1.mkv", "PLAY", 1000, mediaType: "", tmdbId: 7, mediaTitle: "Show", seasonNumber: 1, episodeNumber: 1);
+        WatchHistoryDb.UpsertDurationSmart("/s/e1.mkv", 3000000);
+        WatchHistoryDb.InsertEvent("/s/e1.mkv", "STOP", 2000, tmdbId: 7, mediaTitle: "Show", seasonNumber: 1, episodeNumber: 1);
+        WatchHistoryDb.InsertEvent("/s/e2.mkv", "PLAY", 500, tmdbId: 7, mediaTitle: "Show", seasonNumber: 1, episodeNumber: 2);
+        WatchHistoryDb.InsertEvent("/m/film.mkv", "PLAY", 10, 100, mediaType: "movie", tmdbId: 9, mediaTitle: "  ");
 
         var recent = WatchHistoryRepository.ReadRecent();
 
         Assert.Equal(new[] { "/m/film.mkv", "/s/e2.mkv", "/s/e1.mkv" }, recent.Select(e => e.FilePath));
         Assert.Equal("film", recent[0].DisplayTitle);
         Assert.Equal((2000L, 3000000L), (recent[2].PositionMs, recent[2].DurationMs));
-        Assert.Equal(DateTimeOffset.Parse("2024-01-04T10:00:00Z"), WatchHistoryRepository.ReadLatestPlayedSeries()["7"]);
+        Assert.Equal(recent[1].LastWatchedUtc, WatchHistoryRepository.ReadLatestPlayedSeries()["7"]);
         var series = Assert.Single(WatchHistoryViewBuilder.Build(recent, WatchHistoryViewMode.Series, "", false));
         Assert.Equal(2, series.ItemCount);
 
@@ -104,12 +95,36 @@ public class SettingsAndHistoryTests
         Assert.Equal("/m/film.mkv", Assert.Single(WatchHistoryRepository.ReadRecent()).FilePath);
     }
 
-    private static void Exec(string sql)
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AStoredDurationIsOnlyEverRaised(bool durationStore)
+    {
+        NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
+        Action<string, long> remember = durationStore ? WatchHistoryDurationStore.Remember : WatchHistoryDb.UpsertDurationSmart;
+        WatchHistoryDb.InsertEvent("/s/e1.mkv", "PLAY", 1000, 5000);
+        WatchHistoryDb.InsertEvent("/s/e1.mkv", "STOP", 2000);
+
+        remember("/s/e1.mkv", 4000);
+        remember("/s/e2.mkv", 4000);
+        Assert.Equal("PLAY:5000,STOP:4000,DURATION:4000", Durations());
+        remember("/s/e1.mkv", 6000);
+        Assert.Equal("PLAY:6000,STOP:6000,DURATION:4000", Durations());
+    }
+
+    internal static void NewHistoryDatabase()
+    {
+        SqliteConnection.ClearAllPools();
+        File.Delete(TalvelioPaths.WatchHistoryDbPath);
+    }
+
+    private static string Durations()
     {
         using var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
         conn.Open();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+        cmd.CommandText = "SELECT GROUP_CONCAT(EventType||':'||DurationMs) FROM (SELECT * FROM WatchHistory ORDER BY Id)";
+        return (string)cmd.ExecuteScalar()!;
     }
 }
