@@ -75,6 +75,28 @@ public class FullscreenTests
     }
 
     [Fact]
+    public void BottomBarMarksPlayedDownloadedAndMissingEpisodesAndWeighsTheSeasonByKnownDurations()
+    {
+        SettingsAndHistoryTests.NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solriren-bar-" + Guid.NewGuid())).FullName;
+        var episodes = Enumerable.Range(1, 4)
+            .Select(n => new EpisodeInfo { SeasonNumber = 1, EpisodeNumber = n, Path = Path.Combine(folder, $"Show.S01E0{n}.mkv") })
+            .ToList();
+        foreach (var e in episodes.Take(3)) File.WriteAllText(e.Path, "");
+        var show = new SeriesStructure { SeriesId = "7", EpisodesBySeason = { [1] = episodes } };
+        // Episode 1 is found by series, season and episode; episode 2 only by its file path.
+        WatchHistoryDb.InsertEvent("/elsewhere/e1.mkv", "STOP", 1200000, 2400000, seriesId: "7", seasonNumber: 1, episodeNumber: 1);
+        WatchHistoryDb.InsertEvent(episodes[1].Path, "STOP", 300000, 600000);
+        var bar = new BottomBarStateCalculator();
+
+        Assert.Equal([(2, 0.5f), (2, 0.5f), (1, 0f), (0, 0f)], Enumerable.Range(1, 4).Select(n => bar.ComputeEpisodeState(show, 1, n)));
+        // 25 minutes watched over 4 episodes at the known average of 25 minutes each.
+        Assert.Equal((2, 0.25f), bar.ComputeSeasonState(show, 1));
+        Assert.Equal((0, 0f), bar.ComputeSeasonState(show, 2));
+    }
+
+    [Fact]
     public void EqualizerBandsAreClampedToTwentyDecibelsAndSavedWithTheOnOffState()
     {
         var settings = AppSettingsStore.Current;
