@@ -1,13 +1,21 @@
 using System.Diagnostics;
+using SolriRen.Services;
 using SolriRen.Services.AiSubtitles;
+using SolriRen.Subtitles;
 
 namespace SolriRen.Tests;
 
+// The runtime is laid in the program's data folder, and the edition is switched for the process.
+[Collection("AppSettings")]
 public class AiSubtitleTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "ai-tests-" + Guid.NewGuid().ToString("N"));
 
-    public AiSubtitleTests() => Directory.CreateDirectory(_dir);
+    public AiSubtitleTests()
+    {
+        SettingsAndHistoryTests.UseTestDataRoot();
+        Directory.CreateDirectory(_dir);
+    }
 
     public void Dispose()
     {
@@ -15,14 +23,29 @@ public class AiSubtitleTests : IDisposable
     }
 
     [Fact]
-    public async Task ChunkIsTranscribedTranslatedShiftedToTheMediaTimelineAndThenServedFromCache()
+    public async Task WithoutProTheEngineIsNotInstalledAndWithItAChunkIsMadeShiftedAndThenServedFromCache()
     {
-        var runtime = MakeRuntime();
+        if (Directory.Exists(AiRuntimeLayout.BaseRoot))
+            Directory.Delete(AiRuntimeLayout.BaseRoot, recursive: true);
+        var free = new LocalEntitlementProvider();
+        free.Set(EntitlementSnapshot.Free("test"));
+        using (EntitlementService.UseProviderForTests(free))
+        {
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => AiRuntimeProvisioner.EnsureInstalledAsync(AiSubtitleTargetLanguage.German));
+            Assert.Contains("not enabled", refused.Message);
+        }
+        // The window starts a session only in Pro; the provisioner then serves the active runtime.
+        var pro = new LocalEntitlementProvider();
+        pro.Set(EntitlementSnapshot.Pro());
+        using var _ = EntitlementService.UseProviderForTests(pro);
+        var runtime = MakeRuntime(AiRuntimeLayout.PackageRoot("test-1"));
+        AiRuntimeLayout.Activate("test-1");
         var spm = Path.Combine(runtime, "models", "translation", "m2m100-418m", "sentencepiece.bpe.model");
         TrainSentencePiece(spm);
         var video = Path.Combine(_dir, "clip.mkv");
         Run("ffmpeg", $"-hide_banner -loglevel error -f lavfi -i sine=frequency=440:duration=8 -c:a pcm_s16le \"{video}\"");
-        var paths = AiSubtitleRuntimeLocator.Resolve(runtime);
+        var paths = await AiRuntimeProvisioner.EnsureInstalledAsync(AiSubtitleTargetLanguage.German);
+        Assert.Equal(runtime, paths.Root);
         var translation = AiSubtitleRuntimeLocator.ResolveMultilingualTranslation(paths);
         var processor = new AiSubtitleChunkProcessor(
             new AiSubtitleToolchain(paths.FfmpegPath, paths.WhisperCliPath),
@@ -40,6 +63,31 @@ public class AiSubtitleTests : IDisposable
         Assert.Equal("1\n00:00:02,000 --> 00:00:05,000\nSpeech in window 1.\n\n", File.ReadAllText(made.SubtitlePath).Replace("\r", ""));
         Assert.True(again.FromCache);
         Assert.Equal(made.SubtitlePath, again.SubtitlePath);
+    }
+
+    [Fact]
+    public async Task QuickDownloadTriesTheSecondLanguageAndThenAsksForAiSubtitlesOnlyInPro()
+    {
+        var settings = new AppSettings { PrimarySubtitleLanguage = "de", SecondarySubtitleLanguage = "en", SubtitleSecondaryFallback = true };
+        var asked = new List<string>();
+        var preferred = await SubtitleQuickDownload.FindPreferredAsync(settings, language =>
+        {
+            asked.Add(language.Iso6391);
+            return Task.FromResult(new SubtitleOperationResult(SubtitleOperationStatus.NoResults, []));
+        });
+        Assert.Equal(["de", "en"], asked);
+
+        var free = new LocalEntitlementProvider();
+        free.Set(EntitlementSnapshot.Free("test"));
+        using (EntitlementService.UseProviderForTests(free))
+            Assert.False(SubtitleQuickDownload.RequestProAiFallbackIfEligible(preferred).AiFallbackRequested);
+        Assert.Null(AiSubtitleUiCommandHub.ActiveTarget);
+        var pro = new LocalEntitlementProvider();
+        pro.Set(EntitlementSnapshot.Pro());
+        using (EntitlementService.UseProviderForTests(pro))
+            Assert.True(SubtitleQuickDownload.RequestProAiFallbackIfEligible(preferred).AiFallbackRequested);
+        Assert.Equal(AiSubtitleTargetLanguage.German, AiSubtitleUiCommandHub.ActiveTarget);
+        AiSubtitleUiCommandHub.ClearSelection();
     }
 
     [Fact]
@@ -142,9 +190,9 @@ public class AiSubtitleTests : IDisposable
     /// The runtime folder as laid out on this machine: Debian's ffmpeg and sentencepiece, the
     /// stand-ins of stubs/ai-runtime for whisper.cpp and the CTranslate2 worker.
     /// </summary>
-    private string MakeRuntime()
+    private string MakeRuntime(string? root = null)
     {
-        var root = Path.Combine(_dir, "runtime");
+        root ??= Path.Combine(_dir, "runtime");
         var stubs = FindStubs();
         Link("/usr/bin/ffmpeg", root, "tools/ffmpeg/ffmpeg");
         Link(Path.Combine(stubs, "whisper-cli"), root, "tools/whisper/whisper-cli");
