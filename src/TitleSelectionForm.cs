@@ -1234,15 +1234,6 @@ namespace SolriRen
             }
         }
 
-        private sealed class DoubleBufferedPanel : Panel
-        {
-            public DoubleBufferedPanel()
-            {
-                DoubleBuffered = true;
-                ResizeRedraw = true;
-            }
-        }
-
         private sealed class SmoothScrollPanel : Panel
         {
             /// <summary>
