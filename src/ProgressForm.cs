@@ -177,14 +177,29 @@ public sealed class ProgressForm : Form
     public void SetComplete(string message) => Ui(() => Complete(message));
 
     /// <summary>
-    /// Callers show the window modeless first and then wait on it modally; a visible window is
-    /// hidden before the modal loop starts, which WinForms requires.
+    /// Callers show the window modeless first and then wait on it. A window already on screen is
+    /// waited on where it is, with its owner disabled, until it is closed or sent away: WinForms
+    /// refuses ShowDialog on a visible window, and Mono hangs when a window shown modeless before
+    /// is closed from a modal loop.
     /// </summary>
     public new DialogResult ShowDialog()
     {
-        IWin32Window? owner = Owner;
-        if (Visible) Hide();
-        return base.ShowDialog(owner);
+        if (!Visible) return base.ShowDialog(Owner);
+        Form? owner = Owner;
+        if (owner is not null) owner.Enabled = false;
+        try
+        {
+            while (!IsDisposed && Visible)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+        finally
+        {
+            if (owner is not null && !owner.IsDisposed) owner.Enabled = true;
+        }
+        return DialogResult;
     }
 
     internal static string ProgressText(double fraction, string text)
