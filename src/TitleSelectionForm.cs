@@ -1232,15 +1232,6 @@ namespace SolriRen
             }
         }
 
-        private sealed class DoubleBufferedPanel : Panel
-        {
-            public DoubleBufferedPanel()
-            {
-                DoubleBuffered = true;
-                ResizeRedraw = true;
-            }
-        }
-
         private sealed class SmoothScrollPanel : Panel
         {
             /// <summary>
