@@ -37,6 +37,9 @@ public sealed class UiTextTests : IDisposable
         foreach (KeyValuePair<string, Dictionary<string, string>> table in tables)
         {
             Assert.True(keys.SetEquals(table.Value.Keys), table.Key);
+            // Initialize refuses a table holding one text twice in different case.
+            UiText.Initialize(table.Key);
+            Assert.NotEqual("Settings", UiText.T("Settings"));
             foreach (KeyValuePair<string, string> text in table.Value)
                 Assert.True(Placeholders(text.Key) == Placeholders(text.Value) && text.Value.Trim().Length > 0, $"{table.Key}: {text.Key}");
         }
