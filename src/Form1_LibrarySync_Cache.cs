@@ -587,12 +587,10 @@ namespace SolriRen
                 await CachePoster.ExtractAllLogosAndPostersAsync(preservedSeries, CachePoster.imagePath);
 
                 await CachePoster.DownloadMissingSeasonPostersFromCacheAsync();
-                await CachePoster.DownloadMissingLogosFromCacheAsync();
                 await CachePoster.DownloadMissingMoviesAsync();
 
                 await DownloadMovieBackdropsAsync(preservedSeries);
                 await DownloadMovieTaglinesAsync(preservedSeries);
-                await CacheCountries.DownloadMissingCountries();
 
                 ApplyEnrichedMetadataByTitle(preservedSeries);
 
