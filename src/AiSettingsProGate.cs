@@ -7,6 +7,7 @@ namespace SolriRen;
 internal static class AiSettingsProGate
 {
     private const int WmShowWindow = 0x0018;
+    private const int WmWindowPosChanged = 0x0047;
 
     /// <summary>
     /// Keyed weakly by form, so a form is patched at most once per lifetime and its entry does not
@@ -212,6 +213,7 @@ internal static class AiSettingsProGate
         Label title = new()
         {
             Text = UiText.T("AI subtitles & translation"),
+            UseMnemonic = false,
             ForeColor = Color.FromArgb(235, 239, 245),
             Font = new Font("Segoe UI Semibold", 12F),
             Left = 20,
@@ -349,6 +351,7 @@ internal static class AiSettingsProGate
             Top = 14,
             Width = 580,
             Height = 25,
+            UseMnemonic = false,
             Font = new Font("Segoe UI Semibold", 10.5F, FontStyle.Bold)
         };
         Label copy = new()
@@ -495,12 +498,16 @@ internal static class AiSettingsProGate
         public bool PreFilterMessage(ref Message m)
         {
             // WM_SHOWWINDOW with a non-zero WParam means the window is being shown; hides are
-            // ignored.
-            if (m.Msg != WmShowWindow || m.WParam == IntPtr.Zero)
+            // ignored. Mono's message loop hands filters no WM_SHOWWINDOW: there the first
+            // WM_WINDOWPOSCHANGED of a visible form stands in for it.
+            bool show = m.Msg == WmShowWindow && m.WParam != IntPtr.Zero;
+            if (!show && m.Msg != WmWindowPosChanged)
                 return false;
 
             Control? control = Control.FromHandle(m.HWnd);
             if (control is not SettingsForm form)
+                return false;
+            if (!show && (!form.Visible || Applied.TryGetValue(form, out _)))
                 return false;
 
             // Apply is deferred through BeginInvoke so it runs after the show is processed and the

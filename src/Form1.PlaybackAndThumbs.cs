@@ -135,7 +135,9 @@ namespace SolriRen
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            // Once only: a form can be disposed twice (Mono's Application.Exit closes, which
+            // disposes, and disposes again), and LibVLC released twice crashes in native code.
+            if (disposing && !IsDisposed)
             {
                 try
                 {

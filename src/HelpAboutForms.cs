@@ -296,6 +296,7 @@ internal static class HelpAboutForms
         Label text = new()
         {
             Text = content,
+            UseMnemonic = false,
             AutoSize = true,
             BackColor = Color.Transparent,
             ForeColor = Color.FromArgb(228, 232, 238),

@@ -76,7 +76,7 @@ namespace SolriRen
             Controls.Add(cancel);
             AcceptButton = search;
             CancelButton = cancel;
-            TalvelioDialogPolish.Mark(this, "Search library");
+            TalvelioDialogPolish.Mark(this, "Search library", false, true);
             // Focus and selection are applied on Shown, once the controls exist on screen, so
             // typing replaces the previous query.
             Shown += (_, __) =>

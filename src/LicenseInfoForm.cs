@@ -28,7 +28,7 @@ namespace SolriRen
             BackColor = Color.FromArgb(16, 18, 22);
             ForeColor = Color.White;
             Font = new Font("Segoe UI", 10F);
-            TalvelioDialogPolish.Mark(this, "License");
+            TalvelioDialogPolish.Mark(this, "License", false, true);
 
             Controls.Add(new Label
             {

@@ -10,6 +10,7 @@ namespace SolriRen;
 internal static class TalvelioDialogPolish
 {
     private const int WmShowWindow = 0x0018;
+    private const int WmWindowPosChanged = 0x0047;
     private const int HeaderHeight = 42;
     private const int ScrollbarWidth = 18;
 
@@ -101,8 +102,9 @@ internal static class TalvelioDialogPolish
                 Height = HeaderHeight
             };
             form.Controls.Add(header);
-            // Brought to front so it docks before other top-docked controls and stays visible.
-            header.BringToFront();
+            // Sent to the back so it docks before the other docked controls (WinForms docks from
+            // the back of the z-order): it takes the top strip and the content lays out below it.
+            header.SendToBack();
             state.Header = header;
 
             if (options.AllowMaximize)
@@ -120,8 +122,8 @@ internal static class TalvelioDialogPolish
             }
 
             PolishScrollableDescendants(form, state);
-            // Controls added later also get custom scrollbars; the header is restored to the front
-            // after each add.
+            // Controls added later also get custom scrollbars; the header is sent to the back again
+            // after each add, so it still docks first.
             form.ControlAdded += (_, e) =>
             {
                 if (e.Control is null || ReferenceEquals(e.Control, header))
@@ -129,7 +131,7 @@ internal static class TalvelioDialogPolish
                 try { PolishScrollableDescendants(e.Control, state); }
                 catch { }
 
-                try { header.BringToFront(); }
+                try { header.SendToBack(); }
                 catch { }
             };
 
@@ -168,7 +170,7 @@ internal static class TalvelioDialogPolish
                 PolishScrollableDescendants(form, state);
                 foreach (ITalvelioDialogScrollbar scrollbar in state.Scrollbars.ToArray())
                     scrollbar.SyncToSource();
-                state.Header?.BringToFront();
+                state.Header?.SendToBack();
                 form.PerformLayout();
                 form.Invalidate(true);
                 form.Update();
@@ -252,11 +254,16 @@ internal static class TalvelioDialogPolish
         public bool PreFilterMessage(ref Message m)
         {
             // Only show messages (nonzero WParam) start polishing; hide messages are ignored.
-            if (m.Msg != WmShowWindow || m.WParam == IntPtr.Zero)
+            // Mono's message loop hands filters no WM_SHOWWINDOW: there the first
+            // WM_WINDOWPOSCHANGED of a visible form stands in for it.
+            bool show = m.Msg == WmShowWindow && m.WParam != IntPtr.Zero;
+            if (!show && m.Msg != WmWindowPosChanged)
                 return false;
 
             Control? control = Control.FromHandle(m.HWnd);
             if (control is not Form form || !TryGetOptions(form, out DialogOptions options))
+                return false;
+            if (!show && (!form.Visible || Applied.TryGetValue(form, out _)))
                 return false;
 
             try
