@@ -665,7 +665,16 @@ namespace SolriRen
                 // worker's blocking Invoke calls can run. Cancelling the token makes Wait throw
                 // OperationCanceledException.
                 while (!scanTask.Wait(50, ct))
+                {
                     Application.DoEvents();
+                    // Mono's DoEvents also takes the quit message of a window closed meanwhile:
+                    // the wait ends with the window and the quit is posted again.
+                    if (IsDisposed)
+                    {
+                        Application.ExitThread();
+                        return;
+                    }
+                }
 
                 ct.ThrowIfCancellationRequested();
 

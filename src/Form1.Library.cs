@@ -90,7 +90,10 @@ namespace SolriRen
                 return;
             }
 
-            if (AppSettingsStore.Current.ScanLibraryOnStartup && !_libraryImportRunning && !_libraryLoadInProgress)
+            // A folder imported at this start (no saved library) has just been scanned: a library
+            // run has taken a serial already, and the launch scan would only repeat it.
+            if (AppSettingsStore.Current.ScanLibraryOnStartup && !_libraryImportRunning && !_libraryLoadInProgress
+                && _libraryLoadSerial == 0)
             {
                 _libraryLoadInProgress = true;
                 _activeLifecycleRoot = folder;

@@ -807,7 +807,7 @@ public partial class Form1 : Form
                 {
                     StartupDiagnostics.Write("Library startup: no saved library; starting initial import.");
                     // With no saved titles, a full import runs even when startup scanning is off.
-                    await LoadLibraryFromFolderAsync(folder);
+                    await LoadLibraryFromFolder(folder);
                 }
             }
 

@@ -199,6 +199,8 @@ public sealed class ProgressForm : Form
         {
             if (owner is not null && !owner.IsDisposed) owner.Enabled = true;
         }
+        // Mono's DoEvents also takes the quit message of an owner closed meanwhile: post it again.
+        if (owner is not null && owner.IsDisposed) Application.ExitThread();
         return DialogResult;
     }
 

@@ -50,15 +50,21 @@ public sealed class Form1Tests : IDisposable
         Exception? failure = null;
         var ui = new Thread(() =>
         {
+            var continuations = ContinuationControl?.GetValue(null);
             try
             {
+                using var marshal = new Control();
+                marshal.CreateControl();
+                ContinuationControl?.SetValue(null, marshal);
                 using var form = new Form1();
-                var deadline = DateTime.UtcNow.AddSeconds(90);
-                var poll = new System.Windows.Forms.Timer { Interval = 250 };
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                var poll = new System.Windows.Forms.Timer { Interval = 100 };
                 poll.Tick += (_, _) =>
                 {
-                    titles = Descendants(form).OfType<TitleCard>().Select(card => card.SeriesTitle ?? "").ToList();
-                    if (titles.Count > 0 || DateTime.UtcNow > deadline)
+                    var cards = Descendants(form).OfType<TitleCard>().ToList();
+                    titles = cards.Select(card => $"{card.SeriesTitle}|{card.Metadata?.TmdbId}|{File.Exists(card.PosterUrl)}").ToList();
+                    // Waits for a card identified through the backend; any other card then beside it is listed too.
+                    if (cards.Any(card => card.Metadata is not null) || DateTime.UtcNow > deadline)
                     {
                         poll.Stop();
                         form.Close();
@@ -71,14 +77,28 @@ public sealed class Form1Tests : IDisposable
             {
                 failure = ex;
             }
-        });
+            finally
+            {
+                ContinuationControl?.SetValue(null, continuations);
+            }
+        }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
-        ui.Join();
 
+        // The window must also close: a message loop left running keeps the program alive.
+        Assert.True(ui.Join(TimeSpan.FromSeconds(45)), "the window did not close");
         Assert.Null(failure);
-        Assert.Equal(new[] { "Harbour Lights" }, titles);
+        Assert.Equal(new[] { "Harbour Lights|101|True" }, titles);
     }
+
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts every await continuation through one control,
+    /// made on the first thread of the process that used WinForms: in a test run another test's
+    /// thread, whose queue nobody pumps. In the program that is its only UI thread; here the
+    /// window's thread takes that part while it runs.
+    /// </summary>
+    private static readonly System.Reflection.FieldInfo? ContinuationControl = typeof(WindowsFormsSynchronizationContext)
+        .GetField("invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 
     private static IEnumerable<Control> Descendants(Control root)
         => root.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
