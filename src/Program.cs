@@ -30,6 +30,8 @@ internal static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        // The background licence refresh and update check below read the backend from the settings.
+        AppSettingsStore.Load();
         EntitlementService.InitializeFromDisk();
         AiSettingsProGate.Install();
         TalvelioDialogPolish.Install();
