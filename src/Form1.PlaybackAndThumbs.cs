@@ -178,9 +178,6 @@ namespace SolriRen
                 try { _currentMedia?.Dispose(); } catch { }
                 try { _mediaPlayer?.Dispose(); } catch { }
                 try { _libVLC?.Dispose(); } catch { }
-                // The window is disposed twice (when it closes and by the using around it), and
-                // LibVLC's Dispose is not safe to repeat: it unsets the log of a released instance.
-                _libVLC = null;
                 try { UnwireEntitlementEvents(); } catch { }
             }
 
