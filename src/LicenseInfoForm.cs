@@ -114,7 +114,7 @@ namespace SolriRen
             Shown += (_, __) => RefreshState();
         }
 
-        private Button MakeButton(string text, int x, int y, int width)
+        internal static Button MakeButton(string text, int x, int y, int width)
         {
             return new Button
             {
