@@ -49,12 +49,7 @@ internal sealed class FfmpegAudioExtractor
             cancellationToken).ConfigureAwait(false);
 
         if (!result.Success || !File.Exists(wavPath))
-        {
-            var details = string.IsNullOrWhiteSpace(result.StandardError)
-                ? "Process exited with code " + result.ExitCode + "."
-                : result.StandardError.Trim();
-            throw new InvalidOperationException("ffmpeg could not extract the audio. " + details);
-        }
+            throw new InvalidOperationException(M2M100SubtitleTranslator.BuildFailure("ffmpeg could not extract the audio", result));
     }
 
     private static string Seconds(TimeSpan value)

@@ -132,7 +132,7 @@ internal sealed class M2M100SubtitleTranslator : IAiSubtitleTranslator
 
     private static void RequireFile(string path, string name)
     { if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) throw new FileNotFoundException(name + " was not found.", path); }
-    private static string BuildFailure(string prefix, AiProcessResult result)
+    internal static string BuildFailure(string prefix, AiProcessResult result)
     {
         // Falls back to the exit code when the tool wrote nothing to standard error.
         var details = string.IsNullOrWhiteSpace(result.StandardError) ? $"Process exited with code {result.ExitCode}." : result.StandardError.Trim();

@@ -64,12 +64,7 @@ internal sealed class WhisperCppRunner
 
         var subtitlePath = Path.GetFullPath(outputBase) + ".srt";
         if (!result.Success || !File.Exists(subtitlePath))
-        {
-            var details = string.IsNullOrWhiteSpace(result.StandardError)
-                ? "Process exited with code " + result.ExitCode + "."
-                : result.StandardError.Trim();
-            throw new InvalidOperationException("whisper.cpp could not transcribe the audio. " + details);
-        }
+            throw new InvalidOperationException(M2M100SubtitleTranslator.BuildFailure("whisper.cpp could not transcribe the audio", result));
 
         var match = DetectedLanguagePattern.Match(result.StandardError + "\n" + result.StandardOutput);
         var detected = match.Success
