@@ -96,11 +96,8 @@ public sealed class TalvelioVerticalScrollbarControl : Control
         if (thumb.IsEmpty) return;
         using var brush = new SolidBrush(_hover || _dragging ? Color.FromArgb(130, 200, 245) : Color.FromArgb(83, 177, 238));
         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using var path = new System.Drawing.Drawing2D.GraphicsPath();
-        int d = ThumbWidth;
-        path.AddArc(thumb.Left, thumb.Top, d, d, 180, 180);
-        path.AddArc(thumb.Left, thumb.Bottom - d, d, d, 0, 180);
-        path.CloseFigure();
+        // The thumb is ThumbWidth wide, so half of it as the radius rounds both ends fully.
+        using var path = StyledSettingsButton.RoundedRectangle(thumb, ThumbWidth / 2);
         e.Graphics.FillPath(brush, path);
     }
 
