@@ -296,7 +296,7 @@ namespace SolriRen
         private void LoadLibraryFromFolderQuick(string folder) => _ = LoadLibraryFromFolderAsync(folder);
 
         private void SyncLibraryFromFolder(string folder)
-            => _ = SyncLibraryFromFolderAsync(folder);
+            => _ = SyncLibraryFromFolder(folder, showProgress: true);
 
         private async Task LoadLibraryFromFolderAsync(string folder)
         {

@@ -792,7 +792,7 @@ namespace SolriRen
             btnSync.StartRotating();
             try
             {
-                await SyncLibraryFromFolderAsync(folder);
+                await SyncLibraryFromFolder(folder, showProgress: true);
             }
             catch (Exception ex)
             {

@@ -41,6 +41,9 @@ namespace SolriRen
         // slot is free again (latest wins, since it carries the newest state).
         private Action? _pendingLibraryAction;
         private bool _libraryServicesStarted;
+        // Set when the library folder was imported or synced while the saved library was restored
+        // at this start (syncs of external import roots do not count).
+        private bool _libraryFolderScannedAtStart;
 
         /// <summary>
         /// Starts the library work that runs in the background of the window: the automatic retry
@@ -90,10 +93,10 @@ namespace SolriRen
                 return;
             }
 
-            // A folder imported at this start (no saved library) has just been scanned: a library
-            // run has taken a serial already, and the launch scan would only repeat it.
+            // A folder imported (no saved library) or synced (saved titles changed) at this start has
+            // just been scanned, and the launch scan would only repeat it.
             if (AppSettingsStore.Current.ScanLibraryOnStartup && !_libraryImportRunning && !_libraryLoadInProgress
-                && _libraryLoadSerial == 0)
+                && !_libraryFolderScannedAtStart)
             {
                 _libraryLoadInProgress = true;
                 _activeLifecycleRoot = folder;
@@ -187,12 +190,33 @@ namespace SolriRen
 
         /// <summary>
         /// The resolver's per-title callback: a title that came back identified is published as a
-        /// card at once (on the UI thread); titles without metadata and poster stay off screen.
+        /// card at once (on the UI thread); titles without metadata and poster stay off screen. A
+        /// card of the same title that still shows an earlier file list (restored from saved state
+        /// before this scan) gives way to it, so the title is listed once, with the files it has now.
         /// </summary>
         private Task PublishResolvedSeriesAsIdentified(ResolvedLibrarySeries series)
         {
             if (series?.Structure == null || IsDisposed || Disposing)
                 return Task.CompletedTask;
+            if (InvokeRequired)
+            {
+                Invoke(new Action(() => PublishResolvedSeriesAsIdentified(series)));
+                return Task.CompletedTask;
+            }
+
+            if (LibraryLifecycleStore.IsReady(series.Metadata, series.Metadata?.PosterPath) && cardContainer != null)
+            {
+                string key = MovieLibraryStructureBuilder.Key(series.Structure);
+                var paths = new HashSet<string>(LibraryLifecycleStore.Paths(series.Structure), StringComparer.OrdinalIgnoreCase);
+                var stale = cardContainer.Controls.OfType<TitleCard>()
+                    .Where(card => card.Structure != null
+                                   && string.Equals(MovieLibraryStructureBuilder.Key(card.Structure), key, StringComparison.InvariantCultureIgnoreCase)
+                                   && LibraryLifecycleStore.Paths(card.Structure).Any(paths.Contains)
+                                   && !paths.SetEquals(LibraryLifecycleStore.Paths(card.Structure)))
+                    .ToList();
+                if (stale.Count > 0)
+                    RemoveTitleCards(stale.Contains);
+            }
 
             PublishReadyTitle(series.Structure, series.Metadata, series.Metadata?.PosterPath);
             return Task.CompletedTask;

@@ -800,13 +800,15 @@ public partial class Form1 : Form
                     // title's structure has changed and startup scanning is on.
                     var structureChanged = await Task.Run(() =>
                         saved.Any(item => item.Fingerprint != LibraryLifecycleStore.Fingerprint(item.Structure)));
-                    if (structureChanged && AppSettingsStore.Current.ScanLibraryOnStartup)
-                        await SyncLibraryFromFolderAsync(folder);
+                    _libraryFolderScannedAtStart = structureChanged && AppSettingsStore.Current.ScanLibraryOnStartup;
+                    if (_libraryFolderScannedAtStart)
+                        await SyncLibraryFromFolder(folder, showProgress: false);
                 }
                 else
                 {
                     StartupDiagnostics.Write("Library startup: no saved library; starting initial import.");
                     // With no saved titles, a full import runs even when startup scanning is off.
+                    _libraryFolderScannedAtStart = true;
                     await LoadLibraryFromFolder(folder);
                 }
             }
@@ -873,8 +875,9 @@ public partial class Form1 : Form
                     .Select(item => item.ParsedTitle)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray();
-                await SyncLibraryFromFolderAsync(
+                await SyncLibraryFromFolder(
                     root,
+                    showProgress: false,
                     forcedTvTitles: tvTitles,
                     forcedMovieTitles: movieTitles);
             }
@@ -916,8 +919,9 @@ public partial class Form1 : Form
                 .Select(item => item.ParsedTitle)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray();
-            await SyncLibraryFromFolderAsync(
+            await SyncLibraryFromFolder(
                 root,
+                showProgress: false,
                 forcedTvTitles: tvTitles,
                 forcedMovieTitles: movieTitles);
         }

@@ -1,9 +1,12 @@
+using SolriRen.Scanning;
+
 namespace SolriRen;
 
 /// <summary>
-/// Builds a structure for every title of a scan and gives it the id known locally: series through
-/// the local metadata database, else (series and movies) the id the library cache recorded for
-/// one of its files. Titles with no known id keep an empty SeriesId.
+/// Builds a structure for every title of a scan and identifies it as the imports do: series through
+/// the local metadata database, then what is left through the backend match, else (series and
+/// movies) the id the library cache recorded for one of its files. Titles with no known id keep an
+/// empty SeriesId.
 /// </summary>
 public sealed class SeriesMatcherService
 {
@@ -18,8 +21,10 @@ public sealed class SeriesMatcherService
     public List<SeriesStructure> BuildSeriesStructures(LibraryScanResult scan)
     {
         var episodes = scan?.AllEpisodes ?? new List<LibraryEpisode>();
-        var result = EpisodeScanner.ScanEpisodes(episodes, _dbPath);
-        var matchedTitles = new HashSet<string>(result.Select(s => s.SeriesTitle), StringComparer.InvariantCultureIgnoreCase);
+        var movies = scan?.AllMovies ?? new List<LibraryMovie>();
+        var result = LibraryStorageExecutor.Execute(LibraryScanOrganizer.BuildFromMedia("", episodes, movies), _dbPath).Structures ?? new List<SeriesStructure>();
+        var matchedTitles = new HashSet<string>(result.Where(s => !s.IsMovie).Select(s => s.SeriesTitle), StringComparer.InvariantCultureIgnoreCase);
+        var matchedMovies = new HashSet<string>(result.Where(s => s.IsMovie).Select(s => s.MoviePath ?? ""), StringComparer.OrdinalIgnoreCase);
         foreach (var group in episodes
                      .Where(e => e != null && !string.IsNullOrWhiteSpace(e.SeriesTitle) && !matchedTitles.Contains(e.SeriesTitle.Trim()))
                      .GroupBy(e => e.SeriesTitle.Trim(), StringComparer.InvariantCultureIgnoreCase))
@@ -29,9 +34,9 @@ public sealed class SeriesMatcherService
             result.Add(structure);
         }
 
-        foreach (var movie in scan?.AllMovies ?? new List<LibraryMovie>())
+        foreach (var movie in movies)
         {
-            if (movie == null || string.IsNullOrWhiteSpace(movie.Title))
+            if (movie == null || string.IsNullOrWhiteSpace(movie.Title) || matchedMovies.Contains(movie.FilePath ?? ""))
                 continue;
             result.Add(new SeriesStructure
             {

@@ -19,7 +19,10 @@ public sealed class Form1Tests : IDisposable
         Directory.CreateDirectory(Path.Combine(_catalogue, "series"));
         File.WriteAllText(
             Path.Combine(_catalogue, "series", "101.json"),
-            "{\"name\":\"Harbour Lights\",\"firstAirDate\":\"2019-04-02\",\"seasons\":[{\"seasonNumber\":1,\"episodes\":[{\"episodeNumber\":1},{\"episodeNumber\":2}]}]}");
+            "{\"name\":\"Harbour Lights\",\"firstAirDate\":\"2019-04-02\",\"seasons\":[{\"seasonNumber\":1,\"episodes\":[{\"episodeNumber\":1},{\"episodeNumber\":2},{\"episodeNumber\":3}]}]}");
+        File.WriteAllText(
+            Path.Combine(_catalogue, "series", "102.json"),
+            "{\"name\":\"Cedar Point\",\"firstAirDate\":\"2021-03-01\",\"seasons\":[{\"seasonNumber\":1,\"episodes\":[{\"episodeNumber\":1}]}]}");
         _server = new BackendServer(_catalogue, 0);
         _server.Start();
 
@@ -39,14 +42,57 @@ public sealed class Form1Tests : IDisposable
     [Fact]
     public void TheLibraryFolderIsImportedWhenTheWindowLoadsAndItsTitleIsListed()
     {
+        UseLibrary();
+        // Waits for a card identified through the backend; any other card then beside it is listed too.
+        Assert.Equal(new[] { "Harbour Lights|101|True|2" }, RunWindow((cards => cards.Any(card => card.Metadata is not null), null))[0]);
+    }
+
+    [Fact]
+    public void StartsAfterTheFolderChangedAndTheSyncButtonListEachTitleOnceWithItsFiles()
+    {
+        UseLibrary();
+        RunWindow((cards => cards.Any(card => card.Metadata is not null), null));
+        string season = Path.Combine(_library, "Harbour Lights", "Season 1");
+        File.Delete(Path.Combine(season, "Harbour.Lights.S01E02.mkv"));
+        string cedar = Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName;
+        File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+
+        var lists = RunWindow(
+            (cards => cards.Count(card => card.Metadata is not null) >= 2, form =>
+            {
+                File.WriteAllBytes(Path.Combine(season, "Harbour.Lights.S01E02.mkv"), new byte[2048]);
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Descendants(form).OfType<SyncButton>().Single(), [EventArgs.Empty]);
+            }),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 2), null));
+        Assert.Equal(new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|1" }, lists[0]);
+        Assert.Equal(new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|2" }, lists[1]);
+
+        // Files added to a title (the saved titles unchanged) are taken in by the launch scan.
+        File.WriteAllBytes(Path.Combine(season, "Harbour.Lights.S01E03.mkv"), new byte[2048]);
+        Assert.Equal(
+            new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|3" },
+            RunWindow((cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null))[0]);
+    }
+
+    private void UseLibrary()
+    {
         AppSettingsStore.Load();
         AppSettingsStore.Current.LibraryFolder = _library;
         AppSettingsStore.Current.ScanLibraryOnStartup = true;
         AppSettingsStore.Current.BackendUrl = _server.Url;
         AppSettingsStore.Current.ImageBaseUrl = _server.Url;
         AppSettingsStore.Save();
+    }
 
-        List<string> titles = [];
+    /// <summary>
+    /// Runs the window as the program does. Each step waits until the cards satisfy its condition
+    /// (or 30 s pass) and two seconds more, so that later library work shows too, lists the cards
+    /// sorted by title, and runs its action; the window closes after the last step.
+    /// </summary>
+    private static List<List<string>> RunWindow(params (Func<List<TitleCard>, bool> Done, Action<Form1>? Then)[] steps)
+    {
+        List<List<string>> lists = [];
         Exception? failure = null;
         var ui = new Thread(() =>
         {
@@ -58,13 +104,22 @@ public sealed class Form1Tests : IDisposable
                 ContinuationControl?.SetValue(null, marshal);
                 using var form = new Form1();
                 var deadline = DateTime.UtcNow.AddSeconds(30);
+                DateTime? settled = null;
                 var poll = new System.Windows.Forms.Timer { Interval = 100 };
                 poll.Tick += (_, _) =>
                 {
                     var cards = Descendants(form).OfType<TitleCard>().ToList();
-                    titles = cards.Select(card => $"{card.SeriesTitle}|{card.Metadata?.TmdbId}|{File.Exists(card.PosterUrl)}").ToList();
-                    // Waits for a card identified through the backend; any other card then beside it is listed too.
-                    if (cards.Any(card => card.Metadata is not null) || DateTime.UtcNow > deadline)
+                    var step = steps[lists.Count];
+                    if (settled is null && (step.Done(cards) || DateTime.UtcNow > deadline))
+                        settled = DateTime.UtcNow.AddSeconds(2);
+                    if (settled is null || DateTime.UtcNow < settled)
+                        return;
+                    lists.Add(cards.Select(card => $"{card.SeriesTitle}|{card.Metadata?.TmdbId}|{File.Exists(card.PosterUrl)}|{card.Structure?.Episodes.Count}")
+                        .OrderBy(title => title, StringComparer.Ordinal).ToList());
+                    settled = null;
+                    deadline = DateTime.UtcNow.AddSeconds(30);
+                    step.Then?.Invoke(form);
+                    if (lists.Count == steps.Length)
                     {
                         poll.Stop();
                         form.Close();
@@ -86,9 +141,9 @@ public sealed class Form1Tests : IDisposable
         ui.Start();
 
         // The window must also close: a message loop left running keeps the program alive.
-        Assert.True(ui.Join(TimeSpan.FromSeconds(45)), "the window did not close");
+        Assert.True(ui.Join(TimeSpan.FromSeconds(80)), "the window did not close");
         Assert.Null(failure);
-        Assert.Equal(new[] { "Harbour Lights|101|True" }, titles);
+        return lists;
     }
 
     /// <summary>
