@@ -519,9 +519,9 @@ namespace SolriRen
             .OrderBy(x => x.SeriesTitle, StringComparer.InvariantCultureIgnoreCase)
             .ToList();
 
-        // Going from the last card to the first and moving each to index 0 leaves the first card
-        // in sorted order at index 0.
-        for (int i = cards.Count - 1; i >= 0; i--)
+        // Top-docked cards stack from the last child index upwards, so moving each card to index 0
+        // in sorted order leaves the first card at the last index, on top.
+        for (int i = 0; i < cards.Count; i++)
         {
             cardContainer.Controls.SetChildIndex(cards[i], 0);
         }

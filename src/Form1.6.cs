@@ -20,7 +20,9 @@ namespace SolriRen
             // A null query is treated as empty, and surrounding spaces are dropped so they never
             // change the result.
             string normalized = (query ?? string.Empty).Trim();
-            List<TitleCard> allCards = cardContainer.Controls.OfType<TitleCard>().ToList();
+            // Top-docked cards stack from the last child index upwards, so the reversed child order
+            // lists them from the top.
+            List<TitleCard> allCards = cardContainer.Controls.OfType<TitleCard>().Reverse().ToList();
             // The category filter runs first. The text match covers the series title, both
             // metadata titles (either may be null) and the series id.
             List<TitleCard> matches = allCards
@@ -65,7 +67,7 @@ namespace SolriRen
                 cardContainer.Invalidate(true);
             }
 
-            // With selectFirst, the first match in container order is opened. Any error from
+            // With selectFirst, the first match from the top is opened. Any error from
             // opening it is swallowed, so the count is still returned.
             if (selectFirst && matches.Count > 0)
             {

@@ -100,10 +100,9 @@ namespace SolriRen
             SetRedraw(cardContainer, false);
             try
             {
-                // Walking the sorted list backwards and moving each card to index 0 leaves
-                // cards[0] at the front, so the control order ends up matching the sorted order. A
-                // forward walk would reverse it.
-                for (int i = cards.Count - 1; i >= 0; i--)
+                // Top-docked cards stack from the last child index upwards: walking the sorted list
+                // forwards and moving each card to index 0 leaves cards[0] last, on top.
+                for (int i = 0; i < cards.Count; i++)
                     cardContainer.Controls.SetChildIndex(cards[i], 0);
             }
             finally
@@ -154,7 +153,7 @@ namespace SolriRen
             SetRedraw(cardContainer, false);
             try
             {
-                for (int i = cards.Count - 1; i >= 0; i--)
+                for (int i = 0; i < cards.Count; i++)
                     cardContainer.Controls.SetChildIndex(cards[i], 0);
 
                 // Row striping counts only visible cards, so hidden cards do not break the

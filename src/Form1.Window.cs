@@ -249,13 +249,14 @@ public partial class Form1
     private static extern bool ReleaseCapture();
 
     /// <summary>
-    /// Form.DpiChanged is missing on Mono; the subscription is made in its own method so only it
-    /// fails there.
+    /// Form.DpiChanged and its handler type are missing on Mono; the subscription is made in its own
+    /// method so only it fails there.
     /// </summary>
     private static void SubscribeDpiChanged(Form form, Action handler)
     {
         try { SubscribeDpiChangedCore(form, handler); }
         catch (MissingMethodException) { }
+        catch (TypeLoadException) { }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -357,7 +357,13 @@ namespace SolriRen
                 DrawSeekBar(g, GetSeekBounds());
             }
 
-            ApplyBitmap(bitmap);
+            // Without user32/gdi32 (Mono outside Windows) the frame becomes the form's background.
+            try { ApplyBitmap(bitmap); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+            {
+                BackgroundImage?.Dispose();
+                BackgroundImage = (Bitmap)bitmap.Clone();
+            }
         }
 
         private void DrawPlayStop(Graphics g, Rectangle bounds)
