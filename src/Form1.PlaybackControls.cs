@@ -311,7 +311,9 @@ namespace SolriRen
                 // would be torn down.
                 if (_isSwitchingMedia) return;
 
-                SafeUi(() =>
+                // LibVLC raises Stopped on the thread that called Stop, inside the player's lock,
+                // so the UI work is posted: reading the player there would deadlock.
+                PostUi(() =>
                 {
                     SyncOverlayPlayingState();
                     LogPlaybackEvent("STOP", true);

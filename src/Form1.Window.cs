@@ -262,4 +262,14 @@ public partial class Form1
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void SubscribeDpiChangedCore(Form form, Action handler)
         => form.DpiChanged += (_, _) => handler();
+
+    /// <summary>Queues a UI action to run after the current call returns, like SafeUi from another thread.</summary>
+    private void PostUi(Action a)
+    {
+        try
+        {
+            if (!IsDisposed && IsHandleCreated) BeginInvoke(a);
+        }
+        catch { }
+    }
 }

@@ -78,6 +78,11 @@ public sealed class Form1RuleTests : IDisposable
             Assert.False((bool)Field(form, "_isFullscreen")!);
             Assert.Null(Field(form, "_fsForm"));
             Assert.Same(form, ((Control)Field(form, "videoViewPlayer")!).FindForm());
+
+            // Stop from the UI thread, as the Stop buttons do, returns and the stop is handled.
+            player.Stop();
+            Until(() => (long)Field(form, "_lastKnownLengthMs")! == 0);
+            Assert.Equal(0L, (long)Field(form, "_lastKnownLengthMs")!);
         });
     }
 
