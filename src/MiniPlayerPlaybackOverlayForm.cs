@@ -325,6 +325,10 @@ namespace SolriRen
                 var seekBounds = Rectangle.Inflate(GetSeekBounds(), 0, 6);
                 region.Union(seekBounds);
                 Region = region;
+                // Mono's X11 driver only clips painting to a Region; the window takes the shape
+                // through X11WindowShape.
+                if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && IsHandleCreated)
+                    X11WindowShape.Apply(this, [GetPlayBounds(), GetFullscreenBounds(), seekBounds]);
                 // The previous Region is disposed only after the new one is assigned, so the form
                 // never keeps a disposed region.
                 old?.Dispose();

@@ -1433,7 +1433,7 @@ UPDATE WatchHistory
                 // S01E01, s1e5, 1x05, 10x3 stb.
                 var m = Regex.Match(
                     fileName,
-                    @"(?i)(?:S(\d{1,2})[^0-9]E(\d{1,2}))|(?:(\d{1,2})x(\d{1,2}))");
+                    @"(?i)(?:S(\d{1,2})[^0-9]?E(\d{1,2}))|(?:(\d{1,2})x(\d{1,2}))");
 
                 if (m.Success)
                 {
