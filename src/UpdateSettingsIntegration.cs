@@ -1,11 +1,54 @@
 namespace SolriRen;
 
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 internal static class UpdateSettingsIntegration {
+    private const int WmShowWindow = 0x0018;
+    private const int WmWindowPosChanged = 0x0047;
+    private static readonly ConditionalWeakTable<SettingsForm, object> Attached = new();
+    private static bool _installed;
+
     /// <summary>
-    /// This method has an empty body, so calling it has no effect.
+    /// Puts the clickable update badge on the footer of every Settings window as it is shown; a
+    /// click opens the update dialog for the available release. Mono hands message filters no
+    /// WM_SHOWWINDOW, so there the first WM_WINDOWPOSCHANGED of a visible form stands in for it.
     /// </summary>
     internal static void Install() {
+        if (_installed)
+            return;
+        _installed = true;
+        Application.AddMessageFilter(new SettingsShownFilter());
+    }
+
+    private static void Attach(SettingsForm form) {
+        if (form.IsDisposed || Attached.TryGetValue(form, out _))
+            return;
+        Control? footer = form.Controls.Find(SettingsForm.FooterButtonRowName, true).FirstOrDefault();
+        if (footer is null)
+            return;
+        Attached.Add(form, footer);
+        UpdateNotificationBadge.Attach(footer, () => {
+            if (UpdateNotificationBadge.AvailableManifest is { } manifest) {
+                using var dialog = new UpdateAvailableForm(manifest);
+                dialog.ShowDialog(form);
+            }
+        });
+    }
+
+    private sealed class SettingsShownFilter : IMessageFilter {
+        public bool PreFilterMessage(ref Message m) {
+            bool show = m.Msg == WmShowWindow && m.WParam != IntPtr.Zero;
+            if (!show && m.Msg != WmWindowPosChanged)
+                return false;
+            if (Control.FromHandle(m.HWnd) is not SettingsForm form || !form.Visible && !show || Attached.TryGetValue(form, out _))
+                return false;
+            try {
+                form.BeginInvoke(new Action(() => Attach(form)));
+            }
+            catch {
+            }
+            return false;
+        }
     }
 }
