@@ -158,14 +158,16 @@ public sealed partial class UnifiedChangeDetectionService : IDisposable
     }
 
     /// <summary>
-    /// The raw event paths, and as affected media paths every event path that is not an existing
-    /// folder (a removed or renamed-away file no longer exists, so it stays in).
+    /// The raw event paths, and as affected media paths every event path that is a video file or
+    /// a removed folder (no extension), not an existing folder: a removed or renamed-away file no
+    /// longer exists, so it stays in; a subtitle or image saved beside a video is no media change.
     /// </summary>
     private UnifiedChangeResult BuildResult(LibraryDebounceState snapshot)
     {
         var eventPaths = snapshot.Pending.Keys.ToList();
         var affected = new HashSet<string>(
-            eventPaths.Where(path => !Directory.Exists(path)),
+            eventPaths.Where(path => !Directory.Exists(path)
+                && (LibraryScanner.IsVideoFile(path) || Path.GetExtension(path).Length == 0)),
             StringComparer.OrdinalIgnoreCase);
 
         return new UnifiedChangeResult

@@ -36,11 +36,13 @@ public class LibrarySyncTests : IDisposable
         System.IO.File.WriteAllText(MediaFile("Show S01E03.mkv"), "");
         System.IO.File.Delete(MediaFile("Show S01E01.mkv"));
         System.IO.File.Move(MediaFile("Show S01E02.mkv"), MediaFile("Show S01E02 renamed.mkv"));
+        System.IO.File.WriteAllText(MediaFile("Show S01E03.en.srt"), "");
 
         var result = WaitFor(handedOver);
         foreach (var name in new[] { "Show S01E03.mkv", "Show S01E01.mkv", "Show S01E02.mkv", "Show S01E02 renamed.mkv" })
             Assert.Contains(MediaFile(name), result.AffectedMediaPaths);
         Assert.DoesNotContain(Path.Combine(_library, "Show", "Season 1"), result.AffectedMediaPaths);
+        Assert.DoesNotContain(MediaFile("Show S01E03.en.srt"), result.AffectedMediaPaths);
         Assert.Equal(result.AffectedMediaPaths.Count, result.QueueState!.QueuedPaths.Count);
         Assert.Equal(result.FsEventPaths.Count, result.DebounceState!.Pending.Count);
         Thread.Sleep(1500);
