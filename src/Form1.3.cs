@@ -228,16 +228,32 @@ public partial class Form1 : Form
 
         try
         {
+            // Whether the click is on the controller or a popup is decided now, before the popup
+            // handles the same click: a new tab can resize it away from the point.
+            bool onControllerOrPopup = IsOnFullscreenControllerOrPopup(physicalScreenPoint);
             // The hook callback is not on the UI thread, so the work is marshalled with
             // BeginInvoke; a failed post, such as during teardown, drops the click.
-            BeginInvoke(new Action(() => HandleFullscreenMouseClickOnUiThread(physicalScreenPoint, tick)));
+            BeginInvoke(new Action(() => HandleFullscreenMouseClickOnUiThread(physicalScreenPoint, tick, onControllerOrPopup)));
         }
         catch
         {
         }
     }
 
-    private void HandleFullscreenMouseClickOnUiThread(PhysicalScreenPoint physicalScreenPoint, uint hookTick)
+    /// <summary>
+    /// True when the point lies on the floating controller, one of its popups or the bottom bar's
+    /// popup.
+    /// </summary>
+    private bool IsOnFullscreenControllerOrPopup(PhysicalScreenPoint physicalScreenPoint)
+    {
+        if (_fsForm is null || _fullscreenControllerHost is null) return false;
+        ManagedScreenPoint managedScreenPoint = ScreenCoordinateConverter.PhysicalToManaged(_fsForm.IsHandleCreated ? _fsForm.Handle : IntPtr.Zero, physicalScreenPoint);
+        return _fullscreenControllerHost.ContainsFloatingHwndAtPhysicalPoint(physicalScreenPoint)
+            || _fullscreenControllerHost.ContainsInteractiveManagedScreenPoint(managedScreenPoint)
+            || _bottomPopupForm?.Visible == true && _bottomPopupForm.Bounds.Contains(managedScreenPoint.ToPoint());
+    }
+
+    private void HandleFullscreenMouseClickOnUiThread(PhysicalScreenPoint physicalScreenPoint, uint hookTick, bool onControllerOrPopup)
     {
         if (_fsForm is null || _fullscreenController is null || _fullscreenControllerHost is null)
         {
@@ -278,21 +294,9 @@ public partial class Form1 : Form
             return;
         }
 
-        // Clicks on the floating controller's own window or interactive areas belong to it and
-        // must not toggle its visibility.
-        if (_fullscreenControllerHost.ContainsFloatingHwndAtPhysicalPoint(mouseClickContext.PhysicalScreenPoint))
-        {
-            return;
-        }
-
-        if (_fullscreenControllerHost.ContainsInteractiveManagedScreenPoint(mouseClickContext.ManagedScreenPoint))
-        {
-            return;
-        }
-
-        // Clicks inside the popup or the bar only refresh the bar's hide delay; they never open or
-        // close the floating controller.
-        if (_bottomPopupForm?.Visible == true && _bottomPopupForm.Bounds.Contains(managedPoint))
+        // Clicks on the floating controller, its popups or the bottom popup belong to them and
+        // never close them; like clicks inside the bar they only refresh the bar's hide delay.
+        if (onControllerOrPopup)
         {
             KeepBottomBarVisible();
             return;

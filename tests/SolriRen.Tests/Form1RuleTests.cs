@@ -134,6 +134,40 @@ public sealed class Form1RuleTests : IDisposable
         ], seen);
     }
 
+    [Fact]
+    public void TheSubtitlePopupsStayOpenOnTheirSizeTabAndTheArrowSavesALargerSize()
+    {
+        var mouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        OnShownForm(form =>
+        {
+            Call(form, "ToggleFullScreenNew");
+            var host = (Form)Field(form, "_fullscreenControllerHost")!;
+            // A click as the message filter passes it on: the hook's callback, the control, then
+            // the handler the callback posted.
+            void Click(Control target, int x, int y)
+            {
+                var screen = target.PointToScreen(new Point(x, y));
+                Call(form, "OnFullscreenMouseClickFromHook", new PhysicalScreenPoint(screen.X, screen.Y), MouseButtons.Left, 0u);
+                mouseDown.Invoke(target, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]);
+                target.Refresh();
+                Application.DoEvents();
+            }
+            // The bottom bar's popup, then the floating controller's from its subtitles button.
+            Call(form, "ToggleBottomSubtitles");
+            var fromBar = (Form)Field(form, "_bottomPopupForm")!;
+            Call(form, "ShowFullscreenController", new Point(400, 300));
+            Click(host.Controls[0], 416, 60);
+            foreach (var popup in new[] { fromBar, host.OwnedForms.Single() })
+            {
+                Click(popup.Controls[0], popup.Width / 2, 50);
+                Assert.True(popup.Visible);
+                Click(popup.Controls[0], popup.Width - 30, 92);
+            }
+        });
+        AppSettingsStore.Load();
+        Assert.Equal(120, AppSettingsStore.Current.SubtitleSizePercent);
+    }
+
     private static void Publish(Form1 form, string type, int id, string title, string poster, string? original = null)
     {
         var structure = new SeriesStructure { MediaType = type, SeriesId = id.ToString(), SeriesTitle = title };
