@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using LibVLCSharp.Shared;
+using SolriRen.Subtitles;
 
 namespace SolriRen
 {
@@ -295,6 +296,7 @@ namespace SolriRen
                     SyncOverlayPlayingState();
                     SchedulePendingResumeSeek();
                     LogPlaybackEvent("PLAY", false);
+                    ApplySubtitleDownloadMode();
                 });
             };
             _mediaPlayer.Paused += (_, __) =>
@@ -347,6 +349,22 @@ namespace SolriRen
                         PlayNextEpisodeIfAvailable();
                 });
             };
+        }
+
+        /// <summary>
+        /// The Settings download mode, applied once per file when it starts playing, after the
+        /// automatic fullscreen switch: Automatic runs the bottom bar's subtitle search and attach
+        /// and shows its status, Ask runs it when the user says yes, Off does nothing.
+        /// </summary>
+        private async void ApplySubtitleDownloadMode()
+        {
+            if (_mediaPlayer is null || string.Equals(_subtitleDownloadModeAppliedPath, _currentVideoPath, StringComparison.OrdinalIgnoreCase)) return;
+            _subtitleDownloadModeAppliedPath = _currentVideoPath;
+            var mode = AppSettingsStore.Current.SubtitleDownloadMode;
+            if (mode == "Off" || mode == "Ask" && MessageBox.Show(_fsForm ?? this, UiText.T("Download subtitles for this video?"), UiText.T("Subtitles"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            ShowFsStatus(SubtitleQuickDownload.SearchingStatusText());
+            ShowFsStatus(SubtitleQuickDownload.StatusText(await SubtitleQuickDownload.FindPreferredAndAttachAsync(_mediaPlayer)));
         }
 
         private void PlayNextEpisodeIfAvailable()

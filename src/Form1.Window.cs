@@ -58,6 +58,7 @@ public partial class Form1
 
     // Fullscreen.
     private string? _autoFullscreenAppliedPath;
+    private string? _subtitleDownloadModeAppliedPath;
     private string? _subtitleToggleMedia;
     private BottomControlState _bottomControlState;
     private long? _bottomBarLeaveTick;

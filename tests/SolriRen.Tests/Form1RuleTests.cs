@@ -168,6 +168,53 @@ public sealed class Form1RuleTests : IDisposable
         Assert.Equal(120, AppSettingsStore.Current.SubtitleSizePercent);
     }
 
+    [Fact]
+    public void AFileThatStartsPlayingGetsItsSubtitleSearchedAutomaticallyOrAfterAskingFirst()
+    {
+        var catalogue = Directory.CreateDirectory(Path.Combine(_dir, "catalogue", "series")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(catalogue, "series", "101.json"), "{\"name\":\"Harbour Lights\",\"seasons\":[{\"seasonNumber\":1,\"episodes\":[{\"episodeNumber\":1},{\"episodeNumber\":2},{\"episodeNumber\":3}]}]}");
+        var online = Directory.CreateDirectory(Path.Combine(catalogue, "subtitles", "tv", "101", "en")).FullName;
+        foreach (var episode in new[] { 1, 2 })
+            File.WriteAllText(Path.Combine(online, $"Harbour.Lights.S01E0{episode}.srt"), "1\n00:00:18,000 --> 00:00:19,000\nHello\n\n");
+        using var server = new SolriRen.Backend.BackendServer(catalogue, 0);
+        server.Start();
+        AppSettingsStore.Current.BackendUrl = server.Url;
+        string? asked = null;
+        OnShownForm(form =>
+        {
+            var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
+            player.SetAudioOutput("dummy");
+            Call(form, "ToggleFullScreenNew");
+            string Status() => ((Label)Field(form, "_fsStatusLabel")!).Text;
+            void Play(string mode, int episode, Func<bool> done)
+            {
+                AppSettingsStore.Current.SubtitleDownloadMode = mode;
+                var video = Path.Combine(_dir, $"Harbour.Lights.S01E0{episode}.wav");
+                File.WriteAllBytes(video, SilentWav(seconds: 20));
+                Call(form, "BottomBarForm_EpisodePathClicked", video);
+                Until(done);
+            }
+
+            Play("Automatic", 3, () => Status() == "No English subtitle found");
+            Assert.Equal("No English subtitle found", Status());
+            Play("Automatic", 1, () => player.Spu >= 0);
+            Assert.Equal("English subtitle loaded", Status());
+            Assert.True(File.Exists(Path.Combine(_dir, "Harbour.Lights.S01E01.en.srt")));
+
+            // The question is answered No, and no search starts.
+            using var answer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
+            answer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Modal) is not { } box) return;
+                asked = box.Text;
+                box.DialogResult = DialogResult.No;
+            };
+            Play("Ask", 2, () => asked is not null && player.IsPlaying);
+            Application.DoEvents();
+            Assert.Equal(("Subtitles", "English subtitle loaded"), (asked, Status()));
+        });
+    }
+
     private static void Publish(Form1 form, string type, int id, string title, string poster, string? original = null)
     {
         var structure = new SeriesStructure { MediaType = type, SeriesId = id.ToString(), SeriesTitle = title };
