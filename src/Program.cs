@@ -46,6 +46,7 @@ internal static class Program
             AppSettingsStore.Load();
             UiText.Initialize(AppSettingsStore.Current.InterfaceLanguage);
             using var form = new Form1();
+            AdBannerService.Start(form);
             if (launchPath is not null)
             {
                 ExternalLaunchRequest first = request;
