@@ -296,7 +296,10 @@ public sealed class TitleCard : Control
         if (watched)
             WatchHistoryDb.MarkEpisodeAsWatched(button.Path, episodeId, _structure.SeriesId, button.SeasonNumber, button.EpisodeNumber);
         else
+        {
             WatchHistoryDb.MarkEpisodeAsUnseen(button.Path, episodeId, _structure.SeriesId, button.SeasonNumber, button.EpisodeNumber);
+            PlaybackAnalytics.EnqueueWatchStateResetAsync(_structure.MediaType, int.TryParse(_structure.SeriesId, out int tmdbId) ? tmdbId : 0, "episode", button.SeasonNumber, button.EpisodeNumber);
+        }
         RefreshEpisodeFromDb(button.Path);
     }
 

@@ -308,6 +308,7 @@ internal sealed class WatchHistoryForm : Form
         if (!HasFullHistory || row.IsSeriesAggregate)
             return;
         WatchHistoryManualState.MarkUnseen(row.FilePath, null, row.SeriesId, row.SeasonNumber, row.EpisodeNumber);
+        PlaybackAnalytics.EnqueueWatchStateResetAsync(row.MediaType, row.TmdbId ?? 0, row.MediaType == "movie" ? "title" : "episode", row.SeasonNumber, row.EpisodeNumber);
         Reload();
     }
 
