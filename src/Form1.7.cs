@@ -380,7 +380,7 @@ namespace SolriRen
             _btnHistory?.Invalidate();
         }
 
-        private void RefreshAllTitleCardsFromDb()
+        internal void RefreshAllTitleCardsFromDb()
         {
             if (cardContainer == null) return;
 
