@@ -297,7 +297,7 @@ internal static class HelpAboutForms
         {
             Text = content,
             UseMnemonic = false,
-            AutoSize = true,
+            AutoSize = false,
             BackColor = Color.Transparent,
             ForeColor = Color.FromArgb(228, 232, 238),
             Font = new Font("Segoe UI", 10.5f),
@@ -311,10 +311,9 @@ internal static class HelpAboutForms
         void UpdateTextWidth()
         {
             int width = Math.Max(220, scroll.ClientSize.Width - scroll.Padding.Right - 40);
-            // A maximum height of zero leaves the height unbounded, so the AutoSize label grows
-            // downward instead of widening.
-            text.MaximumSize = new Size(width, 0);
-            text.Width = width;
+            // A proposed height of zero leaves the height unbounded, so the label grows downward
+            // with its wrapped text instead of widening.
+            text.Size = text.GetPreferredSize(new Size(width, 0));
         }
 
         scroll.Resize += (_, __) => UpdateTextWidth();

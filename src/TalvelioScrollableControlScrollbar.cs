@@ -32,7 +32,8 @@ internal sealed class TalvelioScrollableControlScrollbar : TalvelioDialogScrollb
     {
         if (_source.IsDisposed || !_source.Visible)
             return (0, 0, 0);
-        return (_source.DisplayRectangle.Height, _source.ClientSize.Height, -_source.AutoScrollPosition.Y);
+        // The display rectangle leaves out the source's padding, which scrolls with the content.
+        return (_source.DisplayRectangle.Height + _source.Padding.Vertical, _source.ClientSize.Height, -_source.AutoScrollPosition.Y);
     }
 
     protected override void ScrollSourceTo(int offset)

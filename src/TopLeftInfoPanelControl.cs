@@ -139,7 +139,7 @@ namespace SolriRen
 
             _lblOverviewContent = new Label
             {
-                AutoSize = true,
+                AutoSize = false,
                 Left = 4,
                 Top = 3,
                 ForeColor = Color.Gainsboro,
@@ -165,7 +165,7 @@ namespace SolriRen
 
             _lblCastContent = new Label
             {
-                AutoSize = true,
+                AutoSize = false,
                 Left = 4,
                 Top = 3,
                 ForeColor = Color.Gainsboro,
@@ -358,16 +358,14 @@ namespace SolriRen
         private void LayoutTextBlocks()
         {
             int overviewTextWidth = Math.Max(10, _overviewViewport.Width - _overviewViewport.Padding.Horizontal);
-            // A maximum width with height 0 makes the AutoSize label wrap to the viewport width
-            // and grow downward as tall as the text needs.
-            _lblOverviewContent.MaximumSize = new Size(overviewTextWidth, 0);
-            _lblOverviewContent.AutoSize = true;
+            // The label takes the size of its text wrapped at the viewport width, as tall as the
+            // text needs (an AutoSize label with a maximum width keeps one line under Mono).
+            _lblOverviewContent.Size = _lblOverviewContent.GetPreferredSize(new Size(overviewTextWidth, 0));
             _lblOverviewContent.Left = 4;
             _lblOverviewContent.Top = _overviewCurrentY;
 
             int castTextWidth = Math.Max(10, _castViewport.Width - _castViewport.Padding.Horizontal);
-            _lblCastContent.MaximumSize = new Size(castTextWidth, 0);
-            _lblCastContent.AutoSize = true;
+            _lblCastContent.Size = _lblCastContent.GetPreferredSize(new Size(castTextWidth, 0));
             _lblCastContent.Left = 4;
             _lblCastContent.Top = _castCurrentY;
 
