@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using SolriRen.Backend;
 using SolriRen.Services;
 
 namespace SolriRen.Tests;
@@ -109,6 +110,37 @@ public sealed class DialogTests : IDisposable
         r.Read();
         Assert.Equal((2L, "MANUAL_UNSEEN:0"), (r.GetInt64(0), r.GetString(1)));
         Assert.Equal(0d, Assert.Single(form.Rows).Progress);
+    }
+
+    [Fact]
+    public void SetAsUnseenOnACardsEpisodeAndInTheHistorySendsAWatchStateResetToTheBackend()
+    {
+        string catalogue = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solriren-catalogue-" + Guid.NewGuid().ToString("N"))).FullName;
+        using var server = new BackendServer(catalogue, 0);
+        server.Start();
+        AppSettingsStore.Load();
+        AppSettingsStore.Current.BackendUrl = server.Url;
+        MakeHistory("('/s/e1.mkv','PLAY','2024-01-03T10:00:00Z',500,1000,'tv',71,'Show',1,1)");
+        var pro = new LocalEntitlementProvider();
+        pro.Set(EntitlementSnapshot.Pro());
+        using var _ = EntitlementService.UseProviderForTests(pro);
+        using var form = new WatchHistoryForm { Mode = WatchHistoryViewMode.Episodes };
+        using var card = new TitleCard { Structure = new SeriesStructure { SeriesId = "72", Episodes = { new EpisodeInfo { Path = "/s/72/e2.mkv", SeasonNumber = 1, EpisodeNumber = 2 } } } };
+
+        form.MarkUnseen(Assert.Single(form.Rows));
+        var episode = card.Controls.OfType<EpisodeButton>().Single();
+        ((ToolStripMenuItem)typeof(EpisodeButton).GetField("_menuSetUnseen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(episode)!).PerformClick();
+
+        string events = Path.Combine(catalogue, "analytics", "events.jsonl");
+        string[] Resets() => (File.Exists(events) ? File.ReadAllLines(events) : [])
+            .Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement)
+            // Events other tests left unsent reach this backend too.
+            .Where(e => e.GetProperty("eventType").GetString() == "watch_state_reset" && e.GetProperty("tmdbId").GetInt32() is 71 or 72)
+            .Select(e => $"{e.GetProperty("mediaType")}|{e.GetProperty("tmdbId")}|{e.GetProperty("resetScope")}|S{e.GetProperty("seasonNumber")}E{e.GetProperty("episodeNumber")}")
+            .OrderBy(line => line, StringComparer.Ordinal).ToArray();
+        for (int i = 0; i < 100 && Resets().Length < 2; i++) Thread.Sleep(100);
+        Assert.Equal(new[] { "tv|71|episode|S1E1", "tv|72|episode|S1E2" }, Resets());
+        Directory.Delete(catalogue, true);
     }
 
     private static T Input<T>(Form form, string name) where T : Control =>

@@ -215,6 +215,82 @@ public sealed class Form1RuleTests : IDisposable
         });
     }
 
+    [Fact]
+    public void DeletingTheWatchHistoryInSettingsEmptiesTheCardsRingsAtOnce()
+    {
+        SettingsAndHistoryTests.NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
+        WatchHistoryDb.InsertEvent("/s/101/e1.mkv", "STOP", 5000, 10000, seriesId: "101", seasonNumber: 1, episodeNumber: 1, mediaType: "tv", tmdbId: 101);
+        var poster = Path.Combine(_dir, "poster.png");
+        using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
+        OnShownForm(form =>
+        {
+            Publish(form, "tv", 101, "Harbour Lights", poster);
+            var episode = ((Panel)Field(form, "cardContainer")!).Controls.OfType<TitleCard>().Single().Controls.OfType<EpisodeButton>().Single();
+            Assert.Equal((2, 0.5f), (episode.Status, episode.ProgressRatio));
+
+            using var settings = new SettingsForm(AppSettingsStore.Current) { Owner = form };
+            // Yes to "Delete the whole local watch history?", then OK.
+            AnswerDialogs(() => typeof(SettingsForm).GetMethod("DeleteWatchHistory", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(settings, null),
+                box => box.DialogResult = DialogResult.Yes);
+            Assert.Equal((0, 0f), (episode.Status, episode.ProgressRatio));
+        });
+    }
+
+    [Fact]
+    public void TheOverviewAndTheHelpTextShowWrappedWholeAndHelpScrollsToItsEnd()
+    {
+        static void Whole(Label label) => Assert.True(
+            label.Height >= TextRenderer.MeasureText(label.Text, label.Font, new Size(label.Width, 0), TextFormatFlags.WordBreak).Height,
+            $"{label.Height} px for: {label.Text}");
+        var poster = Path.Combine(_dir, "poster.png");
+        using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
+        OnShownForm(form =>
+        {
+            var structure = new SeriesStructure { MediaType = "tv", SeriesId = "101", SeriesTitle = "Harbour Lights" };
+            Call(form, "PublishReadyTitle", structure, new ResolvedSeries { TmdbId = 101, Title = "Harbour Lights",
+                Overview = "A lighthouse keeper's family on a stormy coast. They keep the lamp burning through the worst winter in a century." }, poster);
+            Call(form, "OnSeriesSelected", structure);
+            var info = (TopLeftInfoPanelControl)Field(form, "_topLeftInfoTmdb")!;
+            Whole((Label)typeof(TopLeftInfoPanelControl).GetField("_lblOverviewContent", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(info)!);
+
+            Label? text = null;
+            TalvelioScrollPanel? scroll = null;
+            // As the program starts: its dialogs get the drawn scrollbars once shown.
+            TalvelioDialogPolish.Install();
+            AnswerDialogs(() => HelpAboutForms.ShowHelp(form), help =>
+            {
+                if (Descendants(help).OfType<TalvelioScrollableControlScrollbar>().SingleOrDefault() is not { } bar) return;
+                scroll = Descendants(help).OfType<TalvelioScrollPanel>().Single();
+                text = scroll.Controls.OfType<Label>().Single();
+                // The wheel over the drawn scrollbar, far past the end.
+                typeof(Control).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic)!
+                    .Invoke(bar, [new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120 * 100)]);
+                help.Close();
+            });
+            Whole(text!);
+            Assert.True(text!.Bottom <= scroll!.ClientSize.Height, $"the text ends at {text.Bottom}, below {scroll.ClientSize.Height}");
+        });
+    }
+
+    /// <summary>
+    /// Runs a call that opens modal windows on the shown main window; each modal window that opens
+    /// is handed to answer, which closes it.
+    /// </summary>
+    private static void AnswerDialogs(Action call, Action<Form> answer)
+    {
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible) is { } dialog) answer(dialog);
+        };
+        timer.Start();
+        call();
+    }
+
+    private static IEnumerable<Control> Descendants(Control root)
+        => root.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
+
     private static void Publish(Form1 form, string type, int id, string title, string poster, string? original = null)
     {
         var structure = new SeriesStructure { MediaType = type, SeriesId = id.ToString(), SeriesTitle = title };
