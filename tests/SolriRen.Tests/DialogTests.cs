@@ -89,38 +89,17 @@ public sealed class DialogTests : IDisposable
     }
 
     [Fact]
-    public void MarkingUnseenArchivesTheRows()
-    {
-        MakeHistory("""
-            ('/s/e1.mkv','PLAY','2024-01-03T10:00:00Z',500,1000,'tv',7,'Show',1,1),
-            ('/s/e1.mkv','STOP','2024-01-03T11:00:00Z',900,1000,'tv',7,'Show',1,1)
-            """);
-        var pro = new LocalEntitlementProvider();
-        pro.Set(EntitlementSnapshot.Pro());
-        using var _ = EntitlementService.UseProviderForTests(pro);
-        using var form = new WatchHistoryForm { Mode = WatchHistoryViewMode.Episodes };
-
-        form.MarkUnseen(Assert.Single(form.Rows));
-
-        using var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT (SELECT COUNT(*) FROM WatchHistoryAudit WHERE ArchiveReason='MANUAL_UNSEEN'), (SELECT GROUP_CONCAT(EventType||':'||PositionMs) FROM WatchHistory)";
-        using var r = cmd.ExecuteReader();
-        r.Read();
-        Assert.Equal((2L, "MANUAL_UNSEEN:0"), (r.GetInt64(0), r.GetString(1)));
-        Assert.Equal(0d, Assert.Single(form.Rows).Progress);
-    }
-
-    [Fact]
-    public void SetAsUnseenOnACardsEpisodeAndInTheHistorySendsAWatchStateResetToTheBackend()
+    public void SetAsUnseenInTheHistoryAndOnACardArchivesTheRowsAndSendsAWatchStateReset()
     {
         string catalogue = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solriren-catalogue-" + Guid.NewGuid().ToString("N"))).FullName;
         using var server = new BackendServer(catalogue, 0);
         server.Start();
         AppSettingsStore.Load();
         AppSettingsStore.Current.BackendUrl = server.Url;
-        MakeHistory("('/s/e1.mkv','PLAY','2024-01-03T10:00:00Z',500,1000,'tv',71,'Show',1,1)");
+        MakeHistory("""
+            ('/s/e1.mkv','PLAY','2024-01-03T10:00:00Z',500,1000,'tv',71,'Show',1,1),
+            ('/s/e1.mkv','STOP','2024-01-03T11:00:00Z',900,1000,'tv',71,'Show',1,1)
+            """);
         var pro = new LocalEntitlementProvider();
         pro.Set(EntitlementSnapshot.Pro());
         using var _ = EntitlementService.UseProviderForTests(pro);
@@ -130,6 +109,17 @@ public sealed class DialogTests : IDisposable
         form.MarkUnseen(Assert.Single(form.Rows));
         var episode = card.Controls.OfType<EpisodeButton>().Single();
         ((ToolStripMenuItem)typeof(EpisodeButton).GetField("_menuSetUnseen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(episode)!).PerformClick();
+
+        using (var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT (SELECT COUNT(*) FROM WatchHistoryAudit WHERE ArchiveReason='MANUAL_UNSEEN'), (SELECT GROUP_CONCAT(EventType||':'||PositionMs) FROM WatchHistory WHERE FilePath='/s/e1.mkv')";
+            using var r = cmd.ExecuteReader();
+            r.Read();
+            Assert.Equal((2L, "MANUAL_UNSEEN:0"), (r.GetInt64(0), r.GetString(1)));
+        }
+        Assert.Equal(0d, Assert.Single(form.Rows).Progress);
 
         string events = Path.Combine(catalogue, "analytics", "events.jsonl");
         string[] Resets() => (File.Exists(events) ? File.ReadAllLines(events) : [])

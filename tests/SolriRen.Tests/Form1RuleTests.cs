@@ -202,14 +202,11 @@ public sealed class Form1RuleTests : IDisposable
             Assert.True(File.Exists(Path.Combine(_dir, "Harbour.Lights.S01E01.en.srt")));
 
             // The question is answered No, and no search starts.
-            using var answer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
-            answer.Tick += (_, _) =>
+            AnswerDialogs(() => Play("Ask", 2, () => asked is not null && player.IsPlaying), box =>
             {
-                if (Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Modal) is not { } box) return;
                 asked = box.Text;
                 box.DialogResult = DialogResult.No;
-            };
-            Play("Ask", 2, () => asked is not null && player.IsPlaying);
+            });
             Application.DoEvents();
             Assert.Equal(("Subtitles", "English subtitle loaded"), (asked, Status()));
         });
