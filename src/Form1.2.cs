@@ -43,13 +43,7 @@ public partial class Form1 : Form
         var structure = card.Structure;
         if (structure.IsMovie)
         {
-            OnEpisodeSelected(new SolriRen.Models.EpisodeContext
-            {
-                MediaType = "movie",
-                Title = structure.SeriesTitle,
-                FilePath = structure.MoviePath,
-                SeriesId = structure.SeriesId
-            });
+            OnEpisodeSelected(CardContext(structure, null));
             return;
         }
 
@@ -63,19 +57,34 @@ public partial class Form1 : Form
             return;
         }
 
-        OnEpisodeSelected(new SolriRen.Models.EpisodeContext
-        {
-            MediaType = "tv",
-            Title = structure.SeriesTitle,
-            FilePath = path,
-            EpisodeId = episode.EpisodeId > 0 ? episode.EpisodeId.ToString() : null,
-            SeriesId = structure.SeriesId,
-            SeasonNumber = episode.SeasonNumber,
-            EpisodeNumber = episode.EpisodeNumber,
-            StillPath = episode.StillPath
-        });
+        OnEpisodeSelected(CardContext(structure, episode));
         PlayPendingPreviewOrResume();
     }
+
+    /// <summary>
+    /// The full context of a card's file: its movie (no episode given), or one of its episodes
+    /// with the series id, season, episode and still.
+    /// </summary>
+    private static SolriRen.Models.EpisodeContext CardContext(SeriesStructure structure, EpisodeInfo? episode)
+        => episode == null
+            ? new SolriRen.Models.EpisodeContext
+            {
+                MediaType = "movie",
+                Title = structure.SeriesTitle,
+                FilePath = structure.MoviePath,
+                SeriesId = structure.SeriesId
+            }
+            : new SolriRen.Models.EpisodeContext
+            {
+                MediaType = "tv",
+                Title = structure.SeriesTitle,
+                FilePath = episode.Path,
+                EpisodeId = episode.EpisodeId > 0 ? episode.EpisodeId.ToString() : null,
+                SeriesId = structure.SeriesId,
+                SeasonNumber = episode.SeasonNumber,
+                EpisodeNumber = episode.EpisodeNumber,
+                StillPath = episode.StillPath
+            };
 
     /// <summary>
     /// Merges the flat episode list with the per-season lists and keeps one entry per path. Paths

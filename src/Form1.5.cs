@@ -159,8 +159,18 @@ namespace SolriRen
             // Alternation follows publish order, not position in the container. For example, the
             // second card published has Count 2 and gets the alternate shade.
             card.IsAlternateRow = _publishedTitleKeys.Count % 2 == 0;
-            card.EpisodeSelected += OnEpisodeSelected;
-            card.SeriesSelected += OnSeriesSelected;
+            // An episode's click selects its own title first; a user's click on a movie card plays
+            // the movie (the automatic selection at start only shows it).
+            card.EpisodeSelected += path =>
+            {
+                OnSeriesSelected(card.Structure);
+                OnEpisodeSelected(path);
+            };
+            card.SeriesSelected += structure =>
+            {
+                OnSeriesSelected(structure);
+                if (structure.IsMovie) OnEpisodeSelected(CardContext(structure, null));
+            };
             cardContainer.Controls.Add(card);
             IndexTitleCard(card);
 

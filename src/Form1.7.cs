@@ -433,7 +433,11 @@ namespace SolriRen
                 var p = PathKey.Normalize(ep.Path);
                 // Empty normalized paths are skipped so they do not all map to one card.
                 if (p.Length > 0)
+                {
                     _titleCardByEpisodePath[p] = card;
+                    // A selection by path and the next episode find the card's full context.
+                    _contextByPath[ep.Path] = CardContext(card.Structure, ep);
+                }
             }
         }
 

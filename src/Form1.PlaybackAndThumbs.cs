@@ -666,6 +666,8 @@ namespace SolriRen
                 _currentEpisodeContext = ctx;
                 _selectedPreviewEpisodeContext = ctx;
                 _selectedPreviewSeriesId = ctx.SeriesId;
+                // A series backdrop still loading for an earlier selection gives way to this one.
+                Interlocked.Increment(ref _previewArtworkSerial);
 
                 // Media is prepared only for an existing file. Otherwise the pending preview is
                 // cleared so Play cannot start a stale selection, while the still lookup below

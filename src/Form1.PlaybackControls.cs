@@ -334,6 +334,12 @@ namespace SolriRen
                     SyncOverlayPlayingState();
                     LogPlaybackEvent("END", true);
 
+                    // LibVLC ignores Play on an ended player until Stop. Stopped as in a switch (no
+                    // STOP is logged after the END), Play starts the file again.
+                    _isSwitchingMedia = true;
+                    try { _mediaPlayer.Stop(); } catch { }
+                    _isSwitchingMedia = false;
+
                     _lastKnownTimeMs = 0;
                     _lastKnownLengthMs = 0;
                     ClearPendingResumeSeek();

@@ -205,4 +205,120 @@ public sealed class Form1RuleTests : IDisposable
         w.Write("data".ToCharArray()); w.Write(data); w.Write(new byte[data]);
         return ms.ToArray();
     }
+
+    [Fact]
+    public void AnEpisodeChosenOnACardPlaysWithItsContextAndGoesOnToTheNextSeason()
+    {
+        SettingsAndHistoryTests.NewHistoryDatabase();
+        AppSettingsStore.Current.AutoPlayNextEpisode = true;
+        var e02 = Wav("Season 1/Harbour.Lights.S01E02.wav", 1);
+        var s02 = Wav("Season 2/Harbour.Lights.S02E01.wav", 20);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            ((MediaPlayer)Field(form, "_mediaPlayer")!).SetAudioOutput("dummy");
+            var card = PublishFiles(form, "tv", 101, "Harbour Lights", (e02, 1, 2), (s02, 2, 1));
+            ClickEpisode(card, e02);
+            Call(form, "PlayPendingPreviewOrResume");
+            Until(() => WatchHistoryRepository.ReadRecent().Count == 2);
+        });
+
+        // The end of S01E02 starts S02E01 (in another folder); both rows carry series, season and episode.
+        Assert.Equal(
+            [(s02, "101", 2, 1), (e02, "101", 1, 2)],
+            WatchHistoryRepository.ReadRecent().Select(e => (e.FilePath, e.SeriesId, e.SeasonNumber, e.EpisodeNumber)));
+    }
+
+    [Fact]
+    public void AUsersClickOnAMovieCardPlaysItButTheSelectionAtStartDoesNot()
+    {
+        var movie = Wav("Quiet.Orbit.2016.wav", 20);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
+            player.SetAudioOutput("dummy");
+            var card = PublishFiles(form, "movie", 603, "Quiet Orbit", (movie, 0, 0));
+            Until(() => InfoTitle(form) == "Quiet Orbit");
+            Assert.Null(Field(form, "_currentVideoPath"));
+
+            Raise(card, "OnClick", EventArgs.Empty);
+            Until(() => player.IsPlaying);
+            Assert.Equal((movie, true), (Field(form, "_currentVideoPath"), player.IsPlaying));
+        });
+    }
+
+    [Fact]
+    public void AnEpisodeClickOnAnotherCardShowsThatCardsTitle()
+    {
+        var e01 = Wav("Cedar.Point.S01E01.wav", 1);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            var harbour = PublishFiles(form, "tv", 101, "Harbour Lights", (Wav("Harbour.Lights.S01E01.wav", 1), 1, 1));
+            var cedar = PublishFiles(form, "tv", 102, "Cedar Point", (e01, 1, 1));
+            Raise(harbour, "OnClick", EventArgs.Empty);
+            ClickEpisode(cedar, e01);
+            // The title's backdrop, loading meanwhile, leaves the episode chosen for Play.
+            Until(() => Field(form, "_pendingEpisodePreviewPath") is null);
+            Assert.Equal(("Cedar Point", "102", e01), (InfoTitle(form), Field(form, "_selectedPreviewSeriesId"), Field(form, "_pendingEpisodePreviewPath")));
+        });
+    }
+
+    [Fact]
+    public void PlayAfterTheEndStartsTheFileAgain()
+    {
+        var wav = Wav("short.wav", 1);
+        OnShownForm(form =>
+        {
+            var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
+            player.SetAudioOutput("dummy");
+            Call(form, "PlayImportedPath", wav);
+            Until(() => player.IsPlaying);
+            Until(() => !player.IsPlaying && (PlayerSurfaceMode)Field(form, "_playerSurfaceMode")! != PlayerSurfaceMode.Playing);
+
+            // The mini player's Play.
+            Call(form, "TogglePlayStopFromOverlay");
+            Until(() => player.IsPlaying);
+            Assert.True(player.IsPlaying);
+        });
+    }
+
+    private string Wav(string name, int seconds)
+    {
+        var path = Path.Combine(_dir, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, SilentWav(seconds));
+        return path;
+    }
+
+    /// <summary>An empty backend stand-in, so the lookups and analytics of a played title stay on this machine.</summary>
+    private SolriRen.Backend.BackendServer LocalBackend()
+    {
+        var server = new SolriRen.Backend.BackendServer(_dir, 0);
+        server.Start();
+        AppSettingsStore.Current.BackendUrl = server.Url;
+        return server;
+    }
+
+    /// <summary>Publishes a title of real files (a movie's file, or episodes with season and episode) and returns its card.</summary>
+    private TitleCard PublishFiles(Form1 form, string type, int id, string title, params (string Path, int Season, int Episode)[] files)
+    {
+        var poster = Path.Combine(_dir, "poster.png");
+        using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
+        var structure = new SeriesStructure { MediaType = type, SeriesId = id.ToString(), SeriesTitle = title, MoviePath = type == "movie" ? files[0].Path : "" };
+        if (type != "movie")
+            structure.Episodes.AddRange(files.Select(file => new EpisodeInfo { Path = file.Path, SeasonNumber = file.Season, EpisodeNumber = file.Episode }));
+        Call(form, "PublishReadyTitle", structure, new ResolvedSeries { TmdbId = id, Title = title }, poster);
+        return ((Panel)Field(form, "cardContainer")!).Controls.OfType<TitleCard>().Single(card => card.Structure == structure);
+    }
+
+    private static void ClickEpisode(TitleCard card, string path)
+        => Raise(card.Controls.OfType<EpisodeButton>().Single(button => button.Path == path), "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+
+    private static void Raise(Control control, string name, EventArgs args)
+        => typeof(Control).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [args]);
+
+    private static string InfoTitle(Form1 form)
+        => ((Label)typeof(TopLeftInfoPanelControl).GetField("_lblTitleUnderPoster", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_topLeftInfoTmdb"))!).Text;
 }
