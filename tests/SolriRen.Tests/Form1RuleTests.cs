@@ -216,11 +216,11 @@ public sealed class Form1RuleTests : IDisposable
         using var backend = LocalBackend();
         OnShownForm(form =>
         {
-            ((MediaPlayer)Field(form, "_mediaPlayer")!).SetAudioOutput("dummy");
+            var plays = CountPlays(form);
             var card = PublishFiles(form, "tv", 101, "Harbour Lights", (e02, 1, 2), (s02, 2, 1));
             ClickEpisode(card, e02);
             Call(form, "PlayPendingPreviewOrResume");
-            Until(() => WatchHistoryRepository.ReadRecent().Count == 2);
+            Until(() => plays() == 2 && WatchHistoryRepository.ReadRecent().Count == 2);
         });
 
         // The end of S01E02 starts S02E01 (in another folder); both rows carry series, season and episode.
@@ -236,15 +236,14 @@ public sealed class Form1RuleTests : IDisposable
         using var backend = LocalBackend();
         OnShownForm(form =>
         {
-            var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
-            player.SetAudioOutput("dummy");
+            var plays = CountPlays(form);
             var card = PublishFiles(form, "movie", 603, "Quiet Orbit", (movie, 0, 0));
             Until(() => InfoTitle(form) == "Quiet Orbit");
             Assert.Null(Field(form, "_currentVideoPath"));
 
             Raise(card, "OnClick", EventArgs.Empty);
-            Until(() => player.IsPlaying);
-            Assert.Equal((movie, true), (Field(form, "_currentVideoPath"), player.IsPlaying));
+            Until(() => plays() == 1);
+            Assert.Equal((movie, 1), (Field(form, "_currentVideoPath"), plays()));
         });
     }
 
@@ -271,17 +270,28 @@ public sealed class Form1RuleTests : IDisposable
         var wav = Wav("short.wav", 1);
         OnShownForm(form =>
         {
-            var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
-            player.SetAudioOutput("dummy");
+            var plays = CountPlays(form);
             Call(form, "PlayImportedPath", wav);
-            Until(() => player.IsPlaying);
-            Until(() => !player.IsPlaying && (PlayerSurfaceMode)Field(form, "_playerSurfaceMode")! != PlayerSurfaceMode.Playing);
+            Until(() => plays() == 1 && (PlayerSurfaceMode)Field(form, "_playerSurfaceMode")! != PlayerSurfaceMode.Playing);
 
             // The mini player's Play.
             Call(form, "TogglePlayStopFromOverlay");
-            Until(() => player.IsPlaying);
-            Assert.True(player.IsPlaying);
+            Until(() => plays() == 2);
+            Assert.Equal(2, plays());
         });
+    }
+
+    /// <summary>
+    /// Counts the player's starts. Without a sound card the dummy audio output plays a file in a
+    /// moment, too briefly to be seen playing.
+    /// </summary>
+    private static Func<int> CountPlays(Form1 form)
+    {
+        var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
+        player.SetAudioOutput("dummy");
+        var plays = 0;
+        player.Playing += (_, _) => Interlocked.Increment(ref plays);
+        return () => Volatile.Read(ref plays);
     }
 
     private string Wav(string name, int seconds)
