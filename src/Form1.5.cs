@@ -481,7 +481,7 @@ namespace SolriRen
                     LibraryDiagnostics.Write("Could not save library folder: " + ex.Message);
                 }
 
-                LoadLibraryFromFolder(_lastSelectedPath);
+                _ = ApplyLibraryFolderAsync(_lastSelectedPath);
             }
         }
 

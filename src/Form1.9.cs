@@ -115,6 +115,7 @@ namespace SolriRen
                     // Clear old cards/UI first.
                     launchProgress?.SetStatus("Clearing previous UI state...");
                     DisposeLibraryCards();
+                    _selectedPreviewSeriesId = null;
                     _publishedTitleKeys.Clear();
                     _enrichmentStarted.Clear();
 

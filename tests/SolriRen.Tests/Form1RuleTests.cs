@@ -145,7 +145,7 @@ public sealed class Form1RuleTests : IDisposable
     private static object? Call(Form1 form, string name, params object?[] args)
         => typeof(Form1).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
 
-    private static object? Field(Form1 form, string name)
+    internal static object? Field(Form1 form, string name)
         => typeof(Form1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form);
 
     private static void Until(Func<bool> done)

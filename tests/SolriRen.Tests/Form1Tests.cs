@@ -11,6 +11,7 @@ public sealed class Form1Tests : IDisposable
 {
     private readonly string _catalogue = Path.Combine(Path.GetTempPath(), "solriren-catalogue-" + Guid.NewGuid().ToString("N"));
     private readonly string _library = Path.Combine(Path.GetTempPath(), "solriren-library-" + Guid.NewGuid().ToString("N"));
+    private readonly string _outside = Path.Combine(Path.GetTempPath(), "solriren-outside-" + Guid.NewGuid().ToString("N"));
     private readonly BackendServer _server;
 
     public Form1Tests()
@@ -37,6 +38,7 @@ public sealed class Form1Tests : IDisposable
         _server.Dispose();
         Directory.Delete(_catalogue, true);
         Directory.Delete(_library, true);
+        if (Directory.Exists(_outside)) Directory.Delete(_outside, true);
     }
 
     [Fact]
@@ -73,6 +75,41 @@ public sealed class Form1Tests : IDisposable
         Assert.Equal(
             new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|3" },
             RunWindow((cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null))[0]);
+    }
+
+    [Fact]
+    public void AfterTheFolderButtonTheChosenFolderIsWatchedAndPreviewedAndTheOldOneIsNot()
+    {
+        UseLibrary();
+        string cedar = Directory.CreateDirectory(Path.Combine(_outside, "Cedar Point", "Season 1")).FullName;
+        File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+        object? preview = null;
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), form =>
+            {
+                // Mono's folder dialog is a form of its own; it is answered with the other folder.
+                var answer = new System.Windows.Forms.Timer { Interval = 200 };
+                answer.Tick += (_, _) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.GetType().Name == "DialogForm");
+                    if (dialog is null) return;
+                    answer.Stop();
+                    ((FolderBrowserDialog)dialog.GetType().GetField("owner", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dialog)!).SelectedPath = _outside;
+                    dialog.DialogResult = DialogResult.OK;
+                };
+                answer.Start();
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Descendants(form).OfType<BrowseButton>().Single(), [EventArgs.Empty]);
+            }),
+            (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), form =>
+            {
+                preview = Form1RuleTests.Field(form, "_selectedPreviewSeriesId");
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E02.mkv"), new byte[2048]);
+                File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
+            }),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 2), null));
+        Assert.Equal("102", preview);
+        Assert.Equal(new[] { "Cedar Point|102|True|2" }, lists[2]);
     }
 
     private void UseLibrary()
