@@ -148,9 +148,10 @@ namespace SolriRen
                                 .ToList();
 
                             // None of the changed paths map to a known episode or movie, for
-                            // example non-media or unparsed files. The debounce state is still
-                            // saved, so those events are not replayed next time.
-                            if (affectedEpisodes.Count == 0 && affectedMovies.Count == 0)
+                            // example non-media or unparsed files, and none is gone (a removed
+                            // file rebuilds the cached structure holding it). The debounce state
+                            // is still saved, so those events are not replayed next time.
+                            if (affectedEpisodes.Count == 0 && affectedMovies.Count == 0 && pendingPaths.All(File.Exists))
                             {
                                 pf.SetOverallProgress(1, "Changed files were not recognized. Nothing to update.");
 
@@ -164,6 +165,10 @@ namespace SolriRen
                                 // new to show.
                                 return (null, pendingPaths, debounceState, ct);
                             }
+
+                            // Recorded as the sync records its scan, so a title added while running
+                            // has a lifecycle state and is restored at the next start.
+                            new LibraryLifecycleStore().BeginScan(folder, scanResult);
 
                             LibraryMatchRequest? fullMatchRequest = null;
                             List<SeriesStructure> existingStructures = new List<SeriesStructure>();

@@ -112,6 +112,36 @@ public sealed class Form1Tests : IDisposable
         Assert.Equal(new[] { "Cedar Point|102|True|2" }, lists[2]);
     }
 
+    [Fact]
+    public void AFileRemovedWhileRunningLeavesItsCard()
+    {
+        UseLibrary();
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null),
+                _ => File.Delete(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E02.mkv"))),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 1), null));
+        Assert.Equal(new[] { "Harbour Lights|101|True|1" }, lists[1]);
+    }
+
+    [Fact]
+    public void ASeriesAddedWhileRunningIsRestoredAtTheNextStart()
+    {
+        UseLibrary();
+        RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                string cedar = Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName;
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+            }),
+            (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), null));
+        // Without the launch scan the start shows the saved titles only.
+        AppSettingsStore.Current.ScanLibraryOnStartup = false;
+        AppSettingsStore.Save();
+        Assert.Equal(
+            new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|2" },
+            RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, null))[0]);
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
