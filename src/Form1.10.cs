@@ -20,10 +20,10 @@ namespace SolriRen
     public partial class Form1 : Form
     {
         /// <summary>
-        /// Runs a differential sync of the library under folder and replaces only the cards of
-        /// titles that changed, were deleted, were forced by the caller or still sit in an
-        /// unfinished lifecycle state. Each call takes a new serial; once a newer sync starts, this
-        /// one stops at its next checkpoint without touching the UI again.
+        /// Runs a differential sync of the library under folder and replaces only the cards (of
+        /// files under folder) of titles that changed, were deleted, were forced by the caller or
+        /// still sit in an unfinished or retry lifecycle state. Each call takes a new serial; once
+        /// a newer sync starts, this one stops at its next checkpoint without touching the UI again.
         /// </summary>
         private async Task SyncLibraryFromFolder(
             string folder,
@@ -152,15 +152,19 @@ namespace SolriRen
                         if (!string.IsNullOrWhiteSpace(t))
                             affectedMovieTitles.Add(t);
 
-                _activeLifecycleRoot = folder;
+                // The status keeps describing the library folder; an external import root takes
+                // it only when no library folder is open.
+                _activeLifecycleRoot = string.IsNullOrWhiteSpace(_activeLifecycleRoot) ? folder : _activeLifecycleRoot;
                 // Titles whose lifecycle entry is still New, Identifying or Enriching are rebuilt
-                // even when no file changed, so work interrupted by an earlier run gets finished.
+                // even when no file changed, so work interrupted by an earlier run gets finished;
+                // RetryPending titles too, as their status text asks for a Sync.
                 // Paths are compared ignoring case, matching how Windows treats file names.
                 var pendingPaths = new LibraryLifecycleStore()
                     .Read(folder)
                     .Where(x => x.State == LibraryProcessingState.New
                         || x.State == LibraryProcessingState.Identifying
-                        || x.State == LibraryProcessingState.Enriching)
+                        || x.State == LibraryProcessingState.Enriching
+                        || x.State == LibraryProcessingState.RetryPending)
                     .SelectMany(x => LibraryLifecycleStore.Paths(x.Structure))
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -318,11 +322,13 @@ namespace SolriRen
                             var affectedTitles = new HashSet<string>(affectedSeriesTitles, StringComparer.InvariantCultureIgnoreCase);
                             affectedTitles.UnionWith(affectedMovieTitles);
 
-                            // ToList takes a snapshot before removal, because removing from
-                            // Controls while enumerating it directly would change the collection
-                            // during the loop.
+                            // Only cards whose files lie under the synced folder give way, so an
+                            // external import leaves the library's card of the same title. ToList
+                            // takes a snapshot before removal, because removing from Controls while
+                            // enumerating it directly would change the collection during the loop.
                             foreach (var existing in cardContainer.Controls.OfType<TitleCard>()
-                                .Where(c => affectedTitles.Contains(c.SeriesTitle ?? ""))
+                                .Where(c => affectedTitles.Contains(c.SeriesTitle ?? "")
+                                    && LibraryLifecycleStore.Paths(c.Structure).Any(path => TryGetVirtualHumanShowRelativeFolder(folder, path, out _)))
                                 .ToList())
                             {
                                 // Each old card is forgotten, unindexed, removed and disposed in

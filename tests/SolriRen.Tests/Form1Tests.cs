@@ -142,6 +142,45 @@ public sealed class Form1Tests : IDisposable
             RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, null))[0]);
     }
 
+    [Fact]
+    public void ATitleChangedWhileTheBackendWasDownIsTakenAgainBySync()
+    {
+        UseLibrary();
+        int port = _server.Port;
+        BackendServer? back = null;
+        var lists = RunWindow(
+            // The refresh starts the changed title over, and with the backend down leaves it to a retry.
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                _server.Dispose();
+                File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
+            }),
+            (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending), form =>
+            {
+                back = new BackendServer(_catalogue, port);
+                back.Start();
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Descendants(form).OfType<SyncButton>().Single(), [EventArgs.Empty]);
+            }),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null));
+        back?.Dispose();
+        Assert.Equal(new[] { "Harbour Lights|101|True|3" }, lists[2]);
+    }
+
+    [Fact]
+    public void AnExternalImportAtStartLeavesTheLibrarysCardsAndStatus()
+    {
+        UseLibrary();
+        string external = Directory.CreateDirectory(Path.Combine(_outside, "ext")).FullName;
+        File.WriteAllBytes(Path.Combine(external, "Harbour.Lights.S01E02.mkv"), new byte[2048]);
+        AppSettingsStore.Current.ExternalImports = [ExternalMediaDiscovery.Describe(Path.Combine(external, "Harbour.Lights.S01E02.mkv"))!];
+        AppSettingsStore.Save();
+        object? root = null;
+        var lists = RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, form => root = Form1RuleTests.Field(form, "_activeLifecycleRoot")));
+        Assert.Equal(new[] { "Harbour Lights|101|True|1", "Harbour Lights|101|True|2" }, lists[0]);
+        Assert.Equal(_library, root);
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
