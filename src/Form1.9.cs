@@ -229,7 +229,8 @@ namespace SolriRen
                     seriesFound = matchedSeriesStructures.Count(x => !x.IsMovie);
                     moviesFound = matchedSeriesStructures.Count(x => x.IsMovie);
                     episodesFound = matchedSeriesStructures.Where(x => !x.IsMovie).Sum(x => x.Episodes.Count);
-                    filesFound = episodesFound + moviesFound;
+                    // The scan recorded every video file it found, matched or not.
+                    filesFound = LifecycleStore.Read(folder).Sum(title => LibraryLifecycleStore.Paths(title.Structure).Count());
                     if (mySerial != _libraryLoadSerial) return;
 
                     // Metadata is resolved only for the titles the scan identified.

@@ -168,6 +168,19 @@ public sealed class Form1Tests : IDisposable
     }
 
     [Fact]
+    public void TheImportSummaryCountsTheFilesTheScanFound()
+    {
+        UseLibrary();
+        File.WriteAllBytes(Path.Combine(_library, "Unknown.Film.2001.mkv"), new byte[2048]);
+        static List<string> Lines() => Application.OpenForms.OfType<ProgressForm>()
+            .SelectMany(progress => Descendants(progress).OfType<ListBox>()).SelectMany(log => log.Items.Cast<object>()).Select(line => line.ToString()!).ToList();
+        List<string> summary = [];
+        RunWindow((_ => Lines().Any(line => line.StartsWith("Unmatched files:")), _ => summary = Lines()));
+        Assert.Contains("Video files found: 3", summary);
+        Assert.Contains("Unmatched files: 1", summary);
+    }
+
+    [Fact]
     public void AnExternalImportAtStartLeavesTheLibrarysCardsAndStatus()
     {
         UseLibrary();
