@@ -735,6 +735,7 @@ namespace SolriRen
             string? folder = null)
         {
             var store = new LibraryLifecycleStore();
+            var rejectedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Movies must also match on year, and on folder when a folder is given. Series are
             // matched on title and type alone.
             foreach (var state in store.Read(root).Where(x =>
@@ -747,7 +748,14 @@ namespace SolriRen
             {
                 LibraryLifecycleStore.RejectSuggestedMatch(state);
                 store.Save(root, state);
+                rejectedPaths.UnionWith(LibraryLifecycleStore.Paths(state.Structure));
             }
+
+            // The card of the match chosen earlier is taken down (on the UI thread; a change
+            // rebuild rejects from its worker).
+            Action takeDown = () => RemoveTitleCards(card => LibraryLifecycleStore.Paths(card.Structure).Any(rejectedPaths.Contains));
+            if (InvokeRequired) BeginInvoke(takeDown);
+            else takeDown();
         }
 
         private static bool IsRejectedLibraryGroup(string root, string requestedTitle)

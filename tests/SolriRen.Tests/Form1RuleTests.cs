@@ -134,6 +134,20 @@ public sealed class Form1RuleTests : IDisposable
         ], seen);
     }
 
+    [Fact]
+    public void NoneOfTheAboveTakesDownTheCardOfTheMatchChosenEarlier()
+    {
+        var poster = Path.Combine(_dir, "poster.png");
+        using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
+        OnShownForm(form =>
+        {
+            Publish(form, "movie", 201, "Cold Meridian", poster);
+            new LibraryLifecycleStore().BeginScan("/m", LibraryScanOrganizer.BuildFromMedia("/m", [], [new LibraryMovie { Title = "Cold Meridian", Year = 2016, FilePath = "/m/201.mkv" }]));
+            Call(form, "RejectSuggestedLibraryMatch", "/m", "Cold Meridian", "movie", 2016, null);
+            Assert.Empty(((Panel)Field(form, "cardContainer")!).Controls.OfType<TitleCard>());
+        });
+    }
+
     private static void Publish(Form1 form, string type, int id, string title, string poster, string? original = null)
     {
         var structure = new SeriesStructure { MediaType = type, SeriesId = id.ToString(), SeriesTitle = title };
