@@ -288,6 +288,20 @@ public sealed class Form1RuleTests : IDisposable
     private static IEnumerable<Control> Descendants(Control root)
         => root.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 
+    [Fact]
+    public void NoneOfTheAboveTakesDownTheCardOfTheMatchChosenEarlier()
+    {
+        var poster = Path.Combine(_dir, "poster.png");
+        using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
+        OnShownForm(form =>
+        {
+            Publish(form, "movie", 201, "Cold Meridian", poster);
+            new LibraryLifecycleStore().BeginScan("/m", LibraryScanOrganizer.BuildFromMedia("/m", [], [new LibraryMovie { Title = "Cold Meridian", Year = 2016, FilePath = "/m/201.mkv" }]));
+            Call(form, "RejectSuggestedLibraryMatch", "/m", "Cold Meridian", "movie", 2016, null);
+            Assert.Empty(((Panel)Field(form, "cardContainer")!).Controls.OfType<TitleCard>());
+        });
+    }
+
     private static void Publish(Form1 form, string type, int id, string title, string poster, string? original = null)
     {
         var structure = new SeriesStructure { MediaType = type, SeriesId = id.ToString(), SeriesTitle = title };
@@ -299,7 +313,7 @@ public sealed class Form1RuleTests : IDisposable
     private static object? Call(Form1 form, string name, params object?[] args)
         => typeof(Form1).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
 
-    private static object? Field(Form1 form, string name)
+    internal static object? Field(Form1 form, string name)
         => typeof(Form1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form);
 
     private static void Until(Func<bool> done)

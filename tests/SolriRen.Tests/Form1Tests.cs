@@ -11,6 +11,7 @@ public sealed class Form1Tests : IDisposable
 {
     private readonly string _catalogue = Path.Combine(Path.GetTempPath(), "solriren-catalogue-" + Guid.NewGuid().ToString("N"));
     private readonly string _library = Path.Combine(Path.GetTempPath(), "solriren-library-" + Guid.NewGuid().ToString("N"));
+    private readonly string _outside = Path.Combine(Path.GetTempPath(), "solriren-outside-" + Guid.NewGuid().ToString("N"));
     private readonly BackendServer _server;
 
     public Form1Tests()
@@ -37,6 +38,7 @@ public sealed class Form1Tests : IDisposable
         _server.Dispose();
         Directory.Delete(_catalogue, true);
         Directory.Delete(_library, true);
+        if (Directory.Exists(_outside)) Directory.Delete(_outside, true);
     }
 
     [Fact]
@@ -73,6 +75,123 @@ public sealed class Form1Tests : IDisposable
         Assert.Equal(
             new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|3" },
             RunWindow((cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null))[0]);
+    }
+
+    [Fact]
+    public void AfterTheFolderButtonTheChosenFolderIsWatchedAndPreviewedAndTheOldOneIsNot()
+    {
+        UseLibrary();
+        string cedar = Directory.CreateDirectory(Path.Combine(_outside, "Cedar Point", "Season 1")).FullName;
+        File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+        object? preview = null;
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), form =>
+            {
+                // Mono's folder dialog is a form of its own; it is answered with the other folder.
+                var answer = new System.Windows.Forms.Timer { Interval = 200 };
+                answer.Tick += (_, _) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.GetType().Name == "DialogForm");
+                    if (dialog is null) return;
+                    answer.Stop();
+                    ((FolderBrowserDialog)dialog.GetType().GetField("owner", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dialog)!).SelectedPath = _outside;
+                    dialog.DialogResult = DialogResult.OK;
+                };
+                answer.Start();
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Descendants(form).OfType<BrowseButton>().Single(), [EventArgs.Empty]);
+            }),
+            (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), form =>
+            {
+                preview = Form1RuleTests.Field(form, "_selectedPreviewSeriesId");
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E02.mkv"), new byte[2048]);
+                File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
+            }),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 2), null));
+        Assert.Equal("102", preview);
+        Assert.Equal(new[] { "Cedar Point|102|True|2" }, lists[2]);
+    }
+
+    [Fact]
+    public void AFileRemovedWhileRunningLeavesItsCard()
+    {
+        UseLibrary();
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null),
+                _ => File.Delete(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E02.mkv"))),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 1), null));
+        Assert.Equal(new[] { "Harbour Lights|101|True|1" }, lists[1]);
+    }
+
+    [Fact]
+    public void ASeriesAddedWhileRunningIsRestoredAtTheNextStart()
+    {
+        UseLibrary();
+        RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                string cedar = Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName;
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+            }),
+            (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), null));
+        // Without the launch scan the start shows the saved titles only.
+        AppSettingsStore.Current.ScanLibraryOnStartup = false;
+        AppSettingsStore.Save();
+        Assert.Equal(
+            new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|2" },
+            RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, null))[0]);
+    }
+
+    [Fact]
+    public void ATitleChangedWhileTheBackendWasDownIsTakenAgainBySync()
+    {
+        UseLibrary();
+        int port = _server.Port;
+        BackendServer? back = null;
+        var lists = RunWindow(
+            // The refresh starts the changed title over, and with the backend down leaves it to a retry.
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                _server.Dispose();
+                File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
+            }),
+            (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending), form =>
+            {
+                back = new BackendServer(_catalogue, port);
+                back.Start();
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Descendants(form).OfType<SyncButton>().Single(), [EventArgs.Empty]);
+            }),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null));
+        back?.Dispose();
+        Assert.Equal(new[] { "Harbour Lights|101|True|3" }, lists[2]);
+    }
+
+    [Fact]
+    public void TheImportSummaryCountsTheFilesTheScanFound()
+    {
+        UseLibrary();
+        File.WriteAllBytes(Path.Combine(_library, "Unknown.Film.2001.mkv"), new byte[2048]);
+        static List<string> Lines() => Application.OpenForms.OfType<ProgressForm>()
+            .SelectMany(progress => Descendants(progress).OfType<ListBox>()).SelectMany(log => log.Items.Cast<object>()).Select(line => line.ToString()!).ToList();
+        List<string> summary = [];
+        RunWindow((_ => Lines().Any(line => line.StartsWith("Unmatched files:")), _ => summary = Lines()));
+        Assert.Contains("Video files found: 3", summary);
+        Assert.Contains("Unmatched files: 1", summary);
+    }
+
+    [Fact]
+    public void AnExternalImportAtStartLeavesTheLibrarysCardsAndStatus()
+    {
+        UseLibrary();
+        string external = Directory.CreateDirectory(Path.Combine(_outside, "ext")).FullName;
+        File.WriteAllBytes(Path.Combine(external, "Harbour.Lights.S01E02.mkv"), new byte[2048]);
+        AppSettingsStore.Current.ExternalImports = [ExternalMediaDiscovery.Describe(Path.Combine(external, "Harbour.Lights.S01E02.mkv"))!];
+        AppSettingsStore.Save();
+        object? root = null;
+        var lists = RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, form => root = Form1RuleTests.Field(form, "_activeLifecycleRoot")));
+        Assert.Equal(new[] { "Harbour Lights|101|True|1", "Harbour Lights|101|True|2" }, lists[0]);
+        Assert.Equal(_library, root);
     }
 
     private void UseLibrary()
