@@ -171,14 +171,11 @@ public sealed class Form1RuleTests : IDisposable
     [Fact]
     public void AFileThatStartsPlayingGetsItsSubtitleSearchedAutomaticallyOrAfterAskingFirst()
     {
-        var catalogue = Directory.CreateDirectory(Path.Combine(_dir, "catalogue", "series")).Parent!.FullName;
-        File.WriteAllText(Path.Combine(catalogue, "series", "101.json"), "{\"name\":\"Harbour Lights\",\"seasons\":[{\"seasonNumber\":1,\"episodes\":[{\"episodeNumber\":1},{\"episodeNumber\":2},{\"episodeNumber\":3}]}]}");
-        var online = Directory.CreateDirectory(Path.Combine(catalogue, "subtitles", "tv", "101", "en")).FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "series")).FullName, "101.json"), "{\"name\":\"Harbour Lights\",\"seasons\":[{\"seasonNumber\":1,\"episodes\":[{\"episodeNumber\":1},{\"episodeNumber\":2},{\"episodeNumber\":3}]}]}");
+        var online = Directory.CreateDirectory(Path.Combine(_dir, "subtitles", "tv", "101", "en")).FullName;
         foreach (var episode in new[] { 1, 2 })
             File.WriteAllText(Path.Combine(online, $"Harbour.Lights.S01E0{episode}.srt"), "1\n00:00:18,000 --> 00:00:19,000\nHello\n\n");
-        using var server = new SolriRen.Backend.BackendServer(catalogue, 0);
-        server.Start();
-        AppSettingsStore.Current.BackendUrl = server.Url;
+        using var backend = LocalBackend();
         string? asked = null;
         OnShownForm(form =>
         {
@@ -257,8 +254,8 @@ public sealed class Form1RuleTests : IDisposable
             TalvelioDialogPolish.Install();
             AnswerDialogs(() => HelpAboutForms.ShowHelp(form), help =>
             {
-                if (Descendants(help).OfType<TalvelioScrollableControlScrollbar>().SingleOrDefault() is not { } bar) return;
-                scroll = Descendants(help).OfType<TalvelioScrollPanel>().Single();
+                if (Form1Tests.Descendants(help).OfType<TalvelioScrollableControlScrollbar>().SingleOrDefault() is not { } bar) return;
+                scroll = Form1Tests.Descendants(help).OfType<TalvelioScrollPanel>().Single();
                 text = scroll.Controls.OfType<Label>().Single();
                 // The wheel over the drawn scrollbar, far past the end.
                 typeof(Control).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -284,9 +281,6 @@ public sealed class Form1RuleTests : IDisposable
         timer.Start();
         call();
     }
-
-    private static IEnumerable<Control> Descendants(Control root)
-        => root.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 
     [Fact]
     public void NoneOfTheAboveTakesDownTheCardOfTheMatchChosenEarlier()
@@ -470,7 +464,7 @@ public sealed class Form1RuleTests : IDisposable
         return path;
     }
 
-    /// <summary>An empty backend stand-in, so the lookups and analytics of a played title stay on this machine.</summary>
+    /// <summary>A backend stand-in serving this test's folder as its catalogue, so the lookups and analytics of a played title stay on this machine.</summary>
     private SolriRen.Backend.BackendServer LocalBackend()
     {
         var server = new SolriRen.Backend.BackendServer(_dir, 0);

@@ -274,6 +274,6 @@ public sealed class Form1Tests : IDisposable
     private static readonly System.Reflection.FieldInfo? ContinuationControl = typeof(WindowsFormsSynchronizationContext)
         .GetField("invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 
-    private static IEnumerable<Control> Descendants(Control root)
+    internal static IEnumerable<Control> Descendants(Control root)
         => root.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 }
