@@ -137,7 +137,6 @@ public sealed class Form1RuleTests : IDisposable
     [Fact]
     public void TheSubtitlePopupsStayOpenOnTheirSizeTabAndTheArrowSavesALargerSize()
     {
-        var mouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!;
         OnShownForm(form =>
         {
             Call(form, "ToggleFullScreenNew");
@@ -148,7 +147,7 @@ public sealed class Form1RuleTests : IDisposable
             {
                 var screen = target.PointToScreen(new Point(x, y));
                 Call(form, "OnFullscreenMouseClickFromHook", new PhysicalScreenPoint(screen.X, screen.Y), MouseButtons.Left, 0u);
-                mouseDown.Invoke(target, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]);
+                Raise(target, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
                 target.Refresh();
                 Application.DoEvents();
             }
@@ -258,8 +257,7 @@ public sealed class Form1RuleTests : IDisposable
                 scroll = Form1Tests.Descendants(help).OfType<TalvelioScrollPanel>().Single();
                 text = scroll.Controls.OfType<Label>().Single();
                 // The wheel over the drawn scrollbar, far past the end.
-                typeof(Control).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic)!
-                    .Invoke(bar, [new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120 * 100)]);
+                Raise(bar, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120 * 100));
                 help.Close();
             });
             Whole(text!);
@@ -488,7 +486,7 @@ public sealed class Form1RuleTests : IDisposable
     private static void ClickEpisode(TitleCard card, string path)
         => Raise(card.Controls.OfType<EpisodeButton>().Single(button => button.Path == path), "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
 
-    private static void Raise(Control control, string name, EventArgs args)
+    internal static void Raise(Control control, string name, EventArgs args)
         => typeof(Control).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [args]);
 
     private static string InfoTitle(Form1 form)

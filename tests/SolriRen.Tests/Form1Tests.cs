@@ -63,8 +63,7 @@ public sealed class Form1Tests : IDisposable
             (cards => cards.Count(card => card.Metadata is not null) >= 2, form =>
             {
                 File.WriteAllBytes(Path.Combine(season, "Harbour.Lights.S01E02.mkv"), new byte[2048]);
-                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                    .Invoke(Descendants(form).OfType<SyncButton>().Single(), [EventArgs.Empty]);
+                Form1RuleTests.Raise(Descendants(form).OfType<SyncButton>().Single(), "OnClick", EventArgs.Empty);
             }),
             (cards => cards.Any(card => card.Structure?.Episodes.Count == 2), null));
         Assert.Equal(new[] { "Cedar Point|102|True|1", "Harbour Lights|101|True|1" }, lists[0]);
@@ -98,8 +97,7 @@ public sealed class Form1Tests : IDisposable
                     dialog.DialogResult = DialogResult.OK;
                 };
                 answer.Start();
-                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                    .Invoke(Descendants(form).OfType<BrowseButton>().Single(), [EventArgs.Empty]);
+                Form1RuleTests.Raise(Descendants(form).OfType<BrowseButton>().Single(), "OnClick", EventArgs.Empty);
             }),
             (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), form =>
             {
@@ -159,8 +157,7 @@ public sealed class Form1Tests : IDisposable
             {
                 back = new BackendServer(_catalogue, port);
                 back.Start();
-                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                    .Invoke(Descendants(form).OfType<SyncButton>().Single(), [EventArgs.Empty]);
+                Form1RuleTests.Raise(Descendants(form).OfType<SyncButton>().Single(), "OnClick", EventArgs.Empty);
             }),
             (cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null));
         back?.Dispose();
