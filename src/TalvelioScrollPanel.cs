@@ -57,6 +57,9 @@ public sealed class TalvelioScrollPanel : Panel
     protected override void OnLayout(LayoutEventArgs levent)
     {
         base.OnLayout(levent);
+        // Mono takes the scroll range from the children's places before the dock layout moves
+        // them, so a second pass takes it from where they now are.
+        base.OnLayout(levent);
         OnScrollStateChanged();
     }
 

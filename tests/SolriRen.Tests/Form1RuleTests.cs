@@ -491,4 +491,21 @@ public sealed class Form1RuleTests : IDisposable
 
     private static string InfoTitle(Form1 form)
         => ((Label)typeof(TopLeftInfoPanelControl).GetField("_lblTitleUnderPoster", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_topLeftInfoTmdb"))!).Text;
+
+    [Fact]
+    public void TheLastOfEightCardsCanBeScrolledIntoView()
+    {
+        var poster = Path.Combine(_dir, "poster.png");
+        using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
+        OnShownForm(form =>
+        {
+            for (var id = 201; id <= 208; id++) Publish(form, "movie", id, $"Movie {id}", poster);
+            // Ten turns of the wheel over the drawn scrollbar, past the end.
+            for (var turn = 0; turn < 10; turn++)
+                Raise((Control)Field(form, "_libraryScrollbar")!, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+            var list = (Panel)Field(form, "cardContainer")!;
+            int bottom = list.Controls.OfType<TitleCard>().Max(card => card.Bottom);
+            Assert.True(bottom <= list.ClientSize.Height, $"the last card ends at {bottom}, below {list.ClientSize.Height}");
+        });
+    }
 }
