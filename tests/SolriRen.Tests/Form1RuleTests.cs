@@ -491,4 +491,20 @@ public sealed class Form1RuleTests : IDisposable
 
     private static string InfoTitle(Form1 form)
         => ((Label)typeof(TopLeftInfoPanelControl).GetField("_lblTitleUnderPoster", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_topLeftInfoTmdb"))!).Text;
+
+    [Fact]
+    public void NoneOfTheAboveOnTheSelectedTitleShowsTheTopCardInTheInfoPanel()
+    {
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            PublishFiles(form, "movie", 202, "Cold Meridian", ("/m/202.mkv", 0, 0));
+            PublishFiles(form, "movie", 201, "Amber Coast", ("/m/201.mkv", 0, 0));
+            Until(() => Field(form, "_selectedPreviewSeriesId") is "201");
+            new LibraryLifecycleStore().BeginScan("/m", LibraryScanOrganizer.BuildFromMedia("/m", [], [new LibraryMovie { Title = "Amber Coast", Year = 2016, FilePath = "/m/201.mkv" }]));
+            Call(form, "RejectSuggestedLibraryMatch", "/m", "Amber Coast", "movie", 2016, null);
+            Until(() => Field(form, "_selectedPreviewSeriesId") is "202");
+            Assert.Equal(("Cold Meridian", "202"), (InfoTitle(form), Field(form, "_selectedPreviewSeriesId")));
+        });
+    }
 }
