@@ -124,8 +124,8 @@ internal sealed class UpdateAvailableForm : Form {
             Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom,
             BackColor = BackColor,
         };
-        // The height grows in two steps (550, then +42 = 592) to make room for buttons that wrap
-        // onto a second row.
+        // The height grows in two steps: 550 makes room for buttons that wrap onto a second row,
+        // then +42 = 592 for the header, which moves the undocked controls down by its height.
         ClientSize = new Size(ClientSize.Width, 550);
         foreach (var button in new[] { _skip, _postpone, _cancel, _install }) {
             // Widens a button whose translated caption would not fit: measured text plus 30 px
@@ -137,11 +137,12 @@ internal sealed class UpdateAvailableForm : Form {
             button.Margin = new Padding(0, 0, 10, 10);
             buttons.Controls.Add(button);
         }
-        Controls.Add(buttons);
         // Enter starts the install and Escape acts as "Not now".
         AcceptButton = _install;
         CancelButton = _cancel;
         ClientSize = new Size(ClientSize.Width, ClientSize.Height + 42);
+        // Added after that growth, so the bottom-anchored panel moves down only with the header.
+        Controls.Add(buttons);
         TalvelioDialogPolish.Mark(this, UiText.T("DraviVex update"), false, true);
     }
 
