@@ -752,8 +752,16 @@ namespace SolriRen
             }
 
             // The card of the match chosen earlier is taken down (on the UI thread; a change
-            // rebuild rejects from its worker).
-            Action takeDown = () => RemoveTitleCards(card => LibraryLifecycleStore.Paths(card.Structure).Any(rejectedPaths.Contains));
+            // rebuild rejects from its worker). When it was the selected title, the info panel
+            // goes to the top card, as after an import.
+            Action takeDown = () =>
+            {
+                Func<TitleCard, bool> rejected = card => LibraryLifecycleStore.Paths(card.Structure).Any(rejectedPaths.Contains);
+                if (cardContainer != null && cardContainer.Controls.OfType<TitleCard>().Any(card => rejected(card) && card.Structure?.SeriesId == _selectedPreviewSeriesId))
+                    _selectedPreviewSeriesId = null;
+                RemoveTitleCards(rejected);
+                AutoSelectTopTitleCardIfIdle();
+            };
             if (InvokeRequired) BeginInvoke(takeDown);
             else takeDown();
         }

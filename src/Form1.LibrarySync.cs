@@ -231,9 +231,6 @@ namespace SolriRen
             {
                 foreach (var card in cardContainer.Controls.OfType<TitleCard>().Where(predicate).ToList())
                 {
-                    // The selected title's card going leaves the info panel to the top card.
-                    if (card.Structure?.SeriesId == _selectedPreviewSeriesId)
-                        _selectedPreviewSeriesId = null;
                     ForgetPublishedTitle(card.Structure);
                     UnindexTitleCard(card);
                     cardContainer.Controls.Remove(card);
@@ -246,7 +243,6 @@ namespace SolriRen
             }
             ReorderAndRestyleTitleCards();
             UpdateLibraryCategoryButtons();
-            AutoSelectTopTitleCardIfIdle();
         }
 
         private void MarkDurableRefreshPending(string source) => _pendingDurableRefreshSource = source;
