@@ -32,6 +32,7 @@ namespace SolriRen
         string _lastSelectedPath;   // last selected folder path
         private string _currentVideoPath;
         private volatile bool _isSwitchingMedia;
+        private volatile bool _isEndingMedia;
         private EpisodeContext _currentEpisodeContext;
         private long? _pendingResumeSeekMs;
         private string _pendingResumeSeekPath;

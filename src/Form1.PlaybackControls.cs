@@ -310,8 +310,8 @@ namespace SolriRen
             _mediaPlayer.Stopped += (_, __) =>
             {
                 // A Stop caused by a media switch must not reset the preview, or the incoming file
-                // would be torn down.
-                if (_isSwitchingMedia) return;
+                // would be torn down. The Stopped that follows an end is the end's to handle.
+                if (_isSwitchingMedia || _isEndingMedia) return;
 
                 // LibVLC raises Stopped on the thread that called Stop, inside the player's lock,
                 // so the UI work is posted: reading the player there would deadlock.
@@ -331,6 +331,9 @@ namespace SolriRen
 
             _mediaPlayer.EndReached += (_, __) =>
             {
+                // Raised here, on LibVLC's thread, because LibVLC follows EndReached with a Stopped
+                // of its own from that thread, until the Stop below ends the input.
+                _isEndingMedia = true;
                 SafeUi(() =>
                 {
                     SyncOverlayPlayingState();
@@ -341,6 +344,7 @@ namespace SolriRen
                     _isSwitchingMedia = true;
                     try { _mediaPlayer.Stop(); } catch { }
                     _isSwitchingMedia = false;
+                    _isEndingMedia = false;
 
                     _lastKnownTimeMs = 0;
                     _lastKnownLengthMs = 0;

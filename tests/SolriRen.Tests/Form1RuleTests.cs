@@ -491,4 +491,28 @@ public sealed class Form1RuleTests : IDisposable
 
     private static string InfoTitle(Form1 form)
         => ((Label)typeof(TopLeftInfoPanelControl).GetField("_lblTitleUnderPoster", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_topLeftInfoTmdb"))!).Text;
+
+    [Fact]
+    public void AFilePlayedToItsEndIsLoggedAsEndedWithNoStopAfter()
+    {
+        SettingsAndHistoryTests.NewHistoryDatabase();
+        var wav = Wav("short.wav", 1);
+        static string? Events()
+        {
+            using var history = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
+            history.Open();
+            using var events = history.CreateCommand();
+            events.CommandText = "SELECT GROUP_CONCAT(EventType) FROM (SELECT EventType FROM WatchHistory ORDER BY Id)";
+            return events.ExecuteScalar() as string;
+        }
+        OnShownForm(form =>
+        {
+            CountPlays(form);
+            Call(form, "PlayImportedPath", wav);
+            Until(() => Events()?.Contains("END") == true);
+            // LibVLC's own Stopped after the end is handled next.
+            Application.DoEvents();
+            Assert.Equal("PLAY,END", Events());
+        });
+    }
 }
