@@ -323,7 +323,7 @@ public partial class Form1 : Form
         {
             // While video plays, the overlay host shows no still and all of its playback controls
             // are off.
-            _playerOverlayHost.SetPreviewImage(null);
+            SetOverlayPreviewImageFromPath(null);
             _playerOverlayHost.IsPlaying = false;
             _playerOverlayHost.PlaybackActive = false;
             _playerOverlayHost.FullscreenEnabled = false;

@@ -515,4 +515,28 @@ public sealed class Form1RuleTests : IDisposable
             Assert.Equal("PLAY,END", Events());
         });
     }
+
+    [Fact]
+    public void AfterAStopThePreviewShowsTheEpisodesStillAgain()
+    {
+        var e01 = Wav("Harbour.Lights.S01E01.wav", 20);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            CountPlays(form);
+            PlayerSurfaceMode Mode() => (PlayerSurfaceMode)Field(form, "_playerSurfaceMode")!;
+            ClickEpisode(PublishFiles(form, "tv", 101, "Harbour Lights", (e01, 1, 1)), e01);
+            // The still its lookup found.
+            Call(form, "ApplySeriesPreviewStillImage", Path.Combine(_dir, "poster.png"));
+            Call(form, "PlayPendingPreviewOrResume");
+            Until(() => Mode() == PlayerSurfaceMode.Playing);
+            // A Stop button's Stop.
+            ((MediaPlayer)Field(form, "_mediaPlayer")!).Stop();
+            Until(() => Mode() != PlayerSurfaceMode.Playing);
+            Assert.NotNull(Overlay(form, "_preview"));
+        });
+    }
+
+    private static object? Overlay(Form1 form, string name)
+        => typeof(PreviewOverlayHostPanel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_playerOverlayHost"));
 }
