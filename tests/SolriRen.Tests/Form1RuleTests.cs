@@ -537,6 +537,22 @@ public sealed class Form1RuleTests : IDisposable
         });
     }
 
+    [Fact]
+    public void AMoviesCaptionLeavesThePreviewWhenAnEpisodeIsChosen()
+    {
+        var e01 = Wav("Harbour.Lights.S01E01.wav", 1);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            // The movie's file is gone, so choosing it shows its preview without playing.
+            Raise(PublishFiles(form, "movie", 603, "Quiet Orbit", (Path.Combine(_dir, "Quiet.Orbit.2016.mkv"), 0, 0)), "OnClick", EventArgs.Empty);
+            Until(() => Overlay(form, "_movieTitle") is not null);
+            ClickEpisode(PublishFiles(form, "tv", 1399, "Harbour Lights", (e01, 1, 1)), e01);
+            Call(form, "ApplySeriesPreviewStillImage", Path.Combine(_dir, "poster.png"));
+            Assert.Null(Overlay(form, "_movieTitle"));
+        });
+    }
+
     private static object? Overlay(Form1 form, string name)
         => typeof(PreviewOverlayHostPanel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_playerOverlayHost"));
 }
