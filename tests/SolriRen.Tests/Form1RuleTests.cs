@@ -524,4 +524,68 @@ public sealed class Form1RuleTests : IDisposable
             Assert.Equal(("Cold Meridian", "202"), (InfoTitle(form), Field(form, "_selectedPreviewSeriesId")));
         });
     }
+
+    [Fact]
+    public void AFilePlayedToItsEndIsLoggedAsEndedWithNoStopAfter()
+    {
+        SettingsAndHistoryTests.NewHistoryDatabase();
+        var wav = Wav("short.wav", 1);
+        static string? Events()
+        {
+            using var history = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
+            history.Open();
+            using var events = history.CreateCommand();
+            events.CommandText = "SELECT GROUP_CONCAT(EventType) FROM (SELECT EventType FROM WatchHistory ORDER BY Id)";
+            return events.ExecuteScalar() as string;
+        }
+        OnShownForm(form =>
+        {
+            CountPlays(form);
+            Call(form, "PlayImportedPath", wav);
+            Until(() => Events()?.Contains("END") == true);
+            // LibVLC's own Stopped after the end is handled next.
+            Application.DoEvents();
+            Assert.Equal("PLAY,END", Events());
+        });
+    }
+
+    [Fact]
+    public void AfterAStopThePreviewShowsTheEpisodesStillAgain()
+    {
+        var e01 = Wav("Harbour.Lights.S01E01.wav", 20);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            CountPlays(form);
+            PlayerSurfaceMode Mode() => (PlayerSurfaceMode)Field(form, "_playerSurfaceMode")!;
+            ClickEpisode(PublishFiles(form, "tv", 101, "Harbour Lights", (e01, 1, 1)), e01);
+            // The still its lookup found.
+            Call(form, "ApplySeriesPreviewStillImage", Path.Combine(_dir, "poster.png"));
+            Call(form, "PlayPendingPreviewOrResume");
+            Until(() => Mode() == PlayerSurfaceMode.Playing);
+            // A Stop button's Stop.
+            ((MediaPlayer)Field(form, "_mediaPlayer")!).Stop();
+            Until(() => Mode() != PlayerSurfaceMode.Playing);
+            Assert.NotNull(Overlay(form, "_preview"));
+        });
+    }
+
+    [Fact]
+    public void AMoviesCaptionLeavesThePreviewWhenAnEpisodeIsChosen()
+    {
+        var e01 = Wav("Harbour.Lights.S01E01.wav", 1);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            // The movie's file is gone, so choosing it shows its preview without playing.
+            Raise(PublishFiles(form, "movie", 603, "Quiet Orbit", (Path.Combine(_dir, "Quiet.Orbit.2016.mkv"), 0, 0)), "OnClick", EventArgs.Empty);
+            Until(() => Overlay(form, "_movieTitle") is not null);
+            ClickEpisode(PublishFiles(form, "tv", 1399, "Harbour Lights", (e01, 1, 1)), e01);
+            Call(form, "ApplySeriesPreviewStillImage", Path.Combine(_dir, "poster.png"));
+            Assert.Null(Overlay(form, "_movieTitle"));
+        });
+    }
+
+    private static object? Overlay(Form1 form, string name)
+        => typeof(PreviewOverlayHostPanel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_playerOverlayHost"));
 }
