@@ -105,7 +105,7 @@ public sealed class Form1Tests : IDisposable
                 File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E02.mkv"), new byte[2048]);
                 File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
             }),
-            (cards => cards.Any(card => card.Structure?.Episodes.Count == 2), null));
+            (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Structure?.Episodes.Count == 2), null));
         Assert.Equal("102", preview);
         Assert.Equal(new[] { "Cedar Point|102|True|2" }, lists[2]);
     }
