@@ -204,8 +204,13 @@ namespace SolriRen
                                         if (structure.Episodes != null)
                                         {
                                             // The initial split is made on whether any of the
-                                            // structure's episodes sits on a pending path.
-                                            if (ContainsAnyAffectedEpisode(structure, pendingPaths))
+                                            // structure's episodes sits on a pending path or
+                                            // belongs to the series of a changed episode (a file
+                                            // added to a series is on none of its paths, and its
+                                            // old structure must not be published beside the
+                                            // rebuilt one).
+                                            if (ContainsAnyAffectedEpisode(structure, pendingPaths)
+                                                || structure.Episodes.Any(ep => affectedEpisodes.Any(e => string.Equals(e.SeriesTitle, ep?.SeriesTitle, StringComparison.CurrentCultureIgnoreCase))))
                                                 changedStructures.Add(structure);
                                             else
                                                 existingStructures.Add(structure);
