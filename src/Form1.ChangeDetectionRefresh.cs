@@ -204,8 +204,9 @@ namespace SolriRen
                                         if (structure.Episodes != null)
                                         {
                                             // The initial split is made on whether any of the
-                                            // structure's episodes sits on a pending path.
-                                            if (ContainsAnyAffectedEpisode(structure, pendingPaths))
+                                            // structure's episodes, or a movie's file, sits on a
+                                            // pending path.
+                                            if (ContainsAnyAffectedEpisode(structure, pendingPaths) || pendingPaths.Contains(structure.MoviePath))
                                                 changedStructures.Add(structure);
                                             else
                                                 existingStructures.Add(structure);

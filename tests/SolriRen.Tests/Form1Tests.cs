@@ -191,6 +191,20 @@ public sealed class Form1Tests : IDisposable
         Assert.Equal(_library, root);
     }
 
+    [Fact]
+    public void AMovieFileRemovedWhileRunningLeavesItsCardAndTheCache()
+    {
+        UseLibrary();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
+        string movie = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv");
+        File.WriteAllBytes(movie, new byte[2048]);
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.SeriesTitle == "Quiet Orbit" && card.Metadata is not null), _ => File.Delete(movie)),
+            (cards => cards.All(card => card.SeriesTitle != "Quiet Orbit"), null));
+        Assert.Equal(new[] { "Harbour Lights|101|True|2" }, lists[1]);
+        Assert.DoesNotContain(LibraryCache.Load().Values.SelectMany(titles => titles), title => title.MoviePath == movie);
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
