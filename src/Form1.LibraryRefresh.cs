@@ -138,6 +138,9 @@ namespace SolriRen
                 }
 
                 _activeLifecycleRoot = string.IsNullOrWhiteSpace(_activeLifecycleRoot) ? folder : _activeLifecycleRoot;
+                // Titles the rebuild did not match get a final state, as the sync gives them, so
+                // they wait for a retry instead of staying New.
+                LifecycleStore.MarkCompletedAll(folder);
                 LoadEpisodesFromStructures(entries);
                 MarkDurableRefreshPending("library rescan");
 

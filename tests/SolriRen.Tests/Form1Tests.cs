@@ -205,6 +205,24 @@ public sealed class Form1Tests : IDisposable
         Assert.DoesNotContain(LibraryCache.Load().Values.SelectMany(titles => titles), title => title.MoviePath == movie);
     }
 
+    [Fact]
+    public void ASeriesAddedWhileTheBackendIsDownWaitsForARetryWithoutASync()
+    {
+        UseLibrary();
+        string status = "";
+        RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                _server.Dispose();
+                string cedar = Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName;
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+            }),
+            (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending),
+                form => status = ((Control)Form1RuleTests.Field(form, "_libraryStatusLink")!).Text));
+        Assert.Equal(LibraryProcessingState.RetryPending, new LibraryLifecycleStore().Read(_library).Single(title => title.Structure.SeriesTitle == "Cedar Point").State);
+        Assert.EndsWith("0 unidentified · 1 need retry", status);
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
