@@ -191,6 +191,38 @@ public sealed class Form1Tests : IDisposable
         Assert.Equal(_library, root);
     }
 
+    [Fact]
+    public void AMovieFileRemovedWhileRunningLeavesItsCardAndTheCache()
+    {
+        UseLibrary();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
+        string movie = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv");
+        File.WriteAllBytes(movie, new byte[2048]);
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.SeriesTitle == "Quiet Orbit" && card.Metadata is not null), _ => File.Delete(movie)),
+            (cards => cards.All(card => card.SeriesTitle != "Quiet Orbit"), null));
+        Assert.Equal(new[] { "Harbour Lights|101|True|2" }, lists[1]);
+        Assert.DoesNotContain(LibraryCache.Load().Values.SelectMany(titles => titles), title => title.MoviePath == movie);
+    }
+
+    [Fact]
+    public void ASeriesAddedWhileTheBackendIsDownWaitsForARetryWithoutASync()
+    {
+        UseLibrary();
+        string status = "";
+        RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                _server.Dispose();
+                string cedar = Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName;
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+            }),
+            (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending),
+                form => status = ((Control)Form1RuleTests.Field(form, "_libraryStatusLink")!).Text));
+        Assert.Equal(LibraryProcessingState.RetryPending, new LibraryLifecycleStore().Read(_library).Single(title => title.Structure.SeriesTitle == "Cedar Point").State);
+        Assert.EndsWith("0 unidentified · 1 need retry", status);
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
