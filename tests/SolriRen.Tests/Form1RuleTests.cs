@@ -319,42 +319,15 @@ public sealed class Form1RuleTests : IDisposable
 
     /// <summary>Runs the body on an STA thread with the main window shown, then closes it.</summary>
     private static void OnShownForm(Action<Form1> body)
-    {
-        Exception? failure = null;
-        var ui = new Thread(() =>
+        => Form1Tests.OnWindowThread(form =>
         {
-            var continuations = ContinuationControl?.GetValue(null);
-            try
-            {
-                using var marshal = new Control();
-                marshal.CreateControl();
-                ContinuationControl?.SetValue(null, marshal);
-                using var form = new Form1();
-                form.Show();
-                Application.DoEvents();
-                body(form);
-                form.Close();
-            }
-            catch (Exception ex)
-            {
-                failure = ex is TargetInvocationException { InnerException: { } inner } ? inner : ex;
-            }
-            finally
-            {
-                ContinuationControl?.SetValue(null, continuations);
-            }
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ui.Join(TimeSpan.FromSeconds(30)), "the window did not close");
-        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-    }
+            form.Show();
+            Application.DoEvents();
+            body(form);
+            form.Close();
+        }, TimeSpan.FromSeconds(30));
 
-    /// <summary>Mono posts await continuations through this control; see Form1Tests.</summary>
-    private static readonly FieldInfo? ContinuationControl = typeof(WindowsFormsSynchronizationContext)
-        .GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-
-    private static byte[] SilentWav(int seconds)
+    internal static byte[] SilentWav(int seconds)
     {
         const int rate = 8000;
         var data = rate * 2 * seconds;

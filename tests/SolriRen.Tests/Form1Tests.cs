@@ -241,6 +241,43 @@ public sealed class Form1Tests : IDisposable
     private static List<List<string>> RunWindow(params (Func<List<TitleCard>, bool> Done, Action<Form1>? Then)[] steps)
     {
         List<List<string>> lists = [];
+        // The window must also close: a message loop left running keeps the program alive.
+        OnWindowThread(form =>
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            DateTime? settled = null;
+            var poll = new System.Windows.Forms.Timer { Interval = 100 };
+            poll.Tick += (_, _) =>
+            {
+                var cards = Descendants(form).OfType<TitleCard>().ToList();
+                var step = steps[lists.Count];
+                if (settled is null && (step.Done(cards) || DateTime.UtcNow > deadline))
+                    settled = DateTime.UtcNow.AddSeconds(2);
+                if (settled is null || DateTime.UtcNow < settled)
+                    return;
+                lists.Add(cards.Select(card => $"{card.SeriesTitle}|{card.Metadata?.TmdbId}|{File.Exists(card.PosterUrl)}|{card.Structure?.Episodes.Count}")
+                    .OrderBy(title => title, StringComparer.Ordinal).ToList());
+                settled = null;
+                deadline = DateTime.UtcNow.AddSeconds(30);
+                step.Then?.Invoke(form);
+                if (lists.Count == steps.Length)
+                {
+                    poll.Stop();
+                    form.Close();
+                }
+            };
+            form.Shown += (_, _) => poll.Start();
+            Application.Run(form);
+        }, TimeSpan.FromSeconds(80));
+        return lists;
+    }
+
+    /// <summary>
+    /// Runs the body with a new main window on an STA thread of its own, and waits for the thread
+    /// to end; an exception the body throws fails the test.
+    /// </summary>
+    internal static void OnWindowThread(Action<Form1> body, TimeSpan wait)
+    {
         Exception? failure = null;
         var ui = new Thread(() =>
         {
@@ -251,34 +288,11 @@ public sealed class Form1Tests : IDisposable
                 marshal.CreateControl();
                 ContinuationControl?.SetValue(null, marshal);
                 using var form = new Form1();
-                var deadline = DateTime.UtcNow.AddSeconds(30);
-                DateTime? settled = null;
-                var poll = new System.Windows.Forms.Timer { Interval = 100 };
-                poll.Tick += (_, _) =>
-                {
-                    var cards = Descendants(form).OfType<TitleCard>().ToList();
-                    var step = steps[lists.Count];
-                    if (settled is null && (step.Done(cards) || DateTime.UtcNow > deadline))
-                        settled = DateTime.UtcNow.AddSeconds(2);
-                    if (settled is null || DateTime.UtcNow < settled)
-                        return;
-                    lists.Add(cards.Select(card => $"{card.SeriesTitle}|{card.Metadata?.TmdbId}|{File.Exists(card.PosterUrl)}|{card.Structure?.Episodes.Count}")
-                        .OrderBy(title => title, StringComparer.Ordinal).ToList());
-                    settled = null;
-                    deadline = DateTime.UtcNow.AddSeconds(30);
-                    step.Then?.Invoke(form);
-                    if (lists.Count == steps.Length)
-                    {
-                        poll.Stop();
-                        form.Close();
-                    }
-                };
-                form.Shown += (_, _) => poll.Start();
-                Application.Run(form);
+                body(form);
             }
             catch (Exception ex)
             {
-                failure = ex;
+                failure = ex is System.Reflection.TargetInvocationException { InnerException: { } inner } ? inner : ex;
             }
             finally
             {
@@ -287,11 +301,8 @@ public sealed class Form1Tests : IDisposable
         }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
-
-        // The window must also close: a message loop left running keeps the program alive.
-        Assert.True(ui.Join(TimeSpan.FromSeconds(80)), "the window did not close");
-        Assert.Null(failure);
-        return lists;
+        Assert.True(ui.Join(wait), "the window did not close");
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     /// <summary>

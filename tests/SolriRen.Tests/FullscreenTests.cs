@@ -134,7 +134,7 @@ public class FullscreenTests
     public async Task SeekStaysWithinTheMediaAndVolumeNeverGoesBelowZero()
     {
         var wav = Path.Combine(Path.GetTempPath(), "solriren-fullscreen-silence.wav");
-        File.WriteAllBytes(wav, SilentWav(seconds: 3));
+        File.WriteAllBytes(wav, Form1RuleTests.SilentWav(seconds: 3));
         using var player = new MediaPlayer(Vlc.Value);
         using var media = new Media(Vlc.Value, wav, FromType.FromPath);
         player.Media = media;
@@ -147,17 +147,5 @@ public class FullscreenTests
         // The dummy audio output keeps no volume or mute state and reports 0, so Down stops at 0.
         Assert.Equal(0, MediaPlayerCommands.AdjustVolumePercent(player, -MediaPlayerCommands.VolumeStepPercent));
         player.Stop();
-    }
-
-    private static byte[] SilentWav(int seconds)
-    {
-        const int rate = 8000;
-        var data = rate * 2 * seconds;
-        using var ms = new MemoryStream();
-        using var w = new BinaryWriter(ms);
-        w.Write("RIFF".ToCharArray()); w.Write(36 + data); w.Write("WAVEfmt ".ToCharArray());
-        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write("data".ToCharArray()); w.Write(data); w.Write(new byte[data]);
-        return ms.ToArray();
     }
 }
