@@ -618,6 +618,22 @@ namespace SolriRen
 
                                 entries.AddRange(backendTvFallbacks);
 
+                                // The rebuild covers the whole scan, so each file keeps the first
+                                // structure that holds it, a rebuilt one before a cached one, and
+                                // each title of the folder is stored and published once.
+                                var heldPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                                var titlesOnce = new List<SeriesStructure>();
+                                foreach (var structure in entries.Skip(existingStructures.Count).Concat(existingStructures))
+                                {
+                                    var paths = structure.IsMovie || structure.Episodes != null
+                                        ? LibraryLifecycleStore.Paths(structure).ToList()
+                                        : new List<string>();
+                                    if (paths.Count > 0 && !paths.Any(heldPaths.Contains))
+                                        titlesOnce.Add(structure);
+                                    heldPaths.UnionWith(paths);
+                                }
+                                entries = titlesOnce;
+
                                 // Goes through every entry and either turns movie-like entries
                                 // into a collection structure or normalises series entries.
                                 // Replacements are written back by index.
@@ -631,6 +647,9 @@ namespace SolriRen
                                     // with the same file path.
                                     if (movie == null && (episode?.IsMovieEpisode ?? false))
                                         movie = entry.Movies?.FirstOrDefault(x => episode.FilePath == x.FilePath);
+                                    // A cached movie has no movie list left and stays a movie.
+                                    if (movie == null && entry.IsMovie)
+                                        continue;
                                     // An entry with neither a movie title nor a series title has
                                     // nothing to group by and is left as it is.
                                     if (string.IsNullOrWhiteSpace(movie?.MovieTitle) && string.IsNullOrWhiteSpace(entry.SeriesTitle))
