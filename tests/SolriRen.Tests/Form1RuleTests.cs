@@ -466,19 +466,23 @@ public sealed class Form1RuleTests : IDisposable
         => ((Label)typeof(TopLeftInfoPanelControl).GetField("_lblTitleUnderPoster", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_topLeftInfoTmdb"))!).Text;
 
     [Fact]
-    public void TheLastOfEightCardsCanBeScrolledIntoView()
+    public void TheWheelOverTheListScrollsTheLastOfEightCardsIntoView()
     {
         var poster = Path.Combine(_dir, "poster.png");
         using (var bitmap = new Bitmap(8, 12)) bitmap.Save(poster);
         OnShownForm(form =>
         {
             for (var id = 201; id <= 208; id++) Publish(form, "movie", id, $"Movie {id}", poster);
-            // Ten turns of the wheel over the drawn scrollbar, past the end.
-            for (var turn = 0; turn < 10; turn++)
-                Raise((Control)Field(form, "_libraryScrollbar")!, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
             var list = (Panel)Field(form, "cardContainer")!;
-            int bottom = list.Controls.OfType<TitleCard>().Max(card => card.Bottom);
-            Assert.True(bottom <= list.ClientSize.Height, $"the last card ends at {bottom}, below {list.ClientSize.Height}");
+            Cursor.Position = list.PointToScreen(new Point(list.Width / 2, list.Height / 2));
+            // Ten turns of the wheel, past the end, sent as Mono sends them: to the focused
+            // control, here the window itself, not to the list under the pointer.
+            var post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(method => method.Name == "PostMessage" && method.GetParameters().Length == 4);
+            for (var turn = 0; turn < 10; turn++)
+                post.Invoke(null, [form.Handle, Enum.ToObject(post.GetParameters()[1].ParameterType, 0x020A), (IntPtr)(-120 << 16), IntPtr.Zero]);
+            int Bottom() => list.Controls.OfType<TitleCard>().Max(card => card.Bottom);
+            Until(() => Bottom() <= list.ClientSize.Height);
+            Assert.True(Bottom() <= list.ClientSize.Height, $"the last card ends at {Bottom()}, below {list.ClientSize.Height}");
         });
     }
 

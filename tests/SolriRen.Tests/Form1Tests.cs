@@ -206,6 +206,24 @@ public sealed class Form1Tests : IDisposable
     }
 
     [Fact]
+    public void ARefreshStoresEachTitleOfTheFolderOnce()
+    {
+        UseLibrary();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv"), new byte[2048]);
+        RunWindow(
+            (cards => cards.Count(card => card.Metadata is not null) >= 2, _ =>
+            {
+                string cedar = Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName;
+                File.WriteAllBytes(Path.Combine(cedar, "Cedar.Point.S01E01.mkv"), new byte[2048]);
+            }),
+            (cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), null));
+        Assert.Equal(
+            new[] { "Cedar Point", "Harbour Lights", "Quiet Orbit" },
+            LibraryCache.Load().Where(row => row.Key.StartsWith(_library + "|")).SelectMany(row => row.Value).Select(title => title.SeriesTitle).OrderBy(title => title).ToArray());
+    }
+
+    [Fact]
     public void ASeriesAddedWhileTheBackendIsDownWaitsForARetryWithoutASync()
     {
         UseLibrary();
