@@ -620,7 +620,8 @@ namespace SolriRen
 
                                 // The rebuild covers the whole scan, so each file keeps the first
                                 // structure that holds it, a rebuilt one before a cached one, and
-                                // each title of the folder is stored and published once.
+                                // each title of the folder is stored and published once; a
+                                // structure holding a file that is gone is not kept.
                                 var heldPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                                 var titlesOnce = new List<SeriesStructure>();
                                 foreach (var structure in entries.Skip(existingStructures.Count).Concat(existingStructures))
@@ -628,7 +629,7 @@ namespace SolriRen
                                     var paths = structure.IsMovie || structure.Episodes != null
                                         ? LibraryLifecycleStore.Paths(structure).ToList()
                                         : new List<string>();
-                                    if (paths.Count > 0 && !paths.Any(heldPaths.Contains))
+                                    if (paths.Count > 0 && paths.All(File.Exists) && !paths.Any(heldPaths.Contains))
                                         titlesOnce.Add(structure);
                                     heldPaths.UnionWith(paths);
                                 }

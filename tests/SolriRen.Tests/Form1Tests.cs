@@ -224,6 +224,23 @@ public sealed class Form1Tests : IDisposable
     }
 
     [Fact]
+    public void AMovieRemovedWhileClosedStaysGoneAfterTheNextRefresh()
+    {
+        UseLibrary();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
+        string movie = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv");
+        File.WriteAllBytes(movie, new byte[2048]);
+        RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, null));
+        File.Delete(movie);
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null) && cards.All(card => card.SeriesTitle != "Quiet Orbit"),
+                _ => File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048])),
+            (cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null));
+        Assert.Equal(new[] { "Harbour Lights|101|True|3" }, lists[1]);
+        Assert.DoesNotContain(LibraryCache.Load().Values.SelectMany(titles => titles), title => title.MoviePath == movie);
+    }
+
+    [Fact]
     public void ASeriesAddedWhileTheBackendIsDownWaitsForARetryWithoutASync()
     {
         UseLibrary();
