@@ -195,9 +195,7 @@ public sealed class Form1Tests : IDisposable
     public void AMovieFileRemovedWhileRunningLeavesItsCardAndTheCache()
     {
         UseLibrary();
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
-        string movie = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv");
-        File.WriteAllBytes(movie, new byte[2048]);
+        string movie = AddMovie();
         var lists = RunWindow(
             (cards => cards.Any(card => card.SeriesTitle == "Quiet Orbit" && card.Metadata is not null), _ => File.Delete(movie)),
             (cards => cards.All(card => card.SeriesTitle != "Quiet Orbit"), null));
@@ -209,8 +207,7 @@ public sealed class Form1Tests : IDisposable
     public void ARefreshStoresEachTitleOfTheFolderOnce()
     {
         UseLibrary();
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
-        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv"), new byte[2048]);
+        AddMovie();
         RunWindow(
             (cards => cards.Count(card => card.Metadata is not null) >= 2, _ =>
             {
@@ -227,9 +224,7 @@ public sealed class Form1Tests : IDisposable
     public void AMovieRemovedWhileClosedStaysGoneAfterTheNextRefresh()
     {
         UseLibrary();
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
-        string movie = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv");
-        File.WriteAllBytes(movie, new byte[2048]);
+        string movie = AddMovie();
         RunWindow((cards => cards.Count(card => card.Metadata is not null) >= 2, null));
         File.Delete(movie);
         var lists = RunWindow(
@@ -266,6 +261,15 @@ public sealed class Form1Tests : IDisposable
         AppSettingsStore.Current.BackendUrl = _server.Url;
         AppSettingsStore.Current.ImageBaseUrl = _server.Url;
         AppSettingsStore.Save();
+    }
+
+    /// <summary>The movie Quiet Orbit in the catalogue and its file in the library; gives the file's path.</summary>
+    private string AddMovie()
+    {
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_catalogue, "movies")).FullName, "603.json"), "{\"title\":\"Quiet Orbit\",\"releaseDate\":\"2016-09-09\"}");
+        string movie = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Quiet Orbit (2016)")).FullName, "Quiet.Orbit.2016.mkv");
+        File.WriteAllBytes(movie, new byte[2048]);
+        return movie;
     }
 
     /// <summary>
