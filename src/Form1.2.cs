@@ -862,7 +862,8 @@ public partial class Form1 : Form
         _fullscreenSurfaceCurtain = null;
 
         // أرجع السيرسور للطبيعي
-        try { Cursor.Show(); } catch { }
+        if (_cursorHidden) try { Cursor.Show(); } catch { }
+        _cursorHidden = false;
 
         LogEmbeddedSurface("embedded playback reparented behind curtain");
 

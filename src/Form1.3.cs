@@ -153,12 +153,13 @@ public partial class Form1 : Form
         if (_fsForm is null || _bottomBarForm is null) return;
 
         Point cursor = Cursor.Position;
-        // The cursor is shown again and the hide timer restarted only when the pointer actually
-        // moved, so a still pointer stays hidden after the timer fires.
+        // The cursor is shown again (once, if hidden) and the hide timer restarted only when the
+        // pointer actually moved, so a still pointer stays hidden after the timer fires.
         if (cursor != _lastFullscreenPointer)
         {
             _lastFullscreenPointer = cursor;
-            Cursor.Show();
+            if (_cursorHidden) Cursor.Show();
+            _cursorHidden = false;
             _hideCursorTimer.Stop();
             _hideCursorTimer.Start();
         }
@@ -489,6 +490,9 @@ public partial class Form1 : Form
 
     private void HideCursorTimer_Tick(object sender, EventArgs e)
     {
+        // Hidden once: one Show undoes one Hide, and movement restarts the timer.
+        _hideCursorTimer.Stop();
+        _cursorHidden = true;
         try { Cursor.Hide(); } catch { }
     }
 

@@ -309,6 +309,9 @@ namespace SolriRen
                 cardContainer.SuspendLayout();
                 try
                 {
+                    // The old cards are disposed (which takes each out of the container), as
+                    // Controls.Clear does not release their handles.
+                    cardContainer.Controls.OfType<TitleCard>().ToList().ForEach(card => card.Dispose());
                     cardContainer.Controls.Clear();
                     if (cardContainer is FlowLayoutPanel flp)
                         flp.FlowDirection = FlowDirection.TopDown;
@@ -332,9 +335,9 @@ namespace SolriRen
                             IsAlternateRow = (index % 2 == 1)
                         };
 
-                        // The handler captures this iteration's series. Since C# 5, foreach gives
-                        // each iteration its own variable.
-                        card.Click += (s, e) => OnSeriesSelected(series);
+                        // The handler reads the card's structure at click time, so a sync that
+                        // replaces it in place is followed.
+                        card.Click += (s, e) => OnSeriesSelected(card.Structure);
                         cardContainer.Controls.Add(card);
                         index++;
                     }
@@ -441,8 +444,7 @@ namespace SolriRen
                         if (!scannedBySeriesId.TryGetValue(card.Structure.SeriesId, out var updated))
                             continue;
 
-                        // The structure is replaced in place, so the card's Click handler keeps
-                        // the series it captured when the card was first created.
+                        // The structure is replaced in place; the card's Click handler selects it.
                         card.Structure = updated;
                         card.SeriesTitle = updated.SeriesTitle;
                         card.Plot = updated.Plot ?? string.Empty;
@@ -487,7 +489,7 @@ namespace SolriRen
                             IsAlternateRow = false
                         };
 
-                        card.Click += (s, e) => OnSeriesSelected(series);
+                        card.Click += (s, e) => OnSeriesSelected(card.Structure);
                         cardContainer.Controls.Add(card);
                     }
                 }

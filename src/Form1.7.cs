@@ -340,9 +340,8 @@ namespace SolriRen
 
             if (e.KeyCode == Keys.Right)
             {
-                // Seek forward 10 s, clamped to Length. While Length is 0 or unknown, this moves
-                // to 0.
-                try { _mediaPlayer.Time = Math.Min(_mediaPlayer.Time + 10_000, _mediaPlayer.Length); } catch { }
+                // Seek forward 10 s, clamped to Length only while Length is known.
+                try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, 10_000); } catch { }
                 e.Handled = true;
                 return;
             }

@@ -392,14 +392,14 @@ namespace SolriRen
                 .ThenBy(x => x.EpisodeNumber)
                 .FirstOrDefault();
 
-            // If no known context follows, the file names in the same folder are parsed as a
-            // fallback. Files that fail to parse are skipped.
+            // If no known context follows, the names of the videos in the same folder are parsed
+            // as a fallback. Files that fail to parse are skipped.
             if (next == null && !string.IsNullOrWhiteSpace(ctx.FilePath))
             {
                 string? dir = Path.GetDirectoryName(ctx.FilePath);
                 if (dir != null && Directory.Exists(dir))
                 {
-                    var parsed = Directory.EnumerateFiles(dir)
+                    var parsed = Directory.EnumerateFiles(dir).Where(LibraryScanner.IsVideoFile)
                         .Select(path => new { FilePath = path, Ep = EpisodeFilenameParser.TryParse(Path.GetFileNameWithoutExtension(path)) })
                         .Where(x => x.Ep.Ok && (x.Ep.Season > ctx.SeasonNumber || (x.Ep.Season == ctx.SeasonNumber && x.Ep.Episode > ctx.EpisodeNumber)))
                         .OrderBy(x => x.Ep.Season)

@@ -104,6 +104,11 @@ namespace SolriRen
                 // forwards and moving each card to index 0 leaves cards[0] last, on top.
                 for (int i = 0; i < cards.Count; i++)
                     cardContainer.Controls.SetChildIndex(cards[i], 0);
+
+                // Row striping follows the new order over the visible cards, as in SortByLatest.
+                int visibleIndex = 0;
+                foreach (var card in cards.Where(card => card.Visible))
+                    card.IsAlternateRow = visibleIndex++ % 2 == 1;
             }
             finally
             {
@@ -224,9 +229,9 @@ namespace SolriRen
             int arrow1X = textWidth + 4;
             Point[] arrowUp = new Point[]
             {
-                new Point(arrow1X, centerY - 4),
-                new Point(arrow1X + 8, centerY - 4),
-                new Point(arrow1X + 4, centerY + 4)
+                new Point(arrow1X, centerY + 4),
+                new Point(arrow1X + 8, centerY + 4),
+                new Point(arrow1X + 4, centerY - 4)
             };
             using (var brush1 = new SolidBrush(topArrowColor))
             {
@@ -237,9 +242,9 @@ namespace SolriRen
             int arrow2X = arrow1X + 8 + 4;
             Point[] arrowDown = new Point[]
             {
-                new Point(arrow2X, centerY + 4),
-                new Point(arrow2X + 8, centerY + 4),
-                new Point(arrow2X + 4, centerY - 4)
+                new Point(arrow2X, centerY - 4),
+                new Point(arrow2X + 8, centerY - 4),
+                new Point(arrow2X + 4, centerY + 4)
             };
             using (var brush2 = new SolidBrush(bottomArrowColor))
             {
@@ -278,9 +283,9 @@ namespace SolriRen
             int arrow1X = textWidth + 4;
             Point[] arrowUp = new Point[]
             {
-                new Point(arrow1X, centerY - 4),
-                new Point(arrow1X + 8, centerY - 4),
-                new Point(arrow1X + 4, centerY + 4)
+                new Point(arrow1X, centerY + 4),
+                new Point(arrow1X + 8, centerY + 4),
+                new Point(arrow1X + 4, centerY - 4)
             };
             using (var brush1 = new SolidBrush(topArrowColor))
             {
@@ -291,9 +296,9 @@ namespace SolriRen
             int arrow2X = arrow1X + 8 + 4;
             Point[] arrowDown = new Point[]
             {
-                new Point(arrow2X, centerY + 4),
-                new Point(arrow2X + 8, centerY + 4),
-                new Point(arrow2X + 4, centerY - 4)
+                new Point(arrow2X, centerY - 4),
+                new Point(arrow2X + 8, centerY - 4),
+                new Point(arrow2X + 4, centerY + 4)
             };
             using (var brush2 = new SolidBrush(bottomArrowColor))
             {

@@ -64,6 +64,7 @@ public partial class Form1
     private long? _bottomBarLeaveTick;
     private PhysicalScreenPoint? _floatingOpeningClickPhysicalPoint;
     private Point _lastFullscreenPointer;
+    private bool _cursorHidden;
     private LowLevelKeyboardHook _keyboardHook;
     private LowLevelMouseHook _mouseHook;
 

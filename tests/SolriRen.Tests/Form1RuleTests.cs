@@ -565,4 +565,23 @@ public sealed class Form1RuleTests : IDisposable
 
     private static object? Overlay(Form1 form, string name)
         => typeof(PreviewOverlayHostPanel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Field(form, "_playerOverlayHost"));
+
+    [Fact]
+    public void AtTheEndTheNextVideoOfTheFolderPlaysNotASubtitleLeftThere()
+    {
+        AppSettingsStore.Current.AutoPlayNextEpisode = true;
+        var e01 = Wav("Harbour.Lights.S01E01.wav", 1);
+        // E02's video was deleted after watching; its subtitle stays.
+        File.WriteAllText(Path.Combine(_dir, "Harbour.Lights.S01E02.srt"), "1\n00:00:01,000 --> 00:00:02,000\nLine\n");
+        var e03 = Wav("Harbour.Lights.S01E03.mkv", 20);
+        using var backend = LocalBackend();
+        OnShownForm(form =>
+        {
+            var plays = CountPlays(form);
+            ClickEpisode(PublishFiles(form, "tv", 101, "Harbour Lights", (e01, 1, 1)), e01);
+            Call(form, "PlayPendingPreviewOrResume");
+            Until(() => plays() == 2);
+            Assert.Equal((e03, 2), (Field(form, "_currentVideoPath"), plays()));
+        });
+    }
 }
