@@ -1395,8 +1395,10 @@ UPDATE WatchHistory
                     {
                         score = Math.Max(score, 4);
                     }
-                    else if (segment.Contains(normTitle, StringComparison.Ordinal) ||
-                             normTitle.Contains(segment, StringComparison.Ordinal))
+                    // The root's name normalizes to empty, which every title would contain.
+                    else if (segment.Length > 0 &&
+                             (segment.Contains(normTitle, StringComparison.Ordinal) ||
+                              normTitle.Contains(segment, StringComparison.Ordinal)))
                     {
                         score = Math.Max(score, 3);
                     }

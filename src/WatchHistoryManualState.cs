@@ -25,7 +25,7 @@ internal static class WatchHistoryManualState
         int? episodeNumber = null)
     {
         // Nothing to match when neither a path nor an episode id is given; with only an episode
-        // id, the path still binds as an empty string.
+        // id, only that id is matched.
         if (string.IsNullOrWhiteSpace(filePath) && string.IsNullOrWhiteSpace(episodeId)) return;
 
         try
@@ -311,9 +311,9 @@ CREATE INDEX IF NOT EXISTS idx_watch_history_audit_identity
         int? seasonNumber,
         int? episodeNumber)
     {
-        // A null path binds as an empty string, never as NULL, so FilePath=@fp can match rows
-        // stored with an empty path.
-        command.Parameters.AddWithValue("@fp", filePath ?? string.Empty);
+        // A missing path binds as NULL, so FilePath=@fp matches no row, not every row stored with
+        // an empty path.
+        command.Parameters.AddWithValue("@fp", string.IsNullOrEmpty(filePath) ? DBNull.Value : filePath);
         command.Parameters.AddWithValue("@eid", (object?)episodeId ?? DBNull.Value);
         command.Parameters.AddWithValue("@tmdb", (object?)tmdbId ?? DBNull.Value);
         command.Parameters.AddWithValue("@sn", (object?)seasonNumber ?? DBNull.Value);

@@ -195,8 +195,13 @@ internal static class WatchHistoryRepository
         while (reader.Read())
         {
             string filePath = reader.GetString(0);
-            // Missing or unparseable times become MinValue so the entry is still listed.
-            if (!DateTimeOffset.TryParse(reader.IsDBNull(1) ? null : reader.GetString(1), out DateTimeOffset lastWatchedUtc))
+            // Missing or unparseable times become MinValue so the entry is still listed; a time
+            // without an offset is UTC.
+            if (!DateTimeOffset.TryParse(
+                    reader.IsDBNull(1) ? null : reader.GetString(1),
+                    CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
+                    out DateTimeOffset lastWatchedUtc))
             {
                 lastWatchedUtc = DateTimeOffset.MinValue;
             }

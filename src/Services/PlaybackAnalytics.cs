@@ -278,14 +278,14 @@ internal static class PlaybackAnalytics
                 // remain queued for a later ordinary flush attempt.
                 return;
             }
-            // Other failures, such as 4xx, are logged but the batch also stays queued.
+            // Other failures, such as 4xx, are logged and the batch is dropped, as the backend
+            // would reject it again and later events would never be sent.
             if (!response.IsSuccessStatusCode)
             {
                 StartupDiagnostics.Write(
                     $"Analytics backend rejected batch with HTTP {(int)response.StatusCode}.");
-                return;
             }
-            // Only after a success are the sent lines removed from the outbox.
+            // After a success or a rejection the sent lines are removed from the outbox.
             await RewriteRemainingAsync(lines.Skip(consumedLines)).ConfigureAwait(false);
         }
         catch (Exception error)

@@ -186,6 +186,19 @@ public class AiSubtitleTests : IDisposable
         Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), "the child sleep still runs");
     }
 
+    [Fact]
+    public void ACueTranslatedToNothingKeepsItsEnglishText()
+    {
+        var source = Path.Combine(_dir, "en.srt");
+        File.WriteAllText(source, "1\n00:00:01,000 --> 00:00:02,000\nOne\n\n2\n00:00:03,000 --> 00:00:04,000\nTwo\n\n3\n00:00:05,000 --> 00:00:06,000\nThree\n");
+        var output = Path.Combine(_dir, "de.srt");
+
+        SrtTranslationDocument.Load(source).WriteTranslated(output, SrtTranslationDocument.SplitTranslatedLines("Eins\n\nDrei\n"));
+
+        Assert.Equal("1\n00:00:01,000 --> 00:00:02,000\nEins\n\n2\n00:00:03,000 --> 00:00:04,000\nTwo\n\n3\n00:00:05,000 --> 00:00:06,000\nDrei\n\n",
+            File.ReadAllText(output).Replace("\r", ""));
+    }
+
     /// <summary>
     /// The runtime folder as laid out on this machine: Debian's ffmpeg and sentencepiece, the
     /// stand-ins of stubs/ai-runtime for whisper.cpp and the CTranslate2 worker.

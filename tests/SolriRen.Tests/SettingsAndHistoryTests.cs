@@ -113,6 +113,115 @@ public class SettingsAndHistoryTests
         Assert.Equal("PLAY:6000,STOP:6000,DURATION:4000", Durations());
     }
 
+    [Fact]
+    public void MarkingEpisodesUnseenByTheirIdAloneKeepsEachOnesRow()
+    {
+        NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
+
+        WatchHistoryManualState.MarkUnseen("", "ep-a");
+        WatchHistoryManualState.MarkUnseen("", "ep-b");
+
+        using var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath);
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT GROUP_CONCAT(EpisodeId||':'||EventType) FROM (SELECT * FROM WatchHistory ORDER BY Id)";
+        Assert.Equal("ep-a:MANUAL_UNSEEN,ep-b:MANUAL_UNSEEN", cmd.ExecuteScalar());
+    }
+
+    [Fact]
+    public void AStoredTimeWithoutAnOffsetIsReadAsUtcInRecentHistory()
+    {
+        NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
+        using (var conn = new SqliteConnection("Data Source=" + TalvelioPaths.WatchHistoryDbPath))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "INSERT INTO WatchHistory(FilePath,EventType,EventTimeUTC,PositionMs) VALUES('/m/film.mkv','PLAY','2024-01-03T10:00:00',5)";
+            cmd.ExecuteNonQuery();
+        }
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/GMT-3");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.Equal(new DateTimeOffset(2024, 1, 3, 10, 0, 0, TimeSpan.Zero), Assert.Single(WatchHistoryRepository.ReadRecent()).LastWatchedUtc);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    [Fact]
+    public void AnEpisodeIsNotGivenTheCatalogueIdOfASeriesNamedNowhereInItsPath()
+    {
+        NewHistoryDatabase();
+        WatchHistoryDb.InitializeDatabase();
+        string catalogue = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elemek", "series_data.sqlite");
+        Directory.CreateDirectory(Path.GetDirectoryName(catalogue)!);
+        using (var conn = new SqliteConnection("Data Source=" + catalogue))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = """
+                CREATE TABLE series(seriesID TEXT, title TEXT);
+                CREATE TABLE episodes(episodeID TEXT, seriesID TEXT, seasonNumber INTEGER, episodeNumber INTEGER);
+                INSERT INTO series VALUES('77','Quiet Orbit');
+                INSERT INTO episodes VALUES('e77','77',1,2);
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        try
+        {
+            WatchHistoryDb.InsertEvent("/lib/Harbour Lights/Harbour.Lights.S01E02.mkv", "PLAY", 0, 150000, mediaTitle: "Harbour Lights");
+
+            var row = Assert.Single(WatchHistoryRepository.ReadRecent());
+            Assert.NotEqual("77", row.SeriesId);
+            Assert.Equal((1, 2), (row.SeasonNumber, row.EpisodeNumber));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(catalogue);
+        }
+    }
+
+    [Fact]
+    public async Task AnalyticsBatchTheBackendRejectsIsDroppedSoLaterEventsAreSent()
+    {
+        File.Delete(Path.Combine(TalvelioPaths.AppDataDir, "analytics-outbox.jsonl"));
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var backend = new System.Net.HttpListener();
+        backend.Prefixes.Add($"http://127.0.0.1:{port}/");
+        backend.Start();
+        var batches = new List<int>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await backend.GetContextAsync();
+                using (var body = new StreamReader(context.Request.InputStream))
+                    batches.Add(JsonDocument.Parse(body.ReadToEnd()).RootElement.GetProperty("events").GetArrayLength());
+                context.Response.StatusCode = 422;
+                context.Response.Close();
+            }
+        });
+        AppSettingsStore.Load();
+        AppSettingsStore.Current.BackendUrl = $"http://127.0.0.1:{port}";
+
+        await SolriRen.Services.PlaybackAnalytics.EnqueueAndFlushAsync("PLAY", 1000, 60000, "71", 1, 1);
+        await SolriRen.Services.PlaybackAnalytics.EnqueueAndFlushAsync("STOP", 2000, 60000, "71", 1, 1);
+
+        Assert.Equal([1, 1], batches);
+        Assert.False(File.Exists(Path.Combine(TalvelioPaths.AppDataDir, "analytics-outbox.jsonl")));
+    }
+
     internal static void NewHistoryDatabase()
     {
         SqliteConnection.ClearAllPools();

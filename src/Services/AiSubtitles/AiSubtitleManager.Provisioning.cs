@@ -61,11 +61,12 @@ internal static class AiRuntimeProvisioner
             ValidateManifest(package);
 
             var packageRoot = AiRuntimeLayout.PackageRoot(package.Version);
-            // A previously unpacked copy of this version that passes the layout check is reused
-            // instead of downloaded again; if activation still leaves files missing, a fresh
-            // download replaces it.
+            // A previously unpacked copy of this version that passes the layout check and has
+            // every file for the language is reused instead of downloaded again; otherwise it is
+            // not activated, so a fresh download can replace it.
             if (Directory.Exists(packageRoot) &&
-                ValidatePackageLayout(packageRoot, out _))
+                ValidatePackageLayout(packageRoot, out _) &&
+                AiSubtitleRuntimeLocator.Resolve(packageRoot).MissingFor(targetLanguage).Count == 0)
             {
                 AiRuntimeLayout.Activate(package.Version);
                 var available = AiSubtitleRuntimeLocator.Resolve();

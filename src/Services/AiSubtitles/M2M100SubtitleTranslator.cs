@@ -91,8 +91,7 @@ internal sealed class M2M100SubtitleTranslator : IAiSubtitleTranslator
         if (!decode.Success)
             throw new InvalidOperationException(BuildFailure("M2M100 SentencePiece decoding failed", decode));
 
-        // Blank lines are dropped, so an empty translated cue shifts the count and WriteTranslated
-        // rejects the whole result.
+        // A blank line is a cue translated to nothing; WriteTranslated keeps its English text.
         var translatedLines = SrtTranslationDocument.SplitTranslatedLines(decode.StandardOutput);
         document.WriteTranslated(destinationSrtPath, translatedLines);
         total.Stop();

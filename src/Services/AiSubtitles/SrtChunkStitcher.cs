@@ -37,10 +37,10 @@ internal static class SrtChunkStitcher
                 continue;
             foreach (var cue in ReadCues(item.SubtitlePath))
             {
-                // Only a cue identical in start, end and text to the last kept cue is dropped;
-                // near duplicates are all kept.
-                if (all.Count > 0 && all[^1].Start == cue.Start && all[^1].End == cue.End &&
-                    string.Equals(all[^1].Text, cue.Text, StringComparison.Ordinal))
+                // Only a cue identical in start, end and text to a kept cue is dropped; near
+                // duplicates are all kept.
+                if (all.Any(kept => kept.Start == cue.Start && kept.End == cue.End &&
+                    string.Equals(kept.Text, cue.Text, StringComparison.Ordinal)))
                     continue;
 
                 all.Add(cue);

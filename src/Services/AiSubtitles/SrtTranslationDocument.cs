@@ -88,6 +88,13 @@ internal sealed class SrtTranslationDocument
     }
 
     public static IReadOnlyList<string> SplitTranslatedLines(string text)
-        => text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
-            .Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+    {
+        // A blank line is a cue translated to nothing and is kept; only the break after the last
+        // line is dropped.
+        var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
+            .Select(line => line.Trim()).ToList();
+        if (lines[^1].Length == 0)
+            lines.RemoveAt(lines.Count - 1);
+        return lines;
+    }
 }
