@@ -118,7 +118,8 @@ public class BottomControlBarControl : UserControl
         _playPauseBtn.FlatAppearance.BorderSize = 0;
         _playPauseBtn.Click += (_, __) =>
         {
-            if (_mp.IsPlaying)
+            bool wasPlaying = _mp.IsPlaying;
+            if (wasPlaying)
             {
                 _mp.Pause();
             }
@@ -127,9 +128,9 @@ public class BottomControlBarControl : UserControl
                 _mp.Play();
             }
 
-            // The caption is read back from the player rather than toggled, so it follows the
-            // actual state after the call.
-            _playPauseBtn.Text = _mp.IsPlaying ? "||" : "▶";
+            // The player changes state asynchronously, after the call returns, so the caption
+            // shows the state asked for rather than reading the old one back.
+            _playPauseBtn.Text = wasPlaying ? "▶" : "||";
         };
         controlsPanel.Controls.Add(_playPauseBtn);
 
@@ -173,8 +174,8 @@ public class BottomControlBarControl : UserControl
         };
         _fwdBtn.Click += (_, __) =>
         {
-            // Jumps ahead 10 s, capped at the media length.
-            try { _mp.Time = Math.Min(_mp.Time + 10000, _mp.Length); } catch { }
+            // Jumps ahead 10 s, capped at the media length once it is known (above zero).
+            try { _mp.Time = _mp.Length > 0 ? Math.Min(_mp.Time + 10000, _mp.Length) : _mp.Time + 10000; } catch { }
         };
         controlsPanel.Controls.Add(_fwdBtn);
 

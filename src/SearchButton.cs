@@ -23,6 +23,11 @@ namespace SolriRen
             }
         }
 
+        /// <summary>
+        /// False where a subclass draws its own icon in place of the magnifying glass.
+        /// </summary>
+        protected virtual bool DrawsGlass => true;
+
         public SearchButton()
         {
             SetStyle(ControlStyles.SupportsTransparentBackColor, true);
@@ -106,6 +111,7 @@ namespace SolriRen
                 LinearGradientMode.ForwardDiagonal);
 
             g.FillEllipse(bgBrush, innerRect);
+            if (!DrawsGlass) return;
 
             // 3. The Magnifying Glass
             float gx = (w / 2f) - (3 * scale);

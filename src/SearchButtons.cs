@@ -188,6 +188,8 @@ public sealed class ClearSearchButton : SearchButton
         TabStop = false;
     }
 
+    protected override bool DrawsGlass => false;
+
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e); // Desenha o círculo de fundo (herdado)

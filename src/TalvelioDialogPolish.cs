@@ -9,6 +9,7 @@ namespace SolriRen;
 
 internal static class TalvelioDialogPolish
 {
+    private const int WmPaint = 0x000F;
     private const int WmShowWindow = 0x0018;
     private const int WmWindowPosChanged = 0x0047;
     private const int HeaderHeight = 42;
@@ -254,10 +255,11 @@ internal static class TalvelioDialogPolish
         public bool PreFilterMessage(ref Message m)
         {
             // Only show messages (nonzero WParam) start polishing; hide messages are ignored.
-            // Mono's message loop hands filters no WM_SHOWWINDOW: there the first
-            // WM_WINDOWPOSCHANGED of a visible form stands in for it.
+            // WM_SHOWWINDOW, like WM_WINDOWPOSCHANGED on Windows, is sent straight to the window
+            // and never reaches a filter: the first WM_PAINT of a visible form, which is queued,
+            // stands in for it, as does the first WM_WINDOWPOSCHANGED that Mono's loop hands on.
             bool show = m.Msg == WmShowWindow && m.WParam != IntPtr.Zero;
-            if (!show && m.Msg != WmWindowPosChanged)
+            if (!show && m.Msg != WmWindowPosChanged && m.Msg != WmPaint)
                 return false;
 
             Control? control = Control.FromHandle(m.HWnd);

@@ -400,11 +400,11 @@ namespace SolriRen
         }
 
         /// <summary>
-        /// Options hold only an id, title and year. When the id is a positive integer, cached
-        /// series data fills in the names, overview and poster. A year the caller gave is kept, and
-        /// the cached date is used only when the year is 0 or below.
+        /// Options hold only an id, title and year. When the dialog lists series and the id is a
+        /// positive integer, cached series data fills in the names, overview and poster. A year the
+        /// caller gave is kept, and the cached date is used only when the year is 0 or below.
         /// </summary>
-        private static OptionItem BuildLegacyOptionItem(string id, string title, int year)
+        private OptionItem BuildLegacyOptionItem(string id, string title, int year)
         {
             var item = new OptionItem
             {
@@ -417,9 +417,9 @@ namespace SolriRen
             // the caller's own values.
             try
             {
-                if (int.TryParse(id, out var tvid) && tvid > 0)
+                // The cache holds series only; a movie id of the same number names another title.
+                if (_mediaType == "tv" && int.TryParse(id, out var tvid) && tvid > 0)
                 {
-                    // This lookup always uses the series cache, whatever _mediaType says.
                     var meta = TmdbCache.GetTvSeries(tvid);
                     if (meta != null)
                     {
@@ -803,6 +803,10 @@ namespace SolriRen
             control.MouseWheel += (_, e) =>
             {
                 _scrollHost.ScrollByWheel(e.Delta);
+                // Handled keeps the wheel message from going on to the parent, which would scroll
+                // again.
+                if (e is HandledMouseEventArgs handled)
+                    handled.Handled = true;
             };
 
             foreach (Control child in control.Controls)

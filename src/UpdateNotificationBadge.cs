@@ -85,7 +85,7 @@ internal sealed class UpdateNotificationBadge : Control
         {
             if (target.IsDisposed) return;
             if (target.InvokeRequired) { target.BeginInvoke((Action)Place); return; }
-            badge.Location = new Point(Math.Max(0, target.Width - badge.Width - 2), 2);
+            badge.Location = new Point(Math.Max(0, target.ClientSize.Width - badge.Width - 2), 2);
             badge.Visible = AvailableManifest is not null;
             // Keeps the badge above siblings added after it.
             badge.BringToFront();

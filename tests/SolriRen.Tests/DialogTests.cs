@@ -133,6 +133,18 @@ public sealed class DialogTests : IDisposable
         Directory.Delete(catalogue, true);
     }
 
+    [Fact]
+    public void AMovieChosenInTheTitleSelectionKeepsItsTitleWhenASeriesOfTheSameIdIsCached()
+    {
+        TmdbCache.EnsureDatabase();
+        TmdbCache.UpsertTvSeries(new TvSeriesEntry { TmdbId = 603, Name = "Harbour Lights", FirstAirDate = "2019-04-02" });
+        using var dialog = new TitleSelectionForm("Quiet Orbit", [("603", "Quiet Orbit", 2016)], null, "movie");
+
+        Form1RuleTests.Raise(dialog, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+
+        Assert.Equal(("603", "Quiet Orbit", 2016), (dialog.SelectedSeriesID, dialog.SelectedSeriesTitle, dialog.SelectedStartYear));
+    }
+
     private static T Input<T>(Form form, string name) where T : Control =>
         Assert.IsType<T>(Assert.Single(form.Controls.Find(name, true)));
 

@@ -77,4 +77,26 @@ public class MainWindowControlTests
         Assert.Equal(400, TalvelioVerticalScrollbarControl.ThumbBounds(track, 400, 1600, 5000).Bottom);
         Assert.True(TalvelioVerticalScrollbarControl.ThumbBounds(track, 400, 400, 0).IsEmpty);
     }
+
+    [Fact]
+    public void TheClearSearchButtonDrawsItsXWithoutTheSearchGlass()
+    {
+        using var button = new ClearSearchButton();
+        using var bitmap = new Bitmap(button.Width, button.Height);
+        using (var g = Graphics.FromImage(bitmap))
+            Form1RuleTests.Raise(button, "OnPaint", new PaintEventArgs(g, button.ClientRectangle));
+
+        // The left of the glass's rim, clear of the X's strokes: the dark grey face shows there.
+        Color rim = bitmap.GetPixel(25, 34);
+        Assert.True(rim.B - rim.R < 40, rim.ToString());
+    }
+
+    [Fact]
+    public void TheUpdateBadgeSitsInTheTopRightOfABorderedControlsClientArea()
+    {
+        using var panel = new Panel { BorderStyle = BorderStyle.Fixed3D, Size = new Size(200, 100) };
+        UpdateNotificationBadge.Attach(panel, () => { });
+
+        Assert.Equal(panel.ClientSize.Width - 2, panel.Controls.OfType<UpdateNotificationBadge>().Single().Right);
+    }
 }
