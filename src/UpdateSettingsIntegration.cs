@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 internal static class UpdateSettingsIntegration {
+    private const int WmPaint = 0x000F;
     private const int WmShowWindow = 0x0018;
     private const int WmWindowPosChanged = 0x0047;
     private static readonly ConditionalWeakTable<SettingsForm, object> Attached = new();
@@ -11,8 +12,9 @@ internal static class UpdateSettingsIntegration {
 
     /// <summary>
     /// Puts the clickable update badge on the footer of every Settings window as it is shown; a
-    /// click opens the update dialog for the available release. Mono hands message filters no
-    /// WM_SHOWWINDOW, so there the first WM_WINDOWPOSCHANGED of a visible form stands in for it.
+    /// click opens the update dialog for the available release. WM_SHOWWINDOW is sent straight to
+    /// the window and never reaches a filter: the first WM_PAINT of a visible form, which is queued,
+    /// stands in for it, as does the first WM_WINDOWPOSCHANGED that Mono's loop hands on.
     /// </summary>
     internal static void Install() {
         if (_installed)
@@ -39,7 +41,7 @@ internal static class UpdateSettingsIntegration {
     private sealed class SettingsShownFilter : IMessageFilter {
         public bool PreFilterMessage(ref Message m) {
             bool show = m.Msg == WmShowWindow && m.WParam != IntPtr.Zero;
-            if (!show && m.Msg != WmWindowPosChanged)
+            if (!show && m.Msg != WmWindowPosChanged && m.Msg != WmPaint)
                 return false;
             if (Control.FromHandle(m.HWnd) is not SettingsForm form || !form.Visible && !show || Attached.TryGetValue(form, out _))
                 return false;
