@@ -253,6 +253,21 @@ public sealed class Form1Tests : IDisposable
         Assert.EndsWith("0 unidentified · 1 need retry", status);
     }
 
+    [Fact]
+    public void ARescanOfChangesLeftPendingAtCloseStoresEachTitleOnce()
+    {
+        UseLibrary();
+        RunWindow((cards => cards.Any(card => card.Metadata is not null), null));
+        // A series added while the program was closed, recorded as a change the last run left pending.
+        string cedar = Path.Combine(Directory.CreateDirectory(Path.Combine(_library, "Cedar Point", "Season 1")).FullName, "Cedar.Point.S01E01.mkv");
+        File.WriteAllBytes(cedar, new byte[2048]);
+        LibraryCache.UpdateFsEventSnapshot(new LibraryScanDiffResult { RootFolder = _library }, [cedar]);
+        RunWindow((cards => cards.Any(card => card.SeriesTitle == "Cedar Point" && card.Metadata is not null), null));
+        Assert.Equal(
+            new[] { "Cedar Point", "Harbour Lights" },
+            LibraryCache.Load().Where(row => row.Key.StartsWith(_library + "|")).SelectMany(row => row.Value).Select(title => title.SeriesTitle).OrderBy(title => title).ToArray());
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
