@@ -161,6 +161,7 @@ namespace SolriRen
                                 }
                                 catch { }
 
+                                metadataApiClient.Dispose();
                                 // Returning null entries tells the publish step there is nothing
                                 // new to show.
                                 return (null, pendingPaths, debounceState, ct);
@@ -231,11 +232,11 @@ namespace SolriRen
                                                     continue;
 
                                                 if (!string.IsNullOrWhiteSpace(ep.FilePath) &&
-                                                    pendingPaths.Contains(ep.FilePath))
+                                                    pendingPaths.Contains(ep.FilePath) && !changedStructures.Contains(structure))
                                                 {
-                                                    // This can add the same structure more than once,
-                                                    // once for each changed episode. changedStructures
-                                                    // is only used for its count in the progress log.
+                                                    // A structure is listed once, however many of its
+                                                    // episodes changed. changedStructures is only
+                                                    // used for its count in the progress log.
                                                     changedStructures.Add(structure);
                                                 }
 
@@ -244,8 +245,7 @@ namespace SolriRen
 
                                                 // An episode whose path also belongs to an affected
                                                 // movie pulls the structure back out of the changed
-                                                // list. Because List.Remove drops only one instance,
-                                                // earlier duplicate adds may remain.
+                                                // list.
                                                 if (affectedMovies.Exists(m => m.FilePath == ep.FilePath))
                                                     changedStructures.Remove(structure);
                                             }
@@ -267,7 +267,7 @@ namespace SolriRen
                                                     continue;
 
                                                 if (!string.IsNullOrWhiteSpace(movie.FilePath) &&
-                                                    pendingPaths.Contains(movie.FilePath))
+                                                    pendingPaths.Contains(movie.FilePath) && !changedStructures.Contains(structure))
                                                 {
                                                     changedStructures.Add(structure);
                                                 }
@@ -440,8 +440,11 @@ namespace SolriRen
                                                                 where ms != null
                                                                 select (ms, e))
                                             {
-                                                if (File.Exists(poster) &&
-                                                TmdbImageData.ProcessedSidecarExists(poster) && TmdbImageData.ProcessedSidecarExists(epd.ms))
+                                                // Each series' poster sits beside its stills, so an
+                                                // episode takes the poster of its still's folder.
+                                                var seriesPoster = Directory.GetFiles(Path.GetDirectoryName(epd.ms)!, "poster.*").FirstOrDefault(p => !p.EndsWith(".txt"));
+                                                if (File.Exists(seriesPoster) &&
+                                                TmdbImageData.ProcessedSidecarExists(seriesPoster) && TmdbImageData.ProcessedSidecarExists(epd.ms))
                                                 {
                                                     processedPaths.Add(epd.ms);
                                                     var baked1 = TmdbImageData.ReadBakedPixelsDirectFallback(epd.ms, true, true);
@@ -452,9 +455,9 @@ namespace SolriRen
                                                     epd.e.ThumbnailImage = epd.e.BakedStill ? null : Image.FromFile(epd.ms);
                                                     
 
-                                                    var baked2 = TmdbImageData.ReadBakedPixelsDirectFallback(poster, true, true);
+                                                    var baked2 = TmdbImageData.ReadBakedPixelsDirectFallback(seriesPoster, true, true);
                                                     epd.e.BakedSeriesPoster = baked2 != null;
-                                                    epd.e.SeriesPoster1 = epd.e.BakedSeriesPoster ? null : Image.FromFile(poster);
+                                                    epd.e.SeriesPoster1 = epd.e.BakedSeriesPoster ? null : Image.FromFile(seriesPoster);
                                                 }
                                             }
 
@@ -904,6 +907,7 @@ namespace SolriRen
                                 {
                                 }
 
+                                metadataApiClient.Dispose();
                                 // A fresh debounce state is returned here rather than the current
                                 // one.
                                 return (null, pendingPaths, new LibraryDebounceState(), ct);

@@ -181,7 +181,7 @@ namespace SolriRen
                                         continue;
 
                                     if (!string.IsNullOrWhiteSpace(ep.FilePath) &&
-                                        pendingPaths.Contains(ep.FilePath))
+                                        pendingPaths.Contains(ep.FilePath) && !affectedStructures.Contains(structure))
                                     {
                                         affectedStructures.Add(structure);
                                     }
@@ -189,8 +189,8 @@ namespace SolriRen
                                     if (!string.IsNullOrWhiteSpace(ep.SeriesTitle))
                                         affectedSeriesTitles.Add(ep.SeriesTitle);
 
-                                    // If the path also belongs to an affected movie, one instance
-                                    // of the structure is removed from the affected list.
+                                    // If the path also belongs to an affected movie, the structure
+                                    // is removed from the affected list.
                                     if (affectedMovies.Any(m => m.FilePath == ep.FilePath))
                                         affectedStructures.Remove(structure);
                                 }
@@ -214,7 +214,7 @@ namespace SolriRen
                                         continue;
 
                                     if (!string.IsNullOrWhiteSpace(movie.FilePath) &&
-                                        pendingPaths.Contains(movie.FilePath))
+                                        pendingPaths.Contains(movie.FilePath) && !affectedStructures.Contains(structure))
                                     {
                                         affectedStructures.Add(structure);
                                     }

@@ -79,9 +79,9 @@ namespace SolriRen
             try
             {
                 onEntry?.Invoke(rootFolder);
-                // Enumeration is lazy, so access errors hit while walking subfolders surface in
-                // the foreach below, not in this try.
-                files = Directory.EnumerateFiles(rootFolder, "*.*", SearchOption.AllDirectories)
+                // Enumeration is lazy, so subfolders that deny access are skipped while walking
+                // them in the foreach below; hidden and system files are listed as before.
+                files = Directory.EnumerateFiles(rootFolder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
                     .Where(f => _videoExtensions.Contains(Path.GetExtension(f)));
             }
             catch
