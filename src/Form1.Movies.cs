@@ -181,7 +181,7 @@ namespace SolriRen
                                         continue;
 
                                     if (!string.IsNullOrWhiteSpace(ep.FilePath) &&
-                                        pendingPaths.Contains(ep.FilePath))
+                                        pendingPaths.Contains(ep.FilePath) && !affectedStructures.Contains(structure))
                                     {
                                         affectedStructures.Add(structure);
                                     }
@@ -189,8 +189,8 @@ namespace SolriRen
                                     if (!string.IsNullOrWhiteSpace(ep.SeriesTitle))
                                         affectedSeriesTitles.Add(ep.SeriesTitle);
 
-                                    // If the path also belongs to an affected movie, one instance
-                                    // of the structure is removed from the affected list.
+                                    // If the path also belongs to an affected movie, the structure
+                                    // is removed from the affected list.
                                     if (affectedMovies.Any(m => m.FilePath == ep.FilePath))
                                         affectedStructures.Remove(structure);
                                 }
@@ -214,7 +214,7 @@ namespace SolriRen
                                         continue;
 
                                     if (!string.IsNullOrWhiteSpace(movie.FilePath) &&
-                                        pendingPaths.Contains(movie.FilePath))
+                                        pendingPaths.Contains(movie.FilePath) && !affectedStructures.Contains(structure))
                                     {
                                         affectedStructures.Add(structure);
                                     }
@@ -400,6 +400,22 @@ namespace SolriRen
                             storageResult.Structures);
 
                         entries.AddRange(backendTvFallbacks);
+
+                        // The rebuild covers the whole scan, so each file keeps the first
+                        // structure that holds it, a rebuilt one before a cached one, and each
+                        // title of the folder is stored and published once.
+                        var heldPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        var titlesOnce = new List<SeriesStructure>();
+                        foreach (var structure in entries.Skip(existingStructures.Count).Concat(existingStructures))
+                        {
+                            var paths = structure.IsMovie || structure.Episodes != null
+                                ? LibraryLifecycleStore.Paths(structure).ToList()
+                                : new List<string>();
+                            if (paths.Count > 0 && !paths.Any(heldPaths.Contains))
+                                titlesOnce.Add(structure);
+                            heldPaths.UnionWith(paths);
+                        }
+                        entries = titlesOnce;
 
                         for (var k = 0; k < entries.Count; k++)
                         {
