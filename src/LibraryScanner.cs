@@ -79,6 +79,9 @@ namespace SolriRen
             try
             {
                 onEntry?.Invoke(rootFolder);
+                // A root that denies access fails here and returns the empty result, instead of
+                // being skipped below as if every cached file under it had been deleted.
+                _ = Directory.EnumerateFileSystemEntries(rootFolder).Any();
                 // Enumeration is lazy, so subfolders that deny access are skipped while walking
                 // them in the foreach below; hidden and system files are listed as before.
                 files = Directory.EnumerateFiles(rootFolder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
