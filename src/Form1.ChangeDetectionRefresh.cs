@@ -621,22 +621,7 @@ namespace SolriRen
 
                                 entries.AddRange(backendTvFallbacks);
 
-                                // The rebuild covers the whole scan, so each file keeps the first
-                                // structure that holds it, a rebuilt one before a cached one, and
-                                // each title of the folder is stored and published once; a
-                                // structure holding a file that is gone is not kept.
-                                var heldPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                                var titlesOnce = new List<SeriesStructure>();
-                                foreach (var structure in entries.Skip(existingStructures.Count).Concat(existingStructures))
-                                {
-                                    var paths = structure.IsMovie || structure.Episodes != null
-                                        ? LibraryLifecycleStore.Paths(structure).ToList()
-                                        : new List<string>();
-                                    if (paths.Count > 0 && paths.All(File.Exists) && !paths.Any(heldPaths.Contains))
-                                        titlesOnce.Add(structure);
-                                    heldPaths.UnionWith(paths);
-                                }
-                                entries = titlesOnce;
+                                entries = EachTitleOnce(entries, existingStructures);
 
                                 // Goes through every entry and either turns movie-like entries
                                 // into a collection structure or normalises series entries.
@@ -1005,6 +990,27 @@ namespace SolriRen
                     !string.IsNullOrWhiteSpace(m.FilePath) &&
                     pendingPaths.Contains(m.FilePath));
             }
+        }
+
+        /// <summary>
+        /// The rebuild covers the whole scan, so each file keeps the first structure that holds it,
+        /// a rebuilt one before a cached one, and each title of the folder is stored and published
+        /// once; a structure holding a file that is gone is not kept.
+        /// </summary>
+        private static List<SeriesStructure> EachTitleOnce(List<SeriesStructure> entries, List<SeriesStructure> existingStructures)
+        {
+            var heldPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var titlesOnce = new List<SeriesStructure>();
+            foreach (var structure in entries.Skip(existingStructures.Count).Concat(existingStructures))
+            {
+                var paths = structure.IsMovie || structure.Episodes != null
+                    ? LibraryLifecycleStore.Paths(structure).ToList()
+                    : new List<string>();
+                if (paths.Count > 0 && paths.All(File.Exists) && !paths.Any(heldPaths.Contains))
+                    titlesOnce.Add(structure);
+                heldPaths.UnionWith(paths);
+            }
+            return titlesOnce;
         }
     }
 }

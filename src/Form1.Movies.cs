@@ -401,21 +401,7 @@ namespace SolriRen
 
                         entries.AddRange(backendTvFallbacks);
 
-                        // The rebuild covers the whole scan, so each file keeps the first
-                        // structure that holds it, a rebuilt one before a cached one, and each
-                        // title of the folder is stored and published once.
-                        var heldPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                        var titlesOnce = new List<SeriesStructure>();
-                        foreach (var structure in entries.Skip(existingStructures.Count).Concat(existingStructures))
-                        {
-                            var paths = structure.IsMovie || structure.Episodes != null
-                                ? LibraryLifecycleStore.Paths(structure).ToList()
-                                : new List<string>();
-                            if (paths.Count > 0 && !paths.Any(heldPaths.Contains))
-                                titlesOnce.Add(structure);
-                            heldPaths.UnionWith(paths);
-                        }
-                        entries = titlesOnce;
+                        entries = EachTitleOnce(entries, existingStructures);
 
                         for (var k = 0; k < entries.Count; k++)
                         {
