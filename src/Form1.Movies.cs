@@ -249,7 +249,7 @@ namespace SolriRen
                     try
                     {
                         var matchResponse = BuildLibraryMatchResponse(scanResult, out var matchItemsByGroup, out var fullMatchRequest);
-                        var metadataApiClient = new MetadataApiClient();
+                        using var metadataApiClient = new MetadataApiClient();
 
                         var affectedGroupKeys = new HashSet<string>(
                             affectedEpisodes
