@@ -261,8 +261,7 @@ namespace SolriRen
                     if (_metadataService != null && _movieMetadataService != null && affectedStructures.Count > 0)
                     {
                         // A metadata failure is logged in the progress window and the sync
-                        // continues with empty results; the affected cards are then removed but
-                        // not republished.
+                        // continues with empty results; the affected titles then keep their cards.
                         try
                         {
                             pf.SetPhaseTitle("Phase 3/4 Resolving changed metadata");
@@ -321,6 +320,11 @@ namespace SolriRen
                         {
                             var affectedTitles = new HashSet<string>(affectedSeriesTitles, StringComparer.InvariantCultureIgnoreCase);
                             affectedTitles.UnionWith(affectedMovieTitles);
+                            // A title whose metadata could not be resolved (a network error or
+                            // timeout) keeps its card; its lifecycle entry lets a later sync retry it.
+                            affectedTitles.ExceptWith(affectedStructures
+                                .Where(s => !seriesByGroupKey.TryGetValue(MovieLibraryStructureBuilder.Key(s), out var m) || !LibraryLifecycleStore.IsReady(m, m.PosterPath))
+                                .Select(s => s.SeriesTitle ?? ""));
 
                             // Only cards whose files lie under the synced folder give way, so an
                             // external import leaves the library's card of the same title. ToList
@@ -349,8 +353,8 @@ namespace SolriRen
                                 ResolvedSeries meta;
                                 seriesByGroupKey.TryGetValue(key, out meta);
                                 // A title is published only when its metadata and poster are
-                                // ready. Otherwise it stays off screen, and its lifecycle entry
-                                // decides whether a later sync retries it.
+                                // ready. Otherwise it keeps the card it had, if any, and its
+                                // lifecycle entry decides whether a later sync retries it.
                                 if (LibraryLifecycleStore.IsReady(meta, meta?.PosterPath))
                                     PublishReadyTitle(struc, meta, meta?.PosterPath);
                             }

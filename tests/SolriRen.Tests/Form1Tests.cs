@@ -253,6 +253,26 @@ public sealed class Form1Tests : IDisposable
         Assert.EndsWith("0 unidentified · 1 need retry", status);
     }
 
+    [Fact]
+    public void ASyncWithTheBackendDownKeepsTheCardOfTheChangedTitle()
+    {
+        UseLibrary();
+        Form1? window = null;
+        var lists = RunWindow(
+            (cards => cards.Any(card => card.Metadata is not null), _ =>
+            {
+                _server.Dispose();
+                File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
+            }),
+            (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending), form =>
+            {
+                window = form;
+                Form1RuleTests.Raise(Descendants(form).OfType<SyncButton>().Single(), "OnClick", EventArgs.Empty);
+            }),
+            (_ => Form1RuleTests.Field(window!, "_librarySyncRunning") is false, null));
+        Assert.Equal(new[] { "Harbour Lights|101|True|2" }, lists[2]);
+    }
+
     private void UseLibrary()
     {
         AppSettingsStore.Load();
