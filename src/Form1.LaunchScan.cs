@@ -454,13 +454,12 @@ namespace SolriRen
                                     try
                                     {
                                         // matchItemsByGroup is null if the API match was skipped
-                                        // or failed, and the exception that follows is caught
-                                        // below.
-                                        matchItemsByGroup.TryGetValue(
+                                        // or failed; the dialog then offers the local options only.
+                                        matchItemsByGroup?.TryGetValue(
                                             groupTitle,
                                             out matchItem);
 
-                                        var sel = new TitleSelectionForm(
+                                        using var sel = new TitleSelectionForm(
                                             rawTitle,
                                             options
                                                 .Select(o => (

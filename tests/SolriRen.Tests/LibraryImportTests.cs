@@ -279,4 +279,46 @@ public class LibraryImportTests : IDisposable
             http.Stop();
         }
     }
+
+    [Fact]
+    public void WithTheBackendDownTheLaunchScanAsksWhichOfTwoSameNamedSeriesItIs()
+    {
+        MakeLibrary();
+        AppSettingsStore.Reset();
+        AppSettingsStore.Current.BackendUrl = "http://127.0.0.1:1/";
+        TmdbCache.EnsureDatabase();
+        void Db(string sql)
+        {
+            using var conn = new SqliteConnection($"Data Source={TmdbPaths.GetTmdbDbPath()};Pooling=False");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.ExecuteNonQuery();
+        }
+        Db("INSERT INTO tv_series(tmdb_id, name, first_air_date) VALUES(990001, 'Show Name', '2001-01-01'), (990002, 'Show Name', '2015-01-01');");
+        string? asked = null;
+        try
+        {
+            Form1Tests.OnWindowThread(form =>
+            {
+                form.Show();
+                using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                answer.Tick += (_, _) =>
+                {
+                    if (Application.OpenForms.OfType<TitleSelectionForm>().FirstOrDefault(f => f.Visible) is not { } dialog) return;
+                    asked = dialog.Text;
+                    dialog.DialogResult = DialogResult.Cancel;
+                };
+                answer.Start();
+                typeof(Form1).GetMethod("StartCoreLibraryScan", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(form, [_root]);
+                form.Close();
+            }, TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            Db("DELETE FROM tv_series WHERE tmdb_id IN (990001, 990002);");
+            AppSettingsStore.Reset();
+        }
+        Assert.Equal(UiText.Format("Matches: {0}", "Show Name"), asked);
+    }
 }
