@@ -323,6 +323,10 @@ namespace SolriRen
                     {
                     }
                 }
+                catch (OperationCanceledException) when (mySerial != _libraryLoadSerial)
+                {
+                    // A newer import cancelled this run's token: it was superseded, not failed.
+                }
                 catch (Exception ex)
                 {
                     try
@@ -333,8 +337,8 @@ namespace SolriRen
                     {
                     }
 
-                    // Any failure in the import body shows the full exception text in a message
-                    // box after logging it to the progress form.
+                    // Any other failure in the import body shows the full exception text in a
+                    // message box after logging it to the progress form.
                     MessageBox.Show(ex.ToString(), "LoadLibraryFromFolder ERROR");
                 }
             }
@@ -351,6 +355,19 @@ namespace SolriRen
                         _publishedTitleKeys.Count > 0
                             ? "Your library is ready. Additional artwork can continue in the background."
                             : "No titles are ready yet. Open library status for unidentified files or retryable errors.");
+                }
+                else
+                {
+                    // A superseded run closes the progress window it opened; the newer run shows
+                    // its own.
+                    try
+                    {
+                        pf?.Close();
+                        pf?.Dispose();
+                    }
+                    catch
+                    {
+                    }
                 }
 
                 try
