@@ -402,7 +402,7 @@ namespace SolriRen
                                             LibrarySeriesMatchItemDto? matchItem = null;
                                             matchItemsByGroup?.TryGetValue(groupTitle, out matchItem);
 
-                                            var dialog = new TitleSelectionForm(
+                                            using var dialog = new TitleSelectionForm(
                                                 rawTitle,
                                                 options.Select(o => (o.Item1, o.Item2, o.Item3)).ToList(),
                                                 matchItem?.Candidates);
@@ -546,6 +546,10 @@ namespace SolriRen
                         catch
                         {
                         }
+
+                        // The sync stops here, so no empty or partial result is merged over the
+                        // affected series and they keep their structures until a later sync.
+                        throw;
                     }
                 });
 

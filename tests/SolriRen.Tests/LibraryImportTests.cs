@@ -321,4 +321,42 @@ public class LibraryImportTests : IDisposable
         }
         Assert.Equal(UiText.Format("Matches: {0}", "Show Name"), asked);
     }
+
+    [Fact]
+    public void AnIncrementalSyncWhoseMatchingFailsKeepsTheAffectedSeries()
+    {
+        MakeLibrary();
+        LibraryScanner.ScanFolderDetailed(_root);
+        Touch("Show Name/Season 1/Show.Name.S01E03.mkv");
+        AppSettingsStore.Reset();
+        AppSettingsStore.Current.BackendUrl = "http://127.0.0.1:1/";
+        var show = new SeriesStructure { MediaType = "tv", SeriesTitle = "Show Name", SeriesId = "10" };
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        Exception? failure = null;
+        object? kept = null;
+        try
+        {
+            Form1Tests.OnWindowThread(form =>
+            {
+                form.Show();
+                typeof(Form1).GetField("scan", flags)!.SetValue(form, new List<SeriesStructure> { show });
+                using var progress = new ProgressForm();
+                var sync = (Task)typeof(Form1).GetMethod("RunIncrementalSyncAsync", flags)!.Invoke(form, [_root, progress])!;
+                for (var i = 0; i < 600 && !sync.IsCompleted; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                failure = sync.Exception?.InnerException;
+                kept = typeof(Form1).GetField("scan", flags)!.GetValue(form);
+                form.Close();
+            }, TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            AppSettingsStore.Reset();
+        }
+        Assert.Same(show, Assert.Single((List<SeriesStructure>)kept!));
+        Assert.IsType<System.Net.Http.HttpRequestException>(failure);
+    }
 }
