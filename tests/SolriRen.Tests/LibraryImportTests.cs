@@ -279,4 +279,84 @@ public class LibraryImportTests : IDisposable
             http.Stop();
         }
     }
+
+    [Fact]
+    public void WithTheBackendDownTheLaunchScanAsksWhichOfTwoSameNamedSeriesItIs()
+    {
+        MakeLibrary();
+        AppSettingsStore.Reset();
+        AppSettingsStore.Current.BackendUrl = "http://127.0.0.1:1/";
+        TmdbCache.EnsureDatabase();
+        void Db(string sql)
+        {
+            using var conn = new SqliteConnection($"Data Source={TmdbPaths.GetTmdbDbPath()};Pooling=False");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.ExecuteNonQuery();
+        }
+        Db("INSERT INTO tv_series(tmdb_id, name, first_air_date) VALUES(990001, 'Show Name', '2001-01-01'), (990002, 'Show Name', '2015-01-01');");
+        string? asked = null;
+        try
+        {
+            Form1Tests.OnWindowThread(form =>
+            {
+                form.Show();
+                using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                answer.Tick += (_, _) =>
+                {
+                    if (Application.OpenForms.OfType<TitleSelectionForm>().FirstOrDefault(f => f.Visible) is not { } dialog) return;
+                    asked = dialog.Text;
+                    dialog.DialogResult = DialogResult.Cancel;
+                };
+                answer.Start();
+                typeof(Form1).GetMethod("StartCoreLibraryScan", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(form, [_root]);
+                form.Close();
+            }, TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            Db("DELETE FROM tv_series WHERE tmdb_id IN (990001, 990002);");
+            AppSettingsStore.Reset();
+        }
+        Assert.Equal(UiText.Format("Matches: {0}", "Show Name"), asked);
+    }
+
+    [Fact]
+    public void AnIncrementalSyncWhoseMatchingFailsKeepsTheAffectedSeries()
+    {
+        MakeLibrary();
+        LibraryScanner.ScanFolderDetailed(_root);
+        Touch("Show Name/Season 1/Show.Name.S01E03.mkv");
+        AppSettingsStore.Reset();
+        AppSettingsStore.Current.BackendUrl = "http://127.0.0.1:1/";
+        var show = new SeriesStructure { MediaType = "tv", SeriesTitle = "Show Name", SeriesId = "10" };
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        Exception? failure = null;
+        object? kept = null;
+        try
+        {
+            Form1Tests.OnWindowThread(form =>
+            {
+                form.Show();
+                typeof(Form1).GetField("scan", flags)!.SetValue(form, new List<SeriesStructure> { show });
+                using var progress = new ProgressForm();
+                var sync = (Task)typeof(Form1).GetMethod("RunIncrementalSyncAsync", flags)!.Invoke(form, [_root, progress])!;
+                for (var i = 0; i < 600 && !sync.IsCompleted; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                failure = sync.Exception?.InnerException;
+                kept = typeof(Form1).GetField("scan", flags)!.GetValue(form);
+                form.Close();
+            }, TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            AppSettingsStore.Reset();
+        }
+        Assert.Same(show, Assert.Single((List<SeriesStructure>)kept!));
+        Assert.IsType<System.Net.Http.HttpRequestException>(failure);
+    }
 }
