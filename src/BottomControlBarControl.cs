@@ -175,7 +175,7 @@ public class BottomControlBarControl : UserControl
         _fwdBtn.Click += (_, __) =>
         {
             // Jumps ahead 10 s, capped at the media length once it is known (above zero).
-            try { _mp.Time = _mp.Length > 0 ? Math.Min(_mp.Time + 10000, _mp.Length) : _mp.Time + 10000; } catch { }
+            try { MediaPlayerCommands.SeekRelativeMs(_mp, 10000); } catch { }
         };
         controlsPanel.Controls.Add(_fwdBtn);
 
