@@ -415,10 +415,11 @@ namespace SolriRen
                                             // Taking [0] throws when there is no poster. The catch
                                             // below then falls through to a full storage
                                             // execution.
-                                            var poster= Directory.GetFiles(artworkCacheRoot, "poster.*", new EnumerationOptions()
+                                            var posters = Directory.GetFiles(artworkCacheRoot, "poster.*", new EnumerationOptions()
                                             {
                                                 RecurseSubdirectories = true,
-                                            })[0];
+                                            });
+                                            _ = posters[0];
 
                                             HashSet<string> processedPaths = new HashSet<string>();
                                             var episodesData = Directory.GetFiles(artworkCacheRoot, "episode_still.*", new EnumerationOptions()
@@ -442,7 +443,7 @@ namespace SolriRen
                                             {
                                                 // Each series' poster sits beside its stills, so an
                                                 // episode takes the poster of its still's folder.
-                                                var seriesPoster = Directory.GetFiles(Path.GetDirectoryName(epd.ms)!, "poster.*").FirstOrDefault(p => !p.EndsWith(".txt"));
+                                                var seriesPoster = posters.FirstOrDefault(p => !p.EndsWith(".txt") && Path.GetDirectoryName(p) == Path.GetDirectoryName(epd.ms));
                                                 if (File.Exists(seriesPoster) &&
                                                 TmdbImageData.ProcessedSidecarExists(seriesPoster) && TmdbImageData.ProcessedSidecarExists(epd.ms))
                                                 {
