@@ -146,6 +146,7 @@ public sealed class Form1Tests : IDisposable
         UseLibrary();
         int port = _server.Port;
         BackendServer? back = null;
+        Form1? window = null;
         var lists = RunWindow(
             // The refresh starts the changed title over, and with the backend down leaves it to a retry.
             (cards => cards.Any(card => card.Metadata is not null), _ =>
@@ -153,7 +154,13 @@ public sealed class Form1Tests : IDisposable
                 _server.Dispose();
                 File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
             }),
+            // A Sync with the backend still down keeps the title's card.
             (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending), form =>
+            {
+                window = form;
+                Form1RuleTests.Raise(Descendants(form).OfType<SyncButton>().Single(), "OnClick", EventArgs.Empty);
+            }),
+            (_ => Form1RuleTests.Field(window!, "_librarySyncRunning") is false, form =>
             {
                 back = new BackendServer(_catalogue, port);
                 back.Start();
@@ -161,7 +168,8 @@ public sealed class Form1Tests : IDisposable
             }),
             (cards => cards.Any(card => card.Structure?.Episodes.Count == 3), null));
         back?.Dispose();
-        Assert.Equal(new[] { "Harbour Lights|101|True|3" }, lists[2]);
+        Assert.Equal(new[] { "Harbour Lights|101|True|2" }, lists[2]);
+        Assert.Equal(new[] { "Harbour Lights|101|True|3" }, lists[3]);
     }
 
     [Fact]
@@ -266,26 +274,6 @@ public sealed class Form1Tests : IDisposable
         Assert.Equal(
             new[] { "Cedar Point", "Harbour Lights" },
             LibraryCache.Load().Where(row => row.Key.StartsWith(_library + "|")).SelectMany(row => row.Value).Select(title => title.SeriesTitle).OrderBy(title => title).ToArray());
-    }
-
-    [Fact]
-    public void ASyncWithTheBackendDownKeepsTheCardOfTheChangedTitle()
-    {
-        UseLibrary();
-        Form1? window = null;
-        var lists = RunWindow(
-            (cards => cards.Any(card => card.Metadata is not null), _ =>
-            {
-                _server.Dispose();
-                File.WriteAllBytes(Path.Combine(_library, "Harbour Lights", "Season 1", "Harbour.Lights.S01E03.mkv"), new byte[2048]);
-            }),
-            (_ => new LibraryLifecycleStore().Read(_library).Any(title => title.State == LibraryProcessingState.RetryPending), form =>
-            {
-                window = form;
-                Form1RuleTests.Raise(Descendants(form).OfType<SyncButton>().Single(), "OnClick", EventArgs.Empty);
-            }),
-            (_ => Form1RuleTests.Field(window!, "_librarySyncRunning") is false, null));
-        Assert.Equal(new[] { "Harbour Lights|101|True|2" }, lists[2]);
     }
 
     private void UseLibrary()
