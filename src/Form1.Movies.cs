@@ -597,7 +597,7 @@ namespace SolriRen
 
                         // When ready titles have already been published, the initial progress is
                         // suppressed and the dialog offers library entry instead of closing.
-                        if (processingContext.Phase2ReadyTitlesPublished)
+                        if (processingContext.ReadyTitlesPublished)
                             processingContext.SuppressInitialProgress();
 
                         BeginInvoke(new Action(() =>
@@ -612,7 +612,7 @@ namespace SolriRen
 
                             LoadEpisodesFromStructures(entries);
 
-                            if (processingContext.Phase2ReadyTitlesPublished)
+                            if (processingContext.ReadyTitlesPublished)
                                 pf.AllowLibraryEntry("Library updated.");
                             else
                                 pf.Close();

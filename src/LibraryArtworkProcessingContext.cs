@@ -16,7 +16,7 @@ public sealed class LibraryArtworkProcessingContext
     public bool WritesLifecycleState { get; }
 
     /// <summary>Set by a storage run that found titles already Ready, which the library shows at once.</summary>
-    public bool Phase2ReadyTitlesPublished { get; set; }
+    public bool ReadyTitlesPublished { get; set; }
 
     public bool InitialProgressSuppressed { get; private set; }
 

@@ -68,7 +68,7 @@ public static class LibraryStorageExecutor
                 if (state == null)
                     continue;
                 if (state.State == LibraryProcessingState.Ready && LibraryLifecycleStore.IsReady(state.Metadata, state.Poster))
-                    processingContext.Phase2ReadyTitlesPublished = true;
+                    processingContext.ReadyTitlesPublished = true;
                 if (!processingContext.WritesLifecycleState || state.MatchRejectedByUser ||
                     state.State is not (LibraryProcessingState.New or LibraryProcessingState.Identifying))
                     continue;
