@@ -458,7 +458,7 @@ namespace SolriRen
 
                                                     var baked2 = TmdbImageData.ReadBakedPixelsDirectFallback(seriesPoster, true, true);
                                                     epd.e.BakedSeriesPoster = baked2 != null;
-                                                    epd.e.SeriesPoster1 = epd.e.BakedSeriesPoster ? null : Image.FromFile(seriesPoster);
+                                                    epd.e.SeriesPoster = epd.e.BakedSeriesPoster ? null : Image.FromFile(seriesPoster);
                                                 }
                                             }
 

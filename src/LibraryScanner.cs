@@ -419,6 +419,6 @@ namespace SolriRen
         public bool BakedStill { get; set; }
         public bool BakedSeriesPoster { get; set; }
         public Image? ThumbnailImage { get; set; }
-        public Image? SeriesPoster1 { get; set; }
+        public Image? SeriesPoster { get; set; }
     }
 }
