@@ -13,7 +13,7 @@ internal static class CachePoster
     private static List<SeriesStructure> _library = new();
 
     /// <summary>The folder the image cache keeps its files in.</summary>
-    public static string imagePath => MediaImageCache.GetImageCacheFolder();
+    public static string ImageFolder => MediaImageCache.GetImageCacheFolder();
 
     /// <summary>
     /// Gives each identified series whose ArtworkPath is not a file in <paramref name="imageFolder"/>
@@ -65,7 +65,7 @@ internal static class CachePoster
     public static async Task DownloadMissingMoviesAsync()
     {
         using var api = new MetadataApiClient();
-        foreach (var structure in _library.Where(s => s.IsMovie && !HasPosterIn(s, imagePath)).ToList())
+        foreach (var structure in _library.Where(s => s.IsMovie && !HasPosterIn(s, ImageFolder)).ToList())
         {
             int id = TmdbId(structure);
             if (id <= 0)

@@ -588,7 +588,7 @@ namespace SolriRen
                     affectedSeriesTitles
                 );
 
-                await CachePoster.ExtractAllLogosAndPostersAsync(preservedSeries, CachePoster.imagePath);
+                await CachePoster.ExtractAllLogosAndPostersAsync(preservedSeries, CachePoster.ImageFolder);
 
                 await CachePoster.DownloadMissingSeasonPostersFromCacheAsync();
                 await CachePoster.DownloadMissingMoviesAsync();

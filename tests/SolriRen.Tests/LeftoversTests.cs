@@ -43,17 +43,17 @@ public sealed class LeftoversTests : IDisposable
 
         string outside = Path.Combine(_library, "old.png");
         File.WriteAllBytes(outside, new byte[32]);
-        string kept = Path.Combine(CachePoster.imagePath, "kept-" + Guid.NewGuid().ToString("N") + ".png");
+        string kept = Path.Combine(CachePoster.ImageFolder, "kept-" + Guid.NewGuid().ToString("N") + ".png");
         File.WriteAllBytes(kept, new byte[32]);
         var series = new SeriesStructure { SeriesId = "101", SeriesTitle = "Harbour Lights", ArtworkPath = outside };
         var done = new SeriesStructure { SeriesId = "102", SeriesTitle = "Tidewater", ArtworkPath = kept };
         var movie = new SeriesStructure { MediaType = "movie", TmdbId = 201, SeriesTitle = "Far Field" };
 
-        await CachePoster.ExtractAllLogosAndPostersAsync([series, done, movie], CachePoster.imagePath);
+        await CachePoster.ExtractAllLogosAndPostersAsync([series, done, movie], CachePoster.ImageFolder);
         Assert.Equal("", movie.ArtworkPath);
         await CachePoster.DownloadMissingMoviesAsync();
 
-        Assert.Equal(CachePoster.imagePath, Path.GetDirectoryName(series.ArtworkPath));
+        Assert.Equal(CachePoster.ImageFolder, Path.GetDirectoryName(series.ArtworkPath));
         Assert.True(MediaImageCache.IsValidCachedFile(series.ArtworkPath));
         Assert.True(MediaImageCache.IsValidCachedFile(movie.ArtworkPath));
         Assert.NotEqual(series.ArtworkPath, movie.ArtworkPath);
