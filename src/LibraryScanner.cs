@@ -143,7 +143,7 @@ namespace SolriRen
                 }
 
                 var existed = cacheByPath.TryGetValue(file, out var cached);
-                var file_ = Path.GetFileNameWithoutExtension(file);
+                var fileName = Path.GetFileNameWithoutExtension(file);
                 var parentFolder = string.Empty;
                 var grandparentFolder = string.Empty;
                 try
@@ -157,7 +157,7 @@ namespace SolriRen
                 }
 
                 var (isEpisode, seriesTitle, season, episode) =
-                    EpisodeFilenameParser.TryParseWithContext(file_, parentFolder, grandparentFolder);
+                    EpisodeFilenameParser.TryParseWithContext(fileName, parentFolder, grandparentFolder);
                 var (subtitlePath, thumbnailPath) = FindSidecars(file, folderFiles);
                 // The round-trip "o" format gives an exact, culture-independent token to compare
                 // with the cached string.
@@ -256,7 +256,7 @@ namespace SolriRen
                 }
                 else
                 {
-                    var (title, year) = ParseMovieWithFolderContext(file_, parentFolder);
+                    var (title, year) = ParseMovieWithFolderContext(fileName, parentFolder);
                     // A file with no parseable title is skipped entirely and counts as neither new
                     // nor modified.
                     if (!string.IsNullOrWhiteSpace(title))
