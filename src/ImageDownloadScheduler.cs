@@ -75,7 +75,7 @@ internal sealed class ImageDownloadScheduler : IDisposable
                 _jobs.Add(key, job);
                 Enqueue(job);
             }
-            else if ((int)priority < (int)job.Priority)
+            else if (priority < job.Priority)
             {
                 job.Priority = priority;
 
