@@ -21,8 +21,7 @@ public static partial class LibraryCache
 
     public static void EnsureDatabase()
     {
-        string dbPath = GetCachePath();
-        using var conn = new SqliteConnection($"Data Source={dbPath};");
+        using var conn = new SqliteConnection($"Data Source={GetCachePath()};");
         conn.Open();
 
         using var cmd = conn.CreateCommand();

@@ -18,8 +18,7 @@ namespace SolriRen
 
                 string debugPath = Path.Combine(debugDir, "library_request.json");
                 var options = new JsonSerializerOptions { WriteIndented = true };
-                string jsonString = JsonSerializer.Serialize(request, options);
-                File.WriteAllText(debugPath, jsonString);
+                File.WriteAllText(debugPath, JsonSerializer.Serialize(request, options));
             }
             catch { }
         }
@@ -50,8 +49,7 @@ namespace SolriRen
                     .ToList();
 
                 var options = new JsonSerializerOptions { WriteIndented = true };
-                string jsonString = JsonSerializer.Serialize(matchedTmdbIds, options);
-                File.WriteAllText(debugPath, jsonString);
+                File.WriteAllText(debugPath, JsonSerializer.Serialize(matchedTmdbIds, options));
             }
             catch { }
         }
