@@ -53,7 +53,6 @@ public static class EpisodeFilenameParser
         var fromFile = TryParse(fileName);
         if (fromFile.Ok)
         {
-            // Keep file title, but optionally preserve season if file has none and folder provides one.
             if (!string.IsNullOrWhiteSpace(parentFolderName) &&
                 TryParseSeasonFolder(parentFolderName, out var folderTitle, out var folderSeason))
             {
