@@ -115,7 +115,7 @@ internal sealed class AiSubtitleChunkProcessor : IAiSubtitleChunkProcessor
             finalizeMs = stage.ElapsedMilliseconds;
             total.Stop();
             PlaybackDiagnostics.Write(
-                $"[AI subtitles perf] startMs={(long)chunk.Start.TotalMilliseconds}" + " durationMs=" + (long)chunk.Duration.TotalMilliseconds + " target=" + AiSubtitleLanguageCatalog.CacheCode(request.TargetLanguage) + " source=" + (transcript.DetectedLanguage ?? "unknown") + " pivotEnglish=" + translateToEnglish + " audioCtx=" + WhisperPersistentServer.AudioContextFor(chunk.Duration) + " extractMs=" + extractMs + " whisperMs=" + whisperMs + " translateMs=" + translateMs + " finalizeMs=" + finalizeMs + " totalMs=" + total.ElapsedMilliseconds);
+                $"[AI subtitles perf] startMs={(long)chunk.Start.TotalMilliseconds}" + " durationMs=" + (long)chunk.Duration.TotalMilliseconds + " target=" + AiSubtitleLanguageCatalog.CacheCode(request.TargetLanguage) + " source=" + (transcript.DetectedLanguage ?? "unknown") + " pivotEnglish=" + translateToEnglish + " audioCtx=" + WhisperAudioContext.For(chunk.Duration) + " extractMs=" + extractMs + " whisperMs=" + whisperMs + " translateMs=" + translateMs + " finalizeMs=" + finalizeMs + " totalMs=" + total.ElapsedMilliseconds);
             return new AiSubtitleChunkProcessResult(chunk, saved, FromCache: false, transcript.DetectedLanguage);
         }
         catch (OperationCanceledException)

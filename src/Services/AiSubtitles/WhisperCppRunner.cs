@@ -47,7 +47,7 @@ internal sealed class WhisperCppRunner
             "-f", Path.GetFullPath(wavPath),
             "-l", language,
             "-t", threads.ToString(CultureInfo.InvariantCulture),
-            "-ac", WhisperPersistentServer.AudioContextFor(chunkDuration).ToString(CultureInfo.InvariantCulture),
+            "-ac", WhisperAudioContext.For(chunkDuration).ToString(CultureInfo.InvariantCulture),
             "-osrt",
             "-of", Path.GetFullPath(outputBase)
         };

@@ -5,7 +5,7 @@ namespace SolriRen.Services.AiSubtitles;
 /// 30-second window of 1500 audio frames (50 per second); a short chunk needs only the frames it
 /// fills, which makes encoding much faster.
 /// </summary>
-internal static class WhisperPersistentServer
+internal static class WhisperAudioContext
 {
     private const int FullAudioContext = 1500;
     private const int FramesPerSecond = 50;
@@ -15,7 +15,7 @@ internal static class WhisperPersistentServer
     /// Audio context for a chunk: its frames rounded up to a multiple of 64, at most the full
     /// window. Example: 6 s gives 300 frames, rounded up to 320; 18 s gives 960.
     /// </summary>
-    public static int AudioContextFor(TimeSpan chunkDuration)
+    public static int For(TimeSpan chunkDuration)
     {
         if (chunkDuration <= TimeSpan.Zero)
             return FullAudioContext;
