@@ -14,7 +14,7 @@ namespace SolriRen.Services.AiSubtitles
     {
         public async Task<AiProcessResult> RunAsync(
             string executablePath,
-            System.Collections.Generic.IEnumerable<string> arguments,
+            IEnumerable<string> arguments,
             string workingDirectory,
             CancellationToken cancellationToken,
             ProcessPriorityClass priorityClass = ProcessPriorityClass.BelowNormal)
