@@ -23,7 +23,6 @@ public sealed class DurationProbeService
     {
         string normalized = PathKey.Normalize(path);
         if (normalized.Length == 0) return 0L;
-        var sw = Stopwatch.StartNew();
         // A cached zero or negative value is ignored and falls through to the database check.
         if (_cache.TryGetValue(normalized, out long cached) && cached > 0L) return cached;
         // Each path queries the history database at most once; a miss stays at 0 until
@@ -68,7 +67,6 @@ public sealed class DurationProbeService
     {
         // Allows at most two LibVLC probes to run at once.
         await _probeSlots.WaitAsync().ConfigureAwait(false);
-        var sw = Stopwatch.StartNew();
         long duration = 0L;
         try
         {
