@@ -127,7 +127,7 @@ public sealed class SubtitleSearchService
     private SubtitleOperationResult Finalize(SubtitleSearchRequest request, IEnumerable<SubtitleCandidate> candidates)
     {
         var ranked = SubtitleCandidateDeduplicator.Deduplicate(candidates.Select(x => _scorer.Score(request, x)))
-            .Where(x => x.Score > -100_000)
+            .Where(x => x.Score > SubtitleCandidateScorer.RejectedScore)
             .OrderByDescending(x => x.Score)
             .ToList();
 
