@@ -89,7 +89,7 @@ public sealed class TalvelioBackendSubtitleProvider : ISubtitleProvider
     {
         _ when response.IsSuccessStatusCode => (SubtitleProviderError.None, null),
         (HttpStatusCode)429 => (SubtitleProviderError.RateLimited, response.Headers.RetryAfter?.Delta ?? response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow),
-        (HttpStatusCode)402 => (SubtitleProviderError.QuotaExceeded, null),
+        HttpStatusCode.PaymentRequired => (SubtitleProviderError.QuotaExceeded, null),
         HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => (SubtitleProviderError.Unauthorized, null),
         _ => (SubtitleProviderError.TemporaryFailure, null)
     };
