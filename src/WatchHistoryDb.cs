@@ -16,7 +16,6 @@ namespace SolriRen
     /// </summary>
     public static class WatchHistoryDb
     {
-        // --- ÚJ UTAK ITT ---
         private static readonly string DbFilePath = TalvelioPaths.WatchHistoryDbPath;
         private static readonly string LegacyDbFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "watchhistory.sqlite");
 
