@@ -199,9 +199,9 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 conn.Open();
 
                 // 1) Táblaadatok törlése
-                using (var cmdDeleteIndex = new SqliteCommand("DELETE FROM WatchHistory;", conn))
+                using (var cmdDeleteRows = new SqliteCommand("DELETE FROM WatchHistory;", conn))
                 {
-                    cmdDeleteIndex.ExecuteNonQuery();
+                    cmdDeleteRows.ExecuteNonQuery();
                 }
 
                 // Clearing sqlite_sequence restarts AUTOINCREMENT ids from 1 once the table is
