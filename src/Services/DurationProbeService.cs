@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -100,10 +99,5 @@ public sealed class DurationProbeService
             // path can start a new probe.
             _pending.TryRemove(path, out _);
         }
-    }
-
-    [Conditional("DEBUG")]
-    private static void Log(string path, string source, long elapsedMs)
-    {
     }
 }
