@@ -49,14 +49,14 @@ public static class SubtitleQuickDownload
             var path = CurrentLocalPath(player);
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
-                var noFile = GetConfiguredPrimaryLanguage();
+                var primary = GetConfiguredPrimaryLanguage();
                 return new PreferredSubtitleOperationResult(
                     new SubtitleOperationResult(
                         SubtitleOperationStatus.NoResults,
                         Array.Empty<SubtitleCandidate>(),
                         Message: "No local video file is currently playing."),
-                    noFile,
-                    noFile,
+                    primary,
+                    primary,
                     UsedSecondary: false,
                     AiFallbackRequested: false);
             }
@@ -103,26 +103,26 @@ public static class SubtitleQuickDownload
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            var cancelled = GetConfiguredPrimaryLanguage();
+            var primary = GetConfiguredPrimaryLanguage();
             return new PreferredSubtitleOperationResult(
                 new SubtitleOperationResult(
                     SubtitleOperationStatus.Cancelled,
                     Array.Empty<SubtitleCandidate>()),
-                cancelled,
-                cancelled,
+                primary,
+                primary,
                 UsedSecondary: false,
                 AiFallbackRequested: false);
         }
         catch (Exception ex)
         {
-            var failed = GetConfiguredPrimaryLanguage();
+            var primary = GetConfiguredPrimaryLanguage();
             return new PreferredSubtitleOperationResult(
                 new SubtitleOperationResult(
                     SubtitleOperationStatus.DownloadFailed,
                     Array.Empty<SubtitleCandidate>(),
                     Message: ex.Message),
-                failed,
-                failed,
+                primary,
+                primary,
                 UsedSecondary: false,
                 AiFallbackRequested: false);
         }
