@@ -16,7 +16,6 @@ namespace SolriRen
     /// </summary>
     public static class WatchHistoryDb
     {
-        // --- ÚJ UTAK ITT ---
         private static readonly string DbFilePath = TalvelioPaths.WatchHistoryDbPath;
         private static readonly string LegacyDbFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "watchhistory.sqlite");
 
@@ -200,9 +199,9 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 conn.Open();
 
                 // 1) Táblaadatok törlése
-                using (var cmdDeleteIndex = new SqliteCommand("DELETE FROM WatchHistory;", conn))
+                using (var cmdDeleteRows = new SqliteCommand("DELETE FROM WatchHistory;", conn))
                 {
-                    cmdDeleteIndex.ExecuteNonQuery();
+                    cmdDeleteRows.ExecuteNonQuery();
                 }
 
                 // Clearing sqlite_sequence restarts AUTOINCREMENT ids from 1 once the table is

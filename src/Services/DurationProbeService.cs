@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,7 +22,6 @@ public sealed class DurationProbeService
     {
         string normalized = PathKey.Normalize(path);
         if (normalized.Length == 0) return 0L;
-        var sw = Stopwatch.StartNew();
         // A cached zero or negative value is ignored and falls through to the database check.
         if (_cache.TryGetValue(normalized, out long cached) && cached > 0L) return cached;
         // Each path queries the history database at most once; a miss stays at 0 until
@@ -68,7 +66,6 @@ public sealed class DurationProbeService
     {
         // Allows at most two LibVLC probes to run at once.
         await _probeSlots.WaitAsync().ConfigureAwait(false);
-        var sw = Stopwatch.StartNew();
         long duration = 0L;
         try
         {
@@ -102,10 +99,5 @@ public sealed class DurationProbeService
             // path can start a new probe.
             _pending.TryRemove(path, out _);
         }
-    }
-
-    [Conditional("DEBUG")]
-    private static void Log(string path, string source, long elapsedMs)
-    {
     }
 }
