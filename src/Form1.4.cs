@@ -607,7 +607,7 @@ namespace SolriRen
                 Set(middleRegion, geometry.MiddleRegionHeight);
                 Set(_sepMid, 2);
                 Set(topRegion, geometry.TitleSortHeight);
-                Set(bottomRegion, geometry.LegacyBottomHeight);
+                Set(bottomRegion, geometry.CategoryStripHeight);
             }
             finally { menuPanel.ResumeLayout(performLayout: true); }
 

@@ -9,7 +9,7 @@ internal sealed class MainWindowLayoutGeometry
     public int TopMenuHeight { get; init; }
     public int MiddleRegionHeight { get; init; }
     public int TitleSortHeight { get; init; }
-    public int LegacyBottomHeight { get; init; }
+    public int CategoryStripHeight { get; init; }
 
     /// <summary>
     /// All header bands plus the two 2 px separators between them.

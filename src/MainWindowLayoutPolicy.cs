@@ -30,7 +30,7 @@ internal static class MainWindowLayoutPolicy
             TopMenuHeight = TopMenuHeight,
             MiddleRegionHeight = MiddleRegionHeight,
             TitleSortHeight = TitleSortHeight,
-            LegacyBottomHeight = CategoryStripHeight,
+            CategoryStripHeight = CategoryStripHeight,
             MenuHeight = menuHeight,
             BannerHeight = banner,
             ContentHeight = available - banner
