@@ -123,18 +123,18 @@ public class BrowseButton : Control
 
         // Definindo a altura total do paralelogramo
         float parallelogramHeight = iconHeight * 0.8f; // altura total que você quer
-        float ParallelogramWidth = iconWidth;
-        float angleIncrement = 70f;
+        float parallelogramWidth = iconWidth;
+        float slantAngle = 70f;
 
         float bottomMargin = 4f;
 
         // Calcula o incremento X necessário para a altura desejada
-        float topXIncrement = parallelogramHeight / (float)Math.Tan(angleIncrement * Math.PI / 180.0);
+        float topXIncrement = parallelogramHeight / (float)Math.Tan(slantAngle * Math.PI / 180.0);
 
         // Desenha paralelogramo conectado com o retângulo
         PointF bottomLeft = new PointF(iconX + bottomMargin, iconY + iconHeight);
-        PointF bottomRight = new PointF(iconX + bottomMargin + ParallelogramWidth, iconY + iconHeight);
-        PointF topRight = new PointF(iconX + bottomMargin + ParallelogramWidth + topXIncrement, iconY + iconHeight - parallelogramHeight);
+        PointF bottomRight = new PointF(iconX + bottomMargin + parallelogramWidth, iconY + iconHeight);
+        PointF topRight = new PointF(iconX + bottomMargin + parallelogramWidth + topXIncrement, iconY + iconHeight - parallelogramHeight);
         PointF topLeft = new PointF(iconX + bottomMargin + topXIncrement, iconY + iconHeight - parallelogramHeight);
 
         using (SolidBrush topBrush = new SolidBrush(Color.FromArgb(83, 177, 238)))
@@ -154,7 +154,7 @@ public class BrowseButton : Control
 float smallerParallelogramHeightHalf = parallelogramHeight * 0.8f / 2f;
 
 
-        using (Pen whitePen = new Pen(Color.FromArgb(55, 55, 55), 3f))
+        using (Pen linePen = new Pen(Color.FromArgb(55, 55, 55), 3f))
         {
             // Salva o estado atual do Graphics para transformações
             var state = g.Save();
@@ -166,13 +166,13 @@ float smallerParallelogramHeightHalf = parallelogramHeight * 0.8f / 2f;
             g.RotateTransform(20f); // ajuste o ângulo como quiser
 
             // Desenha a linha vertical centrada no ponto (0,0) após translação
-            g.DrawLine(whitePen, 0, 0 - smallerParallelogramHeightHalf, 0, 0 + smallerParallelogramHeightHalf);
+            g.DrawLine(linePen, 0, 0 - smallerParallelogramHeightHalf, 0, 0 + smallerParallelogramHeightHalf);
 
             // Restaura o estado original do Graphics
             g.Restore(state);
 
             // Desenha a outra linha normalmente
-            g.DrawLine(whitePen, centerX - smallerParallelogramHeightHalf, centerY, centerX + smallerParallelogramHeightHalf, centerY);
+            g.DrawLine(linePen, centerX - smallerParallelogramHeightHalf, centerY, centerX + smallerParallelogramHeightHalf, centerY);
         }
     }
 }
