@@ -602,7 +602,7 @@ namespace SolriRen
                     int x = outerLeft + col * (cardWidth + cardGap);
                     int y = initialTop + row * (cardHeight + rowGap);
 
-                    var c = (Control)_cards[i];
+                    var c = _cards[i];
                     c.SuspendLayout();
                     c.SetBounds(x, y, cardWidth, cardHeight);
                     c.ResumeLayout();
