@@ -72,7 +72,7 @@ namespace SolriRen
             LanguageCode == "en" || string.IsNullOrEmpty(source)
                 ? source
                 : _messages.TryGetValue(source, out string? value)
-                    ? source is { } key && key == key.ToUpperInvariant() ? value.ToUpper(Culture) : value
+                    ? source == source.ToUpperInvariant() ? value.ToUpper(Culture) : value
                     : (source.Trim() is var trimmed && _messages.TryGetValue(trimmed, out string? inner))
                         ? source[..^source.TrimStart().Length] + inner + source[(source.TrimEnd().Length)..]
                         : source;
