@@ -407,7 +407,7 @@ namespace SolriRen
         {
             if (_fullscreenEnabled)
             {
-                using SolidBrush hitArea = new(Color.FromArgb(1, 255, 255, 255));
+                using SolidBrush hitArea = new(Color.FromArgb(MiniPlayerOverlayPolicy.LayeredHitSurfaceAlpha, 255, 255, 255));
                 g.FillRectangle(hitArea, rect);
             }
 
