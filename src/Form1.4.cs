@@ -327,7 +327,7 @@ namespace SolriRen
                             Structure = series,
                             SeriesTitle = series.SeriesTitle,
                             Plot = series.Plot ?? string.Empty,
-                            SeriesCount = series.Episodes.Count > 0 ? $"{series.Episodes.Count} Episodes" : "0 Episodes",
+                            EpisodeCountText = series.Episodes.Count > 0 ? $"{series.Episodes.Count} Episodes" : "0 Episodes",
                             NextEpisode = series.NextEpisodeRelativePath ?? string.Empty,
                             PosterUrl = (!string.IsNullOrWhiteSpace(series.ArtworkPath) && System.IO.File.Exists(series.ArtworkPath))
                                 ? series.ArtworkPath
@@ -448,7 +448,7 @@ namespace SolriRen
                         card.Structure = updated;
                         card.SeriesTitle = updated.SeriesTitle;
                         card.Plot = updated.Plot ?? string.Empty;
-                        card.SeriesCount = updated.Episodes.Count > 0
+                        card.EpisodeCountText = updated.Episodes.Count > 0
                             ? $"{updated.Episodes.Count} Episodes"
                             : "0 Episodes";
                         card.NextEpisode = updated.NextEpisodeRelativePath ?? string.Empty;
@@ -478,7 +478,7 @@ namespace SolriRen
                             Structure = series,
                             SeriesTitle = series.SeriesTitle,
                             Plot = series.Plot ?? string.Empty,
-                            SeriesCount = series.Episodes.Count > 0
+                            EpisodeCountText = series.Episodes.Count > 0
                                 ? $"{series.Episodes.Count} Episodes"
                                 : "0 Episodes",
                             NextEpisode = series.NextEpisodeRelativePath ?? string.Empty,

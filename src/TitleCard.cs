@@ -87,7 +87,7 @@ public sealed class TitleCard : Control
     /// <summary>
     /// Info line of the card, e.g. "12 Episodes".
     /// </summary>
-    public string SeriesCount { get; set; } = string.Empty;
+    public string EpisodeCountText { get; set; } = string.Empty;
 
     /// <summary>
     /// Relative path of the next episode to watch, shown under the title.
@@ -453,7 +453,7 @@ public sealed class TitleCard : Control
         if (year is null && DateTime.TryParse(Metadata?.FirstAirDate, out DateTime aired)) year = aired.Year;
         if (year is not null) parts.Add(year.Value.ToString());
         if (IsMovie) parts.Add(UiText.T("Movie"));
-        else if (!string.IsNullOrWhiteSpace(SeriesCount)) parts.Add(SeriesCount);
+        else if (!string.IsNullOrWhiteSpace(EpisodeCountText)) parts.Add(EpisodeCountText);
         else if (_seasonButtons.Count > 0) parts.Add(UiText.Format("{0} seasons", _seasonButtons.Count));
         if (!string.IsNullOrWhiteSpace(NextEpisode)) parts.Add(UiText.T("Next") + ": " + Path.GetFileNameWithoutExtension(NextEpisode));
         return string.Join("  ·  ", parts);
