@@ -330,7 +330,7 @@ namespace SolriRen
             // by title and year.
             foreach (var (id, title, year) in options)
             {
-                TryAdd(BuildLegacyOptionItem(id, title, year));
+                TryAdd(BuildOptionItem(id, title, year));
             }
         }
 
@@ -404,7 +404,7 @@ namespace SolriRen
         /// positive integer, cached series data fills in the names, overview and poster. A year the
         /// caller gave is kept, and the cached date is used only when the year is 0 or below.
         /// </summary>
-        private OptionItem BuildLegacyOptionItem(string id, string title, int year)
+        private OptionItem BuildOptionItem(string id, string title, int year)
         {
             var item = new OptionItem
             {
