@@ -4,7 +4,7 @@ namespace SolriRen;
 
 /// <summary>
 /// The main window's controls. Form1 has no designer file: the Build* methods the constructor
-/// calls create these (the menu rows in Form1.5/Form1.6, the player surface in
+/// calls create these (the menu rows in Form1.LibraryLifecycle/Form1.MenuRows, the player surface in
 /// Form1.PlaybackAndThumbs, the info and player panels of the left column here).
 /// </summary>
 public partial class Form1

@@ -129,7 +129,7 @@ public partial class Form1 : Form
         Activate();
     }
 
-    private void ToggleFullScreenNew()
+    private void ToggleFullScreen()
     {
         if (!_isFullscreen)
         {
@@ -232,7 +232,7 @@ public partial class Form1 : Form
 
         // Low-level keyboard hook (no form-focus needed for key handling).
         // Keeping this here prevents accidental engages when the fullscreen window is not
-        // key-focused yet (ToggleFullScreenNew can be triggered externally).
+        // key-focused yet (ToggleFullScreen can be triggered externally).
         try
         {
             // Any earlier keyboard hook is stopped and disposed before a new one is installed, so

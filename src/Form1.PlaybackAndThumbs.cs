@@ -376,7 +376,7 @@ namespace SolriRen
                         // Fullscreen is reached by reflection on the method name. If the method is
                         // missing or renamed, nothing happens and the error is swallowed.
                         var method = this.GetType().GetMethod(
-                            "ToggleFullScreenNew",
+                            "ToggleFullScreen",
                             System.Reflection.BindingFlags.Instance |
                             System.Reflection.BindingFlags.Public |
                             System.Reflection.BindingFlags.NonPublic);

@@ -52,7 +52,7 @@ namespace SolriRen
             try
             {
                 if (_mediaPlayer == null || _playerSurfaceMode != PlayerSurfaceMode.Playing) return;
-                ToggleFullScreenNew();
+                ToggleFullScreen();
             }
             catch
             {

@@ -301,7 +301,7 @@ namespace SolriRen
 
         private void BtnFullScreen_Click(object sender, EventArgs e)
         {
-            ToggleFullScreenNew();
+            ToggleFullScreen();
         }
 
         private void Form1_KeyDown(object sender, KeyEventArgs e)

@@ -44,7 +44,7 @@ public sealed class Form1RuleTests : IDisposable
             player.AddSlave(MediaSlaveType.Subtitle, new Uri(srt).AbsoluteUri, true);
             player.Play();
             Until(() => player.IsPlaying && player.Spu >= 0);
-            Call(form, "ToggleFullScreenNew");
+            Call(form, "ToggleFullScreen");
             Assert.True((bool)Field(form, "_isFullscreen")!);
             void Key(Keys key) => Call(form, "HandleFullscreenHotkey", key);
             string Status() => ((Label)Field(form, "_fsStatusLabel")!).Text;
@@ -139,7 +139,7 @@ public sealed class Form1RuleTests : IDisposable
     {
         OnShownForm(form =>
         {
-            Call(form, "ToggleFullScreenNew");
+            Call(form, "ToggleFullScreen");
             var host = (Form)Field(form, "_fullscreenControllerHost")!;
             // A click as the message filter passes it on: the hook's callback, the control, then
             // the handler the callback posted.
@@ -180,7 +180,7 @@ public sealed class Form1RuleTests : IDisposable
         {
             var player = (MediaPlayer)Field(form, "_mediaPlayer")!;
             player.SetAudioOutput("dummy");
-            Call(form, "ToggleFullScreenNew");
+            Call(form, "ToggleFullScreen");
             string Status() => ((Label)Field(form, "_fsStatusLabel")!).Text;
             void Play(string mode, int episode, Func<bool> done)
             {
