@@ -443,7 +443,7 @@ namespace SolriRen
         /// backdrop path, then the series backdrop if that gives no existing file. Only the latest
         /// call may change the preview state.
         /// </summary>
-        private async Task ApplyPreviewArtworkAfterStopAsyncV2(
+        private async Task ApplyPreviewArtworkAfterStopAsync(
             string backdropPath,
             string seriesId,
             string mediaType)

@@ -109,7 +109,7 @@ public partial class Form1
             return;
         }
 
-        _ = ApplyPreviewArtworkAfterStopAsyncV2(metadata?.BackdropPath ?? "", structure.SeriesId, structure.MediaType);
+        _ = ApplyPreviewArtworkAfterStopAsync(metadata?.BackdropPath ?? "", structure.SeriesId, structure.MediaType);
     }
 
     /// <summary>
