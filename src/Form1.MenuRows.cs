@@ -100,7 +100,7 @@ namespace SolriRen
                 Rectangle r = _topMenuRow.ClientRectangle;
                 // A gradient brush needs a non-empty rectangle, so a zero-size paint is skipped.
                 if (r.Width <= 0 || r.Height <= 0) return;
-                using (var lg = new System.Drawing.Drawing2D.LinearGradientBrush(r, Color.FromArgb(HtLeft, HtLeft, HtLeft), Color.FromArgb(35, 35, 35), System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+                using (var lg = new System.Drawing.Drawing2D.LinearGradientBrush(r, Color.FromArgb(10, 10, 10), Color.FromArgb(35, 35, 35), System.Drawing.Drawing2D.LinearGradientMode.Vertical))
                     e.Graphics.FillRectangle(lg, r);
             };
 
@@ -108,7 +108,7 @@ namespace SolriRen
             {
                 SizeMode = PictureBoxSizeMode.StretchImage,
                 BackColor = Color.Transparent,
-                Left = HtLeft,
+                Left = 10,
                 Top = 7
             };
             _topMenuRow.Controls.Add(_logoBox);
@@ -365,7 +365,7 @@ namespace SolriRen
             int rightPad = 12;
 
             // Placed right to left: close, then maximize, then minimize. Each is offset from the
-            // button to its right by HtLeft, and a missing button falls back to the next anchor.
+            // button to its right by 10 px, and a missing button falls back to the next anchor.
             if (_btnClose != null)
             {
                 _btnClose.Size = new Size(btnW, btnW);
@@ -374,12 +374,12 @@ namespace SolriRen
             if (_btnMaximize != null)
             {
                 _btnMaximize.Size = new Size(btnW, btnW);
-                _btnMaximize.Location = new Point((_btnClose?.Left ?? _topMenuRow.Width - rightPad) - HtLeft - btnW, btnY);
+                _btnMaximize.Location = new Point((_btnClose?.Left ?? _topMenuRow.Width - rightPad) - 10 - btnW, btnY);
             }
             if (_btnMinimize != null)
             {
                 _btnMinimize.Size = new Size(btnW, btnW);
-                _btnMinimize.Location = new Point((_btnMaximize?.Left ?? _btnClose?.Left ?? _topMenuRow.Width - rightPad) - HtLeft - btnW, btnY);
+                _btnMinimize.Location = new Point((_btnMaximize?.Left ?? _btnClose?.Left ?? _topMenuRow.Width - rightPad) - 10 - btnW, btnY);
             }
 
             // The menu text fits between the logo and the minimize button, with 18 px of space on

@@ -264,7 +264,6 @@ namespace SolriRen
         }
         
         // ENSURE RESPONSIVITY WHEN MAXIMIZED (2nd Title bar window option "Maximize window")
-        const int HtLeft = 10;
 
         private void ConfigureMainWindowMaximizeMode()
         {
@@ -862,7 +861,7 @@ namespace SolriRen
                 Text = UiText.T("Apply"),
                 Width = 108,
                 Height = 38,
-                Margin = new Padding(0, 0, HtLeft, 0)
+                Margin = new Padding(0, 0, 10, 0)
             };
 
             apply.Click += (_, _) =>
