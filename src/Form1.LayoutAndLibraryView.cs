@@ -548,7 +548,7 @@ namespace SolriRen
             bottomRegion = new DoubleBufferedPanel
             {
                 BackColor = Color.FromArgb(15, 20, 28),
-                Height = 32
+                Height = MainWindowLayoutPolicy.CategoryStripHeight
             };
             menuPanel.Controls.Add(bottomRegion);
 
@@ -603,9 +603,9 @@ namespace SolriRen
             try
             {
                 Set(_topMenuRow, geometry.TopMenuHeight);
-                Set(_sepTop, 2);
+                Set(_sepTop, MainWindowLayoutPolicy.SeparatorHeight);
                 Set(middleRegion, geometry.MiddleRegionHeight);
-                Set(_sepMid, 2);
+                Set(_sepMid, MainWindowLayoutPolicy.SeparatorHeight);
                 Set(topRegion, geometry.TitleSortHeight);
                 Set(bottomRegion, geometry.LegacyBottomHeight);
             }

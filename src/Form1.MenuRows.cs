@@ -88,7 +88,7 @@ namespace SolriRen
             _topMenuRow = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Top,
-                Height = 54,
+                Height = MainWindowLayoutPolicy.TopMenuHeight,
                 BackColor = Color.Black,
                 Margin = new Padding(0),
                 Padding = new Padding(0)
@@ -449,7 +449,7 @@ namespace SolriRen
             _sepTop = new FadeBlueSeparator
             {
                 Dock = DockStyle.Top,
-                Height = 2
+                Height = MainWindowLayoutPolicy.SeparatorHeight
             };
             menuPanel.Controls.Add(_sepTop);
             _sepTop.BringToFront();
@@ -460,7 +460,7 @@ namespace SolriRen
             middleRegion = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Top,
-                Height = 90,
+                Height = MainWindowLayoutPolicy.MiddleRegionHeight,
                 BackColor = Color.Black,
                 Padding = new Padding(0),
                 Margin = new Padding(0)
@@ -546,7 +546,7 @@ namespace SolriRen
             _sepMid = new FadeBlueSeparator
             {
                 Dock = DockStyle.Top,
-                Height = 2
+                Height = MainWindowLayoutPolicy.SeparatorHeight
             };
             menuPanel.Controls.Add(_sepMid);
             _sepMid.BringToFront();
@@ -557,7 +557,7 @@ namespace SolriRen
             topRegion = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Top,
-                Height = 56,
+                Height = MainWindowLayoutPolicy.TitleSortHeight,
                 BackColor = Color.Black,
                 Margin = new Padding(0),
                 Padding = new Padding(0)
