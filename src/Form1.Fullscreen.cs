@@ -687,8 +687,8 @@ public partial class Form1 : Form
 
             long cur = 0;
             long dur = 0;
-            try { cur = (long)_mediaPlayer.Time; } catch { cur = 0; }
-            try { dur = (long)_mediaPlayer.Length; } catch { dur = 0; }
+            try { cur = _mediaPlayer.Time; } catch { cur = 0; }
+            try { dur = _mediaPlayer.Length; } catch { dur = 0; }
 
             if (cur < 0) cur = 0;
             if (dur < 0) dur = 0;

@@ -388,7 +388,7 @@ namespace SolriRen
             int menuRight = (_btnMinimize != null ? _btnMinimize.Left - 18 : _topMenuRow.Width - 18);
             int availW = Math.Max(0, menuRight - menuLeft);
             var menuButtons = new[] { _btnHistory, _btnSettings, _btnHelp, _btnInfo }
-                .Where(b => b != null).Cast<MenuTextButton>().ToList();
+                .Where(b => b != null).ToList();
             int WidthFor(MenuTextButton button)
                 => TextRenderer.MeasureText(button.Text, button.Font).Width + (button == _btnSettings ? 24 : 6);
             int itemGap = 24;
@@ -414,7 +414,7 @@ namespace SolriRen
                 float shrink = Math.Max(0.6f, Math.Min(1f, (float)availW / totalW));
                 foreach (MenuTextButton button in menuButtons)
                 {
-                    float size = Math.Max(9f / (float)UiScaleController.UiScale, UiScaleController.ChromeMenuFontSize * shrink);
+                    float size = Math.Max(9f / UiScaleController.UiScale, UiScaleController.ChromeMenuFontSize * shrink);
                     if (Math.Abs(button.Font.Size - size) > 0.1f)
                     {
                         Font old = button.Font;

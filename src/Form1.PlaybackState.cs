@@ -214,7 +214,7 @@ namespace SolriRen
                 int? idInt =
                     int.TryParse(ctx?.SeriesId, out var n) && n > 0
                         ? n
-                        : (int?)null;
+                        : null;
 
                 WatchHistoryDb.InsertEvent(
                     path,
