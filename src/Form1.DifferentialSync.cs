@@ -269,14 +269,11 @@ namespace SolriRen
                             pf.SetOverallProgress(0.75, "Resolving changed metadata...");
 
                             var resolver = new LibraryResolverService(_metadataService, _movieMetadataService);
-                            var resolved = await resolver.ResolveLibraryAsync(
+                            metadataResults = await resolver.ResolveLibraryAsync(
                                 affectedStructures,
                                 onResolved: null,
                                 rootFolder: folder,
                                 cancellationToken: ct);
-
-
-                            metadataResults = resolved;
 
                             pf.SetOverallProgress(0.88, $"Metadata resolved for {metadataResults.Count(x => x.Metadata != null)} series");
                         }
