@@ -106,8 +106,7 @@ public partial class Form1 : Form
     private void CleanupFullscreenHooks()
     {
         videoViewPlayer.HandleCreated -= FullscreenVideoView_HandleCreated;
-        try { _mouseHook?.Stop
-                    (); _mouseHook?.Dispose(); } catch { }
+        try { _mouseHook?.Stop(); _mouseHook?.Dispose(); } catch { }
         _mouseHook = null;
         try { _keyboardHook?.Stop();
                 _keyboardHook?.Dispose(); } catch { }

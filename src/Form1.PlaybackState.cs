@@ -761,7 +761,8 @@ namespace SolriRen
                 UpdateNotificationBadge.AttachPainted(_btnSettings);
                 _topMenuRow.Controls.Add(_btnSettings);
                 LayoutTopMenuRow();
-            }        }
+            }
+        }
 
         private bool _syncSettingsPolishInstalled;
         private bool _librarySyncRunning;
@@ -812,7 +813,8 @@ namespace SolriRen
                 btnSync.StopRotating();
                 btnSync.Enabled = true;
                 _librarySyncRunning = false;
-            }        }
+            }
+        }
 
         private async Task ShowSettingsWithApplyAsync()
         {
@@ -846,7 +848,8 @@ namespace SolriRen
                 if (result == DialogResult.Retry)
                     continue;
                 break;
-            }        }
+            }
+        }
 
         private void InstallApplyButton(SettingsForm dialog, SettingsApplyState state)
         {
@@ -898,7 +901,8 @@ namespace SolriRen
                 dialog.UseWaitCursor = true;
                 // Setting Retry before Close is what makes the settings loop apply and reopen.
                 dialog.DialogResult = DialogResult.Retry;
-                dialog.Close();            };
+                dialog.Close();
+            };
 
             footer.Controls.Add(apply);
             // Insert Apply at index 1, or 0 when the footer held no buttons before, so it sits
