@@ -474,7 +474,7 @@ public partial class Form1 : Form
         if (key == Keys.Left)
         {
             // تقديم للخلف 5 ثواني
-            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, -5000); } catch { }
+            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, -MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("-5 sec", FsStatusShowMs);
             return;
         }
@@ -482,7 +482,7 @@ public partial class Form1 : Form
         if (key == Keys.Right)
         {
             // تقديم للأمام 5 ثواني
-            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, +5000); } catch { }
+            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, +MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("+5 sec", FsStatusShowMs);
             return;
         }
@@ -491,14 +491,14 @@ public partial class Form1 : Form
         {
             // Volume moves in steps of 5 percent; the status text shows the value that
             // AdjustVolumePercent returns.
-            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, +5);
+            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, +MediaPlayerCommands.VolumeStepPercent);
             ShowFsStatus($"Volume: {p}%", FsStatusShowMs);
             return;
         }
 
         if (key == Keys.Down)
         {
-            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, -5);
+            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, -MediaPlayerCommands.VolumeStepPercent);
             ShowFsStatus($"Volume: {p}%", FsStatusShowMs);
             return;
         }
@@ -643,7 +643,7 @@ public partial class Form1 : Form
         if (e.KeyCode == Keys.Left)
         {
             // تقديم للخلف 5 ثواني
-            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, -5000); } catch { }
+            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, -MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("-5 sec", FsStatusShowMs);
             e.Handled = true;
             return;
@@ -652,7 +652,7 @@ public partial class Form1 : Form
         if (e.KeyCode == Keys.Right)
         {
             // تقديم للأمام 5 ثواني
-            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, +5000); } catch { }
+            try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, +MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("+5 sec", FsStatusShowMs);
             e.Handled = true;
             return;
@@ -660,7 +660,7 @@ public partial class Form1 : Form
 
         if (e.KeyCode == Keys.Up)
         {
-            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, +5);
+            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, +MediaPlayerCommands.VolumeStepPercent);
             ShowFsStatus($"Volume: {p}%", FsStatusShowMs);
             e.Handled = true;
             return;
@@ -668,7 +668,7 @@ public partial class Form1 : Form
 
         if (e.KeyCode == Keys.Down)
         {
-            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, -5);
+            var p = MediaPlayerCommands.AdjustVolumePercent(_mediaPlayer, -MediaPlayerCommands.VolumeStepPercent);
             ShowFsStatus($"Volume: {p}%", FsStatusShowMs);
             e.Handled = true;
             return;
@@ -1011,8 +1011,8 @@ public partial class Form1 : Form
         try { currentTimeMs = _mediaPlayer?.Time ?? currentTimeMs; } catch { }
         // The embedded layout check only applies to a reveal back into the window.
         bool embeddedReady = _surfaceRevealForFullscreen || IsEmbeddedLayoutReadyForReveal();
-        // The decision is left to FullscreenSurfaceTransitionPolicy, with 2 and 12 passed as they
-        // are.
+        // The decision is left to FullscreenSurfaceTransitionPolicy, with its own stable and
+        // fallback tick counts.
         bool shouldReveal = FullscreenSurfaceTransitionPolicy.ShouldReveal(
             parentReady,
             embeddedReady,
@@ -1021,8 +1021,8 @@ public partial class Form1 : Form
             currentTimeMs,
             _surfaceRevealStableTicks,
             _surfaceRevealElapsedTicks,
-            2,
-            12);
+            FullscreenSurfaceTransitionPolicy.RequiredStableTicks,
+            FullscreenSurfaceTransitionPolicy.FallbackTicks);
         if (!shouldReveal) return;
 
         FinishSurfaceReveal(parentReady, currentTimeMs);
