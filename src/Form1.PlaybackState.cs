@@ -214,7 +214,7 @@ namespace SolriRen
                 int? idInt =
                     int.TryParse(ctx?.SeriesId, out var n) && n > 0
                         ? n
-                        : (int?)null;
+                        : null;
 
                 WatchHistoryDb.InsertEvent(
                     path,
@@ -264,7 +264,6 @@ namespace SolriRen
         }
         
         // ENSURE RESPONSIVITY WHEN MAXIMIZED (2nd Title bar window option "Maximize window")
-        const int HtLeft = 10;
 
         private void ConfigureMainWindowMaximizeMode()
         {
@@ -301,7 +300,7 @@ namespace SolriRen
 
         private void BtnFullScreen_Click(object sender, EventArgs e)
         {
-            ToggleFullScreenNew();
+            ToggleFullScreen();
         }
 
         private void Form1_KeyDown(object sender, KeyEventArgs e)
@@ -762,7 +761,8 @@ namespace SolriRen
                 UpdateNotificationBadge.AttachPainted(_btnSettings);
                 _topMenuRow.Controls.Add(_btnSettings);
                 LayoutTopMenuRow();
-            }        }
+            }
+        }
 
         private bool _syncSettingsPolishInstalled;
         private bool _librarySyncRunning;
@@ -813,7 +813,8 @@ namespace SolriRen
                 btnSync.StopRotating();
                 btnSync.Enabled = true;
                 _librarySyncRunning = false;
-            }        }
+            }
+        }
 
         private async Task ShowSettingsWithApplyAsync()
         {
@@ -847,7 +848,8 @@ namespace SolriRen
                 if (result == DialogResult.Retry)
                     continue;
                 break;
-            }        }
+            }
+        }
 
         private void InstallApplyButton(SettingsForm dialog, SettingsApplyState state)
         {
@@ -862,7 +864,7 @@ namespace SolriRen
                 Text = UiText.T("Apply"),
                 Width = 108,
                 Height = 38,
-                Margin = new Padding(0, 0, HtLeft, 0)
+                Margin = new Padding(0, 0, 10, 0)
             };
 
             apply.Click += (_, _) =>
@@ -899,7 +901,8 @@ namespace SolriRen
                 dialog.UseWaitCursor = true;
                 // Setting Retry before Close is what makes the settings loop apply and reopen.
                 dialog.DialogResult = DialogResult.Retry;
-                dialog.Close();            };
+                dialog.Close();
+            };
 
             footer.Controls.Add(apply);
             // Insert Apply at index 1, or 0 when the footer held no buttons before, so it sits

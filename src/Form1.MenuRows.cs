@@ -88,7 +88,7 @@ namespace SolriRen
             _topMenuRow = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Top,
-                Height = 54,
+                Height = MainWindowLayoutPolicy.TopMenuHeight,
                 BackColor = Color.Black,
                 Margin = new Padding(0),
                 Padding = new Padding(0)
@@ -100,7 +100,7 @@ namespace SolriRen
                 Rectangle r = _topMenuRow.ClientRectangle;
                 // A gradient brush needs a non-empty rectangle, so a zero-size paint is skipped.
                 if (r.Width <= 0 || r.Height <= 0) return;
-                using (var lg = new System.Drawing.Drawing2D.LinearGradientBrush(r, Color.FromArgb(HtLeft, HtLeft, HtLeft), Color.FromArgb(35, 35, 35), System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+                using (var lg = new System.Drawing.Drawing2D.LinearGradientBrush(r, Color.FromArgb(10, 10, 10), Color.FromArgb(35, 35, 35), System.Drawing.Drawing2D.LinearGradientMode.Vertical))
                     e.Graphics.FillRectangle(lg, r);
             };
 
@@ -108,7 +108,7 @@ namespace SolriRen
             {
                 SizeMode = PictureBoxSizeMode.StretchImage,
                 BackColor = Color.Transparent,
-                Left = HtLeft,
+                Left = 10,
                 Top = 7
             };
             _topMenuRow.Controls.Add(_logoBox);
@@ -365,7 +365,7 @@ namespace SolriRen
             int rightPad = 12;
 
             // Placed right to left: close, then maximize, then minimize. Each is offset from the
-            // button to its right by HtLeft, and a missing button falls back to the next anchor.
+            // button to its right by 10 px, and a missing button falls back to the next anchor.
             if (_btnClose != null)
             {
                 _btnClose.Size = new Size(btnW, btnW);
@@ -374,12 +374,12 @@ namespace SolriRen
             if (_btnMaximize != null)
             {
                 _btnMaximize.Size = new Size(btnW, btnW);
-                _btnMaximize.Location = new Point((_btnClose?.Left ?? _topMenuRow.Width - rightPad) - HtLeft - btnW, btnY);
+                _btnMaximize.Location = new Point((_btnClose?.Left ?? _topMenuRow.Width - rightPad) - 10 - btnW, btnY);
             }
             if (_btnMinimize != null)
             {
                 _btnMinimize.Size = new Size(btnW, btnW);
-                _btnMinimize.Location = new Point((_btnMaximize?.Left ?? _btnClose?.Left ?? _topMenuRow.Width - rightPad) - HtLeft - btnW, btnY);
+                _btnMinimize.Location = new Point((_btnMaximize?.Left ?? _btnClose?.Left ?? _topMenuRow.Width - rightPad) - 10 - btnW, btnY);
             }
 
             // The menu text fits between the logo and the minimize button, with 18 px of space on
@@ -388,7 +388,7 @@ namespace SolriRen
             int menuRight = (_btnMinimize != null ? _btnMinimize.Left - 18 : _topMenuRow.Width - 18);
             int availW = Math.Max(0, menuRight - menuLeft);
             var menuButtons = new[] { _btnHistory, _btnSettings, _btnHelp, _btnInfo }
-                .Where(b => b != null).Cast<MenuTextButton>().ToList();
+                .Where(b => b != null).ToList();
             int WidthFor(MenuTextButton button)
                 => TextRenderer.MeasureText(button.Text, button.Font).Width + (button == _btnSettings ? 24 : 6);
             int itemGap = 24;
@@ -414,7 +414,7 @@ namespace SolriRen
                 float shrink = Math.Max(0.6f, Math.Min(1f, (float)availW / totalW));
                 foreach (MenuTextButton button in menuButtons)
                 {
-                    float size = Math.Max(9f / (float)UiScaleController.UiScale, UiScaleController.ChromeMenuFontSize * shrink);
+                    float size = Math.Max(9f / UiScaleController.UiScale, UiScaleController.ChromeMenuFontSize * shrink);
                     if (Math.Abs(button.Font.Size - size) > 0.1f)
                     {
                         Font old = button.Font;
@@ -449,7 +449,7 @@ namespace SolriRen
             _sepTop = new FadeBlueSeparator
             {
                 Dock = DockStyle.Top,
-                Height = 2
+                Height = MainWindowLayoutPolicy.SeparatorHeight
             };
             menuPanel.Controls.Add(_sepTop);
             _sepTop.BringToFront();
@@ -460,7 +460,7 @@ namespace SolriRen
             middleRegion = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Top,
-                Height = 90,
+                Height = MainWindowLayoutPolicy.MiddleRegionHeight,
                 BackColor = Color.Black,
                 Padding = new Padding(0),
                 Margin = new Padding(0)
@@ -546,7 +546,7 @@ namespace SolriRen
             _sepMid = new FadeBlueSeparator
             {
                 Dock = DockStyle.Top,
-                Height = 2
+                Height = MainWindowLayoutPolicy.SeparatorHeight
             };
             menuPanel.Controls.Add(_sepMid);
             _sepMid.BringToFront();
@@ -557,7 +557,7 @@ namespace SolriRen
             topRegion = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Top,
-                Height = 56,
+                Height = MainWindowLayoutPolicy.TitleSortHeight,
                 BackColor = Color.Black,
                 Margin = new Padding(0),
                 Padding = new Padding(0)
