@@ -60,15 +60,15 @@ internal static class MediaFileIdentityResolver
         var fileName = Path.GetFileName(filePath ?? string.Empty);
         var episode = EpisodeFilenameParser.TryParse(fileName);
         // Anything that the episode parser does not accept is treated as a movie.
-        if (episode.Item1)
+        if (episode.Ok)
         {
             return new MediaFileIdentity(
                 "tv",
                 null,
-                episode.Item2 ?? string.Empty,
+                episode.Title ?? string.Empty,
                 null,
-                episode.Item3,
-                episode.Item4,
+                episode.Season,
+                episode.Episode,
                 false);
         }
 
