@@ -21,7 +21,6 @@ namespace SolriRen
         public static void EnsureDatabase()
         {
             TalvelioPaths.EnsureDirs();
-            var path = TalvelioPaths.TmdbDbPath;
 
             using var conn = Open();
 
