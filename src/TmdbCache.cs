@@ -300,8 +300,8 @@ LIMIT 1;";
                 Overview = rd.IsDBNull(4) ? null : rd.GetString(4),
                 PosterPath = rd.IsDBNull(5) ? null : rd.GetString(5),
                 BackdropPath = rd.IsDBNull(6) ? null : rd.GetString(6),
-                VoteAverage = rd.IsDBNull(7) ? (double?)null : rd.GetDouble(7),
-                VoteCount = rd.IsDBNull(8) ? (int?)null : rd.GetInt32(8),
+                VoteAverage = rd.IsDBNull(7) ? null : rd.GetDouble(7),
+                VoteCount = rd.IsDBNull(8) ? null : rd.GetInt32(8),
                 GenresJson = rd.IsDBNull(9) ? null : rd.GetString(9),
                 RawJson = rd.IsDBNull(10) ? null : rd.GetString(10)
             };
@@ -330,7 +330,7 @@ ORDER BY season_number;";
                     Name = rd.IsDBNull(1) ? null : rd.GetString(1),
                     AirDate = rd.IsDBNull(2) ? null : rd.GetString(2),
                     PosterPath = rd.IsDBNull(3) ? null : rd.GetString(3),
-                    EpisodeCount = rd.IsDBNull(4) ? (int?)null : rd.GetInt32(4),
+                    EpisodeCount = rd.IsDBNull(4) ? null : rd.GetInt32(4),
                     RawJson = rd.IsDBNull(5) ? null : rd.GetString(5)
                 });
             }
