@@ -20,7 +20,7 @@ namespace SolriRen.Services
         {
             if (dto == null) throw new System.ArgumentNullException(nameof(dto));
 
-            var r = new ResolvedSeries
+            return new ResolvedSeries
             {
                 TmdbId = dto.TmdbId,
                 Title = dto.Name ?? string.Empty,
@@ -36,7 +36,6 @@ namespace SolriRen.Services
                 Cast = dto.Cast?.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToList()
                        ?? new System.Collections.Generic.List<string>()
             };
-            return r;
         }
 
         public static void ApplyEpisodes(ResolvedSeries series, SeriesEpisodesResponseDto dto)
