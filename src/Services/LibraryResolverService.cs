@@ -71,11 +71,10 @@ namespace SolriRen.Services
                     else
                     {
                         resolved = await _resolver.ResolveAsync(series, cancellationToken);
-                        // Keep artwork gates aligned with the UI's normal width-342 poster cache.
                         if (resolved?.Metadata != null)
                         {
-                        // Width 342 matches the UI's normal poster cache, so the readiness check
-                        // looks at the same artwork the UI shows.
+                            // Width 342 matches the UI's normal poster cache, so the readiness check
+                            // looks at the same artwork the UI shows.
                             string posterReference = MediaImageCache.NormalizePosterReference(resolved.Metadata.PosterPath, 342);
                             var backend = new SolriRen.Configuration.BackendOptions();
 
