@@ -76,11 +76,10 @@ namespace SolriRen.Services
                             // Width 342 matches the UI's normal poster cache, so the readiness check
                             // looks at the same artwork the UI shows.
                             string posterReference = MediaImageCache.NormalizePosterReference(resolved.Metadata.PosterPath, 342);
-                            var backend = new SolriRen.Configuration.BackendOptions();
 
                             string? downloaded = await MediaImageCache.EnsureDownloadedAsync(
                                 posterReference,
-                                backend.BaseUrl,
+                                new SolriRen.Configuration.BackendOptions().BaseUrl,
                                 cancellationToken,
                                 ImagePriority.Prefetch);
 
