@@ -69,7 +69,7 @@ namespace SolriRen.Services
             BindLocalFilesToResolvedMetadata(structure, metadata);
 
             // CRITICAL: Also copy episode metadata (StillPath, etc.) to the local structure
-            // so the UI displays correct thumbnails + content. The LocalScanner creates
+            // so the UI displays correct thumbnails + content. The EpisodeScanner creates
             // Episodes with null StillPath, but metadata has real TMDB episode data.
             CopyEpisodeMetadataToLocalStructure(structure, metadata);
 
