@@ -63,12 +63,12 @@ namespace SolriRen.Services
             // RetryPending.
             if (metadata == null) return resolved;
 
-            // Ownership hardening: ensure metadata episodes carry only
+            // Ensure metadata episodes carry only
             // true local file paths. The backend may return absolute UNC paths
             // from other machines that look "non-null" but are not playable here.
             BindLocalFilesToResolvedMetadata(structure, metadata);
 
-            // CRITICAL: Also copy episode metadata (StillPath, etc.) to the local structure
+            // Also copy episode metadata (StillPath, etc.) to the local structure
             // so the UI displays correct thumbnails + content. The EpisodeScanner creates
             // Episodes with null StillPath, but metadata has real TMDB episode data.
             CopyEpisodeMetadataToLocalStructure(structure, metadata);
