@@ -452,7 +452,7 @@ internal static class MediaImageCache
         }
     }
 
-    // Keep legacy call signature working (now just delegates)
+    // A poster by the path the TMDB cache stores, fetched at the given width like any other media.
     public static Task<string> EnsurePosterDownloadedAsync(int tmdbTvId, string posterPathFromDb, int width = 342, CancellationToken ct = default)
     {
         // A null or blank poster path becomes null, so the download returns an empty string.
