@@ -122,14 +122,14 @@ UPDATE tv_series
                 // Stamps rows lacking a timestamp with the current UTC time in the same
                 // "yyyy-MM-dd HH:mm:ss" text form the upserts write, e.g. "2024-03-05 14:07:09",
                 // so the column sorts and compares as text.
-                using var u = conn.CreateCommand();
-                u.CommandText = @"
+                using var stamp = conn.CreateCommand();
+                stamp.CommandText = @"
 UPDATE tv_series
    SET updated_utc = @u
  WHERE updated_utc IS NULL OR TRIM(updated_utc) = '';
 ";
-                u.Parameters.AddWithValue("@u", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
-                u.ExecuteNonQuery();
+                stamp.Parameters.AddWithValue("@u", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+                stamp.ExecuteNonQuery();
             }
             catch { }
         }
