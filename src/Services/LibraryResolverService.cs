@@ -71,17 +71,15 @@ namespace SolriRen.Services
                     else
                     {
                         resolved = await _resolver.ResolveAsync(series, cancellationToken);
-                        // Keep artwork gates aligned with the UI's normal width-342 poster cache.
                         if (resolved?.Metadata != null)
                         {
-                        // Width 342 matches the UI's normal poster cache, so the readiness check
-                        // looks at the same artwork the UI shows.
-                        string options = MediaImageCache.NormalizePosterReference(resolved.Metadata.PosterPath, 342);
-                            var backend = new SolriRen.Configuration.BackendOptions();
+                            // Width 342 matches the UI's normal poster cache, so the readiness check
+                            // looks at the same artwork the UI shows.
+                            string posterReference = MediaImageCache.NormalizePosterReference(resolved.Metadata.PosterPath, 342);
 
                             string? downloaded = await MediaImageCache.EnsureDownloadedAsync(
-                                options,
-                                backend.BaseUrl,
+                                posterReference,
+                                new SolriRen.Configuration.BackendOptions().BaseUrl,
                                 cancellationToken,
                                 ImagePriority.Prefetch);
 
