@@ -860,7 +860,7 @@ namespace SolriRen
                                         // it is replaced and saved. The finally block releases it
                                         // only if it is held, which covers the case where an
                                         // exception is thrown before it is entered.
-                                        locker2.EnterWriteLock();
+                                        _libraryLock.EnterWriteLock();
 
                                         changeResult.Scan.AllSeriesMetadata.Clear();
                                         changeResult.Scan.AllSeriesMetadata.AddRange(CollectMetadataFromSeriesStructures(entries));
@@ -872,7 +872,7 @@ namespace SolriRen
                                 {
                                     try
                                     {
-                                        locker2.ExitWriteLockIfHeld();
+                                        _libraryLock.ExitWriteLockIfHeld();
                                     }
                                     catch { }
                                 }

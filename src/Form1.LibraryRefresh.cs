@@ -12,7 +12,7 @@ namespace SolriRen
     {
         // Guards the shared series metadata while a rebuild replaces and saves it. Recursion is
         // allowed because a save under the lock may itself take it.
-        private readonly ReaderWriterLockSlim locker2 = new(LockRecursionPolicy.SupportsRecursion);
+        private readonly ReaderWriterLockSlim _libraryLock = new(LockRecursionPolicy.SupportsRecursion);
 
         // The change rebuild runs its storage pass as the authoritative one, which moves the
         // titles' lifecycle states on.
@@ -20,7 +20,7 @@ namespace SolriRen
 
         private UnifiedChangeDetectionService? fsDebounceRunner;
 
-        private ReaderWriterLockSlim GetMainLibraryLockSafely() => locker2;
+        private ReaderWriterLockSlim GetMainLibraryLockSafely() => _libraryLock;
 
         /// <summary>
         /// Watches the library folder; each debounced batch of changes goes to the

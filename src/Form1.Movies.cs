@@ -71,7 +71,7 @@ namespace SolriRen
                         LibraryCache.UpdateResolvedIdentity(CollectMetadataFromSeriesStructures(fullScanResult));
                         // The finally block releases the lock only if it is held. If Build throws
                         // before the lock is entered, the exception continues outward.
-                        locker2.EnterWriteLock();
+                        _libraryLock.EnterWriteLock();
                         diffResult.AllSeriesMetadata.Clear();
                         diffResult.AllSeriesMetadata.AddRange(CollectMetadataFromSeriesStructures(fullScanResult));
 
@@ -79,7 +79,7 @@ namespace SolriRen
                     }
                     finally
                     {
-                        locker2.ExitWriteLockIfHeld();
+                        _libraryLock.ExitWriteLockIfHeld();
                     }
 
                     var scanResult = new LibraryScanResult
