@@ -16,7 +16,7 @@ namespace SolriRen
         // The series of the runtime library as the last sync left them. Both are replaced together
         // under lock(dataCache), so readers never see them out of step.
         private List<SeriesStructure> dataCache = new();
-        private List<SeriesStructure>? scan;
+        private List<SeriesStructure>? _runtimeSeries;
 
         // The library's own metadata client: without one a sync matches locally only.
         private MetadataApiClient? metadataApiClient => _metadataApiClient;

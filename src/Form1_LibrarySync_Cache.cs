@@ -566,7 +566,7 @@ namespace SolriRen
                 // replaced by the updated structures.
                 List<SeriesStructure> preservedSeries =
                     new LibraryDifferentialSyncService().BuildMergedRuntimeSeries(
-                        previousSeries: scan ?? new List<SeriesStructure>(),
+                        previousSeries: _runtimeSeries ?? new List<SeriesStructure>(),
                         updatedSeries: affectedStructures,
                         affectedSeriesTitles: affectedSeriesTitles
                     );
@@ -598,12 +598,12 @@ namespace SolriRen
 
                 ApplyEnrichedMetadataByTitle(preservedSeries);
 
-                // dataCache and scan are swapped together under the lock, so readers never see
+                // dataCache and _runtimeSeries are swapped together under the lock, so readers never see
                 // them out of step.
                 lock (dataCache)
                 {
                     dataCache = preservedSeries;
-                    scan = preservedSeries;
+                    _runtimeSeries = preservedSeries;
                 }
 
                 ApplyMergedStructuresToRuntime(preservedSeries, affectedSeriesTitles);

@@ -339,7 +339,7 @@ public class LibraryImportTests : IDisposable
             Form1Tests.OnWindowThread(form =>
             {
                 form.Show();
-                typeof(Form1).GetField("scan", flags)!.SetValue(form, new List<SeriesStructure> { show });
+                typeof(Form1).GetField("_runtimeSeries", flags)!.SetValue(form, new List<SeriesStructure> { show });
                 using var progress = new ProgressForm();
                 var sync = (Task)typeof(Form1).GetMethod("RunIncrementalSyncAsync", flags)!.Invoke(form, [_root, progress])!;
                 for (var i = 0; i < 600 && !sync.IsCompleted; i++)
@@ -348,7 +348,7 @@ public class LibraryImportTests : IDisposable
                     Thread.Sleep(50);
                 }
                 failure = sync.Exception?.InnerException;
-                kept = typeof(Form1).GetField("scan", flags)!.GetValue(form);
+                kept = typeof(Form1).GetField("_runtimeSeries", flags)!.GetValue(form);
                 form.Close();
             }, TimeSpan.FromSeconds(60));
         }
