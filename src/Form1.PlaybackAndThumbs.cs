@@ -981,7 +981,7 @@ namespace SolriRen
                 catch { }
                 // This runs whether or not the metadata call above succeeded. Its exceptions were
                 // swallowed so the live-record fallback is still tried.
-                var record = giga_FindInLive(ctx);
+                var record = FindResolvedEpisodeStill(ctx);
                 if (record != null && File.Exists(record.EpisodeStillLocalPath))
                 {
                     ApplySeriesPreviewStillImage(record.EpisodeStillLocalPath);

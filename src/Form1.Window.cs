@@ -217,7 +217,7 @@ public partial class Form1
     /// The still this session already resolved for the episode (the in-memory cache of
     /// ResolveEpisodePreviewImageLocalPathSafe), or null.
     /// </summary>
-    private LiveEpisodeStill? giga_FindInLive(EpisodeContext ctx)
+    private LiveEpisodeStill? FindResolvedEpisodeStill(EpisodeContext ctx)
     {
         string mediaType = string.Equals(ctx.MediaType, "movie", StringComparison.OrdinalIgnoreCase) ? "movie" : "tv";
         return _episodeStillLocalCache.TryGetValue($"{mediaType}:{ctx.SeriesId}:{ctx.SeasonNumber}:{ctx.EpisodeNumber}", out string? path) && !string.IsNullOrWhiteSpace(path)
