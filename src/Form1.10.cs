@@ -332,7 +332,7 @@ namespace SolriRen
                             // enumerating it directly would change the collection during the loop.
                             foreach (var existing in cardContainer.Controls.OfType<TitleCard>()
                                 .Where(c => affectedTitles.Contains(c.SeriesTitle ?? "")
-                                    && LibraryLifecycleStore.Paths(c.Structure).Any(path => TryGetVirtualHumanShowRelativeFolder(folder, path, out _)))
+                                    && LibraryLifecycleStore.Paths(c.Structure).Any(path => TryGetFolderRelativeToRoot(folder, path, out _)))
                                 .ToList())
                             {
                                 // Each old card is forgotten, unindexed, removed and disposed in

@@ -204,7 +204,7 @@ namespace SolriRen
 
                         foreach (var item in matchResponse.Items)
                         {
-                            if (!TryGetVirtualHumanShowRelativeFolder(
+                            if (!TryGetFolderRelativeToRoot(
                                     folder,
                                     item.FolderPath,
                                     out var relativeFolder) ||
@@ -213,7 +213,7 @@ namespace SolriRen
                                 continue;
                             }
 
-                            string key = NormalizeVirtualHumanShowFolderKey(relativeFolder);
+                            string key = NormalizeShowFolderKey(relativeFolder);
                             if (!string.IsNullOrWhiteSpace(key))
                                 matchItemsByGroup[key] = item;
                         }

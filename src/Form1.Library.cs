@@ -301,7 +301,7 @@ namespace SolriRen
         /// The path of a matched folder relative to the library root, for a folder inside the root
         /// (the root itself gives ""). False for a folder outside the root or a blank path.
         /// </summary>
-        private static bool TryGetVirtualHumanShowRelativeFolder(string root, string folderPath, out string relativeFolder)
+        private static bool TryGetFolderRelativeToRoot(string root, string folderPath, out string relativeFolder)
         {
             relativeFolder = "";
             if (string.IsNullOrWhiteSpace(root) || string.IsNullOrWhiteSpace(folderPath))
@@ -327,7 +327,7 @@ namespace SolriRen
         /// belongs to the same show), with white space runs folded to one space and lower case, so
         /// the key compares ordinally. "Show  Name/Season 1" gives "show name".
         /// </summary>
-        private static string NormalizeVirtualHumanShowFolderKey(string relativeFolder)
+        private static string NormalizeShowFolderKey(string relativeFolder)
         {
             if (string.IsNullOrWhiteSpace(relativeFolder))
                 return "";
