@@ -73,8 +73,8 @@ namespace SolriRen
 
             // Both buttons are repositioned on resize and on handle creation, because the panel
             // may have no real size before its handle exists.
-            topRightDark.Resize += (s, e) => { PositionABC(); PositionLATEST(); };
-            topRightDark.HandleCreated += (s, e) => { PositionABC(); PositionLATEST(); };
+            topRightDark.Resize += (s, e) => { PositionAbcButton(); PositionLatestButton(); };
+            topRightDark.HandleCreated += (s, e) => { PositionAbcButton(); PositionLatestButton(); };
         }
 
         private void SortByAbc()
@@ -306,7 +306,7 @@ namespace SolriRen
             }
         }
 
-        private void PositionABC()
+        private void PositionAbcButton()
         {
             int heroW = topRightDark.Width;
             int heroH = topRightDark.Height;
@@ -321,7 +321,7 @@ namespace SolriRen
             btnABC.Location = new Point(x, y);
         }
 
-        private void PositionLATEST()
+        private void PositionLatestButton()
         {
             int heroW = topRightDark.Width;
             int heroH = topRightDark.Height;
