@@ -11,7 +11,7 @@ namespace SolriRen
     public partial class Form1
     {
         // The progress fraction a sync starts at, the bottom of its progress range.
-        private const double BottomTriggerFraction = 0.01;
+        private const double SyncStartProgress = 0.01;
 
         // The series of the runtime library as the last sync left them. Both are replaced together
         // under lock(dataCache), so readers never see them out of step.

@@ -59,7 +59,7 @@ namespace SolriRen
                 {
                     pf?.SetPhaseTitle("Phase 1/4 Differential scan");
                     pf?.SetStatus("Detecting new, modified and removed files...");
-                    pf?.SetOverallProgress(BottomTriggerFraction, "Scanning file system...");
+                    pf?.SetOverallProgress(SyncStartProgress, "Scanning file system...");
 
                     diffResult = LibraryScanner.ScanFolderDetailed(
                         folder,
