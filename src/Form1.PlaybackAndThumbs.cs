@@ -258,7 +258,6 @@ namespace SolriRen
                 panelControls.SendToBack();
             }
 
-            // RETIRED STACKED OVERLAY: no legacy bottom chrome. Mini player only.
             try
             {
                 // The bottom control panel is kept but hidden, disabled and zero-height, because

@@ -43,10 +43,6 @@ namespace SolriRen
             try { _playerOverlayHost.Invalidate(); } catch { }
         }
 
-        // ==================================================================
-        //  NUEVO FULLSCREEN (NO LOS TOCAMOS)
-        // ==================================================================
-
         private void ToggleFullscreenFromOverlay()
         {
             try
@@ -72,12 +68,9 @@ namespace SolriRen
                 }
                 else
                 {
-                    // ==================================================
-                    // ✅ PLAY INTELIGENTE EN PREVIEW
                     // Si el preview estaba vacío (o se detuvo al finalizar)
                     // y existe un siguiente capítulo en memoria, lo tomamos
                     // y lo reproducimos en el recuadro azul.
-                    // ==================================================
                     PlayPendingPreviewOrResume();
                     // After resuming, audio is unmuted and a zero volume is raised to 100 after a
                     // short delay.
@@ -89,9 +82,6 @@ namespace SolriRen
                 // UI no debe romper este flujo.
             }
 
-            // ==================================================
-            // ✅ ESTADO REAL DEL BOTÓN (FUENTE ÚNICA)
-            // ==================================================
             SyncOverlayPlayingState();
         
             // Asegura estado embebido
@@ -237,7 +227,7 @@ namespace SolriRen
             _playerOverlayHost.PlaybackActive = false;
             _playerOverlayHost.FullscreenEnabled = false;
 
-            // ✅ PLAY DISPONIBLE SI HAY CAPÍTULO PENDIENTE O SI YA SE ESTÁ REPRODUCIENDO.
+            // PLAY DISPONIBLE SI HAY CAPÍTULO PENDIENTE O SI YA SE ESTÁ REPRODUCIENDO.
             // Si no hay nada que reanudar, el click final intentará cargar el capítulo pendiente.
             // Si no existe capítulo pendiente, el evento solo hará pausa/resume.
             _playerOverlayHost.PlayEnabled = hasPending || isPlaying;
@@ -289,7 +279,7 @@ namespace SolriRen
 
             _mediaPlayer.Playing += (_, __) =>
             {
-                // ✅ Si por VLC entró "Playing", despierta la superficie embebida y actualiza botón.
+                // Si por VLC entró "Playing", despierta la superficie embebida y actualiza botón.
                 SafeUi(() =>
                 {
                     EnterPlayingState();
