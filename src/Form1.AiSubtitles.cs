@@ -100,8 +100,7 @@ public partial class Form1
         _aiSubtitleLivePresenter = presenter;
         _aiSubtitleSessionCts = cts;
         _aiSubtitleStreamingTargetLanguage = targetLanguage;
-        IProgress<AiSubtitleChunkSessionProgress>? report = progress;
-        _aiSubtitleSessionTask = Task.Run(() => RunAiSubtitleSessionAsync(player, request, processor, cache, presenter, report, cts.Token));
+        _aiSubtitleSessionTask = Task.Run(() => RunAiSubtitleSessionAsync(player, request, processor, cache, presenter, progress, cts.Token));
         return (true, null);
     }
 

@@ -677,7 +677,6 @@ namespace SolriRen
                     _pendingEpisodePreviewPath = ctx.FilePath;
                     _contextByPath[ctx.FilePath] = ctx;
 
-                    var mediaTimer = Stopwatch.StartNew();
                     PrepareMediaPreviewSelection(ctx.FilePath);
 
                     try
@@ -813,7 +812,6 @@ namespace SolriRen
                     }
                 }
 
-                var stopTimer = Stopwatch.StartNew();
                 try
                 {
                     // Stop runs before Media is cleared and replaced, so the old item is not
@@ -843,7 +841,6 @@ namespace SolriRen
                 _currentVideoPath = filePath;
                 _lastSelectedPath = filePath;
 
-                var mediaTimer = Stopwatch.StartNew();
                 _currentMedia = new Media(_libVLC, filePath, FromType.FromPath);
 
                 _mediaPlayer.Media = _currentMedia;
@@ -866,7 +863,6 @@ namespace SolriRen
                     if (!string.IsNullOrWhiteSpace(oldPath) &&
                         !PathKey.Comparer.Equals(PathKey.Normalize(oldPath), PathKey.Normalize(filePath)))
                     {
-                        var oldUiTimer = Stopwatch.StartNew();
                         try
                         {
                             RefreshWatchUiForFile(oldPath);
@@ -876,7 +872,6 @@ namespace SolriRen
                         }
                     }
 
-                    var newUiTimer = Stopwatch.StartNew();
                     try
                     {
                         RefreshWatchUiForFile(filePath);
@@ -915,8 +910,6 @@ namespace SolriRen
         {
             if (ctx == null)
                 return;
-
-            var previewSw = Stopwatch.StartNew();
 
             string tmdbSeasonId = TmdbDictCsv.Get("tv_seasons.csv", ctx.SeasonNumber?.ToString(), "series_id")
                    ?? ctx.TmdbId.ToString();
@@ -986,8 +979,6 @@ namespace SolriRen
                     ApplySeriesPreviewStillImage(record.EpisodeStillLocalPath);
                 }
             }
-
-            previewSw.Stop();
         }
 
         private async Task ShowSeriesPreviewBackdropAsync(string seriesId, string backdropPath, string mediaType = "tv")
