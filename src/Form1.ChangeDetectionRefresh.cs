@@ -448,16 +448,14 @@ namespace SolriRen
                                                 TmdbImageData.ProcessedSidecarExists(seriesPoster) && TmdbImageData.ProcessedSidecarExists(epd.ms))
                                                 {
                                                     processedPaths.Add(epd.ms);
-                                                    var baked1 = TmdbImageData.ReadBakedPixelsDirectFallback(epd.ms, true, true);
-                                                    epd.e.BakedStill = baked1 != null;
+                                                    epd.e.BakedStill = TmdbImageData.ReadBakedPixelsDirectFallback(epd.ms, true, true) != null;
                                                     // An Image is loaded only when no baked pixels were
                                                     // read. The two representations are mutually
                                                     // exclusive on the episode.
                                                     epd.e.ThumbnailImage = epd.e.BakedStill ? null : Image.FromFile(epd.ms);
                                                     
 
-                                                    var baked2 = TmdbImageData.ReadBakedPixelsDirectFallback(seriesPoster, true, true);
-                                                    epd.e.BakedSeriesPoster = baked2 != null;
+                                                    epd.e.BakedSeriesPoster = TmdbImageData.ReadBakedPixelsDirectFallback(seriesPoster, true, true) != null;
                                                     epd.e.SeriesPoster1 = epd.e.BakedSeriesPoster ? null : Image.FromFile(seriesPoster);
                                                 }
                                             }
