@@ -792,18 +792,18 @@ namespace SolriRen
 
                                 try
                                 {
-                                    var matchResponse2 = new LibraryMatchResponse();
+                                    var matchedIdsExport = new LibraryMatchResponse();
                                     // Builds a debug export of the matched ids for bootstrap items
                                     // only. A failure here is swallowed and does not affect the
                                     // refresh.
-                                    matchResponse2.MatchedCount = matchResponse.Series.Count(x => x.Value.Matched == true);
+                                    matchedIdsExport.MatchedCount = matchResponse.Series.Count(x => x.Value.Matched == true);
                                     foreach (var item in bootstrapItems)
                                     {
                                         var matchedDto = matchResponse.Series.FirstOrDefault(x => x.Value.TmdbId == item.ApiId && item.ApiId != null);
-                                        matchResponse2.Series.Add(matchedDto.Key, matchedDto.Value);
+                                        matchedIdsExport.Series.Add(matchedDto.Key, matchedDto.Value);
                                     }
 
-                                    LibraryRequestDebug.ExportMatchedTmdbIds(matchResponse2);
+                                    LibraryRequestDebug.ExportMatchedTmdbIds(matchedIdsExport);
                                 }
                                 catch { }
 
