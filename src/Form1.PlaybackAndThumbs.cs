@@ -934,7 +934,7 @@ namespace SolriRen
                     {
                         // ConfigureAwait(false) can resume off the UI thread, so the overlay
                         // update below is posted with BeginInvoke.
-                        await EnsureMovieBackdropInMasterAsync(ctx.TmdbId, ctx.FilePath).ConfigureAwait(false);
+                        await EnsureMovieBackdropShownAsync(ctx.TmdbId, ctx.FilePath).ConfigureAwait(false);
                         if (_playerOverlayHost != null)
                         {
                             BeginInvoke(new Action(() =>
@@ -990,7 +990,7 @@ namespace SolriRen
             {
                 // The movie path parses seriesId as a TMDb integer. A non-numeric id fails inside
                 // each try, leaving the overlay unchanged.
-                try { await EnsureMovieBackdropInMasterAsync(int.Parse(seriesId)).ConfigureAwait(false); } catch { }
+                try { await EnsureMovieBackdropShownAsync(int.Parse(seriesId)).ConfigureAwait(false); } catch { }
                 try
                 {
                     if (_playerOverlayHost != null)

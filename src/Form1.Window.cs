@@ -196,7 +196,7 @@ public partial class Form1
     /// Downloads the movie's backdrop into the image cache and shows it, when the movie (given by
     /// its file) is still the one waiting in the preview.
     /// </summary>
-    private async Task EnsureMovieBackdropInMasterAsync(int tmdbId, string? filePath = null)
+    private async Task EnsureMovieBackdropShownAsync(int tmdbId, string? filePath = null)
     {
         if (tmdbId <= 0) return;
         string? local = await ResolveSeriesBackdropLocalPathSafe(tmdbId.ToString(CultureInfo.InvariantCulture), "movie").ConfigureAwait(false);
