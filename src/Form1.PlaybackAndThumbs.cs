@@ -620,9 +620,7 @@ namespace SolriRen
         }
 
         private async Task ShowEpisodePreviewStillAndFinalizeAsync(
-            Models.EpisodeContext ctx,
-            System.Diagnostics.Stopwatch stillTimer,
-            System.Diagnostics.Stopwatch totalTimer)
+            Models.EpisodeContext ctx)
         {
             await ShowEpisodePreviewStillAsync(ctx);
         }
@@ -658,8 +656,6 @@ namespace SolriRen
             if (ctx == null)
                 return;
 
-            var totalTimer = Stopwatch.StartNew();
-
             try
             {
                 _currentEpisodeContext = ctx;
@@ -691,10 +687,9 @@ namespace SolriRen
                     _pendingEpisodePreviewPath = null;
                 }
 
-                var stillTimer = Stopwatch.StartNew();
                 // The artwork lookup is started without awaiting so selection returns at once. Its
                 // exceptions are not observed here.
-                _ = ShowEpisodePreviewStillAndFinalizeAsync(ctx, stillTimer, totalTimer);
+                _ = ShowEpisodePreviewStillAndFinalizeAsync(ctx);
 
                 try { InstallMinimalPlayerOverlay(); } catch { }
                 try { ApplyPlayerSurfaceState(); } catch { }
