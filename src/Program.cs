@@ -49,8 +49,7 @@ internal static class Program
             AdBannerService.Start(form);
             if (launchPath is not null)
             {
-                ExternalLaunchRequest first = request;
-                form.Shown += async (_, _) => await form.HandleExternalLaunchAsync(first);
+                form.Shown += async (_, _) => await form.HandleExternalLaunchAsync(request);
                 launchPath = null;
             }
             using var requests = WatchLaunchRequests(form);
