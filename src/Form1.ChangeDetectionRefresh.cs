@@ -448,16 +448,14 @@ namespace SolriRen
                                                 TmdbImageData.ProcessedSidecarExists(seriesPoster) && TmdbImageData.ProcessedSidecarExists(epd.ms))
                                                 {
                                                     processedPaths.Add(epd.ms);
-                                                    var baked1 = TmdbImageData.ReadBakedPixelsDirectFallback(epd.ms, true, true);
-                                                    epd.e.BakedStill = baked1 != null;
+                                                    epd.e.BakedStill = TmdbImageData.ReadBakedPixelsDirectFallback(epd.ms, true, true) != null;
                                                     // An Image is loaded only when no baked pixels were
                                                     // read. The two representations are mutually
                                                     // exclusive on the episode.
                                                     epd.e.ThumbnailImage = epd.e.BakedStill ? null : Image.FromFile(epd.ms);
                                                     
 
-                                                    var baked2 = TmdbImageData.ReadBakedPixelsDirectFallback(seriesPoster, true, true);
-                                                    epd.e.BakedSeriesPoster = baked2 != null;
+                                                    epd.e.BakedSeriesPoster = TmdbImageData.ReadBakedPixelsDirectFallback(seriesPoster, true, true) != null;
                                                     epd.e.SeriesPoster = epd.e.BakedSeriesPoster ? null : Image.FromFile(seriesPoster);
                                                 }
                                             }
@@ -794,18 +792,18 @@ namespace SolriRen
 
                                 try
                                 {
-                                    var matchResponse2 = new LibraryMatchResponse();
+                                    var matchedIdsExport = new LibraryMatchResponse();
                                     // Builds a debug export of the matched ids for bootstrap items
                                     // only. A failure here is swallowed and does not affect the
                                     // refresh.
-                                    matchResponse2.MatchedCount = matchResponse.Series.Count(x => x.Value.Matched == true);
+                                    matchedIdsExport.MatchedCount = matchResponse.Series.Count(x => x.Value.Matched == true);
                                     foreach (var item in bootstrapItems)
                                     {
                                         var matchedDto = matchResponse.Series.FirstOrDefault(x => x.Value.TmdbId == item.ApiId && item.ApiId != null);
-                                        matchResponse2.Series.Add(matchedDto.Key, matchedDto.Value);
+                                        matchedIdsExport.Series.Add(matchedDto.Key, matchedDto.Value);
                                     }
 
-                                    LibraryRequestDebug.ExportMatchedTmdbIds(matchResponse2);
+                                    LibraryRequestDebug.ExportMatchedTmdbIds(matchedIdsExport);
                                 }
                                 catch { }
 
@@ -860,7 +858,7 @@ namespace SolriRen
                                         // it is replaced and saved. The finally block releases it
                                         // only if it is held, which covers the case where an
                                         // exception is thrown before it is entered.
-                                        locker2.EnterWriteLock();
+                                        _libraryLock.EnterWriteLock();
 
                                         changeResult.Scan.AllSeriesMetadata.Clear();
                                         changeResult.Scan.AllSeriesMetadata.AddRange(CollectMetadataFromSeriesStructures(entries));
@@ -872,7 +870,7 @@ namespace SolriRen
                                 {
                                     try
                                     {
-                                        locker2.ExitWriteLockIfHeld();
+                                        _libraryLock.ExitWriteLockIfHeld();
                                     }
                                     catch { }
                                 }

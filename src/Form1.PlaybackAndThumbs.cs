@@ -258,7 +258,6 @@ namespace SolriRen
                 panelControls.SendToBack();
             }
 
-            // RETIRED STACKED OVERLAY: no legacy bottom chrome. Mini player only.
             try
             {
                 // The bottom control panel is kept but hidden, disabled and zero-height, because
@@ -621,9 +620,7 @@ namespace SolriRen
         }
 
         private async Task ShowEpisodePreviewStillAndFinalizeAsync(
-            Models.EpisodeContext ctx,
-            System.Diagnostics.Stopwatch stillTimer,
-            System.Diagnostics.Stopwatch totalTimer)
+            Models.EpisodeContext ctx)
         {
             await ShowEpisodePreviewStillAsync(ctx);
         }
@@ -659,8 +656,6 @@ namespace SolriRen
             if (ctx == null)
                 return;
 
-            var totalTimer = Stopwatch.StartNew();
-
             try
             {
                 _currentEpisodeContext = ctx;
@@ -678,7 +673,6 @@ namespace SolriRen
                     _pendingEpisodePreviewPath = ctx.FilePath;
                     _contextByPath[ctx.FilePath] = ctx;
 
-                    var mediaTimer = Stopwatch.StartNew();
                     PrepareMediaPreviewSelection(ctx.FilePath);
 
                     try
@@ -693,10 +687,9 @@ namespace SolriRen
                     _pendingEpisodePreviewPath = null;
                 }
 
-                var stillTimer = Stopwatch.StartNew();
                 // The artwork lookup is started without awaiting so selection returns at once. Its
                 // exceptions are not observed here.
-                _ = ShowEpisodePreviewStillAndFinalizeAsync(ctx, stillTimer, totalTimer);
+                _ = ShowEpisodePreviewStillAndFinalizeAsync(ctx);
 
                 try { InstallMinimalPlayerOverlay(); } catch { }
                 try { ApplyPlayerSurfaceState(); } catch { }
@@ -814,7 +807,6 @@ namespace SolriRen
                     }
                 }
 
-                var stopTimer = Stopwatch.StartNew();
                 try
                 {
                     // Stop runs before Media is cleared and replaced, so the old item is not
@@ -844,7 +836,6 @@ namespace SolriRen
                 _currentVideoPath = filePath;
                 _lastSelectedPath = filePath;
 
-                var mediaTimer = Stopwatch.StartNew();
                 _currentMedia = new Media(_libVLC, filePath, FromType.FromPath);
 
                 _mediaPlayer.Media = _currentMedia;
@@ -867,7 +858,6 @@ namespace SolriRen
                     if (!string.IsNullOrWhiteSpace(oldPath) &&
                         !PathKey.Comparer.Equals(PathKey.Normalize(oldPath), PathKey.Normalize(filePath)))
                     {
-                        var oldUiTimer = Stopwatch.StartNew();
                         try
                         {
                             RefreshWatchUiForFile(oldPath);
@@ -877,7 +867,6 @@ namespace SolriRen
                         }
                     }
 
-                    var newUiTimer = Stopwatch.StartNew();
                     try
                     {
                         RefreshWatchUiForFile(filePath);
@@ -917,8 +906,6 @@ namespace SolriRen
             if (ctx == null)
                 return;
 
-            var previewSw = Stopwatch.StartNew();
-
             string tmdbSeasonId = TmdbDictCsv.Get("tv_seasons.csv", ctx.SeasonNumber?.ToString(), "series_id")
                    ?? ctx.TmdbId.ToString();
 
@@ -942,7 +929,7 @@ namespace SolriRen
                     {
                         // ConfigureAwait(false) can resume off the UI thread, so the overlay
                         // update below is posted with BeginInvoke.
-                        await EnsureMovieBackdropInMasterAsync(ctx.TmdbId, ctx.FilePath).ConfigureAwait(false);
+                        await EnsureMovieBackdropShownAsync(ctx.TmdbId, ctx.FilePath).ConfigureAwait(false);
                         if (_playerOverlayHost != null)
                         {
                             BeginInvoke(new Action(() =>
@@ -981,14 +968,12 @@ namespace SolriRen
                 catch { }
                 // This runs whether or not the metadata call above succeeded. Its exceptions were
                 // swallowed so the live-record fallback is still tried.
-                var record = giga_FindInLive(ctx);
+                var record = FindResolvedEpisodeStill(ctx);
                 if (record != null && File.Exists(record.EpisodeStillLocalPath))
                 {
                     ApplySeriesPreviewStillImage(record.EpisodeStillLocalPath);
                 }
             }
-
-            previewSw.Stop();
         }
 
         private async Task ShowSeriesPreviewBackdropAsync(string seriesId, string backdropPath, string mediaType = "tv")
@@ -1000,7 +985,7 @@ namespace SolriRen
             {
                 // The movie path parses seriesId as a TMDb integer. A non-numeric id fails inside
                 // each try, leaving the overlay unchanged.
-                try { await EnsureMovieBackdropInMasterAsync(int.Parse(seriesId)).ConfigureAwait(false); } catch { }
+                try { await EnsureMovieBackdropShownAsync(int.Parse(seriesId)).ConfigureAwait(false); } catch { }
                 try
                 {
                     if (_playerOverlayHost != null)

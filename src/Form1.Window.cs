@@ -196,7 +196,7 @@ public partial class Form1
     /// Downloads the movie's backdrop into the image cache and shows it, when the movie (given by
     /// its file) is still the one waiting in the preview.
     /// </summary>
-    private async Task EnsureMovieBackdropInMasterAsync(int tmdbId, string? filePath = null)
+    private async Task EnsureMovieBackdropShownAsync(int tmdbId, string? filePath = null)
     {
         if (tmdbId <= 0) return;
         string? local = await ResolveSeriesBackdropLocalPathSafe(tmdbId.ToString(CultureInfo.InvariantCulture), "movie").ConfigureAwait(false);
@@ -217,7 +217,7 @@ public partial class Form1
     /// The still this session already resolved for the episode (the in-memory cache of
     /// ResolveEpisodePreviewImageLocalPathSafe), or null.
     /// </summary>
-    private LiveEpisodeStill? giga_FindInLive(EpisodeContext ctx)
+    private LiveEpisodeStill? FindResolvedEpisodeStill(EpisodeContext ctx)
     {
         string mediaType = string.Equals(ctx.MediaType, "movie", StringComparison.OrdinalIgnoreCase) ? "movie" : "tv";
         return _episodeStillLocalCache.TryGetValue($"{mediaType}:{ctx.SeriesId}:{ctx.SeasonNumber}:{ctx.EpisodeNumber}", out string? path) && !string.IsNullOrWhiteSpace(path)
