@@ -27,10 +27,10 @@ namespace SolriRen
         private Rectangle _btnStopRect;
         private Rectangle _btnPrevRect;
         private Rectangle _btnNextRect;
-        private Rectangle _btnListRect;   // Equalizer
-        private Rectangle _btnMenuRect;   // Subtitles
+        private Rectangle _btnEqualizerRect;
+        private Rectangle _btnSubtitlesRect;
         private Rectangle _btnCheckSubtitleRect;
-        private Rectangle _btnVolRect;    // mute toggle
+        private Rectangle _btnMuteRect;
         private Rectangle _btnVolPlusRect;
         private Rectangle _btnVolMinusRect;
 
@@ -56,8 +56,8 @@ namespace SolriRen
         public Point GetPopupAnchor(bool equalizer)
         {
             return equalizer
-                ? new Point(_btnListRect.Left + _btnListRect.Width / 2, _btnListRect.Top)
-                : new Point(_btnMenuRect.Left + _btnMenuRect.Width / 2, _btnMenuRect.Top);
+                ? new Point(_btnEqualizerRect.Left + _btnEqualizerRect.Width / 2, _btnEqualizerRect.Top)
+                : new Point(_btnSubtitlesRect.Left + _btnSubtitlesRect.Width / 2, _btnSubtitlesRect.Top);
         }
 
         // ---------- Ring controls ----------
@@ -104,16 +104,16 @@ namespace SolriRen
 
             _btnStopRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
             _btnNextRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
-            _btnListRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
-            _btnMenuRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
+            _btnEqualizerRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
+            _btnSubtitlesRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
             _btnCheckSubtitleRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); x += 46 + 14;
-            _btnVolRect  = new Rectangle(x, btnBaseY - 46 / 2, 46, 46); // mute toggle
+            _btnMuteRect = new Rectangle(x, btnBaseY - 46 / 2, 46, 46);
 
             // Volume +/- mini circles to the right of the mute button.
             const int volGap = 10;
             // The two mini circles stack 19 + 4 + 19 = 42 px tall, centred on the row. With the
             // layout above, plus spans y 31..50 and minus spans y 54..73, both at x 506.
-            int plusX  = _btnVolRect.Right + volGap;
+            int plusX  = _btnMuteRect.Right + volGap;
             int totalH = VolSmallSize * 2 + VolSmallGap;
             int top    = btnBaseY - totalH / 2;
 
@@ -158,12 +158,12 @@ namespace SolriRen
 
             // Menu buttons — fire events instead of showing native ContextMenuStrip
             // so the host can show its own popup above fullscreen VLC.
-            if (_btnListRect.Contains(pt))
+            if (_btnEqualizerRect.Contains(pt))
             {
                 EqualizerRequested?.Invoke();
                 return true;
             }
-            if (_btnMenuRect.Contains(pt))
+            if (_btnSubtitlesRect.Contains(pt))
             {
                 SubtitlesRequested?.Invoke();
                 return true;
@@ -174,7 +174,7 @@ namespace SolriRen
                 return true;
             }
 
-            if (_btnVolRect.Contains(pt))
+            if (_btnMuteRect.Contains(pt))
             {
                 bool muted = MediaPlayerCommands.ToggleMute(_mp);
                 StatusRequested?.Invoke(muted ? "Muted" : "Unmuted");
@@ -223,10 +223,10 @@ namespace SolriRen
             Take(_btnPrevRect);
             Take(_btnStopRect);
             Take(_btnNextRect);
-            Take(_btnListRect);
-            Take(_btnMenuRect);
+            Take(_btnEqualizerRect);
+            Take(_btnSubtitlesRect);
             Take(_btnCheckSubtitleRect);
-            Take(_btnVolRect);
+            Take(_btnMuteRect);
             Take(_btnVolPlusRect);
             Take(_btnVolMinusRect);
             return right;
@@ -289,9 +289,9 @@ namespace SolriRen
                     isPrimary: false, small: false, active: false);
 
             // Equalizer / subtitles popups.
-            DrawCircleButton(g, _btnListRect, Icon.Equalizer,
+            DrawCircleButton(g, _btnEqualizerRect, Icon.Equalizer,
                     isPrimary: false, small: false, active: EqualizerActive);
-            DrawCircleButton(g, _btnMenuRect, Icon.Subtitles,
+            DrawCircleButton(g, _btnSubtitlesRect, Icon.Subtitles,
                     isPrimary: false, small: false, active: SubtitlesActive);
 
             DrawCircleButton(g, _btnCheckSubtitleRect, Icon.CheckSubtitle,
@@ -302,7 +302,7 @@ namespace SolriRen
             bool muted = false;
             // A null player or a failing read shows the unmuted state.
             try { muted = _mp.Mute; } catch { }
-            DrawCircleButton(g, _btnVolRect, Icon.Mute,
+            DrawCircleButton(g, _btnMuteRect, Icon.Mute,
                     isPrimary: false, small: false, active: muted);
             DrawCircleButton(g, _btnVolPlusRect, Icon.Plus,
                     isPrimary: false, small: true);
