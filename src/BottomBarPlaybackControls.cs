@@ -143,11 +143,11 @@ namespace SolriRen
                 }
             }
             if (_btnStopRect.Contains(pt)) { try { _mp?.Stop(); } catch { } return true; }
-            if (_btnPrevRect.Contains(pt)) { SeekByMs(-5000); return true; }
-            if (_btnNextRect.Contains(pt)) { SeekByMs(5000); return true; }
+            if (_btnPrevRect.Contains(pt)) { SeekByMs(-MediaPlayerCommands.SeekStepMs); return true; }
+            if (_btnNextRect.Contains(pt)) { SeekByMs(MediaPlayerCommands.SeekStepMs); return true; }
 
-            if (_btnVolPlusRect.Contains(pt)) { AdjustVolume(+5); return true; }
-            if (_btnVolMinusRect.Contains(pt)) { AdjustVolume(-5); return true; }
+            if (_btnVolPlusRect.Contains(pt)) { AdjustVolume(MediaPlayerCommands.VolumeStepPercent); return true; }
+            if (_btnVolMinusRect.Contains(pt)) { AdjustVolume(-MediaPlayerCommands.VolumeStepPercent); return true; }
 
             // Progress bar scrubbing.
             if (_progressRect.Contains(pt))
