@@ -176,8 +176,7 @@ namespace SolriRen
 
             if (_btnMuteRect.Contains(pt))
             {
-                bool muted = MediaPlayerCommands.ToggleMute(_mp);
-                StatusRequested?.Invoke(muted ? "Muted" : "Unmuted");
+                StatusRequested?.Invoke(MediaPlayerCommands.ToggleMute(_mp) ? "Muted" : "Unmuted");
                 return true;
             }
 
@@ -594,8 +593,7 @@ namespace SolriRen
         {
             try
             {
-                int vol = MediaPlayerCommands.AdjustVolumePercent(_mp, delta);
-                StatusRequested?.Invoke("Volume " + vol + "%");
+                StatusRequested?.Invoke("Volume " + MediaPlayerCommands.AdjustVolumePercent(_mp, delta) + "%");
             }
             catch { }
         }
