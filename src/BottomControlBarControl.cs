@@ -112,7 +112,7 @@ public class BottomControlBarControl : UserControl
             Left = _titleLabel.Right + 10,
             Top = 5,
             FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(BarHeight, BarHeight, BarHeight),
+            BackColor = Color.FromArgb(60, 60, 60),
             ForeColor = Color.White
         };
         _playPauseBtn.FlatAppearance.BorderSize = 0;
