@@ -77,8 +77,7 @@ public class BottomControlBarControl : UserControl
             if (_mp == null || _mp.Length <= 0) return;
             // Guards the division below against a collapsed bar.
             if (_progressBar.Width <= 0) return;
-            float pos = Math.Clamp((float)e.X / _progressBar.Width, 0, 1);
-            _mp.Position = pos;
+            _mp.Position = Math.Clamp((float)e.X / _progressBar.Width, 0, 1);
         };
 
         Controls.Add(_progressBar);
