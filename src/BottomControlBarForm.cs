@@ -68,9 +68,8 @@ public sealed class BottomControlBarForm : Form
         Opacity = 1;
         BackColor = Color.Black;
 
-		var titleCalc = new BottomBarStateCalculator();
 		_playback = new BottomBarPlaybackControls(_mp);
-		_seasonEpisode = new BottomBarSeasonEpisode(titleCalc);
+		_seasonEpisode = new BottomBarSeasonEpisode(new BottomBarStateCalculator());
 		_renderer = new BottomBarRenderer(_mp, _playback, _seasonEpisode);
 
         _playback.EqualizerRequested += () => EqualizerRequested?.Invoke();
