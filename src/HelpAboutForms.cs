@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Drawing;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -58,8 +57,6 @@ internal static class HelpAboutForms
 
     public static void ShowAbout(IWin32Window owner)
     {
-        // The assembly reference goes unused; the version comes from the update service.
-        Assembly _ = Assembly.GetExecutingAssembly();
         string version = ClientUpdateService.CurrentVersionString;
         string runtime = RuntimeInformation.FrameworkDescription;
         string os = RuntimeInformation.OSDescription;
