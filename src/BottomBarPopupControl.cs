@@ -76,10 +76,10 @@ internal sealed class BottomBarPopupControl : Control
     {
         // The tabs split the width into thirds; the last tab takes the remainder so rounding
         // leaves no gap at the right edge.
-        var gap = Width / 3; var tabY = S(38f);
-        var languageTab = new Rectangle(0, tabY, gap, S(32f));
-        var sizeTab = new Rectangle(gap, tabY, gap, S(32f));
-        var styleTab = new Rectangle(gap * 2, tabY, Width - gap * 2, S(32f));
+        var tabWidth = Width / 3; var tabY = S(38f);
+        var languageTab = new Rectangle(0, tabY, tabWidth, S(32f));
+        var sizeTab = new Rectangle(tabWidth, tabY, tabWidth, S(32f));
+        var styleTab = new Rectangle(tabWidth * 2, tabY, Width - tabWidth * 2, S(32f));
         DrawButton(g, languageTab, "LANGUAGE", _tab == Tab.Language); DrawButton(g, sizeTab, "SIZE", _tab == Tab.Size); DrawButton(g, styleTab, "STYLE", _tab == Tab.Style);
         // Hit areas are rebuilt on every paint, so a click only hits rows drawn by the last paint;
         // the AI slots are emptied so they cannot match once another tab is shown.
