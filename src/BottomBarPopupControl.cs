@@ -10,7 +10,7 @@ internal sealed class BottomBarPopupControl : Control
     private readonly List<(Rectangle Bounds, int Track)> _tracks = [];
     private static readonly Color Accent = Color.FromArgb(105, 190, 246);
     private Tab _tab = Tab.Language;
-    private readonly Rectangle[] _bands = new Rectangle[7];
+    private readonly Rectangle[] _bands = new Rectangle[FullscreenControllerOverlay.EqualizerBandCount];
     private Rectangle _toggle, _left, _right, _track, _fontLeft, _fontRight;
     private Rectangle _textTarget, _backgroundTarget, _backgroundToggle, _black, _white, _wheel;
     private Rectangle _aiOriginal, _aiPrimary;
@@ -58,7 +58,7 @@ internal sealed class BottomBarPopupControl : Control
     {
         _toggle = R(206, 7, 68, 24); DrawButton(g, _toggle, _logic.SharedEqualizerEnabled ? "ON" : "OFF", _logic.SharedEqualizerEnabled);
         var values = _logic.SharedEqualizerBands; var labels = new[] { "60", "170", "310", "600", "1K", "3K", "6K" };
-        for (var i = 0; i < 7; i++)
+        for (var i = 0; i < FullscreenControllerOverlay.EqualizerBandCount; i++)
         {
             // The bands sit 37 units apart starting at 31, so band 6 is centred at 253 units
             // inside the 286-unit popup.
