@@ -85,8 +85,7 @@ namespace SolriRen
                 {
                     // For example, 1,200,000 ms at a 2,400,000 ms maximum duration gives 0.5.
                     // Positions past the duration clamp to 1.
-                    float pct = Math.Clamp((float)maxPos / (float)maxDur, 0f, 1f);
-                    return (2, pct);
+                    return (2, Math.Clamp((float)maxPos / maxDur, 0f, 1f));
                 }
 
                 return (2, 0f);
