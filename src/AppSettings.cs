@@ -232,8 +232,7 @@ internal static class StartupDiagnostics
         try
         {
             TalvelioPaths.EnsureDirs();
-            var path = TalvelioPaths.StartupLogPath;
-            File.AppendAllText(path, $"[{DateTimeOffset.Now:O}] {message}{(exception == null ? "" : Environment.NewLine + exception)}{Environment.NewLine}");
+            File.AppendAllText(TalvelioPaths.StartupLogPath, $"[{DateTimeOffset.Now:O}] {message}{(exception == null ? "" : Environment.NewLine + exception)}{Environment.NewLine}");
         }
         catch
         {
