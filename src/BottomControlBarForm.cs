@@ -330,7 +330,7 @@ public sealed class BottomControlBarForm : Form
 			return;
 		}
 
-		// Smoothstep: suaviza início e fim
+		// Smoothstep: eases the start and the end
 		var t = progress * progress * (3 - 2 * progress);
 		_alpha = _fadeFrom + (_fadeTo - _fadeFrom) * t;
 		_alpha = Math.Clamp(_alpha, 0.0, 1.0);
