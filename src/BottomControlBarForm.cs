@@ -68,9 +68,8 @@ public sealed class BottomControlBarForm : Form
         Opacity = 1;
         BackColor = Color.Black;
 
-		var titleCalc = new BottomBarStateCalculator();
 		_playback = new BottomBarPlaybackControls(_mp);
-		_seasonEpisode = new BottomBarSeasonEpisode(titleCalc);
+		_seasonEpisode = new BottomBarSeasonEpisode(new BottomBarStateCalculator());
 		_renderer = new BottomBarRenderer(_mp, _playback, _seasonEpisode);
 
         _playback.EqualizerRequested += () => EqualizerRequested?.Invoke();
@@ -331,7 +330,7 @@ public sealed class BottomControlBarForm : Form
 			return;
 		}
 
-		// Smoothstep: suaviza início e fim
+		// Smoothstep: eases the start and the end
 		var t = progress * progress * (3 - 2 * progress);
 		_alpha = _fadeFrom + (_fadeTo - _fadeFrom) * t;
 		_alpha = Math.Clamp(_alpha, 0.0, 1.0);
