@@ -1295,7 +1295,7 @@ namespace SolriRen
                 SetTargetScroll(_targetScrollY - (steps * WheelStep));
             }
 
-            public void ScrollControlIntoView(Control c)
+            public new void ScrollControlIntoView(Control c)
             {
                 if (_content == null || c == null)
                     return;
