@@ -9,10 +9,10 @@ using Microsoft.Data.Sqlite;
 namespace SolriRen
 {
     /// <summary>
-    /// Mindent a sötét állomány-karbantartási logika elintéz:
-    ///  - EpisodeID keresése a series_data.sqlite-ból
-    ///  - a korábbi sorokban visszamenőleg is pótolja a hiányzó ID-kat
-    ///  - ha nincs találat, fallback ID-kat generál (path hash / series név hash)
+    /// The watch history database. Behind the scenes it also:
+    ///  - looks up the EpisodeID in series_data.sqlite
+    ///  - fills in missing IDs in earlier rows as well
+    ///  - with no match, generates fallback IDs (path hash / series folder name hash)
     /// </summary>
     public static class WatchHistoryDb
     {
@@ -24,7 +24,7 @@ namespace SolriRen
             DataSource = DbFilePath
         }.ToString();
 
-        // sorozatadatbázis (read-only a matchhez)
+        // series database (read-only, used for matching)
         private static readonly string SeriesDataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elemek", "series_data.sqlite");
 
         private static readonly string SeriesConnString = new SqliteConnectionStringBuilder
@@ -34,7 +34,7 @@ namespace SolriRen
         }.ToString();
 
         /// <summary>
-        /// WAL mód + indexek + DurationMs oszlop + osztályozott cím metaadatok + rejtett listák.
+        /// WAL mode + indexes + DurationMs column + classified title metadata + hidden lists.
         /// </summary>
         public static void InitializeDatabase(bool migrateLegacy = true)
         {
@@ -53,7 +53,7 @@ namespace SolriRen
             {
                 conn.Open();
 
-                // WAL mód
+                // WAL mode
                 try
                 {
                     // A WAL failure is ignored. The database then stays in its current journal
@@ -102,7 +102,7 @@ namespace SolriRen
                     alter.ExecuteNonQuery();
                 }
 
-                // A film/sorozat besorolása végleges, SQLite oldali cél. A UI ezt csak olvassa.
+                // The movie/series classification is final and kept on the SQLite side. The UI only reads it.
                 AddColumnIfMissing(conn, "WatchHistory", "MediaType", "TEXT NOT NULL DEFAULT 'tv'");
                 AddColumnIfMissing(conn, "WatchHistory", "TmdbId", "INTEGER");
                 AddColumnIfMissing(conn, "WatchHistory", "MediaTitle", "TEXT");
@@ -188,8 +188,8 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
         }
 
         /// <summary>
-        /// Teljesen törli a WatchHistory tábla tartalmát, visszaállítja az ID számlálót,
-        /// és lefuttatja a VACUUM-ot.
+        /// Deletes every row of the WatchHistory table and the hidden titles, resets the ID counter,
+        /// and runs VACUUM.
         /// </summary>
         public static void ClearWatchHistory()
         {
@@ -198,7 +198,7 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 using var conn = new SqliteConnection(ConnectionString);
                 conn.Open();
 
-                // 1) Táblaadatok törlése
+                // 1) Delete the table rows
                 using (var cmdDeleteRows = new SqliteCommand("DELETE FROM WatchHistory;", conn))
                 {
                     cmdDeleteRows.ExecuteNonQuery();
@@ -220,7 +220,7 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                     try { cmdClearHidden.ExecuteNonQuery(); } catch { }
                 }
 
-                // 2) Fizikai tömörítés
+                // 2) Physical compaction
                 using (var vacuumCmd = new SqliteCommand("VACUUM;", conn))
                 {
                     // VACUUM cannot run inside a transaction. Each statement here autocommits, so
@@ -230,13 +230,13 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
             }
             catch (Exception)
             {
-                // némán elnyeljük – UI-t ne állítsuk meg miatta
+                // swallowed silently – the UI must not stop because of it
             }
         }
 
         /// <summary>
-        /// Egy eseményt beszúr, és közben (ha tudja) feltölti az EpisodeId/SeriesId/SS/EE mezőket.
-        /// Az eredeti paraméterezés megmarad, ezért a meglévő hívások változatlanul működnek.
+        /// Inserts an event and, where it can, fills in the EpisodeId/SeriesId/SS/EE fields.
+        /// The parameters are unchanged, so existing calls keep working.
         /// </summary>
         public static void InsertEvent(
             string filePath,
@@ -256,8 +256,8 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 // Caller-supplied mediaType, tmdbId and mediaTitle always win. The library cache
                 // only fills the blanks.
                 var resolvedMediaType = NormalizeMediaType(mediaType);
-                // A menüből érkező jelölés is keresi a szabályozott katalógust, hogy
-                // a TMDB id/cím/évad/epizód azonos legyen a többi meghívási útvonallal.
+                // Marks coming from the menu also look up the library cache, so that the
+                // media type, TMDB id and title match the other call paths.
                 if (LibraryCache.TryGetMediaIdentity(
                         filePath,
                         out var cachedMediaType,
@@ -286,8 +286,8 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 // string, so later lookups can match on either.
                 if (resolvedMediaType == "movie")
                 {
-                    // Filmnél tilos sorozat-sorszámot hitelesnek venni. Alkalmi legacy
-                    // event esetén a 0+ TMDB azonosító még visszagyógyítható.
+                    // For a movie, series numbering is never trusted. For an occasional legacy
+                    // event, a positive TMDB id can still be recovered from SeriesId.
                     episodeId = null;
                     seasonNumber = null;
                     episodeNumber = null;
@@ -300,10 +300,10 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 }
                 else
                 {
-                    // 1) smart pótlás: series_data.sqlite-ból (ha megtaláljuk)
+                    // 1) smart fill: from series_data.sqlite (if found)
                     FillIdsFromSeriesDb(filePath, ref episodeId, ref seriesId, ref seasonNumber, ref episodeNumber);
 
-                    // 2) fallback: deriválás path/series névből + SxxEyy mintából
+                    // 2) fallback: derived from the path/series name + the SxxEyy pattern
                     DeriveFallbackIds(filePath, ref episodeId, ref seriesId, ref seasonNumber, ref episodeNumber);
 
                     // For TV, a purely numeric positive SeriesId, whether from the catalogue or
@@ -318,9 +318,9 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 // and the stored title are never null.
                 mediaTitle ??= Path.GetFileNameWithoutExtension(filePath);
 
-                // Rejtett állapot csak a tényleges lejátszási elindításnál oldódik.
-                // Ide estek a rekord-módosítások (MANUAL/DURATION/END/STOP), amelyek
-                // ugyanazt a könyvtárelemet feltámaszthatták volna.
+                // The hidden state is cleared only when playback actually starts.
+                // Record changes (MANUAL/DURATION/END/STOP) also pass through here, and they
+                // would otherwise bring the same library item back.
                 if (string.Equals(eventType, "PLAY", StringComparison.OrdinalIgnoreCase))
                 {
                     try
@@ -337,7 +337,7 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
                 using var conn = new SqliteConnection(ConnectionString);
                 conn.Open();
 
-                // Ha ez egy korábbi "legacy" idhash-os sor volt, próbáljunk visszamenőleg normál azonosítóra frissíteni.
+                // If earlier rows for this path carry a "legacy" id hash, try to update them to the normal id.
                 if (resolvedMediaType == "tv")
                 {
                     TryRepairLegacyRowsForFilePath(conn, filePath, episodeId, seriesId, seasonNumber, episodeNumber);
@@ -367,15 +367,15 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
             }
             catch
             {
-                // szándékosan háttérben elnyeljük
+                // swallowed on purpose, in the background
             }
         }
 
         /// <summary>
-        /// Okos DURATION esemény:
-        /// - EpisodeId/SeriesId/SeasonNumber/EpisodeNumber alapján, különben FilePath alapján
-        /// - Csak akkor update-el, ha már létezik rekord FilePath-szal vagy EpisodeId-vel.
-        /// - Ha még nincs semmi, akkor minimál rekordot szúr be.
+        /// Smart DURATION event:
+        /// - matches rows by EpisodeId, or else by FilePath
+        /// - updates only rows whose DurationMs is NULL or smaller.
+        /// - when no row was updated, inserts a minimal row.
         /// </summary>
         public static void UpsertDurationSmart(
             string filePath,
@@ -391,26 +391,26 @@ ON WatchHistory(MediaType,TmdbId,EventTimeUTC);";
 
             try
             {
-                // 1) ID-k előkészítése
+                // 1) Prepare the IDs
                 string? episodeId = null;
                 string? seriesId = null;
                 int? seasonNumber = null;
                 int? episodeNumber = null;
 
-                // smart feltöltés series_data.sqlite-ból (ha van)
+                // smart fill from series_data.sqlite (if present)
                 FillIdsFromSeriesDb(filePath, ref episodeId, ref seriesId, ref seasonNumber, ref episodeNumber);
 
-                // fallback deriválás
+                // fallback derivation
                 DeriveFallbackIds(filePath, ref episodeId, ref seriesId, ref seasonNumber, ref episodeNumber);
 
                 using var conn = new SqliteConnection(ConnectionString);
                 conn.Open();
 
-                // Próbáljuk meg a "legacy" idhash-os sorokat is eltűntetni/átkötni, ha volt.
+                // Also try to relink the "legacy" id-hash rows, if there are any.
                 TryRepairLegacyRowsForFilePath(conn, filePath, episodeId, seriesId, seasonNumber, episodeNumber);
 
-                // 2) Update, ha már létezik sor ezen FilePath / EpisodeId alapján
-                //    → okos: csak akkor írja felül, ha nagyobb vagy DurationMs NULL
+                // 2) Update when a row for this FilePath / EpisodeId already exists
+                //       → smart: only overwrites when larger or when DurationMs is NULL
                 var cmdUpdate = new SqliteCommand(@"
 UPDATE WatchHistory
    SET DurationMs = @dur
@@ -425,7 +425,7 @@ UPDATE WatchHistory
 
                     int rows = cmdUpdate.ExecuteNonQuery();
 
-                    // 3) Ha nem volt érintett sor, beszúrunk egy minimál DURATION eventet
+                    // 3) If no row was affected, insert a minimal DURATION event
                     if (rows <= 0)
                     {
                         // MediaType is left to its 'tv' default, and TmdbId/MediaTitle stay null
@@ -452,13 +452,13 @@ UPDATE WatchHistory
             }
             catch
             {
-                // csendben elnyeljük – ne zavarjon a runtime
+                // swallowed silently – it must not disturb the runtime
             }
         }
 
         /// <summary>
-        /// Szimulált lejátszás: beszúr egy manuális "MANUAL_WATCHED" eseményt.
-        /// Ha nincs ismert DurationMs, a legnagyobb ismert pozíciót, végső esetben 1 ms-t veszünk.
+        /// Simulated playback: inserts a manual "MANUAL_WATCHED" event.
+        /// Without a known DurationMs, the largest known position is used, or 1 ms as a last resort.
         /// </summary>
         public static void MarkEpisodeAsWatched(
             string filePath,
@@ -497,7 +497,7 @@ UPDATE WatchHistory
                 {
                 }
 
-                // Ha még nem volt duration, a legnagyobb ismert pozíciót használjuk
+                // If there is no duration yet, use the largest known position
                 if (dur <= 0)
                 {
                     try
@@ -514,10 +514,10 @@ UPDATE WatchHistory
                 {
                     // The 1 ms floor still yields position == duration, so the item counts as
                     // fully watched.
-                    dur = 1; // végső fallback (minimális hiba elkerülése)
+                    dur = 1; // last-resort fallback
                 }
 
-                // A pozíciót a duration méretére állítjuk
+                // The position is set to the duration
                 InsertEvent(
                     filePath: filePath,
                     eventType: "MANUAL_WATCHED",
@@ -573,8 +573,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// A player UI-nak: seriesId+season+episode → episodeId (series_data.sqlite-ból).
-        /// Ha nincs találat / nincs series_data.sqlite, null-t ad vissza.
+        /// For the player UI: seriesId+season+episode → episodeId (from series_data.sqlite).
+        /// Returns null when nothing matches or there is no series_data.sqlite.
         /// </summary>
         public static string? GetEpisodeIdFromSeriesDb(string seriesId, int seasonNumber, int episodeNumber)
         {
@@ -582,8 +582,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// Visszaadja a legmagasabb PositionMs értéket egy adott EpisodeId-hez.
-        /// Ha még nincs esemény, visszatér 0-zal.
+        /// Returns the highest PositionMs for the given EpisodeId.
+        /// Returns 0 when there is no event yet.
         /// </summary>
         public static int GetMaxPositionMsByEpisodeId(string episodeId)
         {
@@ -616,8 +616,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// Visszaadja a legmagasabb DurationMs értéket egy adott EpisodeId-hez.
-        /// Ha még nincs esemény, visszatér 0-zal.
+        /// Returns the highest DurationMs for the given EpisodeId.
+        /// Returns 0 when there is no event yet.
         /// </summary>
         public static long GetMaxDurationMsByEpisodeId(string episodeId)
         {
@@ -650,8 +650,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// seriesId/seasonNumber/episodeNumber alapján kikeres egy episodeId-t
-        /// a series_data.sqlite-ból, és lekérdezi a MAX(PositionMs)-t.
+        /// Looks up an episodeId in series_data.sqlite by seriesId/seasonNumber/episodeNumber,
+        /// then returns MAX(PositionMs) over rows with those numbers or that id.
         /// </summary>
         public static int GetMaxPositionMsForEpisode(string? seriesId, int seasonNumber, int episodeNumber)
         {
@@ -687,8 +687,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// Legmagasabb ismert hossz (DurationMs) évad/epizód ID-vel együtt.
-        /// A %-os kijelzőhöz kell, hogy ne csak MaxPositionMs legyen képernyőn.
+        /// Highest known length (DurationMs), by season/episode or episode ID.
+        /// The % display needs it, so the screen shows more than MaxPositionMs alone.
         /// </summary>
         public static long GetMaxDurationMsForEpisode(string? seriesId, int seasonNumber, int episodeNumber)
         {
@@ -757,8 +757,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// Összes korábbi lépésből a legmagasabb PositionMs – EpisodeId + FilePath alapján.
-        /// Ez segít a részletes oldalon a "Tovább / Folytatás" helyes megjelenítésében.
+        /// Highest PositionMs over all earlier events – by FilePath, EpisodeId or TMDB identity.
+        /// This helps the detail page show "Next / Resume" correctly.
         /// </summary>
         public static int GetMaxPositionMsSmart(string filePath)
         {
@@ -835,7 +835,7 @@ WHERE EpisodeId=@eid OR FilePath=@fp;";
         }
 
         /// <summary>
-        /// Hasonló mint fent, de DurationMs-re vetítve (ha eltérnek a formátumok).
+        /// Like the one above, but for DurationMs.
         /// </summary>
         public static long GetMaxDurationMsSmart(string filePath)
         {
@@ -1044,8 +1044,8 @@ LIMIT 1;";
         }
 
         /// <summary>
-        /// Visszaadja a legmagasabb PositionMs értéket egy konkrét útvonalra.
-        /// Ha még nincs esemény, visszatér 0-zal.
+        /// Returns the highest PositionMs for one exact path.
+        /// Returns 0 when there is no event yet.
         /// </summary>
         public static int GetMaxPositionMs(string filePath)
         {
@@ -1070,8 +1070,8 @@ LIMIT 1;";
         }
 
         /// <summary>
-        /// Visszaadja a legmagasabb DurationMs értéket egy konkrét útvonalra.
-        /// Ha még nincs esemény, visszatér 0-zal.
+        /// Returns the highest DurationMs for one exact path.
+        /// Returns 0 when there is no event yet.
         /// </summary>
         public static long GetMaxDurationMs(string filePath)
         {
@@ -1098,13 +1098,13 @@ LIMIT 1;";
         }
 
         // ---------------------------------------------------------
-        // Segédfüggvények: series_data.sqlite + ID-generálás
+        // Helpers: series_data.sqlite + ID generation
         // ---------------------------------------------------------
 
         /// <summary>
-        /// Próbálja a FilePath fájlnevéből kideríteni, melyik sorozat + melyik évad/epizód,
-        /// majd series_data.sqlite-ból megkeresi az EpisodeID-t.
-        /// Ha nem megy, akkor null-t ad vissza.
+        /// Tries to tell the series + season/episode from the FilePath's file name,
+        /// then looks up the EpisodeID in series_data.sqlite.
+        /// Returns null when that fails.
         /// </summary>
         private static string? TryResolveEpisodeIdFromSeriesDb(string filePath)
         {
@@ -1116,7 +1116,7 @@ LIMIT 1;";
                 if (!File.Exists(SeriesDataPath))
                     return null;
 
-                // Fájlnévből SxxEyy kiolvasása
+                // Read SxxEyy from the file name
                 int? season = null, episode = null;
                 ParseSeasonEpisode(filePath, ref season, ref episode);
                 // Without both numbers there is no catalogue query at all, so files lacking an
@@ -1124,7 +1124,7 @@ LIMIT 1;";
                 if (!season.HasValue || !episode.HasValue)
                     return null;
 
-                // path szegmensekre bontva is próbálunk szűrni
+                // the path is also matched folder by folder
                 var normPath = NormalizeForMatch(filePath);
 
                 using var seriesConn = new SqliteConnection(SeriesConnString);
@@ -1157,7 +1157,7 @@ LIMIT 1;";
                     }
                 }
 
-                // Ha valamikor nem találtunk "erős" címillesztést, ne forduljon elő téves ID (pl. Den of Geek).
+                // Without a "strong" title match, no ID is returned, so a wrong ID never slips in (e.g. Den of Geek).
                 if (bestScore >= 2 && !string.IsNullOrWhiteSpace(bestEpisodeId))
                     return bestEpisodeId;
 
@@ -1170,8 +1170,8 @@ LIMIT 1;";
         }
 
         /// <summary>
-        /// Ha a hívó nem ad meg episodeId/seriesId/season/episode értékeket,
-        /// akkor a filePath alapján próbál episodeID-t találni a series_data.sqlite-ban.
+        /// Fills the episodeId/seriesId/season/episode values the caller left empty,
+        /// looking up an episodeID in series_data.sqlite by the filePath.
         /// </summary>
         private static void FillIdsFromSeriesDb(
             string filePath,
@@ -1188,7 +1188,7 @@ LIMIT 1;";
                 if (!File.Exists(SeriesDataPath))
                     return;
 
-                // 1) próbálunk Sxx/Eyy alapján keresni, de csak "ha van minta"
+                // Search by Sxx/Eyy, but only "when the pattern is there"
                 int? season = seasonNumber;
                 int? episode = episodeNumber;
 
@@ -1259,10 +1259,10 @@ LIMIT 1;";
         }
 
         /// <summary>
-        /// Ha még mindig nincs semmilyen ID (pl. sorozat nincs a DB-ben):
+        /// When there is still no ID at all (e.g. the series is not in the DB):
         ///  - EpisodeId  = SHA1("path")
         ///  - SeriesId   = SHA1("series-folder-name")
-        ///  - Season/Episode = SxxEyy vagy 1x05 alapján, ha tudjuk regexből.
+        ///  - Season/Episode = from SxxEyy or 1x05, when the regex finds them.
         /// </summary>
         private static void DeriveFallbackIds(
             string filePath,
@@ -1271,10 +1271,10 @@ LIMIT 1;";
             ref int? seasonNumber,
             ref int? episodeNumber)
         {
-            // EpisodeId = világosan hash-elhető útvonal
+            // EpisodeId = hash of the path
             episodeId ??= Sha1Hex(filePath);
 
-            // SeriesId = szülő könyvtár neve (pl. "The Daes")
+            // SeriesId = hash of the parent folder name (e.g. "The Daes")
             if (seriesId == null)
             {
                 // The id comes from the immediate parent folder name only, not the full path. Two
@@ -1288,18 +1288,18 @@ LIMIT 1;";
                 }
             }
 
-            // Season/Episode: SxxEyy vagy 1x05 típusú mintákból
+            // Season/Episode: from SxxEyy or 1x05 style patterns
             ParseSeasonEpisode(filePath, ref seasonNumber, ref episodeNumber);
         }
 
         // ---------------------------------------------------------
-        // Interná
+        // Internal
         // ---------------------------------------------------------
 
         /// <summary>
-        /// Ha ugyanahhoz a FilePath-hoz korábban legacy/idhash EpisodeId-vel (vagy ID nélkül)
-        /// került be rekord, akkor azokat visszamenőleg a normál (resolved) EpisodeId-ra frissíti.
-        /// Ez biztosítja, hogy a helyreállított file + SxxEyy checklist is szinkronban legyen.
+        /// When rows for the same FilePath were stored earlier with a legacy/idhash EpisodeId (or with no ID),
+        /// updates them to the normal (resolved) EpisodeId.
+        /// This keeps the restored file + SxxEyy checklist in sync too.
         /// </summary>
         private static void TryRepairLegacyRowsForFilePath(
             SqliteConnection conn,
@@ -1319,11 +1319,11 @@ LIMIT 1;";
                 if (string.IsNullOrWhiteSpace(filePath))
                     return;
 
-                // Csak akkor foglalkozunk vele, ha valamiféle nem-null episodeId van megadva
+                // Only acts when a non-empty episodeId is given
                 if (string.IsNullOrWhiteSpace(resolvedEpisodeId))
                     return;
 
-                // legacy id = id függvény része (Sha1Hex(filePath))
+                // legacy id = what the id fallback gives (Sha1Hex(filePath))
                 var legacyEid = Sha1Hex(filePath);
                 // When the resolved id is itself the path hash, there is nothing to repair.
                 // Rewriting rows to the same value would be pointless work.
@@ -1361,8 +1361,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// Kézi címillesztés pontozása + ellenőrzése.
-        /// Célt szolgál, hogy ne forduljon elő, hogy csak hasonló SxxEyy-ok miatt másik sorozatot adjunk.
+        /// Scores and checks how well a series title matches the path.
+        /// This keeps a mere SxxEyy match from giving another series.
         /// </summary>
         private static int ScoreSeriesTitleAgainstPath(string seriesTitle, string normalizedPath, string rawPath)
         {
@@ -1383,7 +1383,7 @@ UPDATE WatchHistory
                 score = Math.Max(score, 2);
             }
 
-            // Ha direkt title==fájl/mappanév character szint (pl Den of Geek)
+            // The title against each folder name up the path: equal scores 4 (e.g. Den of Geek)
             try
             {
                 string? dir = Path.GetDirectoryName(rawPath);
@@ -1416,8 +1416,8 @@ UPDATE WatchHistory
         }
 
         /// <summary>
-        /// Próbál SxxEyy vagy 1x05 mintából évad/epizódot kiolvasni.
-        /// Ha már van évad/epizód, nem írja felül.
+        /// Tries to read season/episode from an SxxEyy or 1x05 pattern.
+        /// A season/episode already set is not overwritten.
         /// </summary>
         private static void ParseSeasonEpisode(
             string filePath,
@@ -1428,10 +1428,10 @@ UPDATE WatchHistory
             // alone does not supply an episode number.
             var fileName = Path.GetFileNameWithoutExtension(filePath);
 
-            // csak ha még nincs Season/Episode
+            // only when Season/Episode is not set yet
             if (!seasonNumber.HasValue || !episodeNumber.HasValue)
             {
-                // S01E01, s1e5, 1x05, 10x3 stb.
+                // S01E01, s1e5, 1x05, 10x3 etc.
                 var m = Regex.Match(
                     fileName,
                     @"(?i)(?:S(\d{1,2})[^0-9]?E(\d{1,2}))|(?:(\d{1,2})x(\d{1,2}))");
@@ -1485,7 +1485,7 @@ UPDATE WatchHistory
 
         /// <summary>
         /// "Today.S01E01.1080p ..." + "Today" → "today"
-        /// Ékezetek eltávolítása + csak betű/szám.
+        /// Removes accents + keeps letters/digits only.
         /// </summary>
         private static string NormalizeForMatch(string s)
         {
@@ -1504,16 +1504,16 @@ UPDATE WatchHistory
                 if (cat == System.Globalization.UnicodeCategory.NonSpacingMark)
                     continue;
 
-                // csak betű/szám → egységesítjük a szóközöket
+                // letters/digits only → everything else becomes a space
                 if (char.IsLetterOrDigit(ch))
                     sb.Append(ch);
                 else
                     sb.Append(' ');
             }
 
-            // több szóköz → egyre
+            // several spaces → one
             var compact = Regex.Replace(sb.ToString(), @"\s+", " ").Trim();
-            // szóközök elhagyása összehasonlításra
+            // spaces dropped for comparison
             return compact.Replace(" ", "");
         }
     }
