@@ -17,7 +17,7 @@ public class BrowseButton : Control
                  ControlStyles.OptimizedDoubleBuffer |
                  ControlStyles.ResizeRedraw, true);
 
-        // Forçamos o tamanho quadrado
+        // Keep the size square
         this.Width = 75;
         this.Height = 75;
 
@@ -25,9 +25,9 @@ public class BrowseButton : Control
         this.Cursor = Cursors.Hand;
 
         // Clicks outside the circle fall through to whatever is behind the button.
-        UpdateHitRegion(); // 🔹 aplica área clicável circular
+        UpdateHitRegion(); // makes only the circle clickable
 
-        // Eventos para hover
+        // Hover events
         this.MouseEnter += (s, e) => { _isHovering = true; Invalidate(); };
         this.MouseLeave += (s, e) => { _isHovering = false; Invalidate(); };
     }
@@ -76,7 +76,7 @@ public class BrowseButton : Control
         int width = this.Width;
         int height = this.Height;
 
-        // Círculo externo
+        // Outer circle
         int diameter = Math.Min(width, height);
         int borderThickness = 6;
         int offsetX = (width - diameter) / 2;
@@ -93,7 +93,7 @@ public class BrowseButton : Control
             g.DrawEllipse(borderPen, borderRect);
         }
 
-        // Círculo interno com gradiente preto → cinza
+        // Inner circle with a black → grey gradient
         Rectangle innerRect = new Rectangle(offsetX + borderThickness,
                                             offsetY + borderThickness,
                                             diameter - borderThickness * 2,
@@ -101,37 +101,37 @@ public class BrowseButton : Control
 
         using (LinearGradientBrush innerBrush = new LinearGradientBrush(
                 innerRect,
-                Color.FromArgb(6, 6, 6),       // topo
-                Color.FromArgb(92, 92, 92),    // fundo
+                Color.FromArgb(6, 6, 6),       // top
+                Color.FromArgb(92, 92, 92),    // bottom
                 LinearGradientMode.Vertical))
         {
             g.FillEllipse(innerBrush, innerRect);
         }
 
-        // Desenho do ícone de pasta
+        // Folder icon
         int iconWidth = 32;
         int iconHeight = 28;
         float iconX = (width - iconWidth) / 2f;
         float iconY = (height - iconHeight) / 2f - 2;
 
-        // Parte de cima da pasta (retângulo fino)
+        // Folder outline (a rectangle)
         using (Pen outlinePen = new Pen(Color.FromArgb(83, 177, 238), 3f))
         {
             RectangleF upperPlate = new RectangleF(iconX, iconY, iconWidth, iconHeight);
             g.DrawRectangle(outlinePen, upperPlate.X, upperPlate.Y, upperPlate.Width, upperPlate.Height);
         }
 
-        // Definindo a altura total do paralelogramo
-        float parallelogramHeight = iconHeight * 0.8f; // altura total que você quer
+        // Total height of the parallelogram
+        float parallelogramHeight = iconHeight * 0.8f; // 80% of the icon height
         float parallelogramWidth = iconWidth;
         float slantAngle = 70f;
 
         float bottomMargin = 4f;
 
-        // Calcula o incremento X necessário para a altura desejada
+        // X offset needed for that height at the slant angle
         float topXIncrement = parallelogramHeight / (float)Math.Tan(slantAngle * Math.PI / 180.0);
 
-        // Desenha paralelogramo conectado com o retângulo
+        // Fills the parallelogram joined to the rectangle
         PointF bottomLeft = new PointF(iconX + bottomMargin, iconY + iconHeight);
         PointF bottomRight = new PointF(iconX + bottomMargin + parallelogramWidth, iconY + iconHeight);
         PointF topRight = new PointF(iconX + bottomMargin + parallelogramWidth + topXIncrement, iconY + iconHeight - parallelogramHeight);
@@ -146,45 +146,45 @@ public class BrowseButton : Control
             }
         }
 
-        // Calcular o centro do paralelogramo
+        // Centre of the parallelogram
         float centerX = (bottomLeft.X + topRight.X) / 2f;
         float centerY = (bottomLeft.Y + topRight.Y) / 2f;
 
-// Metade da altura do paralelogramo
+// Half of 80% of the parallelogram height
 float smallerParallelogramHeightHalf = parallelogramHeight * 0.8f / 2f;
 
 
         using (Pen linePen = new Pen(Color.FromArgb(55, 55, 55), 3f))
         {
-            // Salva o estado atual do Graphics para transformações
+            // Saves the Graphics state before the transforms
             var state = g.Save();
 
-            // Translada o eixo de desenho para o centro da linha
+            // Moves the drawing origin to the centre of the line
             g.TranslateTransform(centerX, centerY);
 
-            // Rotaciona a linha em 20 graus ao redor do centro
-            g.RotateTransform(20f); // ajuste o ângulo como quiser
+            // Rotates the line 20 degrees around the centre
+            g.RotateTransform(20f); // the tilt angle
 
-            // Desenha a linha vertical centrada no ponto (0,0) após translação
+            // Draws the vertical line centred on (0,0) after the translation
             g.DrawLine(linePen, 0, 0 - smallerParallelogramHeightHalf, 0, 0 + smallerParallelogramHeightHalf);
 
-            // Restaura o estado original do Graphics
+            // Restores the original Graphics state
             g.Restore(state);
 
-            // Desenha a outra linha normalmente
+            // Draws the horizontal line without the rotation
             g.DrawLine(linePen, centerX - smallerParallelogramHeightHalf, centerY, centerX + smallerParallelogramHeightHalf, centerY);
         }
     }
 }
 
 /// <summary>
-/// Botão de limpar. Herda de SearchButton; o ícone é trocado por um X.
+/// Clear button. Inherits from SearchButton; the icon is replaced by an X.
 /// </summary>
 public sealed class ClearSearchButton : SearchButton
 {
     public ClearSearchButton()
     {
-        IsActive = true; // Nunca fica desabilitado
+        IsActive = true; // Never inactive
         TabStop = false;
     }
 
@@ -192,16 +192,16 @@ public sealed class ClearSearchButton : SearchButton
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        base.OnPaint(e); // Desenha o círculo de fundo (herdado)
+        base.OnPaint(e); // Draws the background circle (inherited)
 
         int diameter = Math.Min(Width, Height);
         if (diameter <= 0) return;
 
         // Scale is relative to the 75 px default button, so a 37 px button gets about 0.49.
-        float s = diameter / 75f; // fator de escala
+        float s = diameter / 75f; // scale factor
 
         // The minimum values keep the X legible when the scale makes it tiny.
-        float pad = Math.Max(6, 16 * s); // espaçamento interno
+        float pad = Math.Max(6, 16 * s); // inner padding
         float thick = Math.Max(3.5f, 8 * s);
 
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
