@@ -177,7 +177,7 @@ public partial class Form1 : Form
             _playerOverlayHost.Visible = false;
         }
 
-        // تهيئة شاشة الدخول.
+        // Set up the fullscreen window on the current screen.
         var screenBounds = LayoutTransitionPolicy.NormalizeFullscreenBounds(Screen.FromControl(this).Bounds);
 
         _fsForm = new Form
@@ -267,7 +267,7 @@ public partial class Form1 : Form
                 // ignored.
             }
 
-            // UI داخل الفل سكرين: نهيئ عنصر الحالة مرة واحدة بعد ظهور الفورم.
+            // UI inside fullscreen: set up the status element once, after the form is shown.
             EnsureFullscreenStatusUi();
 
             // Bottom bar popup must be positioned/parented to fullscreen window
@@ -322,7 +322,7 @@ public partial class Form1 : Form
             // ignored
         }
 
-        // نقل VideoView إلى الشاشة الجديدة دون إعادة إنشاء MediaPlayer.
+        // Move the VideoView to the new window without recreating the MediaPlayer.
         // We move the same MediaPlayer to the new surface so the user continues from the same moment.
         videoViewPlayer.HandleCreated -= FullscreenVideoView_HandleCreated;
         // Subscribed once; a new native handle may be created when the VideoView is reparented.
@@ -399,7 +399,7 @@ public partial class Form1 : Form
                 return false;
             }
 
-            // للـ hotkeys بس: نأجل التنفيذ لثريد الفورم حتى ما نلمس LibVLC من خارج ثريد الواجهة.
+            // Hotkeys only: the work is deferred to the form's thread, so LibVLC is never touched off the UI thread.
             try
             {
                 // Player commands run on the fullscreen form's thread, so the hook thread never
@@ -473,7 +473,7 @@ public partial class Form1 : Form
         // Seeks are relative, in milliseconds: 5000 is five seconds.
         if (key == Keys.Left)
         {
-            // تقديم للخلف 5 ثواني
+            // Seek back 5 seconds
             try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, -MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("-5 sec", FsStatusShowMs);
             return;
@@ -481,7 +481,7 @@ public partial class Form1 : Form
 
         if (key == Keys.Right)
         {
-            // تقديم للأمام 5 ثواني
+            // Seek forward 5 seconds
             try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, +MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("+5 sec", FsStatusShowMs);
             return;
@@ -642,7 +642,7 @@ public partial class Form1 : Form
 
         if (e.KeyCode == Keys.Left)
         {
-            // تقديم للخلف 5 ثواني
+            // Seek back 5 seconds
             try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, -MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("-5 sec", FsStatusShowMs);
             e.Handled = true;
@@ -651,7 +651,7 @@ public partial class Form1 : Form
 
         if (e.KeyCode == Keys.Right)
         {
-            // تقديم للأمام 5 ثواني
+            // Seek forward 5 seconds
             try { MediaPlayerCommands.SeekRelativeMs(_mediaPlayer, +MediaPlayerCommands.SeekStepMs); } catch { }
             ShowFsStatus("+5 sec", FsStatusShowMs);
             e.Handled = true;
@@ -722,7 +722,7 @@ public partial class Form1 : Form
         return $"{h:00}:{m:00}:{s:00}";
     }
 
-    // الخروج من الشاشة الكاملة وإعادة الربط بالشاشة الداخلية
+    // Leave fullscreen and reattach to the embedded view
     private void ExitFullScreen()
     {
         if (_fsForm == null) return;
@@ -801,7 +801,7 @@ public partial class Form1 : Form
         try { _fsStatusLabel?.Dispose(); } catch { }
         _fsStatusLabel = null;
 
-        // نحرر الـ VideoView من fullscreen ونبقي الـ MediaPlayer لنكمل من نفس اللحظة.
+        // Release the VideoView from fullscreen and keep the MediaPlayer, so playback goes on from the same moment.
         try
         {
             videoViewPlayer.Visible = false;
@@ -853,7 +853,7 @@ public partial class Form1 : Form
             // ignored
         }
 
-        // أغلق فورم فل سكرين
+        // Close the fullscreen form
         var fsFormToClose = _fsForm;
         _fsForm = null;
         try { fsFormToClose.Close(); } catch { }
@@ -861,7 +861,7 @@ public partial class Form1 : Form
         // The curtain belonged to the disposed form, so only the reference is dropped here.
         _fullscreenSurfaceCurtain = null;
 
-        // أرجع السيرسور للطبيعي
+        // Bring the cursor back
         if (_cursorHidden) try { Cursor.Show(); } catch { }
         _cursorHidden = false;
 
