@@ -20,7 +20,7 @@ namespace SolriRen
             // because the controls live inside the overlay host.
             if (panelControls != null)
             {
-                // Ocultamos la barra general; los controles viven dentro del host.
+                // Hide the general bar; the controls live inside the host.
                 panelControls.Visible = false;
                 panelControls.Enabled = false;
                 panelControls.Height = 0;
@@ -52,7 +52,7 @@ namespace SolriRen
             }
             catch
             {
-                // No entra en fullscreen.
+                // Fullscreen is simply not entered.
             }
         }
 
@@ -68,9 +68,9 @@ namespace SolriRen
                 }
                 else
                 {
-                    // Si el preview estaba vacío (o se detuvo al finalizar)
-                    // y existe un siguiente capítulo en memoria, lo tomamos
-                    // y lo reproducimos en el recuadro azul.
+                    // If the preview was empty (or stopped at the end)
+                    // and a next episode is held in memory, take it
+                    // and play it in the blue box.
                     PlayPendingPreviewOrResume();
                     // After resuming, audio is unmuted and a zero volume is raised to 100 after a
                     // short delay.
@@ -79,19 +79,19 @@ namespace SolriRen
             }
             catch
             {
-                // UI no debe romper este flujo.
+                // The UI must not break this flow.
             }
 
             SyncOverlayPlayingState();
         
-            // Asegura estado embebido
+            // Make sure the embedded state is applied
             try
             {
                 ApplyPlayerSurfaceState();
             }
             catch
             {
-                // UI no debe romper este flujo.
+                // The UI must not break this flow.
             }
         
             try { _playerOverlayHost?.Invalidate(); } catch { }
@@ -227,9 +227,9 @@ namespace SolriRen
             _playerOverlayHost.PlaybackActive = false;
             _playerOverlayHost.FullscreenEnabled = false;
 
-            // PLAY DISPONIBLE SI HAY CAPÍTULO PENDIENTE O SI YA SE ESTÁ REPRODUCIENDO.
-            // Si no hay nada que reanudar, el click final intentará cargar el capítulo pendiente.
-            // Si no existe capítulo pendiente, el evento solo hará pausa/resume.
+            // Play is enabled when an episode is pending or already playing.
+            // With nothing to resume, the click then tries to load the pending episode.
+            // With no pending episode, the click only pauses/resumes.
             _playerOverlayHost.PlayEnabled = hasPending || isPlaying;
             SyncMiniPlayerPlaybackOverlay(isPlaying);
             LogEmbeddedSurface("controls synchronized");
@@ -279,7 +279,7 @@ namespace SolriRen
 
             _mediaPlayer.Playing += (_, __) =>
             {
-                // Si por VLC entró "Playing", despierta la superficie embebida y actualiza botón.
+                // When VLC reports "Playing", wake the embedded surface and update the button.
                 SafeUi(() =>
                 {
                     EnterPlayingState();

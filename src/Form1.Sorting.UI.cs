@@ -196,7 +196,7 @@ namespace SolriRen
             Color colorHover = Color.FromArgb(83, 177, 238);
             Color textColor = _abcHover ? colorHover : colorNormal;
 
-            // Dibujar texto
+            // Draw the text
             TextRenderer.DrawText(g, text, btnABC.Font, new Point(0, 0), textColor,
                 TextFormatFlags.NoPadding);
 
@@ -259,7 +259,7 @@ namespace SolriRen
             Color colorHover = Color.FromArgb(83, 177, 238);
             Color textColor = _latestHover ? colorHover : colorNormal;
 
-            // Dibujar texto
+            // Draw the text
             TextRenderer.DrawText(g, text, btnLatest.Font, new Point(0, 0), textColor,
                 TextFormatFlags.NoPadding);
 
