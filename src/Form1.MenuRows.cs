@@ -341,7 +341,7 @@ namespace SolriRen
             int x = local.X - drop.Width / 2;
             // The panel hangs from the bottom of the menu row. The button's own y is used only
             // when no row exists.
-            int y = _topMenuRow != null ? _topMenuRow.Bottom : local.Y; // DropPanel a _topMenuRow ALATT, közvetlenül a form-on
+            int y = _topMenuRow != null ? _topMenuRow.Bottom : local.Y; // DropPanel sits UNDER _topMenuRow, directly on the form
 
             // Clamped so the panel stays inside the form. On a form narrower than the panel, x
             // ends at 0.
@@ -354,7 +354,7 @@ namespace SolriRen
         {
             if (_topMenuRow == null) return;
 
-            try { LoadLogoAndSize(1.2f); } catch { /* layout továbbmegy */ }
+            try { LoadLogoAndSize(1.2f); } catch { /* layout carries on */ }
 
             int rowH = _topMenuRow.Height;
             float scale = CurrentUiScale;
@@ -565,7 +565,7 @@ namespace SolriRen
             menuPanel.Controls.Add(topRegion);
             topRegion.BringToFront();
 
-            // ---------- BAL ----------
+            // ---------- LEFT ----------
             topLeft = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Left,
@@ -594,7 +594,7 @@ namespace SolriRen
                 }
             };
 
-            // --- Title felirat (könyvtárhoz rendelt név / mappa név) ---
+            // --- Title label (name given to the library / folder name) ---
             lblHeaderTitle = new Label
             {
                 Text = "",
@@ -606,13 +606,13 @@ namespace SolriRen
 
             topLeft.Controls.Add(lblHeaderTitle);
 
-            // Középre igazítás
+            // Centre it
             topLeft.Resize += (_, __) => CenterHeaderTitle();
             // The title is centred again when the panel size changes or its handle is created.
             topLeft.HandleCreated += (_, __) => CenterHeaderTitle();
             CenterHeaderTitle();
 
-            // ---------- JOBB ----------
+            // ---------- RIGHT ----------
             topRight = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Fill,
@@ -627,7 +627,7 @@ namespace SolriRen
 
                 int halfW = r.Width / 2;
 
-                // bal fele
+                // left half
                 Rectangle rLeft = new Rectangle(0, 0, halfW, r.Height);
                 using (var lg2 = new System.Drawing.Drawing2D.LinearGradientBrush(
                     rLeft,
@@ -638,7 +638,7 @@ namespace SolriRen
                     e.Graphics.FillRectangle(lg2, rLeft);
                 }
 
-                // jobb fele
+                // right half
                 Rectangle rRight = new Rectangle(halfW, 0, r.Width - halfW, r.Height);
                 using (var lg = new System.Drawing.Drawing2D.LinearGradientBrush(
                     rRight,

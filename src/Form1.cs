@@ -331,7 +331,7 @@ public partial class Form1 : Form
             _playerOverlayHost.Visible = MiniPlayerOverlayPolicy.ShowEmbeddedPreviewPanel(playingMode: true);
             videoViewPlayer.Visible = true;
             videoViewPlayer.BringToFront();
-            // После VideoView — иначе оверлей остаётся под видео (два поверх одного слота).
+            // After VideoView — otherwise the overlay stays under the video (both share one slot).
             SyncMiniPlayerPlaybackOverlay();
         }
         else
@@ -356,7 +356,7 @@ public partial class Form1 : Form
 
         if (panelControls is not null)
         {
-            // MiniPlayer: убираем с экрана, но не удаляем — иначе при следующем входе в плеер нет этих кнопок.
+            // MiniPlayer: hidden, not removed — otherwise these buttons are missing the next time the player opens.
             panelControls.Visible = false;
             panelControls.Enabled = false;
             panelControls.Height = 0;
