@@ -29,7 +29,7 @@ internal static class MiniPlayerOverlayPolicy
 
     internal static bool ShowEmbeddedPreviewPanel(bool playingMode)
     {
-        // Ela tem que sumir quando acabar de usar minplayer
+        // The preview panel is hidden while the mini player plays
         return !playingMode;
     }
 

@@ -190,7 +190,7 @@ namespace SolriRen
             }
             catch
             {
-                // Minden overlay-feature opcionalis; ne dobjon.
+                // Every overlay feature is optional; nothing may throw.
             }
         }
 

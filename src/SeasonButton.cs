@@ -40,7 +40,7 @@ public sealed class SeasonButton : Control
         get => _progressRatio;
         set
         {
-            // float 값이 NaN이거나 무한대일 경우 0으로 보정
+            // A NaN or infinite value is corrected to 0
             float safeValue = value;
             if (float.IsNaN(safeValue) || float.IsInfinity(safeValue))
                 safeValue = 0f;
@@ -52,7 +52,7 @@ public sealed class SeasonButton : Control
     }
 
     /// <summary>
-    ///     クリック時に発火します。
+    ///     Raised when the button is clicked.
     /// </summary>
     public event Action<int>? SeasonClicked;
 

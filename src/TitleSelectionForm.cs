@@ -116,7 +116,7 @@ namespace SolriRen
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 54f));
             root.Controls.Add(layout);
 
-            // Header resta fissa
+            // The header stays fixed
             var header = new DoubleBufferedPanel
             {
                 Dock = DockStyle.Fill,
@@ -191,7 +191,7 @@ namespace SolriRen
                 _lblQuery.Width = Math.Max(280, header.Width - 70);
             };
 
-            // ScrollHost riempie SOLO la parte scrollabile
+            // ScrollHost fills ONLY the scrollable part
             _scrollHost = new SmoothScrollPanel
             {
                 Dock = DockStyle.Fill,
@@ -1158,7 +1158,7 @@ namespace SolriRen
                     {
                         try { _img?.Dispose(); } catch { }
 
-                        // Copia sicura: nessun lock su file
+                        // Safe copy: no lock on the file
                         _img = new Bitmap(temp);
                         _hasImage = true;
                         _fallbackText = "";
